@@ -21,10 +21,8 @@ using System.Windows.Threading;
 
 namespace BatchPrintCN
 {
-    public static class WpfTests
+    public static partial class WpfTests
     {
-        // 样例文件的总页数
-        private const int RangeTotal = 12;
 
         // =================== 修 2：资源键齐备＋措辞护栏（中英双语各跑一遍） ===================
 

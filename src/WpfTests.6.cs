@@ -16,8 +16,6 @@ using Process = System.Diagnostics.Process;
 namespace BatchPrintCN;
 public static partial class WpfTests
 {
-    private const int RangeTotal = 12;
-
     /// <summary>
     /// Exercises task planning end to end: rows with differing effective settings must split into
     /// separate groups and identical ones must merge. It also covers the three ConfirmPlanAsync

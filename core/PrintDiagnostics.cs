@@ -1,0 +1,3 @@
+namespace BatchPrintCN;
+
+public class PrintDiagnostics { }

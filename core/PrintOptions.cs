@@ -1,0 +1,5 @@
+namespace BatchPrintCN;
+
+public class PrintOptions { }
+
+public class PerFileOverride { }
