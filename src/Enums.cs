@@ -12,12 +12,12 @@ public enum CloseBehavior { Ask, Minimize, Exit }
 
 public enum ConverterEngine { Auto, MiniPdf, Com }
 
-public enum HistoryLimit { R200, R100, TenDays, Hidden }
+public enum HistoryLimit { R200, R100, TenDays, Hidden, Hundred = R200 }
 
 public enum QueueReason { None, PaperOut, Offline, Deleting, Blocked }
 
 public enum QueueState { Unknown, Queued, Printing, Completed, Failed }
 
-public enum RowStatusKind { Plain, Printing, Done, Failed, RangeInvalid, ContentOverflow }
+public enum RowStatusKind { Plain, Printing, Done, Failed, RangeInvalid, ContentOverflow, Ok = Done, Warn = ContentOverflow }
 
 public enum TaskPlanOutcome { Cancelled, Confirmed, ModifySettings }
