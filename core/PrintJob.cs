@@ -9,6 +9,8 @@ public class PrintJob
     public DocKind Kind;
     public int Copies = 1;
     public PerFileOverride Override;
+    /// <summary>列表「页码范围」列的文本（逐文件参数里的范围优先，见 EffectiveOptions.RangeText）。</summary>
+    public string PageRange;
     public PrintDiagnostics Diag;
     public string Name => Path.GetFileName(FilePath ?? "");
 }
