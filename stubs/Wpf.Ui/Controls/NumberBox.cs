@@ -9,7 +9,7 @@ public class NumberBox : System.Windows.Controls.TextBox
 {
     public static readonly DependencyProperty ValueProperty = DependencyProperty.Register(
         nameof(Value), typeof(double?), typeof(NumberBox),
-        new FrameworkPropertyMetadata(null, FrameworkPropertyMetadataOptions.BindsTwoWayByDefault, OnValueChanged, CoerceValue));
+        new FrameworkPropertyMetadata(null, FrameworkPropertyMetadataOptions.BindsTwoWayByDefault, OnValueChanged, Clamp));
 
     public static readonly DependencyProperty MinimumProperty = DependencyProperty.Register(
         nameof(Minimum), typeof(double), typeof(NumberBox), new PropertyMetadata(double.MinValue, OnRangeChanged));
@@ -21,7 +21,7 @@ public class NumberBox : System.Windows.Controls.TextBox
     public double Minimum { get => (double)GetValue(MinimumProperty); set => SetValue(MinimumProperty, value); }
     public double Maximum { get => (double)GetValue(MaximumProperty); set => SetValue(MaximumProperty, value); }
 
-    private static object? CoerceValue(DependencyObject d, object? value)
+    private static object? Clamp(DependencyObject d, object? value)
     {
         var box = (NumberBox)d;
         return value is double v ? Math.Max(box.Minimum, Math.Min(box.Maximum, v)) : null;
