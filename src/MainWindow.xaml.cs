@@ -537,12 +537,13 @@ namespace BatchPrintCN
 
         // ========= 规划 =========
 
-        /// <summary>把行上的逐文件参数（同一实例）与列表份数并入作业。</summary>
+        /// <summary>把行上的逐文件参数（同一实例）、列表份数与页码范围并入作业。</summary>
         public void MergeOverrides(IEnumerable<RowVm> rows)
         {
             foreach (var r in rows)
             {
                 r.Job.Override = r.Override;
+                r.Job.PageRange = r.RangeText;
                 r.Job.Copies = EffectiveOptions.Copies(r.Override, ParseCopies(r.Copies));
             }
         }
