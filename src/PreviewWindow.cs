@@ -205,7 +205,7 @@ namespace BatchPrintCN
             catch (PdfPasswordRequiredException) { ShowMessage(L("s.PvPassword")); return; }
             catch (Exception ex) { ShowMessage(L("s.PvFailedFmt").Replace("{0}", ex.Message)); return; }
             int n = _doc.PageCount;
-            var seq = order ?? PrintPlan.PageSequence(n, EffectiveOptions.RangeText(_row?.Override, _row?.RangeText), null, _opt).ToList();
+            var seq = order ?? PrintPlan.PageSequence(n, _row?.RangeText, _row?.Override, _opt).ToList();
             Pages = seq.Where(i => i >= 0 && i < n).ToList();
             if (Pages.Count == 0) Pages = Enumerable.Range(0, n).ToList();   // 与打印一致：空集回退全部
             _messageText.Visibility = Visibility.Collapsed;
