@@ -71,14 +71,8 @@ namespace BatchPrintCN
             AddColumn("s.HistColFolder", "FolderText", 72, tip, null);
 
             // 打印机列头的 ▽：点开工具栏里的打印机筛选下拉（不触发列排序）。
-            _printerFilterBtn = new Button
-            {
-                Content = "▽", Padding = new Thickness(3, 0, 3, 0), Margin = new Thickness(2, 0, 0, 0),
-                Background = Brushes.Transparent, BorderThickness = new Thickness(0), Focusable = false,
-                VerticalAlignment = VerticalAlignment.Center, Cursor = System.Windows.Input.Cursors.Hand
-            };
+            _printerFilterBtn = new Button { Content = "▽", Style = (Style)FindResource("HeaderFilterButton") };
             _printerFilterBtn.SetResourceReference(ToolTipProperty, "s.HistFilterPrinter");
-            _printerFilterBtn.SetResourceReference(ForegroundProperty, "TextSecondaryBrush");
             _printerFilterBtn.Click += (s, e) => { e.Handled = true; FilterPrinter.IsDropDownOpen = true; };
             ((StackPanel)printer.Header).Children.Add(_printerFilterBtn);
         }
@@ -124,17 +118,19 @@ namespace BatchPrintCN
             var texts = new[] { L("s.HistoryLimit200"), L("s.HistoryLimit100"), L("s.HistoryLimitTenDays"), L("s.HistoryLimitHidden") };
             LimitBox.Items.Clear();
             foreach (var t in texts) LimitBox.Items.Add(t);
-            LimitBox.SelectedIndex = (int)SettingsService.HistoryLimit is int i && i >= 0 && i < texts.Length ? i : 0;
-            // 宽度 = 最宽项 + DropDownWidthMargin，中英两种文字都不折不裁。
+            int cur = (int)SettingsService.HistoryLimit;
+            LimitBox.SelectedIndex = cur >= 0 && cur < texts.Length ? cur : 0;
+            // 宽度 = 最宽项 + DropDownWidthMargin，中英两种文字都不折不裁（本框字体与系统默认字体取宽者）。
             double widest = 0;
             var dpi = 1.0;
             try { dpi = VisualTreeHelper.GetDpi(this).PixelsPerDip; } catch { }
-            foreach (var t in texts)
-            {
-                var ft = new FormattedText(t, CultureInfo.CurrentUICulture, FlowDirection.LeftToRight,
-                    new Typeface(LimitBox.FontFamily, LimitBox.FontStyle, LimitBox.FontWeight, LimitBox.FontStretch), LimitBox.FontSize, Brushes.Black, dpi);
-                widest = Math.Max(widest, ft.WidthIncludingTrailingWhitespace);
-            }
+            foreach (var family in new[] { LimitBox.FontFamily, SystemFonts.MessageFontFamily })
+                foreach (var t in texts)
+                {
+                    var ft = new FormattedText(t, CultureInfo.CurrentUICulture, FlowDirection.LeftToRight,
+                        new Typeface(family, LimitBox.FontStyle, LimitBox.FontWeight, LimitBox.FontStretch), LimitBox.FontSize, Brushes.Black, dpi);
+                    widest = Math.Max(widest, ft.WidthIncludingTrailingWhitespace);
+                }
             LimitBox.Width = Math.Ceiling(widest) + (double)FindResource("DropDownWidthMargin");
         }
 
@@ -222,6 +218,7 @@ namespace BatchPrintCN
             var shown = _rows.Where(r => SearchMatch(r, kw)).ToList();
             var sorts = Grid.Items.SortDescriptions.ToList();
             Grid.ItemsSource = shown;
+            Grid.Items.SortDescriptions.Clear();
             foreach (var sd in sorts) Grid.Items.SortDescriptions.Add(sd);
             RequestStarFill();
             return shown.Count;
