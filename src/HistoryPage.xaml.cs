@@ -20,6 +20,7 @@ namespace BatchPrintCN
         int _loadTicket;      // 每次查询取号；晚到的旧结果按号作废
         bool _filling;        // 代码填下拉时不触发重查
         bool _seeded;         // 测试灌数后不再让自动刷新覆盖
+        bool _starFillPending;
         Button _printerFilterBtn;
 
         public DataGridColumn ColName { get; private set; }
@@ -102,9 +103,12 @@ namespace BatchPrintCN
         /// <summary>星号列按内层可视宽摆满（与主页同一算法）；等布局稳定后再摆。</summary>
         public void RequestStarFill()
         {
+            if (_starFillPending) return;
+            _starFillPending = true;
             Dispatcher.BeginInvoke(DispatcherPriority.Loaded, new Action(() =>
             {
-                try { MainWindow.FillStarColumn(Grid, ColName); } catch { }
+                _starFillPending = false;
+                MainWindow.FillStarColumn(Grid, ColName);
             }));
         }
 
