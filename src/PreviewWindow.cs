@@ -405,26 +405,20 @@ namespace BatchPrintCN
             DrawOverlay(page, pt.Width / 72.0 * 25.4, pt.Height / 72.0 * 25.4);
         }
 
-        /// <summary>pdfium 出 BGRA 位图 → WPF 位图（96 DPI 记账，尺寸由纸面控件决定）。</summary>
+        /// <summary>pdfium 出白底 BGRA 像素 → WPF 位图（96 DPI 记账，尺寸由纸面控件决定）。</summary>
         BitmapSource RenderBitmap(int page, float dpi)
         {
-            using var bmp = _doc.RenderPage(page, dpi);
-            var rect = new System.Drawing.Rectangle(0, 0, bmp.Width, bmp.Height);
-            var data = bmp.LockBits(rect, System.Drawing.Imaging.ImageLockMode.ReadOnly, System.Drawing.Imaging.PixelFormat.Format32bppArgb);
-            try
-            {
-                var src = BitmapSource.Create(bmp.Width, bmp.Height, 96, 96, PixelFormats.Bgra32, null, data.Scan0, data.Stride * bmp.Height, data.Stride);
-                src.Freeze();
-                return src;
-            }
-            finally { bmp.UnlockBits(data); }
+            byte[] px = _doc.RenderPixels(page, dpi, out int w, out int h);
+            var src = BitmapSource.Create(w, h, 96, 96, PixelFormats.Bgra32, null, px, w * 4);
+            src.Freeze();
+            return src;
         }
 
         /// <summary>超界标注：版心虚线框（距四边 5mm）+ 进带那几条边的红斜纹 + 类型标签，随缩放一起放大。</summary>
         void DrawOverlay(int page, double wMm, double hMm)
         {
             _overlay.Children.Clear();
-            var hit = _scan?.Pages?.FirstOrDefault(p => p.PageIndex == page);
+            var hit = _scan?.Pages?.FirstOrDefault(p => p.PageNumber == page + 1);
             if (hit == null) return;
             double k = 96.0 / 25.4 * _zoom / 100.0;   // mm → DIP
             double band = BandMm * k;
