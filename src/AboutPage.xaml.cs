@@ -55,7 +55,7 @@ namespace BatchPrintCN
             // The path is quoted so that a log directory containing spaces reaches explorer as a
             // single argument.
             try { Process.Start(new ProcessStartInfo("explorer.exe", "\"" + FileLogger.LogDirectory + "\"") { UseShellExecute = true }); }
-            catch (Exception ex) { MessageBox.Show("无法打开日志目录：" + ex.Message, "错误", MessageBoxButton.OK, MessageBoxImage.Error); }
+            catch (Exception ex) { MessageBox.Show(L("s.AboutOpenLogFailed") + ex.Message, L("s.Error"), MessageBoxButton.OK, MessageBoxImage.Error); }
         }
 
         // —————— 检查更新 ——————

@@ -63,13 +63,13 @@ namespace BatchPrintCN
             // 固定列合计 544 + 文件名保底 120 = 664，压得进 960 窗宽的内层可视 694.4。
             AddColumn("s.HistColTime", "Time", 134, tip, "yyyy-MM-dd HH:mm");
             ColName = AddColumn("s.HistColName", "Name", -1, tip, null);
-            var printer = AddColumn("s.HistColPrinter", "Printer", 118, tip, null);
+            var printer = AddColumn("s.HistColPrinter", "Printer", 100, tip, null);
             AddColumn("s.HistColPages", "Pages", 70, plain, null);
             var status = AddColumn("s.HistColResult", "StatusText", 78, tip, null);
             status.SortMemberPath = "Success";
             status.ElementStyle = (Style)FindResource("HistStatusText");
             AddColumn("s.HistColCopies", "Copies", 72, plain, null);
-            AddColumn("s.HistColFolder", "FolderText", 72, tip, null);
+            AddColumn("s.HistColFolder", "FolderText", 90, tip, null);
 
             // 打印机列头的 ▽：点开工具栏里的打印机筛选下拉（不触发列排序）。
             _printerFilterBtn = new Button { Content = "▽", Style = (Style)FindResource("HeaderFilterButton") };

@@ -76,7 +76,7 @@ namespace BatchPrintCN
             // —— 顶栏：提示文字 + 加入打印队列 ——
             var top = new DockPanel { Margin = new Thickness(12, 8, 12, 8) };
             _addQueue = new Button { MinWidth = 120, Height = 30, Padding = new Thickness(12, 0, 12, 0) };
-            _addQueue.SetResourceReference(ContentProperty, "s.PvAddQueue");
+            _addQueue.SetResourceReference(ContentProperty, "s.PvAddToQueue");
             _addQueue.SetResourceReference(StyleProperty, "BtnPrimary");
             _addQueue.Click += (s, e) => AddToQueue();
             DockPanel.SetDock(_addQueue, Dock.Right);
@@ -202,12 +202,12 @@ namespace BatchPrintCN
             _doc?.Dispose(); _doc = null;
             _scan = scan;
             try { _doc = PdfiumFile.Open(pdf); }
-            catch (PdfPasswordRequiredException) { ShowMessage(L("s.PvPassword")); return; }
             catch (Exception ex) { ShowMessage(L("s.PvFailedFmt").Replace("{0}", ex.Message)); return; }
             int n = _doc.PageCount;
             var seq = order ?? PrintPlan.PageSequence(n, _row?.RangeText, _row?.Override, _opt).ToList();
             Pages = seq.Where(i => i >= 0 && i < n).ToList();
             if (Pages.Count == 0) Pages = Enumerable.Range(0, n).ToList();   // 与打印一致：空集回退全部
+            if (Pages.Count == 0) { ShowMessage(L("s.PvNoPages")); return; }
             _messageText.Visibility = Visibility.Collapsed;
             _infoText.Text = InfoLine();
             BuildThumbs();
@@ -226,14 +226,14 @@ namespace BatchPrintCN
             UpdateBar();
         }
 
-        // 顶栏：将打印页数 + 纸张 + 超界概况。
+        // 顶栏：将打印页数 + 纸张 + 超界页数。
         string InfoLine()
         {
             var s = L("s.PvPrintPagesFmt").Replace("{0}", Pages.Count.ToString());
             if (_scan != null && _scan.Scanned)
             {
-                if (!string.IsNullOrEmpty(_scan.PaperText)) s += "　" + _scan.PaperText;
-                s += "　" + (_scan.HasOverflow ? L("s.PvOverflowFmt").Replace("{0}", _scan.OverflowPageCount.ToString()) : L("s.PvNoOverflow"));
+                if (!string.IsNullOrEmpty(_scan.PaperText)) s += " · " + _scan.PaperText;
+                if (_scan.HasOverflow) s += " · " + L("s.PvOverflowFmt").Replace("{0}", _scan.OverflowPageCount.ToString());
             }
             return s;
         }
@@ -441,14 +441,16 @@ namespace BatchPrintCN
             if (hit.IntoBottomMm > 0) Strip(0, H - band, W, band);
             var frame = new Rectangle { Width = Math.Max(0, W - 2 * band), Height = Math.Max(0, H - 2 * band), Stroke = new SolidColorBrush(red), StrokeThickness = 1, StrokeDashArray = new DoubleCollection { 4, 3 } };
             Canvas.SetLeft(frame, band); Canvas.SetTop(frame, band); _overlay.Children.Add(frame);
+            var area = new TextBlock { Text = L("s.PvTextArea"), FontSize = 11, Foreground = new SolidColorBrush(red) };
+            Canvas.SetLeft(area, band + 4); Canvas.SetTop(area, Math.Max(band, H - band - 18)); _overlay.Children.Add(area);
             var label = new Border
             {
                 Background = new SolidColorBrush(red), CornerRadius = new CornerRadius(3), Padding = new Thickness(6, 2, 6, 2),
                 Child = new TextBlock
                 {
                     Foreground = Brushes.White, FontSize = 12,
-                    Text = L(hit.Kind == PageOverflowKind.NearEdge ? "s.PvNearEdgeFmt" : "s.PvBeyondFmt")
-                        .Replace("{0}", hit.WorstEdgeText ?? "").Replace("{1}", hit.MaxMm.ToString("0.0"))
+                    Text = L(hit.Kind == PageOverflowKind.BeyondPage ? "s.PvBeyondLabel" : "s.PvEdgeLabel")
+                        + " · " + hit.WorstEdgeText + " " + hit.MaxMm.ToString("0.0") + "mm"
                 }
             };
             Canvas.SetLeft(label, band + 4); Canvas.SetTop(label, band + 4); _overlay.Children.Add(label);
@@ -461,7 +463,7 @@ namespace BatchPrintCN
         {
             if (_row == null) return;
             _row.Checked = true;
-            FileLogger.Write("预览：「" + _row.Name + "」已加入打印队列（将打印 " + Pages.Count + " 页）");
+            FileLogger.Write(L("s.PvAddedLog") + _row.Name);
             Close();
         }
     }
