@@ -581,8 +581,8 @@ public static partial class WpfTests
         var f = new List<string>();
         var opt = new PrintOptions();
         var all = PrintPlan.PageSequence(5, null, null, opt).ToArray();
-        var empty = PrintPlan.PageSequence(5, BatchPrinter.ParseRange("99", 5), null, opt).ToArray();
-        var some = PrintPlan.PageSequence(5, BatchPrinter.ParseRange("2-3", 5), null, opt).ToArray();
+        var empty = PrintPlan.PageSequence(5, "99", null, opt).ToArray();
+        var some = PrintPlan.PageSequence(5, "2-3", null, opt).ToArray();
         sb.AppendLine($"— PageSequence(5)：不给范围→[{string.Join(",", all)}]；范围零有效(\"99\")→[{string.Join(",", empty)}]；\"2-3\"→[{string.Join(",", some)}]");
         Check(f, "修6 前提：范围解析为空集时 PageSequence 回退打全部（行为原样保留，状态列警告只是如实告知）",
             all.SequenceEqual(new[] { 0, 1, 2, 3, 4 }) && empty.SequenceEqual(all) && some.SequenceEqual(new[] { 1, 2 }));
