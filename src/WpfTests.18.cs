@@ -664,4 +664,217 @@ public static partial class WpfTests
             hit && got == cached && conversions == 0 && pdfGot == pdf && !pdfHit);
         return fails;
     }
+
+    // =================== 出图：V4.7 / V4.9 / 41 号 / 45 号 / 检查更新弹窗 ===================
+
+    /// <summary>把一块内容挂到主题底色宿主上按给定宽排版（供 SnapFlat 出特写）。</summary>
+    private static FrameworkElement HostFlat(FrameworkElement content, double width)
+    {
+        var host = new Border { Background = Application.Current.TryFindResource("WindowBgBrush") as Brush, Width = width, Child = content };
+        host.Measure(new Size(width, double.PositiveInfinity));
+        host.Arrange(new Rect(host.DesiredSize));
+        host.UpdateLayout();
+        return host;
+    }
+
+    /// <summary>出图段收尾：说明写进 log；报告里有截图失败/元素未渲染即判失败。</summary>
+    private static int RenderVerdict(string log, StringBuilder sb, int bad, string note)
+    {
+        var text = sb.ToString();
+        bool pass = bad == 0 && text.IndexOf("(截图失败") < 0 && text.IndexOf("(元素未渲染") < 0;
+        text += "\r\n说明：" + note + (pass ? " 判定：通过" : " 判定：以自检行与逐条数字为准（本段含失败/未渲染）");
+        try { File.WriteAllText(Path.Combine(AppContext.BaseDirectory, log), text, new UTF8Encoding(true)); } catch { }
+        return pass ? bad : bad | 1;
+    }
+
+    /// <summary>V4.7（49 号）：四项导航的侧栏、设置页（打印机属性按钮贴卡片右缘）、关于页（检查更新），浅/深各一遍。</summary>
+    internal static int V47Render(string log)
+    {
+        var sb = new StringBuilder();
+        int bad = 0;
+        try
+        {
+            foreach (var theme in new[] { AppTheme.Light, AppTheme.Dark })
+            {
+                App.ApplyTheme(theme);
+                App.ApplyLanguage(AppLanguage.ZhCN);
+                var tag = theme == AppTheme.Dark ? "深色" : "浅色";
+                var ws = new MainWindow();
+                ws.ShowPanelForTest("settings");
+                ws.UpdateLayoutForTest(1120, 700);
+                var sp = FindByType(ws.Content as FrameworkElement, typeof(SettingsPage)).Cast<SettingsPage>().FirstOrDefault();
+                bad |= RenderWindow("V47设置页" + tag + "自检.txt", "V47设置页-" + tag + ".png", ws, 1120, 700, new[] { "Nav", "SettingsHost" }, 0);
+                var props = sp?.FindName("BtnOpenPrinterProps") as FrameworkElement;
+                sb.AppendLine($"—{tag}：设置页整窗（侧栏四项：打印任务/历史/设置/关于）；打印机属性所在行特写：" + SnapFlat(props?.Parent as FrameworkElement ?? props, "V47设置页按钮行-" + tag + ".png", 144));
+                var wa = new MainWindow();
+                wa.ShowPanelForTest("about");
+                bad |= RenderWindow("V47关于页" + tag + "自检.txt", "V47关于页-" + tag + ".png", wa, 1120, 700, new[] { "Nav", "AboutHost" }, 0);
+                var nav = wa.FindName("Nav") as FrameworkElement;
+                sb.AppendLine($"—{tag}：关于页整窗（检查更新在首块）；侧栏特写：" + SnapFlat(nav, "V47侧栏四项-" + tag + ".png", 144));
+            }
+        }
+        catch (Exception ex) { sb.AppendLine("探针异常：" + ex); bad |= 1; }
+        App.ApplyTheme(AppTheme.Light);
+        App.ApplyLanguage(AppLanguage.ZhCN);
+        return RenderVerdict(log, sb, bad, "V4.7 New_UI 风格走查——侧栏只剩四项且各带图标、设置页打印机属性按钮随行铺到卡片右缘、关于页开门即检查更新；浅/深各一套。");
+    }
+
+    /// <summary>V4.9 改进版：关闭提示窗（空闲/任务中）、设置页「关闭窗口时」三选、关于页反馈入口，浅/深各一遍。</summary>
+    internal static int V49Render(string log)
+    {
+        var sb = new StringBuilder();
+        int bad = 0;
+        try
+        {
+            foreach (var theme in new[] { AppTheme.Light, AppTheme.Dark })
+            {
+                App.ApplyTheme(theme);
+                App.ApplyLanguage(AppLanguage.ZhCN);
+                var tag = theme == AppTheme.Dark ? "深色" : "浅色";
+                foreach (var busy in new[] { false, true })
+                {
+                    var pw = new ClosePromptWindow(busy);
+                    var content = pw.Content as FrameworkElement;
+                    pw.Content = null;
+                    sb.AppendLine($"—{tag}：关闭提示窗（{(busy ? "任务中·带中断警示" : "空闲")}）正文=\"{pw.BodyLine}\"：" + SnapFlat(content == null ? null : HostFlat(content, 480), $"V49关闭提示窗-{(busy ? "任务中" : "空闲")}-{tag}.png", 144));
+                }
+                var ws = new MainWindow();
+                ws.ShowPanelForTest("settings");
+                ws.UpdateLayoutForTest(1120, 700);
+                var sp = FindByType(ws.Content as FrameworkElement, typeof(SettingsPage)).Cast<SettingsPage>().FirstOrDefault();
+                bad |= RenderWindow("V49设置页" + tag + "自检.txt", "V49设置页关闭行为-" + tag + ".png", ws, 1120, 700, new[] { "Nav", "SettingsHost" }, 0);
+                var box = sp?.FindName("CloseBox") as ComboBox;
+                sb.AppendLine($"—{tag}：设置页「关闭窗口时」三选（{string.Join("/", box?.Items.Cast<ComboBoxItem>().Select(i => i.Content) ?? Enumerable.Empty<object>())}）特写：" + SnapFlat(box?.Parent as FrameworkElement ?? box, "V49关闭行为行-" + tag + ".png", 144));
+                var wa = new MainWindow();
+                wa.ShowPanelForTest("about");
+                bad |= RenderWindow("V49关于页" + tag + "自检.txt", "V49关于页反馈-" + tag + ".png", wa, 1120, 700, new[] { "Nav", "AboutHost" }, 0);
+                sb.AppendLine($"—{tag}：关于页（检查更新 / 问题反馈 / 日志目录）整窗出图");
+            }
+        }
+        catch (Exception ex) { sb.AppendLine("探针异常：" + ex); bad |= 1; }
+        App.ApplyTheme(AppTheme.Light);
+        App.ApplyLanguage(AppLanguage.ZhCN);
+        return RenderVerdict(log, sb, bad, "V4.9 改进版验收——关闭提示窗两态（空闲/任务中追加中断警示，默认按钮＝最小化到托盘）、设置页关闭行为三选、关于页问题反馈入口；浅/深各一套。不含任何 PDF 功能。");
+    }
+
+    /// <summary>41 号第二批：设置页精简四块、关于页精简标题块＋反馈提示行（中英两态），托盘菜单文案入日志。</summary>
+    internal static int V49bRender(string log)
+    {
+        var sb = new StringBuilder();
+        int bad = 0;
+        try
+        {
+            App.ApplyTheme(AppTheme.Light);
+            foreach (var lang in new[] { AppLanguage.ZhCN, AppLanguage.EnUS })
+            {
+                App.ApplyLanguage(lang);
+                var tag = lang == AppLanguage.EnUS ? "英文" : "中文";
+                var ws = new MainWindow();
+                ws.ShowPanelForTest("settings");
+                bad |= RenderWindow("V49b设置页" + tag + "自检.txt", "V49b设置页四块-" + tag + ".png", ws, 1120, 700, new[] { "Nav", "SettingsHost" }, 0);
+                var wa = new MainWindow();
+                wa.ShowPanelForTest("about");
+                wa.UpdateLayoutForTest(1120, 700);
+                var about = FindByType(wa.Content as FrameworkElement, typeof(AboutPage)).Cast<AboutPage>().FirstOrDefault();
+                var note = about?.ShowFeedbackJump(new FeedbackSite.Jump { BrowserLaunched = true, Url = "https://feedback.example/selftest", LogPathCopied = true, LogDirectory = FileLogger.LogDirectory });
+                bad |= RenderWindow("V49b关于页" + tag + "自检.txt", "V49b关于页反馈提示-" + tag + ".png", wa, 1120, 700, new[] { "Nav", "AboutHost" }, 0);
+                var menu = TrayIcon.MenuForTest();
+                sb.AppendLine($"—{tag}：设置页四块整窗；关于页（精简标题块，反馈后提示行=\"{note}\"）整窗；托盘提示=\"{TrayIcon.TipText}\" 菜单=[{string.Join(" / ", menu.Items.OfType<MenuItem>().Select(i => i.Header))}]");
+                TrayIcon.Dispose();
+            }
+        }
+        catch (Exception ex) { sb.AppendLine("探针异常：" + ex); bad |= 1; }
+        TrayIcon.Dispose();
+        App.ApplyTheme(AppTheme.Light);
+        App.ApplyLanguage(AppLanguage.ZhCN);
+        return RenderVerdict(log, sb, bad, "41 号第二批走查——设置页只剩打印机/外观/关闭行为/报告四块、关于页开门即检查更新且反馈后出提示行（中英两态）；托盘右键菜单是弹出层，文案入本日志核对。");
+    }
+
+    /// <summary>45 号三项：状态列「内容超界」黄警告（浅/深）、预览窗（超界红斜纹＋版心框、信息条）。</summary>
+    internal static int V492Render(string log)
+    {
+        var sb = new StringBuilder();
+        int bad = 0;
+        string dir = Path.Combine(Path.GetTempPath(), "BatchPrintCNV492R-" + Guid.NewGuid().ToString("N"));
+        var oldMode = Application.Current.ShutdownMode;
+        try
+        {
+            Directory.CreateDirectory(dir);
+            Application.Current.ShutdownMode = ShutdownMode.OnExplicitShutdown;
+            string near = Path.Combine(dir, "near-edge.pdf"), ok = Path.Combine(dir, "ok.pdf");
+            BuildInkPdf(near, 2, 10, 209.5);
+            BuildInkPdf(ok, 1, 20, 80);
+            foreach (var theme in new[] { AppTheme.Light, AppTheme.Dark })
+            {
+                App.ApplyTheme(theme);
+                App.ApplyLanguage(AppLanguage.ZhCN);
+                var tag = theme == AppTheme.Dark ? "深色" : "浅色";
+                var w = new MainWindow();
+                w.ShowPanelForTest("print");
+                foreach (var f in new[] { ok, near })
+                {
+                    var j = new PrintJob { FilePath = f, Kind = DocKind.Pdf };
+                    j.Diag = new PrintDiagnostics { Overflow = PageOverflowScanner.Scan(f) };
+                    bool has = MainWindow.OverflowStatusText(j, out string text);
+                    w.AddRowForTest(j).SetStatus(has ? text : Res("s.StatusDoneRow"), false, has ? RowStatusKind.Warn : RowStatusKind.Ok);
+                    sb.AppendLine($"—{tag}：{Path.GetFileName(f)} 状态=\"{(has ? text : Res("s.StatusDoneRow"))}\"");
+                }
+                w.UpdateLayoutForTest(1120, 700);
+                PumpToLoaded();
+                bad |= RenderWindow("V492状态列" + tag + "自检.txt", "V492状态列超界警告-" + tag + ".png", w, 1120, 700, new[] { "Grid" }, 0);
+            }
+            App.ApplyTheme(AppTheme.Light);
+            var pw = new MainWindow();
+            pw.ShowPanelForTest("print");
+            var pv = pw.OpenPreviewForTest(pw.AddRowForTest(new PrintJob { FilePath = near, Kind = DocKind.Pdf }));
+            pv.LoadForTest(near, PageOverflowScanner.Scan(near), null);
+            PumpToLoaded();
+            bad |= RenderWindow("V492预览自检.txt", "V492预览超界标注-浅色.png", pv, 1080, 720, null, 0);
+            sb.AppendLine($"—浅色：预览窗 标题=\"{pv.Title}\" 读数=\"{pv.PageReadoutForTest}\"/\"{pv.ZoomReadoutForTest}\"（超界红斜纹＋版心虚线框＋类型标签）");
+            pv.Close();
+        }
+        catch (Exception ex) { sb.AppendLine("探针异常：" + ex); bad |= 1; }
+        finally { Application.Current.ShutdownMode = oldMode; }
+        App.ApplyTheme(AppTheme.Light);
+        App.ApplyLanguage(AppLanguage.ZhCN);
+        try { Directory.Delete(dir, true); } catch { }
+        return RenderVerdict(log, sb, bad, "45 号三项走查——状态列「内容超界」黄警告与正常行同高（浅/深）、双击预览窗带超界标注与信息条；作业摘要日志是文本，逐字段核对在 V492三项定位.txt。");
+    }
+
+    /// <summary>检查更新结论弹窗（规范 5.11.1）：发现新版/已是最新/清单无法识别/超时/网络失败五种文案各出一张，dark 时深色。</summary>
+    internal static int V47UpdateNoticeRenders(bool dark)
+    {
+        var sb = new StringBuilder();
+        int bad = 0;
+        var tag = dark ? "深色" : "浅色";
+        try
+        {
+            App.ApplyTheme(dark ? AppTheme.Dark : AppTheme.Light);
+            App.ApplyLanguage(AppLanguage.ZhCN);
+            var cur = typeof(WpfTests).Assembly.GetName().Version;
+            var cases = new[]
+            {
+                Tuple.Create("发现新版", UpdateChecker.Result.Found(new UpdateChecker.Entry { Version = "9.9.9", Date = "2026-09-23", Notes = "自检样例更新说明", Url = UpdateChecker.ApiBase + "/d/9.9.9.zip", Active = true })),
+                Tuple.Create("已是最新", UpdateChecker.Result.UpToDate()),
+                Tuple.Create("清单无法识别", UpdateChecker.Result.UpToDateUnrecognized("(自检)")),
+                Tuple.Create("超时", UpdateChecker.Result.Failed(UpdateChecker.FailKind.Timeout, "自检")),
+                Tuple.Create("网络失败", UpdateChecker.Result.Failed(UpdateChecker.FailKind.Network, "自检")),
+            };
+            foreach (var c in cases)
+            {
+                var body = AboutPage.NoticeFor(c.Item2, cur);
+                var card = new StackPanel { Margin = new Thickness(20) };
+                card.Children.Add(new TextBlock { Text = AboutPage.NoticeTitle, FontSize = 16, FontWeight = FontWeights.SemiBold, Foreground = Application.Current.TryFindResource("TextPrimaryBrush") as Brush });
+                card.Children.Add(new TextBlock { Text = body, TextWrapping = TextWrapping.Wrap, Margin = new Thickness(0, 8, 0, 14), Foreground = Application.Current.TryFindResource("TextPrimaryBrush") as Brush });
+                card.Children.Add(new Button { Content = Res("s.Ok"), MinWidth = 88, Height = 30, HorizontalAlignment = HorizontalAlignment.Right, Style = Application.Current.TryFindResource("BtnPrimary") as Style });
+                var box = new Border { Background = Application.Current.TryFindResource("CardBgBrush") as Brush, Margin = new Thickness(16), Child = card };
+                bool textOk = body.Length > 0 && !body.StartsWith("s.") && !AboutPage.NoticeTitle.StartsWith("s.");
+                if (!textOk) bad |= 1;
+                sb.AppendLine($"— {c.Item1}：\"{body.Replace("\n", "⏎")}\"{(textOk ? "" : "（失败：文案未解析）")} " + SnapFlat(HostFlat(box, 460), $"检查更新弹窗-{c.Item1}-{tag}.png", 144));
+            }
+        }
+        catch (Exception ex) { sb.AppendLine("探针异常：" + ex); bad |= 1; }
+        App.ApplyTheme(AppTheme.Light);
+        return RenderVerdict($"检查更新弹窗渲染自检-{tag}.txt", sb, bad, "检查更新三种结论各用各的文案（48 号：失败再分超时/网络两类、清单无法识别对用户仍是「已是最新」口径），" + tag + "主题各一张。");
+    }
 }
