@@ -159,8 +159,9 @@ public static partial class WpfTests
 
     /// <summary>把整窗内容渲染出来自检。</summary>
     private static int RenderWindow(string logName, string pngName, Window w, double width, double height,
-                                    string[] targets, int minColorful = 150, Action afterLayout = null)
+                                    string[] targets = null, int minColorful = 150, Action afterLayout = null)
     {
+        targets ??= new string[0];
         var logPath = Path.Combine(AppContext.BaseDirectory, logName);
         var pngPath = Path.Combine(AppContext.BaseDirectory, pngName);
         var log = new StringBuilder();
