@@ -589,6 +589,33 @@ public static partial class WpfTests
         return f;
     }
 
+    // =================== 45 号 改2：逐文件作业摘要行与转换行 ===================
+
+    private static List<string> V492Log(StringBuilder sb, string dir)
+    {
+        var fails = new List<string>();
+        string pdf = Path.Combine(dir, "log-near.pdf");
+        BuildInkPdf(pdf, 2, 10, 209.5);
+        var job = new PrintJob { FilePath = pdf, Kind = DocKind.Pdf };
+        var opt = new PrintOptions { Orientation = OrientationMode.Landscape, Color = ColorMode.BlackWhite, Scale = ScaleMode.Custom, ScalePercent = 80 };
+        string summary = JobLog.Summary(job, opt, "pdfium", 2, 3, "Microsoft Print to PDF", Res("s.StatusDoneRow"));
+        string conv = JobLog.Conversion("com", TimeSpan.FromSeconds(2.345), 2, new System.Drawing.SizeF(595.28f, 841.89f));
+        // 两级警告：贴边来自真扫描；越出页面 pdfium 扫不出（裁在页框内），按同一结构补一页造出来
+        var scan = PageOverflowScanner.Scan(pdf);
+        scan.Pages.Add(new PageOverflow { PageNumber = 3, Kind = PageOverflowKind.BeyondPage, WorstEdge = OverflowEdge.Right, WorstEdgeText = scan.Pages.FirstOrDefault()?.WorstEdgeText, MaxMm = 12 });
+        var warns = JobLog.OverflowWarnings(scan);
+        var all = new[] { summary, conv }.Concat(warns).ToList();
+        sb.AppendLine("— 作业摘要行：" + summary);
+        sb.AppendLine("— 转换行：" + conv);
+        foreach (var x in warns) sb.AppendLine("— 警告行：" + x);
+        Check(fails, "改2 作业摘要行逐字段齐（文件/类型/引擎/页数/纸张方向/缩放生效值/黑白彩色/份数/打印机/结果）",
+            new[] { job.Name, FileClassifier.KindText(DocKind.Pdf), "pdfium", "2 页", "横向", "80%", "黑白", "3 份", "Microsoft Print to PDF", Res("s.StatusDoneRow") }.All(summary.Contains));
+        Check(fails, "改2 转换行带引擎、耗时与页面尺寸", conv.Contains("com") && conv.Contains("2.3") && conv.Contains("A4") && conv.Contains("210.0×297.0mm"));
+        Check(fails, "改2 两级警告（越出页面 / 进入不可打印带）各一行、措辞分得开", warns.Count == 2 && warns[0] != warns[1] && warns.Any(x => x.Contains("第 1、2 页")));
+        Check(fails, "改2 日志行无 {0} 之类未填占位符、无未解析键", all.All(x => !x.Contains("{0}") && !x.Contains("{1}") && !x.Contains("s.")));
+        return fails;
+    }
+
     // =================== 45 号 改3：打印预览 ===================
 
     private static List<string> V492Preview(StringBuilder sb, string dir)
