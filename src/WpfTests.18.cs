@@ -612,7 +612,7 @@ public static partial class WpfTests
             new[] { job.Name, FileClassifier.KindText(DocKind.Pdf), "pdfium", "2 页", "横向", "80%", "黑白", "3 份", "Microsoft Print to PDF", Res("s.StatusDoneRow") }.All(summary.Contains));
         Check(fails, "改2 转换行带引擎、耗时与页面尺寸", conv.Contains("com") && conv.Contains("2.3") && conv.Contains("A4") && conv.Contains("210.0×297.0mm"));
         Check(fails, "改2 两级警告（越出页面 / 进入不可打印带）各一行、措辞分得开", warns.Count == 2 && warns[0] != warns[1] && warns.Any(x => x.Contains("第 1、2 页")));
-        Check(fails, "改2 日志行无 {0} 之类未填占位符、无未解析键", all.All(x => !x.Contains("{0}") && !x.Contains("{1}") && !x.Contains("s.")));
+        Check(fails, "改2 日志行无 {0} 之类未填占位符、无未解析键", all.All(x => !x.Contains("{0}") && !x.Contains("{1}") && !System.Text.RegularExpressions.Regex.IsMatch(x, @"\bs\.[A-Z]")));
         return fails;
     }
 
@@ -627,17 +627,11 @@ public static partial class WpfTests
         var w = new MainWindow();
         w.ShowPanelForTest("print");
         var row = w.AddRowForTest(new PrintJob { FilePath = pdf, Kind = DocKind.Pdf });
-        var parity = w.ActiveOptions.PageParity;
-        PreviewWindow pv;
-        try
-        {
-            // 范围 2-5 再叠奇数页：打印只出两页，预览也只能显示这两页
-            row.RangeText = "2-5";
-            w.ActiveOptions.PageParity = PageParityMode.OddOnly;
-            pv = w.OpenPreviewForTest(row);
-            PumpToLoaded();
-        }
-        finally { w.ActiveOptions.PageParity = parity; }
+        // 范围 2-5 再叠奇数页：打印只出第 3、5 两页，预览也只能显示这两页
+        row.RangeText = "2-5";
+        w.ActiveOptions.PageParity = PageParityMode.OddOnly;
+        var pv = w.OpenPreviewForTest(row);
+        pv.LoadForTest(pdf, scan, null);
         var fe = pv.Content as FrameworkElement;
         fe?.Measure(new Size(1080, 720));
         fe?.Arrange(new Rect(0, 0, 1080, 720));
@@ -646,7 +640,8 @@ public static partial class WpfTests
         sb.AppendLine($"— 标题=\"{pv.Title}\" 页数={pv.Pages.Count}（范围 2-5＋奇数页）页码读数=\"{pv.PageReadoutForTest}\" 缩放读数=\"{pv.ZoomReadoutForTest}\"；超界样张 问题页={scan.OverflowPageCount}/{scan.PageCount} 纸张={scan.PaperText}");
         Check(fails, "改3 预览标题带文件名，信息条逐字段（第 x / N 页、视图缩放 x%）",
             pv.Title != null && pv.Title.Contains(row.Name) && pv.PageReadoutForTest == "第 1 / " + pv.Pages.Count + " 页" && pv.ZoomReadoutForTest.StartsWith("视图缩放"));
-        Check(fails, "改3 页序与打印同源：范围与奇偶过滤后只显示将打印的 2 页", pv.Pages.Count == 2);
+        Check(fails, "改3 页序与打印同源：范围与奇偶过滤后只显示将打印的第 3、5 页（＝PrintPlan.PageSequence）",
+            pv.Pages.SequenceEqual(new[] { 2, 4 }) && pv.Pages.SequenceEqual(PrintPlan.PageSequence(5, row.RangeText, row.Override, w.ActiveOptions)));
         Check(fails, "改1↔改3 超界标注同源：预览用的体检结果与扫描一致（5 页贴边）", scan.Scanned && scan.OverflowPageCount == 5);
 
         // 点缩略图切页
@@ -662,13 +657,14 @@ public static partial class WpfTests
         bool closed = false;
         pv.Closed += (_, _) => closed = true;
         var btn = fe == null ? null : FindDerived(fe, typeof(Button)).Cast<Button>().FirstOrDefault(b =>
-            (b.Content as string ?? string.Concat(FindDerived(b, typeof(TextBlock)).Cast<TextBlock>().Select(t => t.Text))).Contains("加入打印队列"));
+            (b.Content as string ?? string.Concat(FindDerived(b, typeof(TextBlock)).Cast<TextBlock>().Select(t => t.Text))) == Res("s.PvAddToQueue"));
         btn?.RaiseEvent(new RoutedEventArgs(ButtonBase.ClickEvent));
         PumpToLoaded();
         var tail = "";
-        for (int i = 0; i < 24 && !tail.Contains(row.Name); i++) { tail = FileLogger.RecentLines(40); if (!tail.Contains(row.Name)) Thread.Sleep(250); }
-        sb.AppendLine($"— 加入打印队列：按钮在位={btn != null} 行已勾选={row.Checked} 窗口已关={closed} 日志有该文件={tail.Contains(row.Name)}");
-        Check(fails, "改3「加入打印队列」＝勾选该行＋一句日志＋关窗", btn != null && row.Checked && closed && tail.Contains(row.Name));
+        var added = Res("s.PvAddedLog") + row.Name;
+        for (int i = 0; i < 24 && !tail.Contains(added); i++) { tail = FileLogger.RecentLines(40); if (!tail.Contains(added)) Thread.Sleep(250); }
+        sb.AppendLine($"— 加入打印队列：按钮在位={btn != null} 行已勾选={row.Checked} 窗口已关={closed} 日志有\"{added}\"={tail.Contains(added)}");
+        Check(fails, "改3「加入打印队列」＝勾选该行＋一句日志＋关窗", btn != null && row.Checked && closed && tail.Contains(added));
 
         // 缓存：PDF 直接用原件；Office 第二次打开命中缓存、不再转换
         var docx = Path.Combine(dir, "cache.docx");
