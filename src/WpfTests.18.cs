@@ -253,7 +253,7 @@ public static partial class WpfTests
             {
                 UpdateChecker.FetchOverride = _ => Task.FromException<string>(new TaskCanceledException(raw + "-timeout"));
                 rTime = UpdateChecker.CheckAsync(null).GetAwaiter().GetResult();
-                UpdateChecker.FetchOverride = _ => Task.FromException<string>(new HttpRequestException(raw + "-net"));
+                UpdateChecker.FetchOverride = _ => Task.FromException<string>(new System.Net.Http.HttpRequestException(raw + "-net"));
                 rNet = UpdateChecker.CheckAsync(null).GetAwaiter().GetResult();
                 UpdateChecker.FetchOverride = _ => Task.FromResult("<html>gateway</html>");
                 rUnrec = UpdateChecker.CheckAsync(null).GetAwaiter().GetResult();
