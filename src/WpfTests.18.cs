@@ -599,7 +599,7 @@ public static partial class WpfTests
         var job = new PrintJob { FilePath = pdf, Kind = DocKind.Pdf };
         var opt = new PrintOptions { Orientation = OrientationMode.Landscape, Color = ColorMode.BlackWhite, Scale = ScaleMode.Custom, ScalePercent = 80 };
         string summary = JobLog.Summary(job, opt, "pdfium", 2, 3, "Microsoft Print to PDF", Res("s.StatusDoneRow"));
-        string conv = JobLog.Conversion("com", TimeSpan.FromSeconds(2.345), 2, new System.Drawing.SizeF(595.28f, 841.89f));
+        string conv = JobLog.Conversion("com", TimeSpan.FromSeconds(2.3), 2, new System.Drawing.SizeF(595.28f, 841.89f));
         // 两级警告：贴边来自真扫描；越出页面 pdfium 扫不出（裁在页框内），按同一结构补一页造出来
         var scan = PageOverflowScanner.Scan(pdf);
         scan.Pages.Add(new PageOverflow { PageNumber = 3, Kind = PageOverflowKind.BeyondPage, WorstEdge = OverflowEdge.Right, WorstEdgeText = scan.Pages.FirstOrDefault()?.WorstEdgeText, MaxMm = 12 });
