@@ -70,7 +70,6 @@ public partial class BatchPrinter
         {
             if (string.IsNullOrEmpty(job.FilePath) || !File.Exists(job.FilePath)) return Fail(job, "文件不存在：" + job.FilePath);
             int copies = Math.Max(1, EffectiveOptions.Copies(job.Override, job.Copies));
-            string range = EffectiveOptions.RangeText(job.Override, null);
             using PrintDocument pd = NewDocument(opt, job);
             int sheets;
             if (job.Kind == DocKind.Image)
@@ -105,7 +104,7 @@ public partial class BatchPrinter
                     if (job.Diag.SourceLayout.Found) Log(JobLog.SourceLayoutWarning(job.Diag.SourceLayout));
                     Report(PrintStage.EngineWorking, job, doc.PageCount);
                 }
-                int[] seq = PrintPlan.PageSequence(doc.PageCount, range, null, opt).ToArray();
+                int[] seq = PrintPlan.PageSequence(doc.PageCount, job.PageRange, job.Override, opt).ToArray();
                 if (seq.Length == 0) return Fail(job, "没有可打印的页");
                 Report(PrintStage.Printing, job, doc.PageCount);
                 sheets = PrintSheets(pd, opt, copies, seq, opt.Booklet ? 2 : Math.Max(1, opt.PagesPerSheet),
