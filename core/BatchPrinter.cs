@@ -65,17 +65,20 @@ public partial class BatchPrinter
         // 横幅先于任何打印机/文件检查：失败的作业也留下它按哪套参数打。
         Log("正在打印 (" + index + "/" + count + ") " + job.Name + "："
             + (custom ? "自定义参数 · 纸张 " + opt.PaperDisplayName + " · " : "") + opt.Summary());
-        string tempPdf = null;
+        int copies = Math.Max(1, EffectiveOptions.Copies(job.Override, job.Copies));
+        int pages = 0;
+        string engine = null, tempPdf = null;
         try
         {
-            if (string.IsNullOrEmpty(job.FilePath) || !File.Exists(job.FilePath)) return Fail(job, "文件不存在：" + job.FilePath);
-            int copies = Math.Max(1, EffectiveOptions.Copies(job.Override, job.Copies));
+            if (string.IsNullOrEmpty(job.FilePath) || !File.Exists(job.FilePath))
+                throw new FileNotFoundException("文件不存在：" + job.FilePath);
             using PrintDocument pd = NewDocument(opt, job);
             int sheets;
             if (job.Kind == DocKind.Image)
             {
                 using Image img = Image.FromFile(job.FilePath);
-                Report(PrintStage.Printing, job, 1);
+                pages = 1;
+                Report(PrintStage.Printing, job, pages);
                 // 图片尺寸取自身 DPI：不缩放时按原尺寸落纸。
                 float dpiX = img.HorizontalResolution > 0 ? img.HorizontalResolution : 96f;
                 float dpiY = img.VerticalResolution > 0 ? img.VerticalResolution : 96f;
@@ -85,28 +88,28 @@ public partial class BatchPrinter
             }
             else
             {
-                string pdfPath = job.FilePath;
-                if (job.Kind != DocKind.Pdf)
-                {
-                    tempPdf = OfficeComPrinter.ConvertToPdf(job, "auto", _log, out _);
-                    pdfPath = tempPdf;
-                }
-                using PdfiumFile doc = OpenPdf(pdfPath, job.Name);
+                TimeSpan elapsed = TimeSpan.Zero;
+                if (job.Kind != DocKind.Pdf) tempPdf = OfficeComPrinter.ConvertToPdf(job, "auto", out engine, out elapsed);
+                using PdfiumFile doc = OpenPdf(tempPdf ?? job.FilePath, job.Name);
+                pages = doc.PageCount;
                 if (tempPdf != null)
                 {
-                    // 转换后体检（出界扫描 + 源文档版面），结果挂在作业上供状态列与日志使用。
+                    if (pages > 0) Log(JobLog.Conversion(engine, elapsed, pages, doc.GetPageSizePt(0)));
+                    // 转换后体检（出界扫描 + 源文档版面），结果挂在作业上供状态列使用，警告进日志。
                     job.Diag = new PrintDiagnostics
                     {
                         Overflow = PageOverflowScanner.Scan(tempPdf),
-                        Pages = doc.PageCount,
+                        Pages = pages,
                         SourceLayout = SourceLayoutProbe.Probe(job.FilePath, job.Kind),
                     };
-                    if (job.Diag.SourceLayout.Found) Log(JobLog.SourceLayoutWarning(job.Diag.SourceLayout));
-                    Report(PrintStage.EngineWorking, job, doc.PageCount);
+                    foreach (string w in JobLog.OverflowWarnings(job.Diag.Overflow)) Log(w);
+                    string layout = JobLog.SourceLayoutWarning(job.Diag.SourceLayout);
+                    if (layout != null) Log(layout);
+                    Report(PrintStage.EngineWorking, job, pages);
                 }
-                int[] seq = PrintPlan.PageSequence(doc.PageCount, job.PageRange, job.Override, opt).ToArray();
-                if (seq.Length == 0) return Fail(job, "没有可打印的页");
-                Report(PrintStage.Printing, job, doc.PageCount);
+                int[] seq = PrintPlan.PageSequence(pages, job.PageRange, job.Override, opt).ToArray();
+                if (seq.Length == 0) throw new InvalidOperationException("没有可打印的页");
+                Report(PrintStage.Printing, job, pages);
                 sheets = PrintSheets(pd, opt, copies, seq, opt.Booklet ? 2 : Math.Max(1, opt.PagesPerSheet),
                     i => { SizeF pt = doc.GetPageSizePt(i); return new SizeF(pt.Width / 72f * 100f, pt.Height / 72f * 100f); },
                     (g, i, pts, attrs) =>
@@ -118,11 +121,17 @@ public partial class BatchPrinter
                         g.DrawImage(bmp, pts, new RectangleF(0, 0, bmp.Width, bmp.Height), GraphicsUnit.Pixel, attrs);
                     });
             }
-            Log("打印完成：" + job.Name + "（" + sheets + " 面 × " + copies + " 份）" + (pd.PrinterSettings.PrintToFile ? " → " + pd.PrinterSettings.PrintFileName : ""));
-            Report(PrintStage.Done, job, 0);
+            Log(JobLog.Summary(job, opt, engine, pages, copies, _printer, "成功（" + sheets + " 面/份"
+                + (pd.PrinterSettings.PrintToFile ? "，输出 " + pd.PrinterSettings.PrintFileName : "") + "）"));
+            Report(PrintStage.Done, job, pages);
             return true;
         }
-        catch (Exception ex) { return Fail(job, ex.Message); }
+        catch (Exception ex)
+        {
+            Log(JobLog.Summary(job, opt, engine, pages, copies, _printer, "失败：" + ex.Message));
+            _progress?.Invoke(new PrintProgress { Stage = PrintStage.Failed, FileName = job.Name, Pages = pages, Reason = ex.Message });
+            return false;
+        }
         finally { if (tempPdf != null) try { File.Delete(tempPdf); } catch { } }
     }
 
@@ -278,13 +287,6 @@ public partial class BatchPrinter
             if (string.IsNullOrEmpty(pwd)) throw;
             return PdfiumFile.Open(path, pwd);
         }
-    }
-
-    bool Fail(PrintJob job, string reason)
-    {
-        Log("打印失败：" + job.Name + "：" + reason);
-        _progress?.Invoke(new PrintProgress { Stage = PrintStage.Failed, FileName = job.Name, Reason = reason });
-        return false;
     }
 
     void Report(PrintStage stage, PrintJob job, int pages) =>

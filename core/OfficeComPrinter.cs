@@ -9,11 +9,15 @@ namespace BatchPrintCN;
 public static class OfficeComPrinter
 {
     /// <summary>预览用：转出一份临时 PDF（在 TmpDir 下），调用方复制后自行删除。</summary>
-    public static string ConvertToPdfForPreview(PrintJob job, string enginePref, Action<string> log) =>
-        ConvertToPdf(job, enginePref, log, out _);
+    public static string ConvertToPdfForPreview(PrintJob job, string enginePref, Action<string> log)
+    {
+        string pdf = ConvertToPdf(job, enginePref, out string engine, out TimeSpan elapsed);
+        log?.Invoke("转换完成：" + job.Name + " → PDF（引擎 " + engine + "，用时 " + elapsed.TotalSeconds.ToString("0.0") + " 秒）");
+        return pdf;
+    }
 
     /// <summary>把 Office 文档转成 TmpDir 下的临时 PDF；失败抛出带原因的异常。engine 为实际使用的 ProgID。</summary>
-    internal static string ConvertToPdf(PrintJob job, string enginePref, Action<string> log, out string engine)
+    internal static string ConvertToPdf(PrintJob job, string enginePref, out string engine, out TimeSpan elapsed)
     {
         if (job.Kind == DocKind.Pdf || job.Kind == DocKind.Image)
             throw new NotSupportedException("PDF 与图片直接打印，不经转换通道：" + job.Name);
@@ -22,7 +26,7 @@ public static class OfficeComPrinter
         var sw = Stopwatch.StartNew();
         try { engine = ConversionWorker.Convert(job.FilePath, output, enginePref); }
         catch { try { File.Delete(output); } catch { } throw; }
-        log?.Invoke("转换完成：" + job.Name + " → PDF（引擎 " + engine + "，耗时 " + sw.Elapsed.TotalSeconds.ToString("0.0") + " 秒）");
+        elapsed = sw.Elapsed;
         return output;
     }
 }
