@@ -64,12 +64,12 @@ namespace BatchPrintCN
             AddColumn("s.HistColTime", "Time", 134, tip, "yyyy-MM-dd HH:mm");
             ColName = AddColumn("s.HistColName", "Name", -1, tip, null);
             var printer = AddColumn("s.HistColPrinter", "Printer", 100, tip, null);
-            AddColumn("s.HistColPages", "Pages", 70, plain, null);
-            var status = AddColumn("s.HistColResult", "StatusText", 78, tip, null);
+            AddColumn("s.HistColPages", "Pages", 66, plain, null);
+            var status = AddColumn("s.HistColResult", "StatusText", 72, tip, null);
             status.SortMemberPath = "Success";
             status.ElementStyle = (Style)FindResource("HistStatusText");
             AddColumn("s.HistColCopies", "Copies", 72, plain, null);
-            AddColumn("s.HistColFolder", "FolderText", 90, tip, null);
+            AddColumn("s.HistColFolder", "FolderText", 100, tip, null);
 
             // 打印机列头的 ▽：点开工具栏里的打印机筛选下拉（不触发列排序）。
             _printerFilterBtn = new Button { Content = "▽", Style = (Style)FindResource("HeaderFilterButton") };
@@ -82,7 +82,7 @@ namespace BatchPrintCN
         {
             var title = new TextBlock { FontWeight = FontWeights.Bold, TextWrapping = TextWrapping.NoWrap, VerticalAlignment = VerticalAlignment.Center };
             title.SetResourceReference(TextBlock.TextProperty, titleKey);
-            var sortHint = new TextBlock { Text = "⇅", Margin = new Thickness(3, 0, 0, 0), Opacity = 0.55, VerticalAlignment = VerticalAlignment.Center };
+            var sortHint = new TextBlock { Text = "⇅", FontSize = 10, Margin = new Thickness(3, 0, 0, 0), Opacity = 0.55, VerticalAlignment = VerticalAlignment.Center };
             var header = new StackPanel { Orientation = Orientation.Horizontal, HorizontalAlignment = HorizontalAlignment.Center };
             header.Children.Add(title);
             header.Children.Add(sortHint);
@@ -289,32 +289,6 @@ namespace BatchPrintCN
         {
             s ??= "";
             return s.IndexOfAny(new[] { ',', '"', '\r', '\n' }) >= 0 ? "\"" + s.Replace("\"", "\"\"") + "\"" : s;
-        }
-    }
-
-    /// <summary>历史页的纯规则：不引用任何界面类型，离开窗口也能调用与测试。</summary>
-    internal static class HistoryRules
-    {
-        /// <summary>关键字命中文件名或所在文件夹；空关键字全部命中。</summary>
-        public static bool SearchMatch(SqliteStore.HistoryRow row, string kw)
-        {
-            if (string.IsNullOrEmpty(kw)) return true;
-            if (row == null) return false;
-            return (row.Name ?? "").IndexOf(kw, StringComparison.OrdinalIgnoreCase) >= 0
-                || (row.Folder ?? "").IndexOf(kw, StringComparison.OrdinalIgnoreCase) >= 0;
-        }
-
-        /// <summary>档位 → 查库行数上限。最近十天不限条数（由时间窗口收口，-1 = 不加 LIMIT）；不显示 = 0；
-        /// 认不出的档位（老设置「无限制」）回落 200。</summary>
-        public static int LimitRows(HistoryLimit limit)
-        {
-            switch (limit)
-            {
-                case HistoryLimit.R100: return 100;
-                case HistoryLimit.TenDays: return -1;
-                case HistoryLimit.Hidden: return 0;
-                default: return 200;
-            }
         }
     }
 }
