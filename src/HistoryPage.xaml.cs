@@ -252,10 +252,8 @@ namespace BatchPrintCN
 
         void OnExport(object sender, RoutedEventArgs e)
         {
-            var shown = (Grid.ItemsSource as IEnumerable<SqliteStore.HistoryRow>)?.ToList() ?? new List<SqliteStore.HistoryRow>();
-            // 导出的是表格此刻的样子（含排序）。
-            var view = Grid.Items.Cast<object>().OfType<SqliteStore.HistoryRow>().ToList();
-            if (view.Count == shown.Count) shown = view;
+            // 导出的是表格此刻的样子（含搜索与排序）。
+            var shown = Grid.Items.OfType<SqliteStore.HistoryRow>().ToList();
             var dlg = new Microsoft.Win32.SaveFileDialog
             {
                 Filter = "CSV (*.csv)|*.csv",
