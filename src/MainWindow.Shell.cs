@@ -45,7 +45,6 @@ namespace BatchPrintCN
             AboutHost.Child = _about;
             RefreshHeaders();
             RefreshPrinters();
-            SetControlsBusy(false);
             SettingsService.LanguageChanged += OnLanguageChanged;
             SettingsService.LastPrinterChanged += OnLastPrinterChanged;
             TrayIcon.ExitRequested = OnTrayExit;
@@ -331,6 +330,12 @@ namespace BatchPrintCN
 
         void OnGridSizeChanged(object sender, SizeChangedEventArgs e) => RequestStarFill();
         void OnGridLoaded(object sender, RoutedEventArgs e) => RequestStarFill();
+
+        // 竖向滚动条出现/消失会改变视口宽，表格自身尺寸却不变。
+        void OnGridScrollChanged(object sender, ScrollChangedEventArgs e)
+        {
+            if (e.ViewportWidthChange != 0) RequestStarFill();
+        }
 
         // ========= 页码范围气泡 =========
 
