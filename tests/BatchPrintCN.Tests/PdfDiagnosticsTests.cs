@@ -62,6 +62,11 @@ public class PdfDiagnosticsTests
         string locked = Path.Combine(AppContext.BaseDirectory, "Data", "locked.pdf");
         var ex = Assert.Throws<PdfPasswordRequiredException>(() => PdfiumFile.Open(locked));
         Assert.Equal(locked, ex.FilePath);
+        // 行的页数列：RowVm 的构造要 WPF 资源，这里直接走它的页数探测（私有静态）。
+        var probe = typeof(RowVm).GetMethod("ProbePages", System.Reflection.BindingFlags.NonPublic | System.Reflection.BindingFlags.Static);
+        string PagesText(string f) => (string)probe.Invoke(null, new object[] { new PrintJob { FilePath = f, Kind = DocKind.Pdf }, 0 });
+        Assert.Equal("需密码", PagesText(locked));
+        Assert.Equal("3 页", PagesText(Path.Combine(Dir, "three.pdf")));
     }
 
     [Fact]
