@@ -143,7 +143,8 @@ public partial class BatchPrinter
         {
             pd.PrinterSettings.PrinterName = _printer;
             if (!pd.PrinterSettings.IsValid) throw new InvalidOperationException("打印机不存在或不可用：" + _printer);
-            if (string.Equals(_printer, PdfPrinterName, StringComparison.OrdinalIgnoreCase))
+            // 与自检同法按名称包含判断：改名/本地化后仍含此名的虚拟打印机（如远程会话重定向的）同样落到文件。
+            if (_printer != null && _printer.IndexOf(PdfPrinterName, StringComparison.OrdinalIgnoreCase) >= 0)
             {
                 string dir = string.IsNullOrEmpty(opt.PrintoutDirectory) ? AppPaths.PrintoutDir : opt.PrintoutDirectory;
                 Directory.CreateDirectory(dir);
