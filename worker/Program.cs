@@ -90,7 +90,13 @@ namespace BatchPrintCN
             }
             finally
             {
-                try { app.Quit(); } catch { }
+                // PowerPoint（及 WPS）会接到用户已开着的实例上：还有别的文档开着就不退出，免得关掉用户的工作。
+                try
+                {
+                    dynamic open = family == "Excel" ? app.Workbooks : family == "PowerPoint" ? app.Presentations : app.Documents;
+                    if (open.Count == 0) app.Quit();
+                }
+                catch { }
                 try { Marshal.FinalReleaseComObject(app); } catch { }
             }
         }

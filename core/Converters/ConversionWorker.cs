@@ -12,7 +12,7 @@ public static class ConversionWorker
 {
     public const int ExitOk = 0, ExitFailed = 1, ExitBadArgs = 2, ExitNoEngine = 3;
 
-    /// <summary>单个文件的转换上限；超时即结束子进程（连同它拉起的 Office）。</summary>
+    /// <summary>单个文件的转换上限；超时即结束子进程树（Office 由 COM 另行拉起，不在其中）。</summary>
     static readonly TimeSpan Timeout = TimeSpan.FromMinutes(3);
 
     public static string ExePath => Path.Combine(AppContext.BaseDirectory, "BatchPrintCNWorker.exe");
