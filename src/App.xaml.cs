@@ -39,6 +39,7 @@ namespace BatchPrintCN
                 SingleInstance.Watch(() => RestoreMainWindow());
             }
             AppPaths.Init();
+            SqliteStore.EnsureDb();
             // 顶层异常兜底：先记日志，再由用户决定是否继续运行。
             DispatcherUnhandledException += (s, args) =>
             {

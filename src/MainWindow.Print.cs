@@ -221,7 +221,7 @@ namespace BatchPrintCN
                 SqliteStore.InsertHistory(new PrintRecord
                 {
                     Name = job.Name,
-                    Ext = Path.GetExtension(job.FilePath ?? "").TrimStart('.').ToLowerInvariant(),
+                    Ext = Path.GetExtension(job.FilePath ?? "").ToLowerInvariant(),
                     Copies = job.Copies,
                     Pages = row?.PageTotal ?? 0,
                     Success = success,
