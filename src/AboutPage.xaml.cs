@@ -3,6 +3,7 @@ using System.Diagnostics;
 using System.Reflection;
 using System.Windows;
 using System.Windows.Controls;
+using System.Windows.Threading;
 
 namespace BatchPrintCN
 {
@@ -28,10 +29,11 @@ namespace BatchPrintCN
         {
             var t = UpdateDescText;
             if (t == null) return;
-            // The language event may be raised from any thread, so the update runs on the page's
-            // own thread. A failure here is swallowed so the language switch itself still
-            // completes.
-            t.Dispatcher.Invoke(() => { try { t.Text = VersionedDesc(); } catch { } });
+            // The language event may be raised from any thread, and SetLanguage raises it before
+            // App.ApplyLanguage swaps the dictionary, so the update is queued on the page's own
+            // thread after the swap. A failure here is swallowed so the language switch itself
+            // still completes.
+            t.Dispatcher.BeginInvoke(DispatcherPriority.Loaded, new Action(() => { try { t.Text = VersionedDesc(); } catch { } }));
         }
 
         // 「点击检查」说明的唯一拼装口。语言切换要重刷它，就得只有这一个来源。

@@ -153,11 +153,12 @@ namespace BatchPrintCN
 
         void OnLangChanged()
         {
-            Dispatcher.Invoke(() =>
+            // SetLanguage 先于 App.ApplyLanguage 触发本事件，所以排到资源换好之后再重填。
+            Dispatcher.BeginInvoke(DispatcherPriority.Loaded, new Action(() =>
             {
                 _filling = true;
                 try { FillLimitBox(); } finally { _filling = false; }
-            });
+            }));
         }
 
         void OnFilterChanged(object sender, SelectionChangedEventArgs e)

@@ -25,6 +25,8 @@ public partial class SettingsPage : UserControl
         CloseBox.SelectedIndex = CloseIndexOf(SettingsService.CloseBehavior);
         ReportEnableBox.IsChecked = SettingsService.PrintReport;
         _loading = false;
+        // 关闭提示框勾「记住」也会改关闭行为：页每次显示时回显已存的值。
+        IsVisibleChanged += (s, e) => { if (IsVisible) RefreshCloseBoxForTest(); };
     }
 
     // 关闭行为 ↔ 下拉序：0=询问 1=最小化 2=退出
