@@ -1,4 +1,5 @@
-// Stand-in for WPF-UI: the enums the app uses (SymbolRegular values are glyph code points).
+// Stand-in for WPF-UI: the enums the app uses (SymbolRegular values are code points of the icon font Windows ships:
+// Segoe Fluent Icons, and Segoe MDL2 Assets where that is missing).
 namespace Wpf.Ui.Controls;
 
 public enum ContentDialogResult { None, Primary, Secondary }
@@ -9,12 +10,11 @@ public enum WindowBackdropType { None = 0, Mica = 2 }
 
 public enum SymbolRegular
 {
-    CheckmarkCircle24 = 0xF299,
-    Edit16 = 0xF3DC,
-    Edit24 = 0xF3DE,
-    ErrorCircle24 = 0xF3F2,
-    History24 = 0xF47F,
-    Info24 = 0xF4A4,
-    Print24 = 0xF5D8,
-    Settings24 = 0xF6AA,
+    CheckmarkCircle24 = 0xE930,
+    Edit16 = 0xE70F,
+    ErrorCircle24 = 0xE783,
+    History24 = 0xE81C,
+    Info24 = 0xE946,
+    Print24 = 0xE749,
+    Settings24 = 0xE713,
 }

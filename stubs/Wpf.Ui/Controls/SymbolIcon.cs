@@ -1,4 +1,5 @@
-// Stand-in for WPF-UI's icon elements: a SymbolIcon draws its glyph (the SymbolRegular code point) in a TextBlock.
+// Stand-in for WPF-UI's icon elements: a SymbolIcon draws its glyph (the SymbolRegular code point) in a TextBlock
+// set in the icon font Windows ships.
 using System.Windows;
 using System.Windows.Documents;
 using System.Windows.Media;
@@ -16,7 +17,11 @@ public class FontIcon : IconElement
     public double FontSize { get => (double)GetValue(FontSizeProperty); set => SetValue(FontSizeProperty, value); }
 
     // FontSize and Foreground reach the glyph through property inheritance.
-    protected readonly System.Windows.Controls.TextBlock Glyph = new() { VerticalAlignment = VerticalAlignment.Center };
+    protected readonly System.Windows.Controls.TextBlock Glyph = new()
+    {
+        VerticalAlignment = VerticalAlignment.Center,
+        FontFamily = new FontFamily("Segoe Fluent Icons, Segoe MDL2 Assets"),
+    };
 
     public FontIcon() => AddVisualChild(Glyph);
 

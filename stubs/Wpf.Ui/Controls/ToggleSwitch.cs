@@ -1,6 +1,6 @@
-// Stand-in for WPF-UI's ToggleSwitch: a ToggleButton with WPF's own look.
+// Stand-in for WPF-UI's ToggleSwitch: a ToggleButton with WPF's check box look, so its on/off state shows.
 namespace Wpf.Ui.Controls;
 
-public class ToggleSwitch : System.Windows.Controls.Primitives.ToggleButton
+public class ToggleSwitch : System.Windows.Controls.CheckBox
 {
 }
