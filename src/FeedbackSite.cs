@@ -10,7 +10,7 @@ namespace BatchPrintCN
         /// <summary>反馈页在本程序自己的官网（与检查更新同一站点）。</summary>
         public const string FeedbackPath = "/feedback";
 
-        public static string Url => UpdateChecker.ApiBase.TrimEnd('/') + FeedbackPath;
+        public static string Url => UpdateChecker.SiteBase.TrimEnd('/') + FeedbackPath;
 
         /// <summary>点一次反馈的结果：浏览器是否打开、日志路径是否已复制。</summary>
         public sealed class Jump

@@ -25,6 +25,12 @@ public static class UpdateChecker
     public const string ManifestPath = "/updates/manifest.json";
     public const int TimeoutSeconds = 8;
 
+    /// <summary>
+    /// 实际读取的站点：默认即 ApiBase；环境变量 BATCHPRINTCN_UPDATE_SITE 可指向别的站点（如 stubs/update-site 的替身站）。
+    /// </summary>
+    public static string SiteBase =>
+        Environment.GetEnvironmentVariable("BATCHPRINTCN_UPDATE_SITE") is { Length: > 0 } site ? site : ApiBase;
+
     /// <summary>仅供测试替换的拉取钩子（生产路径保持 null）。</summary>
     internal static Func<string, Task<string>>? FetchOverride;
 
@@ -41,7 +47,7 @@ public static class UpdateChecker
 
     private static readonly TimeSpan TimeoutSpan = TimeSpan.FromSeconds(TimeoutSeconds);
 
-    public static string ManifestUrl() => ApiBase.TrimEnd('/') + ManifestPath;
+    public static string ManifestUrl() => SiteBase.TrimEnd('/') + ManifestPath;
 
     public sealed class Entry
     {
@@ -140,7 +146,7 @@ public static class UpdateChecker
         // Matching the suffix with a leading dot accepts "dl.gitee.com" but not "notgitee.com".
         // Host is lowercased first because the comparison is ordinal.
         if (host == "gitee.com" || host.EndsWith(".gitee.com", StringComparison.Ordinal)) return true;
-        return InDomain(host, ApiBase) || InDomain(host, LegacyApiBase);
+        return InDomain(host, SiteBase) || InDomain(host, LegacyApiBase);
     }
 
     private static bool InDomain(string host, string baseUrl)
