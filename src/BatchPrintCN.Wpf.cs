@@ -82,7 +82,7 @@ namespace BatchPrintCN
             if (row != null)
             {
                 sb.AppendLine("    DataGrid.Background=" + V44Fix3Brush(grid.Background) + " RowBackground=" + V44Fix3Brush(grid.RowBackground) + " AlternatingRowBackground=" + V44Fix3Brush(grid.AlternatingRowBackground));
-                sb.AppendLine("    Row.Background=" + V44Fix3Brush(row.Background) + " " + V44Fix3Style(row) + "  Cell.Background=" + V44Fix3Brush(row.Background));
+                sb.AppendLine("    Row.Background=" + V44Fix3Brush(row.Background) + " " + V44Fix3Style(row) + "  Cell.Background=" + V44Fix3Brush(FindByType(row, typeof(DataGridCell)).Cast<DataGridCell>().FirstOrDefault()?.Background));
                 var nameCell = CellOf(pageMain, r0, grid, Res("s.ColName"));
                 var nameTb = nameCell == null ? null : FindByType(nameCell, typeof(TextBlock)).Cast<TextBlock>().FirstOrDefault();
                 sb.AppendLine("    名列 Cell.Background=" + V44Fix3Brush(nameCell?.Background) + " Cell.Foreground=" + V44Fix3Brush(nameCell?.Foreground) + " 文字=" + (nameTb != null ? "\"" + nameTb.Text + "\"" : "(无)") + " TextBlock.Foreground=" + V44Fix3Brush(nameTb?.Foreground) + " " + (nameTb == null ? "(无样式)" : V44Fix3Style(nameTb)));
@@ -153,6 +153,7 @@ namespace BatchPrintCN
                     Check(bad, thName + " 历史页与主页共用同一份单元格样式对象（Equals，修整14 线元不回退）", hg.CellStyle != null && hg.CellStyle == grid.CellStyle);
                 }
             }
+            try { Directory.Delete(dir, true); } catch { }
             return Tuple.Create(sb.ToString(), bad);
         }
         static void V44Fix3Btn(Button b, string bn, string tag, bool assert, System.Text.StringBuilder sb, List<string> bad)

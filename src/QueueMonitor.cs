@@ -28,19 +28,21 @@ public static class QueueMonitor
             using var jobs = queue.GetPrintJobInfoCollection();
             PrintSystemJobInfo? best = null;
             var bestTime = DateTime.MinValue;
+            var bestExact = false;
             foreach (var j in jobs)
             {
-                // Exact name match always wins; a substring match is accepted only while no job
-                // has been picked yet, so a later exact match can still replace it by submit time.
-                if (!string.Equals(j.Name, documentName, StringComparison.OrdinalIgnoreCase)
-                    && !(best is null && j.Name.IndexOf(documentName, StringComparison.OrdinalIgnoreCase) >= 0))
+                // An exact name match always beats a substring match, whatever the order the
+                // queue lists them in; a substring match is only the fallback.
+                var exact = string.Equals(j.Name, documentName, StringComparison.OrdinalIgnoreCase);
+                if (!exact && j.Name.IndexOf(documentName, StringComparison.OrdinalIgnoreCase) < 0)
                     continue;
-                // With several matches the most recently submitted job wins, so an older finished
-                // job with the same name does not hide the current one.
-                if (best is null || j.TimeJobSubmitted > bestTime)
+                // With several matches of the same kind the most recently submitted job wins, so an
+                // older finished job with the same name does not hide the current one.
+                if (best is null || (exact && !bestExact) || (exact == bestExact && j.TimeJobSubmitted > bestTime))
                 {
                     best = j;
                     bestTime = j.TimeJobSubmitted;
+                    bestExact = exact;
                 }
             }
             if (best is null) return null;

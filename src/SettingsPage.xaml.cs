@@ -85,6 +85,8 @@ public partial class SettingsPage : UserControl
         finally { _printerSyncing = false; }
 
         // 窗口已存在时也能跟随：MainWindow 改选打印机 → 这里同步显示。
+        // 重新枚举也会走到这里：先摘再挂，处理器只挂一次。
+        SettingsService.LastPrinterChanged -= OnLastPrinterChanged;
         SettingsService.LastPrinterChanged += OnLastPrinterChanged;
     }
 

@@ -262,7 +262,7 @@ CREATE INDEX IF NOT EXISTS idx_history_printer ON print_history(printer);";
                     using var rd = cmd.ExecuteReader();
                     while (rd.Read()) list.Add(rd.GetString(0));
                 }
-                catch { }
+                catch (Exception ex) { FileLogger.Write("SqliteStore.QueryPrinters 失败：" + ex.Message); }
             }
             return list;
         }
@@ -351,7 +351,7 @@ CREATE INDEX IF NOT EXISTS idx_history_printer ON print_history(printer);";
                     cmd.Parameters.AddWithValue("$n", name.Trim());
                     cmd.ExecuteNonQuery();
                 }
-                catch { }
+                catch (Exception ex) { FileLogger.Write("SqliteStore.DeleteTemplate 失败：" + ex.Message); }
             }
         }
 
@@ -363,7 +363,9 @@ CREATE INDEX IF NOT EXISTS idx_history_printer ON print_history(printer);";
                 Directory.CreateDirectory(tempDir);
                 // 独立临时库，跑 建表→插入→查询→删除，验证读写往返（不影响 history.db）
                 string testDb = Path.Combine(tempDir, "selftest-" + Guid.NewGuid().ToString("N") + ".db");
-                using (var conn = new SqliteConnection("Data Source=" + testDb))
+                // Pooling is off so that closing the connection releases the file and the delete
+                // below can remove it.
+                using (var conn = new SqliteConnection("Data Source=" + testDb + ";Pooling=False"))
                 {
                     conn.Open();
                     using (var c = conn.CreateCommand())
@@ -404,7 +406,7 @@ CREATE INDEX IF NOT EXISTS idx_history_printer ON print_history(printer);";
             {
                 Directory.CreateDirectory(tempDir);
                 string testDb = Path.Combine(tempDir, "selftest-v42-" + Guid.NewGuid().ToString("N") + ".db");
-                using (var conn = new SqliteConnection("Data Source=" + testDb))
+                using (var conn = new SqliteConnection("Data Source=" + testDb + ";Pooling=False"))
                 {
                     conn.Open();
                     // 1) 建「旧版」print_history 表（不含 folder 列），插两行旧格式

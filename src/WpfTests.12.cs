@@ -352,6 +352,7 @@ namespace BatchPrintCN
             // Adding a file must grow the row count by exactly one, so duplicate handling or a
             // rejected add fails the check.
             Check(bad, "V4.5-3 恢复后添加收口照常放行（不是把入口焊死）", w.AddFilesForTest(new[] { newPdf }) == rowsBefore + 1);
+            try { Directory.Delete(tmp, true); } catch { }
             return bad;
         }
     }

@@ -46,19 +46,18 @@ public static partial class WpfTests
                 SqliteStore.SaveTemplate(n, new PrintOptions { Duplex = DuplexMode.LongEdge });
                 made.Add(n);
             }
-            var have = SqliteStore.LoadTemplates().Select(t => t.Item1).ToList();
+            // Only the probe's own five are taken from the real list, so the user's templates in
+            // the same store cannot push the cap checks below past five.
+            var have = SqliteStore.LoadTemplates().Select(t => t.Item1).Where(made.Contains).ToList();
             sb.AppendLine("— 已有模板数：" + have.Count + "（上限 " + 5 + "）");
-            // Uses >= because the user's own templates are in the same store. The cap checks below
-            // read the real list, so they may see more than five.
             Check(errs, "V4.7-2 前提：真库里已灌满 5 个模板", have.Count >= 5);
 
             bool add6 = PrintSettingsPanel.CanSaveTemplate("V47第6个模板", have);
             // An overwrite at exactly five keeps the count at five, so it must pass. A rule that
             // only compares the count with five would wrongly refuse it.
             bool overwriteFull = PrintSettingsPanel.CanSaveTemplate(have[0], have);   // 满额时点 × 覆盖——这才是关键
-            // Four names with a fifth that is already among them still counts as "below the cap".
-            // The check is that a save under five is allowed, not that a new name is added.
-            bool add6draft = PrintSettingsPanel.CanSaveTemplate(have[1], have.Take(4).ToList());
+            // Four names and a fifth that is not among them: a new name below the cap must pass.
+            bool add6draft = PrintSettingsPanel.CanSaveTemplate(have[4], have.Take(4).ToList());
             // Six names, the list a downgraded install can hold. Both a new name and an overwrite
             // must be refused, so the extra templates stay read-only.
             var over = have.Concat(new[] { "Pro遗留模板" }).ToList();               // 库里超过 5 个（Pro 降级带来的旧模板）必须只读
@@ -119,42 +118,43 @@ public static partial class WpfTests
         // The probe starts from a config with no HistoryLimit, so the default selection below is
         // the fallback and not a leftover user choice.
         WriteCfg("{\"Theme\":\"light\"}");
+        try
+        {
+            // ① 下拉只剩四项（200 条/100 条/最近十天/不显示），无「无限制」
+            var hp = new HistoryPage();
+            // The page is measured, arranged and pumped to Loaded first, because the dropdown is
+            // filled and preselected only once it is loaded.
+            hp.Measure(new Size(1400, 620));
+            hp.Arrange(new Rect(0, 0, 1400, 620));
+            hp.UpdateLayout();
+            PumpToLoaded();
+            var box = hp.FindName("LimitBox") as System.Windows.Controls.ComboBox;
+            var items = box == null ? new List<string>() : box.Items.Cast<object>().Select(o => o as string).ToList();
+            var unlimited = Res("s.HistoryLimitUnlimited");
+            // 字典里是否还残留 s.HistoryLimitUnlimited（按前缀数键：0 = 已删净；-1 = 字典读不到）
+            int residue = CountKeysWithPrefix("Localization/zh-CN.xaml", "s.HistoryLimitUnlimited");
+            int residueEn = CountKeysWithPrefix("Localization/en-US.xaml", "s.HistoryLimitUnlimited");
+            sb.AppendLine("— ① 历史显示下拉（中文界面）：" + string.Join(" / ", items) + "；「无限制」字样是否出现在任一项=" + items.Any(t => t != null && t.Contains("无限制")) + "；资源键残留 zh=" + residue + " en=" + residueEn + " 运行时解析=\"" + unlimited + "\"");
+            Check(errs, "V4.7-3 下拉四项＝200 条/100 条/最近十天/不显示（无「无限制」）",
+                  items.Count == 4 && !items.Any(t => t != null && t.Contains("无限制")) && items[0] == Res("s.HistoryLimit200"));
+            Check(errs, "V4.7-3 「无限制」资源键已删（中英字典各 0 个键、运行时解析为空）", residue == 0 && residueEn == 0 && string.IsNullOrEmpty(unlimited));
 
-        // ① 下拉只剩四项（200 条/100 条/最近十天/不显示），无「无限制」
-        var hp = new HistoryPage();
-        // The page is measured, arranged and pumped to Loaded first, because the dropdown is
-        // filled and preselected only once it is loaded.
-        hp.Measure(new Size(1400, 620));
-        hp.Arrange(new Rect(0, 0, 1400, 620));
-        hp.UpdateLayout();
-        PumpToLoaded();
-        var box = hp.FindName("LimitBox") as System.Windows.Controls.ComboBox;
-        var items = box == null ? new List<string>() : box.Items.Cast<object>().Select(o => o as string).ToList();
-        var unlimited = Res("s.HistoryLimitUnlimited");
-        // 字典里是否还残留 s.HistoryLimitUnlimited（按前缀数键：0 = 已删净；-1 = 字典读不到）
-        int residue = CountKeysWithPrefix("Localization/zh-CN.xaml", "s.HistoryLimitUnlimited");
-        int residueEn = CountKeysWithPrefix("Localization/en-US.xaml", "s.HistoryLimitUnlimited");
-        sb.AppendLine("— ① 历史显示下拉（中文界面）：" + string.Join(" / ", items) + "；「无限制」字样是否出现在任一项=" + items.Any(t => t != null && t.Contains("无限制")) + "；资源键残留 zh=" + residue + " en=" + residueEn + " 运行时解析=\"" + unlimited + "\"");
-        Check(errs, "V4.7-3 下拉四项＝200 条/100 条/最近十天/不显示（无「无限制」）",
-              items.Count == 4 && !items.Any(t => t != null && t.Contains("无限制")) && items[0] == Res("s.HistoryLimit200"));
-        Check(errs, "V4.7-3 「无限制」资源键已删（中英字典各 0 个键、运行时解析为空）", residue == 0 && residueEn == 0 && string.IsNullOrEmpty(unlimited));
+            // ② 默认选中第一项（200 条），且等于 HistoryLimit.Hundred
+            sb.AppendLine("— ② 默认选中：" + (box == null ? "(无下拉)" : box.SelectedIndex < 0 ? "(未选)" : items[box.SelectedIndex])
+                + "；SettingsService.HistoryLimit=" + SettingsService.HistoryLimit + "；枚举成员=" + string.Join(",", Enum.GetNames(typeof(HistoryLimit))));
+            Check(errs, "V4.7-3 默认 200 条（下拉选中第 0 项，枚举无 Unlimited 档）",
+                  box != null && box.SelectedIndex == 0 && SettingsService.HistoryLimit == HistoryLimit.Hundred && !Enum.GetNames(typeof(HistoryLimit)).Contains("Unlimited"));
 
-        // ② 默认选中第一项（200 条），且等于 HistoryLimit.Hundred
-        sb.AppendLine("— ② 默认选中：" + (box == null ? "(无下拉)" : box.SelectedIndex < 0 ? "(未选)" : items[box.SelectedIndex])
-            + "；SettingsService.HistoryLimit=" + SettingsService.HistoryLimit + "；枚举成员=" + string.Join(",", Enum.GetNames(typeof(HistoryLimit))));
-        Check(errs, "V4.7-3 默认 200 条（下拉选中第 0 项，枚举无 Unlimited 档）",
-              box != null && box.SelectedIndex == 0 && SettingsService.HistoryLimit == HistoryLimit.Hundred && !Enum.GetNames(typeof(HistoryLimit)).Contains("Unlimited"));
-
-        // ③ 老设置里写着 "unlimited" → 枚举解析不出 → 回落 200 条（查库行数 = 200）
-        WriteCfg("{\"Theme\":\"light\",\"HistoryLimit\":\"unlimited\"}");
-        var rows = HistoryPage.LimitRows(SettingsService.HistoryLimit);
-        sb.AppendLine("— ③ 老配置 HistoryLimit=unlimited 读回=" + SettingsService.HistoryLimit + " → 查库行数上限=" + rows);
-        Check(errs, "V4.7-3 老设置里的 unlimited 回落到 200 条上限（读回 " + SettingsService.HistoryLimit + "，上限 " + rows + "）",
-              SettingsService.HistoryLimit == HistoryLimit.Hundred && rows == 200);
-
-        // The user's config is restored only on the normal path. An exception above would leave
+            // ③ 老设置里写着 "unlimited" → 枚举解析不出 → 回落 200 条（查库行数 = 200）
+            WriteCfg("{\"Theme\":\"light\",\"HistoryLimit\":\"unlimited\"}");
+            var rows = HistoryPage.LimitRows(SettingsService.HistoryLimit);
+            sb.AppendLine("— ③ 老配置 HistoryLimit=unlimited 读回=" + SettingsService.HistoryLimit + " → 查库行数上限=" + rows);
+            Check(errs, "V4.7-3 老设置里的 unlimited 回落到 200 条上限（读回 " + SettingsService.HistoryLimit + "，上限 " + rows + "）",
+                  SettingsService.HistoryLimit == HistoryLimit.Hundred && rows == 200);
+        }
+        // The user's config is restored in finally, so a step above that throws does not leave
         // the probe's config in place.
-        RestoreCfg(snap);
+        finally { RestoreCfg(snap); }
         return errs;
     }
 

@@ -223,9 +223,8 @@ public static partial class WpfTests
         // PresentationSource cannot show its layer.
         bb.IsOpen = true;
         var openedFalse = bb.IsOpen;
-        // The bubble is reset to closed before the blur handler runs, so closedByBlur reflects the
-        // state after that handler rather than the forced value.
-        bb.IsOpen = false;
+        // The blur handler runs on the bubble as it was left above, so closedByBlur is the state
+        // that handler leaves.
         win.CloseRangeBubbleOnBlur(rangeBox);
         var closedByBlur = !bb.IsOpen;
         // Passing true is expected to take the upward branch; flippedPlacement checks that
@@ -429,6 +428,7 @@ public static partial class WpfTests
             && (longFull > longTb.ActualWidth
                 || Res("s.RangeCountShortFmt") == Res("s.RangeCountFmt"))
             && long1.RangeHint.Contains("100") && long1.RangeHint.Contains("120"));
+        try { Directory.Delete(dir, true); } catch { }
         return a;
     }
 }

@@ -58,10 +58,10 @@ namespace BatchPrintCN
                 // leftover "{0}", which shows the placeholder was actually filled.
                 Check(f, $"{lt} 修2~修6 新增资源键齐备（{keys.Length} 枚中英一一对应），样例行无 {{3}} 之类越界占位符残留",
                     miss.Count == 0 && bad.Count == 0 && warn.Contains("12") && !warn.Contains("{0}"));
-                // A CJK character check (U+4E00 to U+9FFF) is the only signal used. The Chinese
-                // run must contain one and the English run must not.
+                // A CJK character check (U+4E00 to U+9FFF) is the only signal used. In the Chinese
+                // run both texts must contain one and in the English run neither may.
                 Check(f, $"{lt} 警告文案与页数列短文随语言切换（中文含汉字 / 英文不含）",
-                    hasZh == (lang == AppLanguage.ZhCN));
+                    hasZh == (lang == AppLanguage.ZhCN) && pageShort.Any(ch => ch >= '一' && ch <= '鿿') == (lang == AppLanguage.ZhCN));
             }
             // Chinese is restored afterwards so later probes and renders start from the default
             // language, not whichever language ran last.
@@ -130,6 +130,7 @@ namespace BatchPrintCN
                     // screenshots are still produced.
                     rc |= RenderWindow($"V49范围反馈{tag}自检.txt", $"V49范围反馈-打印页-{tag}.png", win, 1120, 700);
                     sb.AppendLine($"—{tag}：打印页六行（绿{rOk.PagesText} / 黄{rPart.PagesText} / 红{rBad.PagesText} / 空水印{rNone.PagesText} / 全角{rFull.PagesText} / Office{rOff.PagesText}）" + RowHeightsNote(g1));
+                    try { Directory.Delete(dir, true); } catch { }
                 }
                 // ---- ② 英文档打印页（核对页数列短文）----
                 App.ApplyTheme(AppTheme.Light); App.ApplyLanguage(AppLanguage.EnUS);
@@ -141,6 +142,7 @@ namespace BatchPrintCN
                 var g2 = winE.FindName("Grid") as DataGrid;
                 rc |= RenderWindow("V49范围反馈英文自检.txt", "V49范围反馈-打印页-浅色-英文.png", winE, 1120, 700);
                 sb.AppendLine($"—英文：页数列短文=\"{rEPart.PagesText}\"/\"{rEBad.PagesText}\" " + RowHeightsNote(g2));
+                try { Directory.Delete(dirE, true); } catch { }
 
                 // ---- ③ 气泡浮层特写（全角行范围框的气泡）----
                 App.ApplyTheme(AppTheme.Light); App.ApplyLanguage(AppLanguage.ZhCN);
@@ -195,13 +197,14 @@ namespace BatchPrintCN
                 sb.AppendLine($"— 打印后状态列（\"{rB3.Status}\" 种类={rB3.StatusKind}；部分超出行={rBPart.Status} 不告警）：" +
                               SnapFlatGroup(g3, cellsSt, "V49范围无效状态列-浅色.png", 288) +
                               $"；警告上屏后{RowHeightsNote(g3)}");
+                try { Directory.Delete(dirB, true); } catch { }
             }
             catch (Exception ex) { sb.AppendLine("探针异常：" + ex); rc |= 1; }
             string text = sb.ToString();
-            // The verdict is derived from the log text itself. Any "失败" or "未渲染" written above
-            // switches it to the "check line by line" wording.
+            // The verdict is derived from rc and the log text. A nonzero rc, or any "失败" or
+            // "未渲染" written above, switches it to the "check line by line" wording.
             text += "\r\n说明：V4.9 版本内修整（40 号·打印范围反馈优化·固定行高版）取证——打印页浅/深各一张（六行等高目检：绿 1/12 页 / 黄 8/12 页 / 红 未生效 / 空水印 / 全角 / Office 页数未知）、聚焦气泡特写一张（浮层，含\"已自动兼容全角输入\"注记）、无效红字特写一张（页数格＋范围格）、打印后状态列黄警告一张（部分超出不告警，只在文件日志补一行）、英文打印页一张（核对 60 DIP 列宽里的短文）。行高口径沿用修整10：RowHeight 36 + 底边线（本机 125% 实测 36.8），判「六行等高、不随内容长」——行内零撑高元素，详情一律走气泡与提示两个浮层。自检全程离线，不打网络、不真打印。"
-                   + (text.Contains("失败") || text.Contains("未渲染") ? " 判定：以自检行与逐条数字为准（本段含失败/未渲染字样）" : " 判定：出图完整");
+                   + (rc != 0 || text.Contains("失败") || text.Contains("未渲染") ? " 判定：以自检行与逐条数字为准（本段含失败/未渲染字样）" : " 判定：出图完整");
             // The log is written as UTF-8 with a BOM. Write errors are swallowed, so the return
             // code is still returned.
             try { File.WriteAllText(Path.Combine(AppContext.BaseDirectory, log), text, new UTF8Encoding(true)); } catch { }

@@ -305,6 +305,7 @@ public static partial class WpfTests
             // V5.5b（铁律28·U4）：分段耗时回报——让任何日后肉眼可读判慢的闸门自带证据链，拆分即成现实。
             // V5.6（M6-B 铁律补丁7）：报 TimingsFull 而非 MarkTimings（后者截 14 行，行数一涨截尾就把 R6 之类的自检后段裁掉）。
             lines.AppendLine("分段耗时: " + GateTimingsFull());
+            try { Directory.Delete(tmp, true); } catch { }
             lines.AppendLine(allOk ? "自检结果: 通过" : "自检结果: 失败");
             // The report is written with a UTF-8 BOM so that editors reading the Chinese text pick
             // the right encoding. The file beside the program is overwritten on every run.

@@ -393,8 +393,9 @@ public static partial class WpfTests
                 int i = (y * pw + x) * 4;
                 int a = buf[i + 3];
                 // Premultiplied colour plus the backdrop scaled by transparency gives the colour
-                // as shown on bg. The result is clamped to 255 when packing.
-                int r = buf[i] + bg.R * (255 - a) / 255, g = buf[i + 1] + bg.G * (255 - a) / 255, b = buf[i + 2] + bg.B * (255 - a) / 255;
+                // as shown on bg. Pbgra32 stores blue, green, red, alpha in that order. The result
+                // is clamped to 255 when packing.
+                int r = buf[i + 2] + bg.R * (255 - a) / 255, g = buf[i + 1] + bg.G * (255 - a) / 255, b = buf[i] + bg.B * (255 - a) / 255;
                 if (a == 255) opaque++;
                 total++;
                 // The key is packed as 0xRRGGBB, so the "X6" formatting below reads directly as a

@@ -236,6 +236,8 @@ public static partial class WpfTests
             try { SqliteStore.DeleteTemplate(name); } catch { }
             return "失败：" + ex.Message;
         }
+        // The test template is removed also when a check above returns its failure early.
+        finally { try { SqliteStore.DeleteTemplate(name); } catch { } }
     }
 
     /// <summary>历史搜索：按文件名、按文件夹各命中一条，空关键字全部命中。</summary>
