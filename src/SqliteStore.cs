@@ -400,7 +400,7 @@ CREATE INDEX IF NOT EXISTS idx_history_printer ON print_history(printer);";
 
         // ---------- v4.2：迁移逻辑自检（用临时库，不动 history.db）----------
         // 模拟旧库（无 folder 列）→ EnsureSchema 补列 → 旧行 folder == "" → 写带 folder 的新行读回非空。
-        public static string SelfTestV42(string tempDir)
+        public static string SelfTestFolderMigration(string tempDir)
         {
             try
             {

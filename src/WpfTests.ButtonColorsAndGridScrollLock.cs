@@ -15,7 +15,7 @@ namespace BatchPrintCN
         // V4.5 — 主页与历史页按钮（主页：添加文件/添加文件夹/仅移除选中/清空队列/刷新/打印设置/开始/停止；历史页：刷新/导出CSV）
         // 浅色、深色两主题各一轮：解析出的按钮实际底色与字色成对入表（底/样式前景/内容字色/对比度），
         // 并核对主题键 BtnLightAreaTextBrush/BtnSolidTextBrush/BtnAccentTextBrush 的取值。
-        private static TextBlock V45BtnText(System.Windows.Controls.Button b)
+        private static TextBlock FindButtonLabel(System.Windows.Controls.Button b)
         {
             // A null button yields a null text block; the caller then measures colour from the
             // button's own Foreground.
@@ -37,20 +37,20 @@ namespace BatchPrintCN
             return hit;
         }
 
-        private static void V45Btn(System.Windows.Controls.Button b, string bn, AppTheme th, bool assert, StringBuilder sb, List<string> bad)
+        private static void ReportButtonColors(System.Windows.Controls.Button b, string bn, AppTheme th, bool assert, StringBuilder sb, List<string> bad)
         {
             string t = th == AppTheme.Dark ? "深色" : "浅色";
             if (b == null) { sb.AppendLine("    " + t + " 按钮 " + bn + " 未找到"); if (assert) bad.Add(t + " 按钮 " + bn + " 未找到"); return; }
-            Color bg = V44Fix3Color(b.Background, Colors.White), st = V44Fix3Color(b.Foreground, Colors.Black);
-            TextBlock tbt = V45BtnText(b);
-            Color ct = V44Fix3Color(tbt != null ? tbt.Foreground : b.Foreground, Colors.Black);
-            double ratio = V44Fix3Contrast(bg, ct);
+            Color bg = SolidColorOr(b.Background, Colors.White), st = SolidColorOr(b.Foreground, Colors.Black);
+            TextBlock tbt = FindButtonLabel(b);
+            Color ct = SolidColorOr(tbt != null ? tbt.Foreground : b.Foreground, Colors.Black);
+            double ratio = ContrastRatio(bg, ct);
             // Perceived brightness uses weights 0.299/0.587/0.114 and needs an almost opaque fill
             // (alpha above 200). For example, white (255,255,255) scores 255 and counts as a light
             // fill, while a solid blue such as (64,158,255) scores about 140 and counts as a solid
             // fill.
             bool light = bg.A > 200 && (0.299 * bg.R + 0.587 * bg.G + 0.114 * bg.B) > 200;
-            sb.AppendLine("    " + t + " " + bn + " 启用=" + b.IsEnabled + " 底=" + V44Fix3Hex(bg) + " 样式前景=" + V44Fix3Hex(st) + " 内容字色=" + V44Fix3Hex(ct) + " 对比度=" + ratio.ToString("0.00") + (light ? "（浅底）" : "（实底）"));
+            sb.AppendLine("    " + t + " " + bn + " 启用=" + b.IsEnabled + " 底=" + HexRgb(bg) + " 样式前景=" + HexRgb(st) + " 内容字色=" + HexRgb(ct) + " 对比度=" + ratio.ToString("0.00") + (light ? "（浅底）" : "（实底）"));
             if (!assert) return;
             // This runs before the enabled check, so disabled buttons must also keep the style
             // foreground on their content text; a missing text block fails it.
@@ -73,9 +73,9 @@ namespace BatchPrintCN
             //   浅底 → BtnLightAreaTextBrush
             //   实底 → BtnSolidTextBrush
             string wantName = light ? "BtnLightAreaTextBrush" : "BtnSolidTextBrush";
-            Color want = V45Want(wantName, th);
+            Color want = ExpectedButtonTextColor(wantName, th);
             Check(bad, t + " " + bn + " " + (light ? "浅底" : "实底") + "字色＝" + wantName
-                + "（期望 " + V44Fix3Hex(want) + " 实测 " + V44Fix3Hex(ct) + "）",
+                + "（期望 " + HexRgb(want) + " 实测 " + HexRgb(ct) + "）",
                 ct.R == want.R && ct.G == want.G && ct.B == want.B);
 
             // The cast to int relies on the Light theme having value 0, so the 4.5 contrast floor
@@ -83,7 +83,7 @@ namespace BatchPrintCN
             if (light || (int)th == 0)
             {
                 Check(bad, t + " " + bn + " 对比度≥4.5（实测 " + ratio.ToString("0.00")
-                    + "，字 " + V44Fix3Hex(ct) + " 底 " + V44Fix3Hex(bg) + "）", ratio >= 4.5);
+                    + "，字 " + HexRgb(ct) + " 底 " + HexRgb(bg) + "）", ratio >= 4.5);
             }
             else
             {
@@ -94,7 +94,7 @@ namespace BatchPrintCN
             }
         }
 
-        private static List<string> V45BtnColors(StringBuilder sb)
+        private static List<string> CheckButtonTextColors(StringBuilder sb)
         {
             var bad = new List<string>();
             foreach (AppTheme th in new[] { AppTheme.Light, AppTheme.Dark })
@@ -106,9 +106,9 @@ namespace BatchPrintCN
                 sb.AppendLine("— 主题键（" + t + "）");
                 foreach (var name in new[] { "BtnLightAreaTextBrush", "BtnSolidTextBrush", "BtnAccentTextBrush" })
                 {
-                    var c = V45BrushColor(name); Color want = V45Want(name, th);
-                    sb.AppendLine("    键 " + name + " = " + V44Fix3Hex(c) + "（期望 " + V44Fix3Hex(want) + "）");
-                    Check(bad, t + " 主题键 " + name + " 值正确（" + V44Fix3Hex(c) + "）",
+                    var c = ResourceBrushColor(name); Color want = ExpectedButtonTextColor(name, th);
+                    sb.AppendLine("    键 " + name + " = " + HexRgb(c) + "（期望 " + HexRgb(want) + "）");
+                    Check(bad, t + " 主题键 " + name + " 值正确（" + HexRgb(c) + "）",
                         c.R == want.R && c.G == want.G && c.B == want.B);
                 }
                 // A new window is built after ApplyTheme in each round so its buttons resolve the
@@ -116,7 +116,7 @@ namespace BatchPrintCN
                 var w = new MainWindow(); w.UpdateLayoutForTest(1120, 700);
                 sb.AppendLine("— 主页真按钮（" + t + "）");
                 foreach (var bn in new[] { "BtnAddFiles", "BtnAddFolder", "BtnRemove", "BtnClear", "BtnRefresh", "BtnPrintSetup", "BtnStart", "BtnStop" })
-                    V45Btn(w.FindName(bn) as System.Windows.Controls.Button, bn, th, true, sb, bad);
+                    ReportButtonColors(w.FindName(bn) as System.Windows.Controls.Button, bn, th, true, sb, bad);
 
                 w.ShowPanelForTest("history");
                 w.UpdateLayoutForTest(1120, 700);
@@ -124,7 +124,7 @@ namespace BatchPrintCN
                     .Cast<HistoryPage>().FirstOrDefault();
                 sb.AppendLine("— 历史页工具栏（" + t + "）");
                 foreach (var bn in new[] { "BtnRefresh", "BtnExport" })
-                    V45Btn(hp == null ? null : hp.FindName(bn) as System.Windows.Controls.Button, "历史页 " + bn, th, true, sb, bad);
+                    ReportButtonColors(hp == null ? null : hp.FindName(bn) as System.Windows.Controls.Button, "历史页 " + bn, th, true, sb, bad);
 
                 // 悬停态字色（主页"添加文件夹"；取样式 IsMouseOver 触发器的 Foreground Setter，逐主题读到自己的样式）
                 var row = w.FindName("BtnAddFolder") as System.Windows.Controls.Button;
@@ -139,17 +139,17 @@ namespace BatchPrintCN
                         {
                             var fw = trg.Setters.OfType<Setter>().FirstOrDefault(s2 => s2.Property.Name == "Foreground");
                             if (fw == null) break;
-                            var br = V45Resolve(fw.Value);
-                            if (br is SolidColorBrush hb) accent = V44Fix3Hex(hb.Color); else break;
+                            var br = ResolveSetterBrush(fw.Value);
+                            if (br is SolidColorBrush hb) accent = HexRgb(hb.Color); else break;
                             break;
                         }
                 }
-                Color wantAccent = V45Want("BtnAccentTextBrush", th);
-                sb.AppendLine("    " + t + " 悬停字色（样式触发器解析值）=" + accent + "；键=" + V44Fix3Hex(wantAccent)
-                    + " 配浅蓝底 #ECF5FF 对比度=" + V44Fix3Contrast(wantAccent, Color.FromRgb(0xEC, 0xF5, 0xFF)).ToString("0.00")
+                Color wantAccent = ExpectedButtonTextColor("BtnAccentTextBrush", th);
+                sb.AppendLine("    " + t + " 悬停字色（样式触发器解析值）=" + accent + "；键=" + HexRgb(wantAccent)
+                    + " 配浅蓝底 #ECF5FF 对比度=" + ContrastRatio(wantAccent, Color.FromRgb(0xEC, 0xF5, 0xFF)).ToString("0.00")
                     + "（Element Plus 拍板蓝字属底色/边框层，本批未动；数字随本批如实报需求方）");
-                Check(bad, t + " 悬停态解析出的字色＝键值（" + V44Fix3Hex(wantAccent) + "，两主题同值）",
-                    accent == V44Fix3Hex(wantAccent));
+                Check(bad, t + " 悬停态解析出的字色＝键值（" + HexRgb(wantAccent) + "，两主题同值）",
+                    accent == HexRgb(wantAccent));
             }
             // The theme is left Light after both rounds so later checks start from the default
             // theme.
@@ -157,7 +157,7 @@ namespace BatchPrintCN
             return bad;
         }
 
-        private static Brush V45Resolve(object v)
+        private static Brush ResolveSetterBrush(object v)
         {
             if (v is Brush br0) return br0;
             // A setter value may be a brush, a DynamicResource markup extension, or a bare key
@@ -167,18 +167,18 @@ namespace BatchPrintCN
             return null;
         }
 
-        private static List<DataGridCell> V45Cells(DataGridRow row)
+        private static List<DataGridCell> CellsOfRow(DataGridRow row)
         {
             return FindDerived(row, typeof(DataGridCell)).Cast<DataGridCell>().ToList();
         }
 
-        private static FrameworkElement V45Root(MainWindow w, double wid = 1120, double hei = 700)
+        private static FrameworkElement LayoutAndGetContent(MainWindow w, double wid = 1120, double hei = 700)
         {
             w.UpdateLayoutForTest(wid, hei);
             return w.Content as FrameworkElement;
         }
 
-        private static ScrollViewer V45InnerScroll(DataGrid grid)
+        private static ScrollViewer FindInnerScrollViewer(DataGrid grid)
         {
             // The first ScrollViewer with a positive viewport is taken as the grid's own scroller,
             // which skips nested viewers that have not been laid out.
@@ -186,7 +186,7 @@ namespace BatchPrintCN
                 .FirstOrDefault(sv => sv.ViewportHeight > 0);
         }
 
-        private static List<System.Windows.Controls.CheckBox> V45RowBoxes(DataGrid grid)
+        private static List<System.Windows.Controls.CheckBox> RowCheckBoxes(DataGrid grid)
         {
             // Rows with zero height are not yet realized by virtualization, so only laid-out rows
             // are inspected.
@@ -196,7 +196,7 @@ namespace BatchPrintCN
                 .ToList();
         }
 
-        private static List<T> V45RowCells<T>(DataGrid grid) where T : FrameworkElement
+        private static List<T> ElementsInRows<T>(DataGrid grid) where T : FrameworkElement
         {
             return FindDerived(grid, typeof(DataGridRow)).Cast<DataGridRow>()
                 .Where(r => r.ActualHeight > 0)
@@ -204,24 +204,24 @@ namespace BatchPrintCN
                 .ToList();
         }
 
-        private static string V45Names<T>(List<T> els) where T : FrameworkElement
+        private static string JoinElementNames<T>(List<T> els) where T : FrameworkElement
         {
             return string.Join(",", els.Select(e => string.IsNullOrEmpty(e.Name) ? e.GetType().Name : e.Name).Distinct());
         }
 
         // 真点击表头复选框（程序触发，不读文案，外文化不绊脚）
-        private static void V45ClickHeader(System.Windows.Controls.CheckBox hcb)
+        private static void RaiseHeaderClick(System.Windows.Controls.CheckBox hcb)
         {
             hcb.RaiseEvent(new RoutedEventArgs(System.Windows.Controls.Primitives.ButtonBase.ClickEvent));
         }
 
         // V4.5-2 — 历史页状态列外文化跟随 + 状态色与主页同键
         // （状态文案取资源键 s.HistStatusOk/s.HistStatusFail，上色取 StatusOkTextBrush/StatusFailTextBrush）
-        private static List<string> V45HistStatus(StringBuilder sb)
+        private static List<string> CheckHistoryStatusColumn(StringBuilder sb)
         {
             var messages = new List<string>();
             var w = new MainWindow(); w.ShowPanelForTest("history");
-            var hp = FindByType(V45Root(w), typeof(HistoryPage)).Cast<HistoryPage>().FirstOrDefault();
+            var hp = FindByType(LayoutAndGetContent(w), typeof(HistoryPage)).Cast<HistoryPage>().FirstOrDefault();
             if (hp == null) { messages.Add("历史页未找到"); return messages; }
             var grid = hp.FindName("Grid") as DataGrid;
             foreach (var th in new[] { AppLanguage.ZhCN, AppLanguage.EnUS })
@@ -239,7 +239,7 @@ namespace BatchPrintCN
                 int idx = 0;
                 foreach (var row in rows)
                 {
-                    var cells = V45Cells(row);
+                    var cells = CellsOfRow(row);
                     // Rows with fewer than five cells, or no text block in the fifth (status)
                     // cell, are skipped but still advance idx, so the row parity stays aligned
                     // with the seeded data.
@@ -247,7 +247,7 @@ namespace BatchPrintCN
                     var tb = FindByType(cells[4], typeof(System.Windows.Controls.TextBlock)).Cast<System.Windows.Controls.TextBlock>().FirstOrDefault();
                     if (tb == null) { idx++; continue; }
                     texts.Add(tb.Text);
-                    Color fg = V44Fix3Color(tb.Foreground, Colors.Black);
+                    Color fg = SolidColorOr(tb.Foreground, Colors.Black);
                     // This relies on the seed marking every fifth row (index 0, 5, 10, …) as
                     // failed and the rest as successful. Only the last colour seen for each status
                     // is kept.
@@ -262,9 +262,9 @@ namespace BatchPrintCN
                 if (th == AppLanguage.EnUS)
                     Check(messages, "英文界面状态列不再出现中文「成功/失败」",
                         texts.All(t => !t.Contains("成功") && !t.Contains("失败")));
-                Color wOk = V45BrushColor("StatusOkTextBrush"), wFail = V45BrushColor("StatusFailTextBrush");
-                Check(messages, thn + " 状态列上色与主页修整16 同键（成功 " + (okFg.HasValue ? V44Fix3Hex(okFg.Value) : "(无量)")
-                    + " 期望 " + V44Fix3Hex(wOk) + "／失败 " + (failFg.HasValue ? V44Fix3Hex(failFg.Value) : "(无量)") + " 期望 " + V44Fix3Hex(wFail) + "）",
+                Color wOk = ResourceBrushColor("StatusOkTextBrush"), wFail = ResourceBrushColor("StatusFailTextBrush");
+                Check(messages, thn + " 状态列上色与主页修整16 同键（成功 " + (okFg.HasValue ? HexRgb(okFg.Value) : "(无量)")
+                    + " 期望 " + HexRgb(wOk) + "／失败 " + (failFg.HasValue ? HexRgb(failFg.Value) : "(无量)") + " 期望 " + HexRgb(wFail) + "）",
                     okFg.HasValue && failFg.HasValue && okFg.Value == wOk && failFg.Value == wFail);
             }
             // The language is restored to Chinese so later tests see the default language.
@@ -276,7 +276,7 @@ namespace BatchPrintCN
         // V4.5-3 — DataGrid 滚动不被锁死
         // 打印态下 DataGrid 本体保持 IsEnabled=true（滚动条、虚拟化、选中都是它的事），
         // 只禁用行内勾选框/输入框/按钮与表头全选框；恢复后全部还原可用，添加入口照常放行。
-        private static List<string> V45ScrollLock(StringBuilder sb)
+        private static List<string> CheckGridScrollsWhileLocked(StringBuilder sb)
         {
             var bad = new List<string>();
             var tmp = Path.Combine(Path.GetTempPath(), "BatchPrintCNV45S-" + Guid.NewGuid().ToString("N"));
@@ -285,9 +285,9 @@ namespace BatchPrintCN
             for (int i = 0; i < 40; i++) NewRow(w, tmp, "可滚动取证" + (i + 1) + ".pdf");
             // A height of 620 is smaller than the 700 used elsewhere, so 40 rows overflow the
             // viewport and scrolling becomes possible.
-            var root = V45Root(w, 1120, 620);     // 小窗口触发滚动
+            var root = LayoutAndGetContent(w, 1120, 620);     // 小窗口触发滚动
             var grid = w.FindName("Grid") as DataGrid;
-            var sv = V45InnerScroll(grid);
+            var sv = FindInnerScrollViewer(grid);
             double scrollable = sv == null ? -1 : sv.ScrollableHeight;
             sb.AppendLine("— 取证环境：内层 ScrollViewer ScrollableHeight=" + scrollable.ToString("0.#")
                 + "（无窗口渲染下虚拟化只按已生成行估 extent，行数灌 40 也只有这一截；判定看的是「能滚＋偏移真的变」，不是绝对高度）");
@@ -295,7 +295,7 @@ namespace BatchPrintCN
             // this is asserted as a precondition.
             Check(bad, "V4.5-3 取证环境：确实有可滚高度（ScrollableHeight " + scrollable.ToString("0.#") + " > 0）",
                 scrollable > 0);
-            System.Func<List<System.Windows.Controls.CheckBox>> rowBoxes = () => V45RowBoxes(grid);
+            System.Func<List<System.Windows.Controls.CheckBox>> rowBoxes = () => RowCheckBoxes(grid);
             sb.AppendLine("— 空闲态：表格可用=" + grid.IsEnabled + " 行勾选框可用数=" + rowBoxes().Count(c => c.IsEnabled) + "/" + rowBoxes().Count);
             // 空闲态同样锁住行内控件可用，防"改坏了空闲态还锁"的假阳性
             Check(bad, "V4.5-3 空闲态：表格可用 + 行内勾选框/输入框/参数按钮都可用",
@@ -305,18 +305,18 @@ namespace BatchPrintCN
             w.UpdateLayoutForTest(1120, 620);       // 重新布局，让禁用状态落进行内
             // The scroller is fetched again after relayout because the busy state may rebuild the
             // visual tree.
-            sv = V45InnerScroll(grid);
+            sv = FindInnerScrollViewer(grid);
             var managed = rowBoxes();
             int cbTotal = managed.Count, cbDis = managed.Count(c => !c.IsEnabled);
-            var cellBoxes = V45RowCells<System.Windows.Controls.TextBox>(grid);
+            var cellBoxes = ElementsInRows<System.Windows.Controls.TextBox>(grid);
             int txtTotal = cellBoxes.Count, txtDis = cellBoxes.Count(t => !t.IsEnabled);
-            var btnCells = V45RowCells<System.Windows.Controls.Button>(grid);
+            var btnCells = ElementsInRows<System.Windows.Controls.Button>(grid);
             int btnTotal = btnCells.Count, btnDis = btnCells.Count(b => !b.IsEnabled);
             var hcb = FindHeaderCheck(root);
             sb.AppendLine("— 打印态实取：DataGrid IsEnabled=" + grid.IsEnabled + "；行勾选框禁用 " + cbDis + "/" + cbTotal
                 + "；格内输入框禁用 " + txtDis + "/" + txtTotal + "；参数/重试按钮禁用 " + btnDis + "/" + btnTotal
                 + "；表头全选框可用=" + (hcb == null ? "(无)" : hcb.IsEnabled.ToString())
-                + "；输入框=" + V45Names(cellBoxes) + " 按钮=" + V45Names(btnCells));
+                + "；输入框=" + JoinElementNames(cellBoxes) + " 按钮=" + JoinElementNames(btnCells));
             Check(bad, "V4.5-3 打印态：DataGrid 本体保持 IsEnabled=true（滚动与选中不受影响）",
                 grid.IsEnabled);
             Check(bad, "V4.5-3 打印态：PrintLock.Busy=true 且 Idle=false（行内控件绑的就是它）",

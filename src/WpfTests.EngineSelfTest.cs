@@ -144,7 +144,7 @@ public static partial class WpfTests
             string mv42a = SqliteStore.FolderColumnCheck();
             lines.AppendLine("V4.2 folder 列检查: " + mv42a);
             allOk = allOk && mv42a.StartsWith("通过");
-            string mv42b = Phase("folder迁移冒烟(V4.2)", () => SqliteStore.SelfTestV42(Path.Combine(Path.GetTempPath(), "BatchPrintCNV42-" + Guid.NewGuid().ToString("N"))));
+            string mv42b = Phase("folder迁移冒烟(V4.2)", () => SqliteStore.SelfTestFolderMigration(Path.Combine(Path.GetTempPath(), "BatchPrintCNV42-" + Guid.NewGuid().ToString("N"))));
             lines.AppendLine("V4.2 folder 迁移冒烟: " + mv42b);
             allOk = allOk && mv42b.StartsWith("通过");
             // 搜索过滤冒烟：只落文件名命中子串的行（不含路径/时间——时间按用户本机时区必漏⑧）
@@ -177,82 +177,82 @@ public static partial class WpfTests
             lines.AppendLine("V4.2 修整一·历史页工具栏: " + mv7);
             allOk = allOk && mv7.StartsWith("通过");
             // V4.2.5（45号）改动九：U2 换骨冒烟（窗口 1120×900 常驻深色侧栏＋页序号流＋动效的壳）
-            string mv25 = Phase("U2换骨冒烟(V4.2.5)", () => U2ShellSmoke());
+            string mv25 = Phase("U2换骨冒烟(V4.2.5)", () => ShellControlsSmoke());
             lines.AppendLine("V4.2.5 U2 换骨冒烟: " + mv25);
             allOk = allOk && mv25.StartsWith("通过");
             // V4.3 F6（46+47号合并）改动二：页序序列ⓐ逻辑 ⓑ规划窗与主页一致 ⓒUI 两档序列——先证思维再证脸
-            string mv43a = Phase("F6页序计划(V4.3)", () => F6PlanSmoke());
+            string mv43a = Phase("F6页序计划(V4.3)", () => PageSequencePlanSmoke());
             lines.AppendLine("V4.3 F6 页序计划: " + mv43a);
             allOk = allOk && mv43a.StartsWith("通过");
             // V4.3 F6（46+47号合并）改动三：虚拟打印机取证——页按序播（PSTEST 文本输出通道·无 GUI）
-            string mv43 = Phase("F6虚拟打印取证(V4.3)", () => V43PrintSmoke());
+            string mv43 = Phase("F6虚拟打印取证(V4.3)", () => LayoutOptionsVirtualPrintSmoke());
             lines.AppendLine("V4.3 F6 虚拟打印取证: " + mv43);
             allOk = allOk && mv43.StartsWith("通过");
             // V4.3（46+47号合并）改动一：界面断言——F15（历史页有导出→打开→目录虚线）+ F16（侧栏制作人卡片）精确值
-            string mv43u = Phase("F15/F16界面断言(V4.3)", () => F15F16Smoke());
+            string mv43u = Phase("F15/F16界面断言(V4.3)", () => PrinterSettingsAndHistoryColumnsSmoke());
             lines.AppendLine("V4.3 F15/F16 界面断言: " + mv43u);
             allOk = allOk && mv43u.StartsWith("通过");
             // V4.4（48号）F5 五项自检：①纯函数解析矩阵（TS 全行为反射，免 ComboBox 选中性能惩罚）②双文件双纸播出机取证（PSTEST 词元计数）
             // ③规划分组 ④参数弹窗 OK⇒值（直接调 OnOptsOk，封死重入复发） ⑦两态 UI 置灰（6254bd0 的 grid.Cell.Style = backColor 抽干底色回归）
-            string v44 = Phase("F5①解析矩阵(V4.4)", () => V44ResolveMatrix());
+            string v44 = Phase("F5①解析矩阵(V4.4)", () => PerFileOverrideResolveMatrix());
             lines.AppendLine("V4.4 F5 ① 生效参数解析矩阵: " + v44);
             allOk = allOk && v44.StartsWith("通过");
-            string v44b = Phase("F5②双纸虚拟打印(V4.4)", () => V44TwoFilePaper());
+            string v44b = Phase("F5②双纸虚拟打印(V4.4)", () => PerFilePaperVirtualPrint());
             lines.AppendLine("V4.4 F5 ② 双文件不同纸张虚拟打印: " + v44b);
             allOk = allOk && v44b.StartsWith("通过");
-            string v44c = Phase("F5③规划分组(V4.4)", () => V44PlanGrouping());
+            string v44c = Phase("F5③规划分组(V4.4)", () => TaskPlanGroupingSmoke());
             lines.AppendLine("V4.4 F5 ③ 任务规划按生效参数分组: " + v44c);
             allOk = allOk && v44c.StartsWith("通过");
-            string v44d = Phase("F5④⑦参数弹窗(V4.4)", () => V44RowCardUi());
+            string v44d = Phase("F5④⑦参数弹窗(V4.4)", () => FileListRowParamsUi());
             lines.AppendLine("V4.4 F5 ④⑦ 逐文件参数弹窗与置灰联动: " + v44d);
             allOk = allOk && v44d.StartsWith("通过");
             // ⑤ 二批（42号末尾 + remark 5 颗子弹）：修整9~15 批量回归——fe3abc5 不允许回退·不破 F5 ①～⑦ + 虚拟取证 + 规划窗 + 主页免疫 + 历史页读取
-            string v44f = Phase("修整9~15(V4.4二批)", () => V44Fix2Ui());
+            string v44f = Phase("修整9~15(V4.4二批)", () => MainListGridUi());
             lines.AppendLine("V4.4 二批 修整9~15（全选一次点到位/截断悬浮全名/删大小列/输入框铺满/缩放自适应/边框连贯/列头居中加粗）: " + v44f);
             allOk = allOk && v44f.StartsWith("通过");
             // V4.4 三批（48号）fb65fed 不允许回退：深色六缺陷（数据行跟主题×8 + 按钮对比度五向）
-            string v44g = Phase("深色缺陷A/B(V4.4三批)", () => V44Fix3Ui());
+            string v44g = Phase("深色缺陷A/B(V4.4三批)", () => ThemeColorsUi());
             lines.AppendLine("V4.4 三批 深色缺陷A/B（数据行底色随主题·浅色零变化/两页样式对象一致/浅底按钮固定字色+对比度/实底按钮白字）: " + v44g);
             allOk = allOk && v44g.StartsWith("通过");
             // V4.4 四批（48号）修整16/17 回归：状态列收窄 + 1120 下参数按钮不滚 + 三态深色白字对比度 + 输入框铺满
-            string v44h = Phase("修整16/17(V4.4四批)", () => V44Fix4Ui());
+            string v44h = Phase("修整16/17(V4.4四批)", () => StatusAndCopiesColumnsUi());
             lines.AppendLine("V4.4 四批 修整16/17（状态列收窄·1120 参数按钮不滚/三态颜色只看结构化种类·浅深中英对比度≥4.5/份数输入框水平+垂直铺满）: " + v44h);
             allOk = allOk && v44h.StartsWith("通过");
             // V4.4 五批（49号）修整18~23 回归：长列表不滚 + 打印中禁止改清单 + 进度第X页·N并附剩余预估 + 历史页最小窗口 + 可点击气泡 + 目录行初始化
-            string v44i = Phase("修整18~23(V4.4五批)", () => V44Fix5Ui());
+            string v44i = Phase("修整18~23(V4.4五批)", () => ScrollbarPrintLockProgressUi());
             lines.AppendLine("V4.4 五批 修整18~23（长列表补一拍不滚/打印中禁用清单全量+异常恢复/进度第X·N与剩余预估/历史页最小窗+气泡/目录行初始显示/日志去重）: " + v44i);
             allOk = allOk && v44i.StartsWith("通过");
             // V4.5 四项（穿透修复 / 历史页状态列汉化 / 打印中解列表锁 / 全选清除首拍）
-            string mv44 = Phase("V4.5四项", () => V45Ui());
+            string mv44 = Phase("V4.5四项", () => ButtonColorScrollAndSelectAllUi());
             lines.AppendLine("V4.5 四项（按钮字色按主题分治/历史页状态列汉化/打印中锁交互不锁滚动/全选清除行上√即时消失；F7 监视文件夹已移出）: " + mv44);
             allOk = allOk && mv44.StartsWith("通过");
-            string mv47 = Phase("V4.7拆分+V4.8", () => V47Ui());
+            string mv47 = Phase("V4.7拆分+V4.8", () => LimitsLicenseAndUpdateCheckUi());
             lines.AppendLine("V4.7 拆分（监视已移除/模板限 5/历史限 200/PolyForm 随包/措辞中性化）+ 版本内修整（设置页按钮右对齐/关于页检查更新）+ V4.8（后端地址写死生产常量、不可被 settings.json 改）+ 48 号（检查更新基址切 Pages 域、旧 Workers 域仅进下载白名单；失败文案分三类中文化，异常原文只进日志不上屏）: " + mv47);
             allOk = allOk && mv47.StartsWith("通过");
             // ⑥V5.0（执行册 §4.6・五项弃项之⑥）：V4.9 改进优化版回归——关闭行为三选 / 问题反馈出现 / 打印机属性 ArgumentList 加固
-            string v49 = Phase("V4.9改进优化版", () => V49Ui());
+            string v49 = Phase("V4.9改进优化版", () => CloseFeedbackAndPrinterPropsUi());
             lines.AppendLine("V4.9 改进优化版（关闭按钮行为三选/问题反馈/打印机属性 ArgumentList 加固；不含任何 PDF 功能）: " + v49);
             allOk = allOk && v49.StartsWith("通过");
             // ⑦V5.0（执行册 §4.6）：版本内修整（40 号）——打印范围反馈的 6 修实证
-            string v49r = Phase("V4.9范围反馈(40号)", () => V49RangeUi());
+            string v49r = Phase("V4.9范围反馈(40号)", () => RangeFeedbackUi());
             lines.AppendLine("V4.9 版本内修整·打印范围反馈（修1 全角归一化/修2 页数列三态联动/修3 聚焦气泡/修4 无效标红/修5 悬停提示/修6 状态列范围无效；行高锁死、打印行为零变化）: " + v49r);
             allOk = allOk && v49r.StartsWith("通过");
             // ⑧V5.0（执行册 §4.6）：V4.9 第二批（41 号）——托盘 / 单实例 / 反馈改官网 / 设置页 / 关于页
-            string v49b = Phase("V4.9第二批(41号)", () => V49bUi());
+            string v49b = Phase("V4.9第二批(41号)", () => TraySingleInstanceAndPageTrimUi());
             lines.AppendLine("V4.9 版本内修整第二批（修A 最小化到系统托盘/修B 单实例守卫/修C 反馈入口改跳官网/修D 设置页精简四块/修E 关于页精简标题块；打印引擎与 40 号成果零改动）: " + v49b);
             allOk = allOk && v49b.StartsWith("通过");
             // ⑨V5.0（执行册 §4.6）：V4.9 缺陷返修（44 号）——缺1 自检入口归一化 + 收尾释放托盘并交退出码 + 结论上 stdout；
             // 缺2 关闭提示窗正文与托盘实际行为对齐；托盘等用户可见行为零改动
-            string v49c = Phase("V4.9缺陷返修(44号)", () => V49cUi());
+            string v49c = Phase("V4.9缺陷返修(44号)", () => SelfTestGateAndClosePromptUi());
             lines.AppendLine("V4.9 缺陷返修（缺1 自检入口归一化+收尾释放托盘并交退出码+结论上 stdout+真子进程复现验收打法/缺2 关闭提示窗正文与托盘行为对齐；托盘等用户可见行为零改动）: " + v49c);
             allOk = allOk && v49c.StartsWith("通过");
             // ⑩V5.0（执行册 §4.6）：V4.9.2 三项（45 号）——改1 转换后超界检测与状态列黄警告
             // 改2 逐文件作业摘要日志 / 改3 双击行预览
-            string v492 = Phase("V4.9.2三项(45号)", () => V492Ui());
+            string v492 = Phase("V4.9.2三项(45号)", () => OverflowLogAndPreviewUi());
             lines.AppendLine("V4.9.2 三项（改1 转换后超界检测与状态列黄警告/改2 逐文件作业摘要日志/改3 双击行打印预览；打印行为与 40、41、44 号成果零改动）: " + v492);
             allOk = allOk && v492.StartsWith("通过");
             // ⑪V5.0：V4.9.2 预览交互增强 = 46 号（Ctrl+滚轮缩放＋重渲染＋信息条）＋ 47 号（翻页按钮＋PgUp/PgDn 统一入口）
-            string v492c = Phase("V4.9.2预览交互(46+47号)", () => V492cUi());
+            string v492c = Phase("V4.9.2预览交互(46+47号)", () => PreviewZoomAndPagingUi());
             lines.AppendLine("V4.9.2 预览交互增强（增1 以指针为锚点的 Ctrl+滚轮缩放 25~400% 档位、按目标 DPI 重渲染、Ctrl+0/Ctrl+1 恢复口；47 号修订：非 Ctrl 滚轮不再翻页（滚动权交还 ScrollViewer＝页内连续滚动）、信息条补「−」「＋」缩放按钮、翻页改「上一页／第 x / N 页／下一页」按钮＋PgUp/PgDn 统一走 GoToPage（边界 no-op＋按钮置灰、缩放保留、缩略图同步）；45 号三项与打印行为零改动）: " + v492c);
             allOk = allOk && v492c.StartsWith("通过");
             lines.AppendLine("V4.2 修整·历史页交互冒烟: " + mh);

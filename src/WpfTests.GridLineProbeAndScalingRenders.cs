@@ -229,7 +229,7 @@ public static partial class WpfTests
     ///   · 文件名列特写与提示框断言；
     ///   · 浅/深两套换肤的表格边框特写；
     ///   · 英文界面下最小窗口的主页与历史页。</summary>
-    internal static int V44Fix2Render(string log)
+    internal static int MainListGridRender(string log)
     {
         int fail = 0;
         try
@@ -364,25 +364,25 @@ public static partial class WpfTests
     }
 
     // 画刷的可读描述：纯色给 #RRGGBB/a透明度，其余给类型名
-    private static string V44Fix3Brush(Brush? b)
+    private static string DescribeBrush(Brush? b)
     {
         if (b is null) return "(null)";
         if (b is SolidColorBrush s) return "#" + s.Color.R.ToString("X2") + s.Color.G.ToString("X2") + s.Color.B.ToString("X2") + "/a" + s.Color.A.ToString();
         return b.GetType().Name;
     }
 
-    private static string V44Fix3Resolved(string key)
+    private static string DescribeResourceBrush(string key)
     {
         try
         {
             object? r = Application.Current is null ? null : Application.Current.TryFindResource(key);
-            return V44Fix3Brush(r as Brush) + (r is null ? "(未找到)" : "");
+            return DescribeBrush(r as Brush) + (r is null ? "(未找到)" : "");
         }
         catch (Exception ex) { return "(取失败:" + ex.GetType().Name + ")"; }
     }
 
     // 区域采样实测：取区域内众数与不透明像素比
-    private static string V44Fix3Facts(byte[] buf, int pw, int ph, Color bg, int x0, int y0, int x1, int y1)
+    private static string DescribeRegionPixels(byte[] buf, int pw, int ph, Color bg, int x0, int y0, int x1, int y1)
     {
         var hist = new Dictionary<uint, int>();
         int opaque = 0, total = 0;
@@ -411,7 +411,7 @@ public static partial class WpfTests
     }
 
     // 遍历可视树，列出亮底元素（跳过按钮与复选框）
-    private static int V44Fix3Walk(DependencyObject node, System.Text.StringBuilder sb, string indent)
+    private static int ListBrightBackgrounds(DependencyObject node, System.Text.StringBuilder sb, string indent)
     {
         // Buttons and check boxes are skipped along with their whole subtree, since their bright
         // backgrounds are expected.
@@ -424,12 +424,12 @@ public static partial class WpfTests
         if (bgb is SolidColorBrush s && s.Color.A > 64)
         {
             double lum = 0.299 * s.Color.R + 0.587 * s.Color.G + 0.114 * s.Color.B;
-            if (lum > 200) { hits++; sb.AppendLine(indent + node.GetType().Name + " 亮底=" + V44Fix3Brush(s) + " 样式=" + V44Fix3Style(node as FrameworkElement)); }
+            if (lum > 200) { hits++; sb.AppendLine(indent + node.GetType().Name + " 亮底=" + DescribeBrush(s) + " 样式=" + StyleSource(node as FrameworkElement)); }
         }
         int n = 0;
         // GetChildrenCount may throw for non-visual nodes, so they are treated as leaves.
         try { n = VisualTreeHelper.GetChildrenCount(node); } catch { n = 0; }
-        for (int i = 0; i < n; i++) hits += V44Fix3Walk(VisualTreeHelper.GetChild(node, i), sb, indent + "  ");
+        for (int i = 0; i < n; i++) hits += ListBrightBackgrounds(VisualTreeHelper.GetChild(node, i), sb, indent + "  ");
         return hits;
     }
 }

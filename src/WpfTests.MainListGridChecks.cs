@@ -12,7 +12,7 @@ namespace BatchPrintCN;
 public static partial class WpfTests
 {
     /// <summary>修整9 表头全选 + 修整10 行高/截断/悬浮 + 修整11 大小列删除 + 修整12 输入框铺满 + 修整13 缩放自适应 + 修整14 两页边框连贯 + 修整15 列头居中加粗。</summary>
-    private static string V44Fix2Ui()
+    private static string MainListGridUi()
     {
         // A name well over 40 characters is needed because the truncation check at the name cell
         // also requires Text.Length > 40. This proves the ellipsis is cutting real overflow, not
@@ -350,6 +350,6 @@ public static partial class WpfTests
                 ? "通过（修整9 全选四种情形一次点到位 + 修整10 固定行高/截断/悬浮全名 + 修整11 大小列删除 + 修整12 输入框铺满 + 修整13 窄窗口滚动与控件不被裁 + 修整14 两页边框连贯 + 修整15 列头居中加粗）"
                 : "失败：" + string.Join(" | ", fails);
         }
-        catch (Exception ex) { return "失败：" + ex + "\r\n--- 列头诊断 ---\r\n" + V44HeaderDiagLog(); }
+        catch (Exception ex) { return "失败：" + ex + "\r\n--- 列头诊断 ---\r\n" + HeaderDiagLog(); }
     }
 }

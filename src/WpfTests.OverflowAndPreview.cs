@@ -20,7 +20,7 @@ public static partial class WpfTests
     /// 预览翻页自检：三页文档的 GoToPage 前进／后退、页码读数、首末页边界、按钮置灰、
     /// 翻页保留缩放、缩略图高亮同步、非 Ctrl 滚轮不翻页、Ctrl 滚轮只缩放、PgUp／PgDn 与快捷键。
     /// </summary>
-    private static List<string> V492cPaging(StringBuilder sb, string dir)
+    private static List<string> PreviewPaging(StringBuilder sb, string dir)
     {
         List<string> fails = new List<string>();
         string pdf = Path.Combine(dir, "three.pdf");
@@ -205,7 +205,7 @@ public static partial class WpfTests
     /// 预览交互渲染：浅色／深色两套主题下 200% 缩放态出图（深色态先把视口横向滚到右缘），
     /// 再出一张末页边界态；说明写进程序目录的自检文本。
     /// </summary>
-    internal static int V492cRender(string log)
+    internal static int PreviewZoomAndPagingRender(string log)
     {
         StringBuilder sb = new StringBuilder();
         int rc = 0;
@@ -298,7 +298,7 @@ public static partial class WpfTests
     }
 
     /// <summary>45 号总入口：改1 两个口径 + 状态列、改2 日志字段、改3 预览，逐段跑完写定位文本，返回通过／失败汇总。</summary>
-    internal static string V492Ui()
+    internal static string OverflowLogAndPreviewUi()
     {
         StringBuilder sb = new StringBuilder();
         List<string> fails = new List<string>();
@@ -314,15 +314,15 @@ public static partial class WpfTests
             App.ApplyTheme(AppTheme.Light);
             App.ApplyLanguage(AppLanguage.ZhCN);
             sb.AppendLine("======== 45 号·改1 B 口径：PDF 墨迹体检（真越界 / 进入页边不可打印带）========");
-            fails.AddRange(V492Scan(sb, dir));
+            fails.AddRange(PdfInkOverflowScan(sb, dir));
             sb.AppendLine("======== 45 号·改1 A 口径：源文档版面体检（docx 版心 vs 表格栅格）========");
-            fails.AddRange(V492Source(sb, dir));
+            fails.AddRange(SourceTableWidthCheck(sb, dir));
             sb.AppendLine("======== 45 号·改1 状态列「内容超界」黄警告（行高不动）========");
-            fails.AddRange(V492Status(sb, dir));
+            fails.AddRange(OverflowStatusColumn(sb, dir));
             sb.AppendLine("======== 45 号·改2 逐文件作业摘要行与转换行字段 ======== ");
-            fails.AddRange(V492Log(sb, dir));
+            fails.AddRange(JobLogLines(sb, dir));
             sb.AppendLine("======== 45 号·改3 打印预览（双击入口·范围联动·超界标注·缓存复用）========");
-            fails.AddRange(V492Preview(sb, dir));
+            fails.AddRange(PrintPreviewChecks(sb, dir));
             // Light theme and Chinese are reapplied after all sections, since sections switch
             // language and theme.
             App.ApplyTheme(AppTheme.Light);
@@ -370,7 +370,7 @@ public static partial class WpfTests
     ///   双页样张——两页都贴边 → 报 2 页。
     /// 扫描必须只读：扫描前后文件字节数与修改时间一字不变；打不开的文件如实回报。
     /// </summary>
-    private static List<string> V492Scan(StringBuilder sb, string dir)
+    private static List<string> PdfInkOverflowScan(StringBuilder sb, string dir)
     {
         List<string> fails = new List<string>();
         string plain = Path.Combine(dir, "ok.pdf");
@@ -442,7 +442,7 @@ public static partial class WpfTests
     ///   多分节 docx——首节与末节页边距不同 → 必须按表格所在节算版心。
     /// 非 docx 回\"暂不体检\"——不猜、也不算\"没有超宽\"。
     /// </summary>
-    private static List<string> V492Source(StringBuilder sb, string dir)
+    private static List<string> SourceTableWidthCheck(StringBuilder sb, string dir)
     {
         List<string> fails = new List<string>();
         string wide = Path.Combine(dir, "wide-table.docx");
@@ -508,7 +508,7 @@ public static partial class WpfTests
     /// 45 号改1 状态列「内容超界」复核：单页超界、多页超界、仅源文档体检三种情形的中英文案；
     /// 没问题与没体检的行不出文案；六行（其中一行贴边）写入状态后行高仍只剩一档（36~37.6）——警告不撑高。
     /// </summary>
-    private static List<string> V492Status(StringBuilder sb, string dir)
+    private static List<string> OverflowStatusColumn(StringBuilder sb, string dir)
     {
         List<string> fails = new List<string>();
         string one = Path.Combine(dir, "one.pdf");
@@ -591,7 +591,7 @@ public static partial class WpfTests
                 DependencyObject c = grid.ItemContainerGenerator.ContainerFromItem(r);
                 // The generator may return an element inside the row rather than the DataGridRow
                 // itself, so the code walks up to the row.
-                DataGridRow row = c as DataGridRow ?? V47Ancestor(c, typeof(DataGridRow)) as DataGridRow;
+                DataGridRow row = c as DataGridRow ?? AncestorOfType(c, typeof(DataGridRow)) as DataGridRow;
                 if (row != null && row.ActualHeight > 0) heights.Add(row.ActualHeight);
             }
         }

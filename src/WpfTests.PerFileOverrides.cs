@@ -155,7 +155,7 @@ public static partial class WpfTests
     /// 空覆盖→全局原实例、单字段→只换那一项其余取全局、全字段（含 Paper+Name 成对）、纸盒空串/null 不算覆盖、
     /// 份数/页码各自的"跟随"语义；再用不存在的打印机名证明批量任务的逐文件日志走了同一条解析路径。
     /// </summary>
-    private static string V44ResolveMatrix()
+    private static string PerFileOverrideResolveMatrix()
     {
         try
         {
@@ -295,7 +295,7 @@ public static partial class WpfTests
     /// 验收指标是「声明 Letter 的那份出 Letter，跟随全局的那份出 A4」，任一不符即失败。
     /// 使用 Microsoft Print to PDF 虚拟打印机，未安装则跳过。
     /// </summary>
-    private static string V44TwoFilePaper()
+    private static string PerFilePaperVirtualPrint()
     {
         try
         {
@@ -330,7 +330,7 @@ public static partial class WpfTests
             // B-4：图片缩放两档真机复核，墨迹宽度差须 >100pt。
             var png = Path.Combine(inDir, "sample.png");
             BuildSamplePng(png, 200, 100);
-            var imgBad = V44ImageScale(printer, inDir, Path.Combine(tmp, "img"), png);
+            var imgBad = ImageScaleVirtualPrint(printer, inDir, Path.Combine(tmp, "img"), png);
             bad.AddRange(imgBad);
             if (bad.Count > 0)
                 return "失败：" + string.Join(" | ", bad)
@@ -343,7 +343,7 @@ public static partial class WpfTests
         catch (Exception ex) { return "失败：" + ex.Message; }
     }
 
-    private static List<string> V44ImageScale(string printer, string inDir, string workDir, string img)
+    private static List<string> ImageScaleVirtualPrint(string printer, string inDir, string workDir, string img)
     {
         var bad = new List<string>();
         var dirA = Path.Combine(workDir, "none"); var dirB = Path.Combine(workDir, "fit");

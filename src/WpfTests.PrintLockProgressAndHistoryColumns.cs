@@ -14,7 +14,7 @@ namespace BatchPrintCN
         #region 修整19：打印中禁用清单（收口 BusyChanged 第 1 级）
 
         // ---------- ①② 点名清单 + 整表行内交互 + 添加收口 + 设置页两处入口 + AllowDrop ----------
-        static List<string> V44Fix5Busy(StringBuilder sb)
+        static List<string> CheckPrintBusyLock(StringBuilder sb)
         {
             var problems = new List<string>();
 
@@ -32,12 +32,12 @@ namespace BatchPrintCN
             FrameworkElement? ByName(string n) => main.FindName(n) as FrameworkElement;
 
             // --- 空闲态（Busy=false）= 主页正常态，不误伤 ---
-            var idleOff = V44Fix5Names
+            var idleOff = BusyToggledControlNames
                 .Where(n => n != "BtnStop" && ByName(n) is { } e && !e.IsEnabled).ToList();
             // The length check pins the list at nine names, so removing a name cannot make the
             // check pass by shrinking the list.
             Check(problems, $"修整19 空闲态清单控件全可用（异常项={string.Join(",", idleOff)}）",
-                  idleOff.Count == 0 && V44Fix5Names.Length == 9);
+                  idleOff.Count == 0 && BusyToggledControlNames.Length == 9);
             Check(problems, "修整19 空闲态「停止」不可用（打印中才放开）",
                   ByName("BtnStop") is { } stopIdle && !stopIdle.IsEnabled);
 
@@ -47,7 +47,7 @@ namespace BatchPrintCN
             // before it is read.
             main.UpdateLayoutForTest(1120, 660);
 
-            var busyOn = V44Fix5Names.Where(n => n != "BtnStop" && ByName(n) is { } e && e.IsEnabled).ToList();
+            var busyOn = BusyToggledControlNames.Where(n => n != "BtnStop" && ByName(n) is { } e && e.IsEnabled).ToList();
             Check(problems, $"修整19 打印中点名+同类入口全部禁用（漏网={string.Join(",", busyOn)}）",
                   busyOn.Count == 0);
             Check(problems, "修整19 打印中「停止」保持可用",
@@ -58,7 +58,7 @@ namespace BatchPrintCN
             Check(problems, "修整19 打印中整表四类行内交互控件不可用（勾选项改为随 PrintLock 逐个锁）",
                   PrintLock.Instance.Busy && !PrintLock.Instance.Idle);
             var tb = FindTextBoxInCell(host!, rA, grid);
-            var edit = V44Fix4EditButton(host!);
+            var edit = FindFirstEditButton(host!);
             var headCheck = FindHeaderCheck(host!);
             Check(problems, "修整19 行内输入框/参数按钮/表头全选在打印中确实不可用（IsEnabled 有效态）",
                   tb is { IsEnabled: false } && edit is { IsEnabled: false } && headCheck is { IsEnabled: false });
@@ -88,7 +88,7 @@ namespace BatchPrintCN
 
             // Start is left out of the generic filter because the check below asserts it
             // separately. Stop is left out because it must be disabled when idle.
-            var idleAfter = V44Fix5Names
+            var idleAfter = BusyToggledControlNames
                 .Where(n => n is not ("BtnStart" or "BtnStop") && ByName(n) is { } e && !e.IsEnabled).ToList();
             Check(problems, $"修整19 恢复态清单控件全可用（异常项={string.Join(",", idleAfter)}）",
                   idleAfter.Count == 0 && ByName("BtnStart") is { IsEnabled: true });
@@ -110,14 +110,14 @@ namespace BatchPrintCN
             // This collects every name still in its busy state: Stop still enabled, or anything
             // else still disabled. An empty list means the single FinishPrint exit restored
             // everything.
-            var allBack = V44Fix5Names
+            var allBack = BusyToggledControlNames
                 .Where(n => n == "BtnStop"
                        ? ByName(n) is { IsEnabled: true }
                        : ByName(n) is { IsEnabled: false }).ToList();
             Check(problems, $"修整19 停止/异常收尾（FinishPrint 同一出口）后全部恢复（异常项={string.Join(",", allBack)}）",
                   allBack.Count == 0 && !main.PrintBusyForTest);
 
-            sb.AppendLine($"打印中禁用清单（点名四项＋同类入口）：{string.Join("、", V44Fix5Names)}；"
+            sb.AppendLine($"打印中禁用清单（点名四项＋同类入口）：{string.Join("、", BusyToggledControlNames)}；"
                         + "另整表 IsEnabled=false 覆盖行内输入/勾选/表头全选/参数「修改」/重试，"
                         + "设置页 PrinterBox2+BtnOpenPrinterProps，窗口 AllowDrop，AddFiles 收口拒绝。");
             return problems;
@@ -126,7 +126,7 @@ namespace BatchPrintCN
 
         #region 修整20：计数裁为“第 X / N 个” + “≈约 Y 秒”的口径可判定性（文案位置由第 8 步精修）
 
-        static List<string> V44Fix5Progress(StringBuilder sb)
+        static List<string> CheckProgressCountAndEstimate(StringBuilder sb)
         {
             var problems = new List<string>();
 
@@ -200,7 +200,7 @@ namespace BatchPrintCN
             Check(problems, "修整20a 失败数>0 追加「失败 Z」且用状态红（Run 自身上色，非继承）",
                   cFail.Contains(Res("s.ProgFail").Replace("{0}", "1"))
                   && main.ProgressFailColorForTest is { } fc2
-                  && fc2 == V44Fix3Color((System.Windows.Media.Brush)System.Windows.Application.Current.TryFindResource("StatusFailTextBrush"),
+                  && fc2 == SolidColorOr((System.Windows.Media.Brush)System.Windows.Application.Current.TryFindResource("StatusFailTextBrush"),
                                          System.Windows.Media.Colors.Black));
 
             // 一轮刷新后 N 归零：计数文本与预估一并清空
@@ -213,7 +213,7 @@ namespace BatchPrintCN
 
         #region 修整21：历史页范围勾选已在位 + 最小窗口（960×660）收口
 
-        static List<string> V44Fix5History(StringBuilder sb)
+        static List<string> CheckHistoryColumnsAtMinWidth(StringBuilder sb)
         {
             var problems = new List<string>();
 
@@ -239,7 +239,7 @@ namespace BatchPrintCN
             sb.AppendLine($"— 历史页列宽：列数={cols.Count} 固定列合计={fixedSum:0.#}"
                         + $" 文件名保底={h!.ColName.MinWidth:0.#} → 最坏合计 {fixedSum + h.ColName.MinWidth:0.#}（预算 {budget}）");
             sb.AppendLine("    各列：" + string.Join(" | ", cols.Select(c =>
-                $"【{V44Fix3ColName(c)}】{(c.Width.IsStar ? "★" : $"{c.Width.Value:0.#}")}")));
+                $"【{ColumnHeaderOrTypeName(c)}】{(c.Width.IsStar ? "★" : $"{c.Width.Value:0.#}")}")));
             // The worst case treats the file-name column as shrunk to its MinWidth while all fixed
             // columns keep their widths.
             Check(problems, $"修整21a 历史页固定列合计 + 文件名保底 ≤ 960 档内层可视（{fixedSum + h.ColName.MinWidth:0.#} ≤ {budget}）",
@@ -300,7 +300,7 @@ namespace BatchPrintCN
             var timeCol = cols.FirstOrDefault(c => c.Width.Value == 134);
             // The timestamp string is only used to measure how wide the yyyy-MM-dd HH:mm format
             // draws.
-            var tw = timeCol is not null ? V44Fix5TextWidth(grid, "2026-09-23 12:34", false) : -1;
+            var tw = timeCol is not null ? MeasureTextWidth(grid, "2026-09-23 12:34", false) : -1;
             const double cellPad = 6 * 2;   // 属性面板实量 DataGridCell Padding = "6"
             sb.AppendLine($"    时间列实测文本宽（{(tw < 0 ? "列宽不是 134" : "2026-09-23 12:34")}）={tw:0.#}"
                         + $" + 单元格内边距 {cellPad} = {tw + cellPad:0.#} ≤ 134 ?");
@@ -315,12 +315,12 @@ namespace BatchPrintCN
             // way.
             foreach (var c in cols.Where(c => c is not DataGridTemplateColumn))   // 执行/查看有自造表头
             {
-                var title = V44Fix5ColName(c);
+                var title = ColumnHeaderTitle(c);
                 // Headers that are not yet built or have empty titles carry no text to measure.
                 if (title == "(表头未实例化)" || title.Length == 0) continue;
                 // The need is the bold title, plus 16 of header padding, plus about 12 for the
                 // sort arrow. A header holding a button (the filter) needs another 30.
-                var need = V44Fix5TextWidth(grid, title, bold: true) + 16 + 12;
+                var need = MeasureTextWidth(grid, title, bold: true) + 16 + 12;
                 if (c.Header is StackPanel p && p.Children.OfType<System.Windows.Controls.Button>().Any()) need += 30;
                 if (need > maxNeed) { maxNeed = need; hungry = $"{title}={c.Width.Value:0.#}"; }
             }
@@ -374,7 +374,7 @@ namespace BatchPrintCN
             main.UpdateLayoutForTest(C_WinWidth, C_WinHeight);
             var rowN = FindDerived(grid, typeof(DataGridRow)).Cast<DataGridRow>().Count(r => r.Visibility == Visibility.Visible);
             var sv = FindDerived(grid, typeof(ScrollViewer)).Cast<ScrollViewer>().OrderByDescending(s => s.ActualHeight).FirstOrDefault();
-            var fill = V44Fix5Scrollable(grid, out var sum, out var avail);
+            var fill = HorizontalScrollableWidth(grid, out var sum, out var avail);
             sb.AppendLine($"— 历史页布局实测（灌 {loadedN} 行 / 已生成行 {rowN}，纵向滚动条="
                         + $"{(sv is not null && sv.ScrollableHeight > 0.5 ? "占位" : "未占位")}）：列合计 {sum:0.#}"
                         + $" / 内层可视 {avail:0.#} → ScrollableWidth={fill:0.#}；文件名列实得 {h.ColName.ActualWidth:0.#}");

@@ -23,11 +23,11 @@ public static partial class WpfTests
     private static readonly Stopwatch _gateWatch = new();
     private static readonly List<string> _phaseMs = new();
     private static volatile string? _gateMode;
-    // 列头像素诊断（HeaderDiffBeforeAfter 写、V44HeaderDiagLog 读）
+    // 列头像素诊断（HeaderDiffBeforeAfter 写、HeaderDiagLog 读）
     private static string _headerDiag = "（列头诊断未运行）";
 
     /// <summary>打印中禁用清单：点名四项（添加文件/清空队列/打印机/打印设置）＋同类入口；BtnStop 反向。表格不在内（要能滚）。</summary>
-    private static readonly string[] V44Fix5Names =
+    private static readonly string[] BusyToggledControlNames =
         { "BtnAddFiles", "BtnAddFolder", "BtnRemove", "BtnClear", "BtnRefresh", "PrinterBox", "BtnPrintSetup", "BtnStart", "BtnStop" };
 
     // =================== 与 RowVm 同口径的文案（Replace 填占位，不走 string.Format） ===================
@@ -76,7 +76,7 @@ public static partial class WpfTests
         return tbs.FirstOrDefault(t => t.Text == row.PagesText) ?? tbs.FirstOrDefault();
     }
 
-    /// <summary>按文字块自身字体量文案需宽（V44Fix5TextWidth 的 TextBlock 版）；取不到文字块时为 +∞（判据必败，不空过）。</summary>
+    /// <summary>按文字块自身字体量文案需宽（MeasureTextWidth 的 TextBlock 版）；取不到文字块时为 +∞（判据必败，不空过）。</summary>
     private static double TextNeedWidth(TextBlock tb, string text)
     {
         if (tb == null || text == null) return double.PositiveInfinity;
@@ -90,7 +90,7 @@ public static partial class WpfTests
         grid?.Columns.FirstOrDefault(c => Equals(c.Header, header))?.ActualWidth ?? 0;
 
     /// <summary>列名（历史页列头是 StackPanel：取首个文字块，再退字符串表头，再退类型名）。</summary>
-    private static string V44Fix3ColName(DataGridColumn c) =>
+    private static string ColumnHeaderOrTypeName(DataGridColumn c) =>
         (c.Header as StackPanel)?.Children.OfType<TextBlock>().FirstOrDefault()?.Text is { Length: > 0 } t ? t
         : c.Header as string ?? c.GetType().Name;
 
@@ -187,7 +187,7 @@ public static partial class WpfTests
 
     // =================== V4.7 拆分 + 版本内修整 + V4.8 + 48 号 ===================
 
-    internal static string V47Ui()
+    internal static string LimitsLicenseAndUpdateCheckUi()
     {
         var sb = new StringBuilder();
         var bad = new List<string>();
@@ -196,15 +196,15 @@ public static partial class WpfTests
             App.ApplyTheme(AppTheme.Light);
             App.ApplyLanguage(AppLanguage.ZhCN);
             sb.AppendLine("======== V4.7-1 监视文件夹整体移除 ========");
-            bad.AddRange(V47NoMonitor(sb));
+            bad.AddRange(MonitorFeatureRemoved(sb));
             sb.AppendLine("======== V4.7-2 模板数上限 5 ========");
-            bad.AddRange(V47Templates(sb));
+            bad.AddRange(TemplateCountLimit(sb));
             sb.AppendLine("======== V4.7-3 历史默认 200 条、无「无限制」 ========");
-            bad.AddRange(V47History(sb));
+            bad.AddRange(HistoryLimitOptions(sb));
             sb.AppendLine("======== V4.7 许可证随包 ========");
-            bad.AddRange(V47License(sb));
+            bad.AddRange(LicenseFilesShipped(sb));
             sb.AppendLine("======== V4.7 修整1 设置页按钮贴行右缘 ========");
-            bad.AddRange(V47SettingsButtons(sb));
+            bad.AddRange(SettingsButtonAtRowEdge(sb));
 
             sb.AppendLine("======== V4.7 措辞中性化 / 关于页检查更新 / V4.8 地址常量 / 48 号失败文案分三类 ========");
             // 措辞中性化：两份语言字典里不再有「专业版」之类的商业引导
@@ -283,7 +283,7 @@ public static partial class WpfTests
 
     // =================== V4.9 改进优化版：关闭行为三选 / 问题反馈 / 打印机属性 ArgumentList ===================
 
-    internal static string V49Ui()
+    internal static string CloseFeedbackAndPrinterPropsUi()
     {
         var sb = new StringBuilder();
         var bad = new List<string>();
@@ -292,7 +292,7 @@ public static partial class WpfTests
             App.ApplyTheme(AppTheme.Light);
             App.ApplyLanguage(AppLanguage.ZhCN);
             sb.AppendLine("======== V4.9-1 关闭按钮行为三选 ========");
-            bad.AddRange(V49Close(sb));
+            bad.AddRange(CloseBehaviorChoices(sb));
 
             sb.AppendLine("======== V4.9-2 问题反馈入口 ========");
             var about = new AboutPage();
@@ -324,7 +324,7 @@ public static partial class WpfTests
 
     // =================== V4.9 第二批（41 号）：托盘 / 单实例 / 反馈改官网 / 设置页 / 关于页 ===================
 
-    internal static string V49bUi()
+    internal static string TraySingleInstanceAndPageTrimUi()
     {
         var sb = new StringBuilder();
         var bad = new List<string>();
@@ -416,7 +416,7 @@ public static partial class WpfTests
 
     // =================== V4.9 缺陷返修（44 号） ===================
 
-    internal static string V49cUi()
+    internal static string SelfTestGateAndClosePromptUi()
     {
         var sb = new StringBuilder();
         var bad = new List<string>();
@@ -478,7 +478,7 @@ public static partial class WpfTests
 
     // =================== V4.9.2 预览交互（46 号缩放 + 47 号翻页） ===================
 
-    internal static string V492cUi()
+    internal static string PreviewZoomAndPagingUi()
     {
         var sb = new StringBuilder();
         var fails = new List<string>();
@@ -492,7 +492,7 @@ public static partial class WpfTests
             App.ApplyTheme(AppTheme.Light);
             App.ApplyLanguage(AppLanguage.ZhCN);
             sb.AppendLine("======== 47 号·翻页（上一页／第 x / N 页／下一页 + PgUp/PgDn 统一走 GoToPage）========");
-            fails.AddRange(V492cPaging(sb, dir));
+            fails.AddRange(PreviewPaging(sb, dir));
 
             sb.AppendLine("======== 46 号·Ctrl+滚轮缩放（档位 25~400% / 指针锚点 / 按目标 DPI 重渲染 / −＋按钮）========");
             string pdf = Path.Combine(dir, "zoom.pdf");
@@ -557,7 +557,7 @@ public static partial class WpfTests
 
     // =================== 40 号 修1 / 修6 前提 ===================
 
-    private static List<string> V49RParse(StringBuilder sb)
+    private static List<string> FullWidthRangeParsing(StringBuilder sb)
     {
         var f = new List<string>();
         int[] one = BatchPrinter.ParseRange("１", RangeTotal);
@@ -576,7 +576,7 @@ public static partial class WpfTests
         return f;
     }
 
-    private static List<string> V49RPlan(StringBuilder sb)
+    private static List<string> EmptyRangeFallsBackToAllPages(StringBuilder sb)
     {
         var f = new List<string>();
         var opt = new PrintOptions();
@@ -591,7 +591,7 @@ public static partial class WpfTests
 
     // =================== 45 号 改2：逐文件作业摘要行与转换行 ===================
 
-    private static List<string> V492Log(StringBuilder sb, string dir)
+    private static List<string> JobLogLines(StringBuilder sb, string dir)
     {
         var fails = new List<string>();
         string pdf = Path.Combine(dir, "log-near.pdf");
@@ -618,7 +618,7 @@ public static partial class WpfTests
 
     // =================== 45 号 改3：打印预览 ===================
 
-    private static List<string> V492Preview(StringBuilder sb, string dir)
+    private static List<string> PrintPreviewChecks(StringBuilder sb, string dir)
     {
         var fails = new List<string>();
         string pdf = Path.Combine(dir, "preview5.pdf");
@@ -711,7 +711,7 @@ public static partial class WpfTests
     }
 
     /// <summary>V4.7（49 号）：四项导航的侧栏、设置页（打印机属性按钮贴卡片右缘）、关于页（检查更新），浅/深各一遍。</summary>
-    internal static int V47Render(string log)
+    internal static int SidebarSettingsAboutRender(string log)
     {
         var sb = new StringBuilder();
         int bad = 0;
@@ -743,7 +743,7 @@ public static partial class WpfTests
     }
 
     /// <summary>V4.9 改进版：关闭提示窗（空闲/任务中）、设置页「关闭窗口时」三选、关于页反馈入口，浅/深各一遍。</summary>
-    internal static int V49Render(string log)
+    internal static int ClosePromptAndFeedbackRender(string log)
     {
         var sb = new StringBuilder();
         int bad = 0;
@@ -781,7 +781,7 @@ public static partial class WpfTests
     }
 
     /// <summary>41 号第二批：设置页精简四块、关于页精简标题块＋反馈提示行（中英两态），托盘菜单文案入日志。</summary>
-    internal static int V49bRender(string log)
+    internal static int TrimmedSettingsAboutRender(string log)
     {
         var sb = new StringBuilder();
         int bad = 0;
@@ -814,7 +814,7 @@ public static partial class WpfTests
     }
 
     /// <summary>45 号三项：状态列「内容超界」黄警告（浅/深）、预览窗（超界红斜纹＋版心框、信息条）。</summary>
-    internal static int V492Render(string log)
+    internal static int OverflowStatusAndPreviewRender(string log)
     {
         var sb = new StringBuilder();
         int bad = 0;
@@ -865,7 +865,7 @@ public static partial class WpfTests
     }
 
     /// <summary>检查更新结论弹窗（规范 5.11.1）：发现新版/已是最新/清单无法识别/超时/网络失败五种文案各出一张，dark 时深色。</summary>
-    internal static int V47UpdateNoticeRenders(bool dark)
+    internal static int UpdateNoticeRenders(bool dark)
     {
         var sb = new StringBuilder();
         int bad = 0;

@@ -26,7 +26,7 @@ namespace BatchPrintCN
 
         // =================== 修 2：资源键齐备＋措辞护栏（中英双语各跑一遍） ===================
 
-        private static List<string> V49RText(StringBuilder sb)
+        private static List<string> RangeFeedbackResourceKeys(StringBuilder sb)
         {
             var f = new List<string>();
             string[] keys = { "s.RangeCountFmt", "s.RangeCountShortFmt", "s.RangeBadShort",
@@ -107,7 +107,7 @@ namespace BatchPrintCN
         }
 
         // 出图取证并写日志；返回非零表示有失败
-        internal static int V49RangeRender(string log)
+        internal static int RangeFeedbackRender(string log)
         {
             var sb = new StringBuilder();
             // rc is OR-accumulated, so any single failing step leaves it nonzero. Later successes
@@ -212,7 +212,7 @@ namespace BatchPrintCN
         }
 
         // 范围反馈 UI 自检：逐条核对并写定位日志
-        internal static string V49RangeUi()
+        internal static string RangeFeedbackUi()
         {
             var sb = new StringBuilder();
             var f = new List<string>();
@@ -223,19 +223,19 @@ namespace BatchPrintCN
                 sb.AppendLine("======== V4.9 修整·修1 页码范围解析全角归一化（PrintCore.ParseRange） ========");
                 // Each section appends its failures to f. An empty f at the end is the only pass
                 // condition.
-                f.AddRange(V49RParse(sb));
+                f.AddRange(FullWidthRangeParsing(sb));
                 // ---- 修 6 前提：打印计划行为零改动核对 ----
                 sb.AppendLine("======== V4.9 修整·修6 前提核对：打印计划（PrintPlan）行为零改动 ========");
-                f.AddRange(V49RPlan(sb));
+                f.AddRange(EmptyRangeFallsBackToAllPages(sb));
                 // ---- 修 2/3/4/5/6 呈现：真实列表行（浅/深/英文）----
                 sb.AppendLine("======== V4.9 修整·修2/3/4/5/6 呈现层（真实列表行 + 可视树实取；浅/深/英文三遍） ========");
-                f.AddRange(V49RRows(AppTheme.Light, AppLanguage.ZhCN, sb));
-                f.AddRange(V49RRows(AppTheme.Dark, AppLanguage.ZhCN, sb));
-                f.AddRange(V49RRows(AppTheme.Light, AppLanguage.EnUS, sb));
+                f.AddRange(RangeFeedbackRows(AppTheme.Light, AppLanguage.ZhCN, sb));
+                f.AddRange(RangeFeedbackRows(AppTheme.Dark, AppLanguage.ZhCN, sb));
+                f.AddRange(RangeFeedbackRows(AppTheme.Light, AppLanguage.EnUS, sb));
                 // ---- 中英资源键（新增 13 枚）----
                 sb.AppendLine("======== 中英资源键（新增 13 枚） ========");
-                f.AddRange(V49RText(sb));
-                // Theme and language are reset here because V49RRows switched to dark and English
+                f.AddRange(RangeFeedbackResourceKeys(sb));
+                // Theme and language are reset here because RangeFeedbackRows switched to dark and English
                 // along the way.
                 App.ApplyTheme(AppTheme.Light); App.ApplyLanguage(AppLanguage.ZhCN);
             }
@@ -273,7 +273,7 @@ namespace BatchPrintCN
         /// <summary>只取 WindowState 的简写。</summary>
         private static bool CloseOnceAndReport(out WindowState state) => CloseOnceAndReport(out state, out _, out _);
 
-        private static List<string> V49Close(StringBuilder sb)
+        private static List<string> CloseBehaviorChoices(StringBuilder sb)
         {
             var f = new List<string>();
             // The current config is snapshotted and replaced with a minimal theme-only file, so

@@ -21,7 +21,7 @@ public static partial class WpfTests
     /// 范围格零有效页码时文字改红，"无效 + 聚焦"时加红框；Office 行回填真实页数后升级成三态；
     /// 状态列与文件日志的告警；行高锁死在 RowHeight ~ RowHeight+1.6。
     /// </summary>
-    private static List<string> V49RRows(AppTheme th, AppLanguage lang, StringBuilder sb)
+    private static List<string> RangeFeedbackRows(AppTheme th, AppLanguage lang, StringBuilder sb)
     {
         // Accumulates the failure list this method returns; the caller only receives it, while sb
         // keeps the narrative log of measured values for every check whether it passes or fails.
@@ -59,14 +59,14 @@ public static partial class WpfTests
         // Magenta is the sentinel fallback, so a brush key missing from the current theme
         // dictionary shows up as Magenta and fails the definition check below instead of silently
         // passing as some real colour.
-        var cOk = V44Fix3Color((Brush)App.Current.TryFindResource("StatusOkTextBrush"), Colors.Magenta);
-        var cWarn = V44Fix3Color((Brush)App.Current.TryFindResource("StatusWarnTextBrush"), Colors.Magenta);
-        var cFail = V44Fix3Color((Brush)App.Current.TryFindResource("StatusFailTextBrush"), Colors.Magenta);
-        var cText = V44Fix3Color((Brush)App.Current.TryFindResource("TextPrimaryBrush"), Colors.Magenta);
+        var cOk = SolidColorOr((Brush)App.Current.TryFindResource("StatusOkTextBrush"), Colors.Magenta);
+        var cWarn = SolidColorOr((Brush)App.Current.TryFindResource("StatusWarnTextBrush"), Colors.Magenta);
+        var cFail = SolidColorOr((Brush)App.Current.TryFindResource("StatusFailTextBrush"), Colors.Magenta);
+        var cText = SolidColorOr((Brush)App.Current.TryFindResource("TextPrimaryBrush"), Colors.Magenta);
         sb.AppendLine("======== " + combo + " ========");
-        sb.AppendLine("— 主题键：黄=" + V44Fix3Resolved("StatusWarnTextBrush")
-            + " 绿=" + V44Fix3Resolved("StatusOkTextBrush")
-            + " 红=" + V44Fix3Resolved("StatusFailTextBrush"));
+        sb.AppendLine("— 主题键：黄=" + DescribeResourceBrush("StatusWarnTextBrush")
+            + " 绿=" + DescribeResourceBrush("StatusOkTextBrush")
+            + " 红=" + DescribeResourceBrush("StatusFailTextBrush"));
         // ---------- 黄键本身够不够亮 ----------
         Check(a, combo + " 黄键在当前主题字典有定义（浅深两份都要有＝GridRowBgBrush 教训）",
             cWarn != Colors.Magenta);
@@ -77,15 +77,15 @@ public static partial class WpfTests
         // Black stands in for a missing row background, so a missing key is measured against black
         // rather than dropped from the contrast check.
         var rowBgs = rowBgKeys
-            .Select(k => new { k, c = V44Fix3Color((Brush)App.Current.TryFindResource(k), Colors.Black) })
+            .Select(k => new { k, c = SolidColorOr((Brush)App.Current.TryFindResource(k), Colors.Black) })
             .ToList();
         // The worst case over all three row states is what is checked, because the warning text
         // has to stay readable on normal, hover and selected rows alike; 4.5 is the WCAG AA ratio
         // for normal-size text.
-        var warnMin = rowBgs.Min(b => V44Fix3Contrast(cWarn, b.c));
-        var okMin = rowBgs.Min(b => V44Fix3Contrast(cOk, b.c));
+        var warnMin = rowBgs.Min(b => ContrastRatio(cWarn, b.c));
+        var okMin = rowBgs.Min(b => ContrastRatio(cOk, b.c));
         sb.AppendLine("    黄字对比度 " + string.Join(" ", rowBgs.Select(b =>
-            b.k + " " + V44Fix3Contrast(cWarn, b.c).ToString("0.00")))
+            b.k + " " + ContrastRatio(cWarn, b.c).ToString("0.00")))
             + "（最差 " + warnMin.ToString("0.00") + "；同批绿 "
             + okMin.ToString("0.00") + "）");
         Check(a, combo + " 页数列/状态列的黄字在三档底色上对比度最差 "
@@ -106,19 +106,19 @@ public static partial class WpfTests
             var tb = PagesTextOf(rootPanel, grid, c.R);
             // A missing TextBlock becomes Black so the colour check still fails instead of
             // throwing; the width and style checks below also test tb for null directly.
-            var color = tb == null ? Colors.Black : V44Fix3Color(tb.Foreground, Colors.Black);
+            var color = tb == null ? Colors.Black : SolidColorOr(tb.Foreground, Colors.Black);
             var need = TextNeedWidth(tb, c.R.PagesText);
             var colW = tb == null ? 0 : tb.ActualWidth;
             sb.AppendLine("    " + c.N + "：范围=\"" + c.R.RangeText + "\" 页数列=\"" + c.R.PagesText
-                + "\"（前景 " + V44Fix3Hex(color) + "，期望 " + V44Fix3Hex(c.Want) + "）种类="
-                + c.R.RangeState + " 样式=" + V44Fix3Style(tb)
+                + "\"（前景 " + HexRgb(color) + "，期望 " + HexRgb(c.Want) + "）种类="
+                + c.R.RangeState + " 样式=" + StyleSource(tb)
                 + " 文案需宽=" + need.ToString("0.#") + " 实得=" + colW.ToString("0.#")
                 + "/" + ColW(grid, Res("s.ColPages")).ToString("0.#"));
             Check(a, combo + " " + c.N + "（范围 \"" + c.R.RangeText + "\"）→ 页数列=\""
                 + c.Text + "\"、种类=" + c.Mark,
                 c.R.PagesText == c.Text && c.R.RangeState == c.Mark);
             Check(a, combo + " " + c.N + " 上色只认结构化种类（期望 "
-                + V44Fix3Hex(c.Want) + "，实得 " + V44Fix3Hex(color) + "）",
+                + HexRgb(c.Want) + "，实得 " + HexRgb(color) + "）",
                 color.R == c.Want.R && color.G == c.Want.G && color.B == c.Want.B);
             Check(a, combo + " " + c.N + " 上色走内容元素自身（CellTextPages 触发器，不是父级继承＝"
                 + "缺陷B 教训）",
@@ -285,9 +285,9 @@ public static partial class WpfTests
         win.UpdateLayoutForTest(DesignW, 820);
         PumpToLoaded();
         var offTb = PagesTextOf(rootPanel, grid, vOffice);
-        var offColor = offTb == null ? Colors.Black : V44Fix3Color(offTb.Foreground, Colors.Black);
+        var offColor = offTb == null ? Colors.Black : SolidColorOr(offTb.Foreground, Colors.Black);
         sb.AppendLine("    修2 Office 回填：总页数 0→" + vOffice.PageTotal + "，页数列=\"" + vOffice.PagesText
-            + "\"（" + V44Fix3Hex(offColor) + "）种类=" + vOffice.RangeState);
+            + "\"（" + HexRgb(offColor) + "）种类=" + vOffice.RangeState);
         Check(a, combo + " 修2 Office 行由打印回写总页数后，页数列从\"—\"（两态）升级成\""
             + CountText(1, RangeTotal) + "\"（三态·绿）",
             vOffice.PageTotal == RangeTotal && vOffice.PagesText == CountText(1, RangeTotal)
@@ -296,8 +296,8 @@ public static partial class WpfTests
         // ---------- 红字：无效页码范围 → 文字色走结构化种类（IsRangeInvalid）；
         //            红框只在"无效 + 聚焦"同时成立时加 ----------
         var bad = win.RangeBoxForTest(vRangeBad);
-        var badColor = bad == null ? Colors.Black : V44Fix3Color(bad.Foreground, Colors.Black);
-        var okColor = rangeBox == null ? Colors.Black : V44Fix3Color(rangeBox.Foreground, Colors.Black);
+        var badColor = bad == null ? Colors.Black : SolidColorOr(bad.Foreground, Colors.Black);
+        var okColor = rangeBox == null ? Colors.Black : SolidColorOr(rangeBox.Foreground, Colors.Black);
         // 无窗口环境里程序化聚焦可能拿不到焦点
         var focused = bad != null && bad.Focus();
         PumpToLoaded();
@@ -305,8 +305,8 @@ public static partial class WpfTests
         // Focusing opens the range bubble, so it is closed here to keep it from affecting later
         // checks.
         if (focused) MainWindow.CloseRangeBubble(bad); // 收掉测试气泡
-        sb.AppendLine("    修4 红字：无效行 " + V44Fix3Hex(badColor) + "（期望 " + V44Fix3Hex(cFail)
-            + "）、有效行 " + V44Fix3Hex(okColor) + "；尝试真实键盘焦点="
+        sb.AppendLine("    修4 红字：无效行 " + HexRgb(badColor) + "（期望 " + HexRgb(cFail)
+            + "）、有效行 " + HexRgb(okColor) + "；尝试真实键盘焦点="
             + (focused ? "成功（聚焦红框实测 BorderThickness=" + focBorder.Top + "）" : "失败（无头窗口不合焦，红框改断样式结构）"));
         Check(a, combo + " 修4 聚焦红框（本次真机式焦点" + (focused ? "已拿到" : "拿不到，以下面那条样式结构断言为准")
             + "）：拿到时红框宽度为 1", !focused || focBorder.Top >= 1);
@@ -314,15 +314,15 @@ public static partial class WpfTests
         vRangeBad.RangeText = "3"; // 现在有效了
         win.UpdateLayoutForTest(DesignW, 820);
         PumpToLoaded();
-        var fixedColor = bad == null ? Colors.Black : V44Fix3Color(bad.Foreground, Colors.Black);
+        var fixedColor = bad == null ? Colors.Black : SolidColorOr(bad.Foreground, Colors.Black);
         vRangeBad.RangeText = "99"; // 改回无效
         win.UpdateLayoutForTest(DesignW, 820);
         PumpToLoaded();
-        var backColor = bad == null ? Colors.Black : V44Fix3Color(bad.Foreground, Colors.Black);
-        sb.AppendLine("    修4 复原：改成 \"3\" 后 " + V44Fix3Hex(fixedColor) + "（不再红＝"
+        var backColor = bad == null ? Colors.Black : SolidColorOr(bad.Foreground, Colors.Black);
+        sb.AppendLine("    修4 复原：改成 \"3\" 后 " + HexRgb(fixedColor) + "（不再红＝"
             + (fixedColor.R != cFail.R) + "），改回 \"99\" 又红＝"
             + (backColor.R == cFail.R && backColor.G == cFail.G && backColor.B == cFail.B));
-        Check(a, combo + " 修4 零有效页码→范围格文字红 " + V44Fix3Hex(cFail) + "，有效行不红",
+        Check(a, combo + " 修4 零有效页码→范围格文字红 " + HexRgb(cFail) + "，有效行不红",
             badColor.R == cFail.R && badColor.G == cFail.G && badColor.B == cFail.B
             && !(okColor.R == cFail.R));
         Check(a, combo + " 修4 改回有效页码即复原（不红），再改回无效又红（两态可来回）",
@@ -359,10 +359,10 @@ public static partial class WpfTests
         var statusTb = statusCell == null ? null
             : FindByType(statusCell, typeof(TextBlock)).Cast<TextBlock>()
                 .FirstOrDefault(t => t.Text == vRangeBad.Status);
-        var statusColor = statusTb == null ? Colors.Black : V44Fix3Color(statusTb.Foreground, Colors.Black);
+        var statusColor = statusTb == null ? Colors.Black : SolidColorOr(statusTb.Foreground, Colors.Black);
         var wantStatus = Tip("s.StatusRangeInvalidFmt", "12");
         sb.AppendLine("    修6 无效行：状态=\"" + vRangeBad.Status + "\" 种类=" + vRangeBad.StatusKind
-            + " 前景=" + V44Fix3Hex(statusColor) + " 样式=" + V44Fix3Style(statusTb)
+            + " 前景=" + HexRgb(statusColor) + " 样式=" + StyleSource(statusTb)
             + " 文字宽/列宽=" + (statusTb == null ? 0 : statusTb.ActualWidth).ToString("0.#") + "/"
             + ColW(grid, Res("s.ColStatus")).ToString("0.#") + "（超宽靠截断，不折行）");
         Check(a, combo + " 修6 范围无效打完→状态列\"" + wantStatus + "\"（黄、单行、走现有截断），不是静默绿勾",

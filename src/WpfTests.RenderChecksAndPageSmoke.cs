@@ -390,7 +390,7 @@ public static partial class WpfTests
     }
 
     /// <summary>外壳（NavigationView / SnackbarPresenter / ContentDialogHost）与两个面板关键控件的验收。</summary>
-    private static string U2ShellSmoke()
+    private static string ShellControlsSmoke()
     {
         try
         {
@@ -424,7 +424,7 @@ public static partial class WpfTests
 
     /// <summary>F15/F16 约定验证：主页不再有打印机设置按钮；设置页打印机分组齐备；弹窗有「优先于打印机默认值」灰字；
     /// 历史页引擎列确实不在表里、打印机列有筛选漏斗、列头排序提示在位。</summary>
-    private static string F15F16Smoke()
+    private static string PrinterSettingsAndHistoryColumnsSmoke()
     {
         try
         {

@@ -52,7 +52,7 @@ public static partial class WpfTests
     /// Gives a readable column name for reports. A StackPanel header uses its first TextBlock, and
     /// an empty TextBlock is reported as not yet instantiated rather than as a blank name.
     /// </summary>
-    private static string V44Fix5ColName(DataGridColumn c)
+    private static string ColumnHeaderTitle(DataGridColumn c)
     {
         if (c.Header is StackPanel sp)
         {
@@ -79,7 +79,7 @@ public static partial class WpfTests
     /// Measures text in the control's own font family, style and stretch. Bold replaces only the
     /// weight, so a bold header can be measured against normal body text.
     /// </summary>
-    private static double V44Fix5TextWidth(Control fontSource, string text, bool bold = false)
+    private static double MeasureTextWidth(Control fontSource, string text, bool bold = false)
     {
         Typeface tf = new Typeface(
             fontSource.FontFamily, fontSource.FontStyle, bold ? FontWeights.Bold : fontSource.FontWeight, fontSource.FontStretch);
@@ -96,7 +96,7 @@ public static partial class WpfTests
     /// Returns the failed check names and appends the detailed numbers to sb. An empty list means
     /// every settings and about-page check passed.
     /// </summary>
-    private static List<string> V44Fix5Settings(System.Text.StringBuilder sb)
+    private static List<string> CheckSettingsDirsAndLogLocation(System.Text.StringBuilder sb)
     {
         List<string> bad = new List<string>();
         SettingsPage settings = new SettingsPage();
@@ -139,7 +139,7 @@ public static partial class WpfTests
     /// Runs every batch-five probe in order and returns a pass sentence, or the joined failure
     /// names. An exception is caught and reported as a failure, and it is not rethrown.
     /// </summary>
-    internal static string V44Fix5Ui()
+    internal static string ScrollbarPrintLockProgressUi()
     {
         System.Text.StringBuilder sb = new System.Text.StringBuilder();
         List<string> bad = new List<string>();
@@ -150,15 +150,15 @@ public static partial class WpfTests
             App.ApplyTheme(AppTheme.Light);
             App.ApplyLanguage(AppLanguage.ZhCN);
             sb.AppendLine("======== 修整18 长列表横向滚动条（补一拍重算） ========");
-            bad.AddRange(V44Fix5Star(sb));
+            bad.AddRange(CheckLongListNoHorizontalScroll(sb));
             sb.AppendLine("======== 修整19 打印中禁用清单 ========");
-            bad.AddRange(V44Fix5Busy(sb));
+            bad.AddRange(CheckPrintBusyLock(sb));
             sb.AppendLine("======== 修整20 进度计数与剩余时间预估 ========");
-            bad.AddRange(V44Fix5Progress(sb));
+            bad.AddRange(CheckProgressCountAndEstimate(sb));
             sb.AppendLine("======== 修整21 历史页列宽与单元格悬浮提示 ========");
-            bad.AddRange(V44Fix5History(sb));
+            bad.AddRange(CheckHistoryColumnsAtMinWidth(sb));
             sb.AppendLine("======== 修整22/23 设置页目录行与日志位置去重 ========");
-            bad.AddRange(V44Fix5Settings(sb));
+            bad.AddRange(CheckSettingsDirsAndLogLocation(sb));
             // The light, Chinese state is restored after the probes, so later tests start from the
             // same baseline.
             App.ApplyTheme(AppTheme.Light);
@@ -188,7 +188,7 @@ public static partial class WpfTests
     /// Builds a main window with n rows, where every fourth name is long enough to force width
     /// pressure. Rows 1, 5, 9 and so on are long, so 50 rows give 13 long names.
     /// </summary>
-    private static MainWindow V44Fix5SeedLong(string dir, int n)
+    private static MainWindow NewWindowWithLongList(string dir, int n)
     {
         MainWindow win = new MainWindow();
         for (int i = 0; i < n; i++)
@@ -211,7 +211,7 @@ public static partial class WpfTests
         return win;
     }
 
-    private static string V44Fix5ScrollNote(System.Windows.Controls.DataGrid? dg)
+    private static string DescribeHorizontalScroll(System.Windows.Controls.DataGrid? dg)
     {
         if (dg == null)
         {
@@ -219,7 +219,7 @@ public static partial class WpfTests
         }
         // ScrollableWidth of 0 means no horizontal scrollbar can be dragged. The note shows total
         // column width against the inner viewport, so a failure shows by how much it overflows.
-        double scrollW = V44Fix5Scrollable(dg, out double infinityW, out double innerViewport);
+        double scrollW = HorizontalScrollableWidth(dg, out double infinityW, out double innerViewport);
         // Only rows with real height count, which shows how many rows virtualization actually
         // generated.
         int rows = FindDerived(dg, typeof(DataGridRow)).Cast<DataGridRow>().Count(r => r.ActualHeight > 0);
@@ -228,7 +228,7 @@ public static partial class WpfTests
     }
 
     /// <summary>把仍未显示的 ContentPresenterBorder 强制显形，返回显形站点数。</summary>
-    private static int V44Fix5ExpandSites(DependencyObject host)
+    private static int RevealHiddenExpanderContent(DependencyObject host)
     {
         // The list is built before the loop, so changing Visibility does not disturb the tree
         // walk.
@@ -241,7 +241,7 @@ public static partial class WpfTests
         return hit.Count;
     }
 
-    private static string V44Fix5ExpanderProbe(FrameworkElement page)
+    private static string DescribeCardExpanders(FrameworkElement page)
     {
         List<Wpf.Ui.Controls.CardExpander> cards = FindByType(page, typeof(Wpf.Ui.Controls.CardExpander)).Cast<Wpf.Ui.Controls.CardExpander>().ToList();
         // Returns one entry per card with its expanded state, content site visibility and height.
@@ -257,7 +257,7 @@ public static partial class WpfTests
 
     /// <summary>五批渲染段：长列表 1120·960、打印中、停止后恢复、历史页最小窗、设置页与关于页。
     /// 每个产物重造一个新窗口；失败一律 FailWith。</summary>
-    internal static int V44Fix5Render(string log)
+    internal static int ScrollbarPrintLockProgressRender(string log)
     {
         System.Text.StringBuilder lines = new System.Text.StringBuilder();
         // This collects RenderWindow results with OR, so any nonzero render result survives to the
@@ -276,12 +276,12 @@ public static partial class WpfTests
                 double W = longWidths[wi];
                 App.ApplyTheme(AppTheme.Light);
                 App.ApplyLanguage(AppLanguage.ZhCN);
-                MainWindow longWin = V44Fix5SeedLong(dir, 50);
+                MainWindow longWin = NewWindowWithLongList(dir, 50);
                 longWin.UpdateLayoutForTest(W, 660);
                 longWin.RequestStarFill();
                 PumpToLoaded();
                 longWin.UpdateLayoutForTest(W, 660);
-                string note = V44Fix5ScrollNote(longWin.FindName("Grid") as System.Windows.Controls.DataGrid);
+                string note = DescribeHorizontalScroll(longWin.FindName("Grid") as System.Windows.Controls.DataGrid);
                 // RenderWindow is called only after the second layout pass, so the screenshot
                 // matches the measured note.
                 any |= RenderWindow("五批长列表" + (int)W + "自检.txt", "五批长列表-" + (int)W + "-浅色中文.png",
@@ -296,7 +296,7 @@ public static partial class WpfTests
                 string tn = th == AppTheme.Dark ? "深色" : "浅色";
                 App.ApplyTheme(th);
                 App.ApplyLanguage(AppLanguage.ZhCN);
-                MainWindow busy = V44Fix5SeedLong(dir, 14);
+                MainWindow busy = NewWindowWithLongList(dir, 14);
                 System.Collections.Generic.List<RowVm> rows = busy.RowsForTest;
                 // The first two rows are done and the third is printing. This gives the progress
                 // text a baseline of work completed before the run.
@@ -317,10 +317,10 @@ public static partial class WpfTests
                 // controls.
                 busy.SetControlsBusyForTest(true);
                 busy.UpdateLayoutForTest(1120, 660);
-                string busyGreenNote = V44Fix5ScrollNote(busy.FindName("Grid") as System.Windows.Controls.DataGrid);
+                string busyGreenNote = DescribeHorizontalScroll(busy.FindName("Grid") as System.Windows.Controls.DataGrid);
                 any |= RenderWindow("五批打印中" + tn + "自检.txt", "五批打印中-1120-" + tn + "中文.png",
                     busy, 1120, 660, new[] { "Grid", "BtnAddFiles", "BtnAddFolder", "BtnClear", "BtnRemove", "PrinterBox", "BtnPrintSetup", "BtnStart" }, 150, null);
-                ProgressBar? pb = FindDerived(V44Fix3Relayout(busy, 1120, 660), typeof(ProgressBar)).Cast<ProgressBar>().FirstOrDefault();
+                ProgressBar? pb = FindDerived(RelayoutWindowRoot(busy, 1120, 660), typeof(ProgressBar)).Cast<ProgressBar>().FirstOrDefault();
                 FrameworkElement? pbRow = pb == null ? null : pb.Parent as FrameworkElement;
                 lines.AppendLine("打印中-" + tn + " 进度文本=\"" + busy.ProgressTextForTest +
                     "\" 特写：" + (pbRow == null ? "(取不到进度行)" : SnapFlat(pbRow, "五批进度计数特写-" + tn + "中文.png", 360)));
@@ -329,7 +329,7 @@ public static partial class WpfTests
 
             App.ApplyTheme(AppTheme.Light);
             App.ApplyLanguage(AppLanguage.ZhCN);
-            MainWindow back = V44Fix5SeedLong(dir, 14);
+            MainWindow back = NewWindowWithLongList(dir, 14);
             System.Collections.Generic.List<RowVm> backRows = back.RowsForTest;
             backRows[0].SetStatus(Res("s.StatusDoneRow"), false, RowStatusKind.Done);
             backRows[1].SetStatus(Res("s.StatusDoneRow"), false, RowStatusKind.Done);
@@ -339,7 +339,7 @@ public static partial class WpfTests
             back.SetControlsBusyForTest(false);
             back.SetProgressForTest(0, 0, 0);
             back.UpdateLayoutForTest(1120, 660);
-            string backNote = V44Fix5ScrollNote(back.FindName("Grid") as System.Windows.Controls.DataGrid);
+            string backNote = DescribeHorizontalScroll(back.FindName("Grid") as System.Windows.Controls.DataGrid);
             any |= RenderWindow("五批停止后恢复自检.txt", "五批停止后恢复-1120-浅色中文.png",
                 back, 1120, 660, new[] { "Grid", "BtnAddFiles", "BtnAddFolder", "BtnClear", "BtnRemove", "PrinterBox", "BtnPrintSetup", "BtnStart" }, 150, null);
             System.Func<string, FrameworkElement?> byName = n => back.FindName(n) as FrameworkElement;
@@ -369,7 +369,7 @@ public static partial class WpfTests
                 hp?.RequestStarFill();
                 PumpToLoaded();
                 hist.UpdateLayoutForTest(960, 660);
-                string histNote = V44Fix5ScrollNote(hp?.FindName("Grid") as System.Windows.Controls.DataGrid);
+                string histNote = DescribeHorizontalScroll(hp?.FindName("Grid") as System.Windows.Controls.DataGrid);
                 any |= RenderWindow("五批历史页最小窗" + htn + "自检.txt", "五批历史页-最小窗960-" + htn + "中文.png",
                     hist, 960, 660, new string[0], 150, null);
                 lines.AppendLine("历史页 960×660 × 40 行（" + htn + "）：" + histNote + "；列头/行数按自检同口径（截断列的悬停气泡要真实鼠标停留 1 秒才出，无窗口渲染不出这层 → 列入需求方真机复验）");
@@ -395,11 +395,11 @@ public static partial class WpfTests
                     ex.IsExpanded = true;
                 }
                 settings.UpdateLayoutForTest(1120, 660);
-                string pProbe = page == null ? "" : V44Fix5ExpanderProbe(page);
+                string pProbe = page == null ? "" : DescribeCardExpanders(page);
                 // Content sites that are still hidden after expanding are forced visible, and
                 // their count is reported. This lets the render show the card content.
-                int siteN = page == null ? 0 : V44Fix5ExpandSites(page);
-                string afterSites = page == null ? "" : V44Fix5ExpanderProbe(page);
+                int siteN = page == null ? 0 : RevealHiddenExpanderContent(page);
+                string afterSites = page == null ? "" : DescribeCardExpanders(page);
                 settings.UpdateLayoutForTest(1120, 660);
                 string pathKeep = page == null ? "(取不到设置页)" : "退役控件在位=" + string.Join("/", new[] { "PrintoutDirText", "ConvertDirText", "ReportDirText", "DataDirText" }.Select(n => n + (page.FindName(n) == null ? "无" : "仍在!")));
                 // The height is 760 instead of 660, so the expanded cards fit in the capture.
@@ -425,7 +425,7 @@ public static partial class WpfTests
                 about.UpdateLayoutForTest(1120, 660);
                 TextBlock? aboutLogPath = ap == null ? null : ap.FindName("LogPathText") as TextBlock;
                 Button? aboutOpen = ap == null ? null : ap.FindName("BtnOpenLog") as Button;
-                int aboutSites = ap == null ? 0 : V44Fix5ExpandSites(ap);
+                int aboutSites = ap == null ? 0 : RevealHiddenExpanderContent(ap);
                 about.UpdateLayoutForTest(1120, 660);
                 // LogPathText is looked up again after the forced reveal and relayout, so its
                 // height reflects the final layout.
@@ -459,7 +459,7 @@ public static partial class WpfTests
     /// Gives the expected color for a button text brush key in a theme. Unknown keys give
     /// Transparent, which no real brush is meant to match.
     /// </summary>
-    private static Color V45Want(string key, AppTheme th)
+    private static Color ExpectedButtonTextColor(string key, AppTheme th)
     {
         bool dark = th == AppTheme.Dark;
         switch (key)
@@ -476,10 +476,10 @@ public static partial class WpfTests
         }
     }
 
-    private static Color V45BrushColor(string key)
+    private static Color ResourceBrushColor(string key)
     {
         // A missing key or a non-brush resource comes back as Transparent, so it shows up as a
         // mismatch against the expected color.
-        return V44Fix3Color(Application.Current.TryFindResource(key) as Brush, Colors.Transparent);
+        return SolidColorOr(Application.Current.TryFindResource(key) as Brush, Colors.Transparent);
     }
 }

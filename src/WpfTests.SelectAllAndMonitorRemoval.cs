@@ -17,21 +17,21 @@ public static partial class WpfTests
     /// V4.5-4 全选四情形：从表头点击（走表头自己的 Click 事件，与真人点鼠标同一条路径）到可视树实取，
     /// 不借按钮 Command；点完立刻断言，不留「下一帧再看」的缝。
     /// </summary>
-    private static List<string> V45CheckAll(StringBuilder sb)
+    private static List<string> HeaderSelectAllCases(StringBuilder sb)
     {
         var list = new List<string>();
         var dir = Path.Combine(Path.GetTempPath(), "BatchPrintCNV45C-" + Guid.NewGuid().ToString("N"));
         Directory.CreateDirectory(dir);
         var w = new MainWindow();
         var grid = w.FindName("Grid") as DataGrid;
-        var head = FindHeaderCheck(V45Root(w, 1120, 700));
+        var head = FindHeaderCheck(LayoutAndGetContent(w, 1120, 700));
         Check(list, "V4.5-4 取证环境：表头全选框已呈现", head != null);
         // Every later case clicks the header box, so without it there is nothing to test and the
         // partial list is returned at once.
         if (head == null) return list;
 
         /* ① 空列表点表头：不报错 */
-        V45ClickHeader(head);
+        RaiseHeaderClick(head);
         w.UpdateLayoutForTest(1120, 700);
         Check(list, "V4.5-4 情形① 空列表点表头：不崩、表头仍为未选中、没有凭空多出行",
             head.IsChecked == false && w.RowTotalForTest == 0);
@@ -39,8 +39,8 @@ public static partial class WpfTests
         for (var i = 0; i < 8; i++) NewRow(w, dir, "全选清除" + (i + 1) + ".pdf");
         // The header is looked up again after import because the rows change the grid layout, and
         // the first reference may no longer be the one on screen.
-        head = FindHeaderCheck(V45Root(w, 1120, 700));
-        var boxes = V45RowBoxes(grid);
+        head = FindHeaderCheck(LayoutAndGetContent(w, 1120, 700));
+        var boxes = RowCheckBoxes(grid);
         sb.AppendLine($"— 导入后：已呈现行勾选框 {boxes.Count} 个，勾上 {boxes.Count(b => b.IsChecked == true)} 个；表头={head.IsChecked}");
         // At least five visible row boxes are required, which stops a case from passing on a
         // nearly empty visual tree.
@@ -48,9 +48,9 @@ public static partial class WpfTests
             boxes.Count >= 5 && boxes.All(b => b.IsChecked == true) && head.IsChecked == true);
 
         /* ② 全取消后可视树实取：每一行的 CheckBox.IsChecked 都须是 false（这才是用户盯着的那个 √） */
-        V45ClickHeader(head);
+        RaiseHeaderClick(head);
         w.UpdateLayoutForTest(1120, 700);
-        boxes = V45RowBoxes(grid);
+        boxes = RowCheckBoxes(grid);
         // Anything other than false counts as left over, including the indeterminate null, because
         // that still does not show the cleared state.
         int lingering = boxes.Count(b => b.IsChecked != false);
@@ -64,19 +64,19 @@ public static partial class WpfTests
         // has to run before the header is checked for the null (half-selected) value.
         w.UpdateStatusForTest();
         w.UpdateLayoutForTest(1120, 700);
-        boxes = V45RowBoxes(grid);
+        boxes = RowCheckBoxes(grid);
         Check(list, "V4.5-4 情形③a 行手改一个 → 表头变半选(null) 且那一行的 √ 出现在可视树里",
             head.IsChecked == null && boxes.Count > 0 && boxes[0].IsChecked == true);
-        V45ClickHeader(head);
+        RaiseHeaderClick(head);
         w.UpdateLayoutForTest(1120, 700);
-        boxes = V45RowBoxes(grid);
+        boxes = RowCheckBoxes(grid);
         Check(list, $"V4.5-4 情形③b 半选点表头 → 全部补齐（可视树实取 {boxes.Count(b => b.IsChecked == true)}/{boxes.Count}）",
             boxes.Count > 0 && boxes.All(b => b.IsChecked == true) && head.IsChecked == true);
 
         /* ④ 第二轮全取消仍然干净（只清一轮会把「某次点击不生效」当通过） */
-        V45ClickHeader(head);
+        RaiseHeaderClick(head);
         w.UpdateLayoutForTest(1120, 700);
-        boxes = V45RowBoxes(grid);
+        boxes = RowCheckBoxes(grid);
         // This check does not require boxes.Count > 0; it relies on earlier cases having shown
         // that the rows were rendered.
         Check(list, $"V4.5-4 情形④ 第二轮全取消仍然干净（未清除={boxes.Count(b => b.IsChecked != false)}）",
@@ -84,11 +84,11 @@ public static partial class WpfTests
 
         /* ⑤ 根因收口：RowVm.Checked 自己发 PropertyChanged（同值不通知，异值才通知） */
         Check(list, "V4.5-4 根因收口：RowVm.Checked 确实发 PropertyChanged（同值不通知，异值才通知）",
-            V45CheckedNotifies());
+            RowCheckedNotifiesOnChange());
         return list;
     }
 
-    private static bool V45CheckedNotifies()
+    private static bool RowCheckedNotifiesOnChange()
     {
         var dir = Path.Combine(Path.GetTempPath(), "BatchPrintCNV45T-" + Guid.NewGuid().ToString("N"));
         Directory.CreateDirectory(dir);
@@ -110,7 +110,7 @@ public static partial class WpfTests
         return hits == 2;
     }
 
-    internal static string V45Ui()
+    internal static string ButtonColorScrollAndSelectAllUi()
     {
         var sb = new StringBuilder();
         var problems = new List<string>();
@@ -123,16 +123,16 @@ public static partial class WpfTests
             App.ApplyLanguage(AppLanguage.ZhCN);
 
             sb.AppendLine("======== V4.5-1 按钮字色按主题分治（决1：浅色回旧观感） ========");
-            problems.AddRange(V45BtnColors(sb));
+            problems.AddRange(CheckButtonTextColors(sb));
 
             sb.AppendLine("======== V4.5-2 历史页状态列按语言出文案 + 状态上色（决2） ========");
-            problems.AddRange(V45HistStatus(sb));
+            problems.AddRange(CheckHistoryStatusColumn(sb));
 
             sb.AppendLine("======== V4.5-3 打印中锁交互不锁滚动（决9a） ========");
-            problems.AddRange(V45ScrollLock(sb));
+            problems.AddRange(CheckGridScrollsWhileLocked(sb));
 
             sb.AppendLine("======== V4.5-4 全选四情形 + 全取消后行上 √ 即时消失（决9b） ========");
-            problems.AddRange(V45CheckAll(sb));
+            problems.AddRange(HeaderSelectAllCases(sb));
 
             App.ApplyTheme(AppTheme.Light);
             App.ApplyLanguage(AppLanguage.ZhCN);
@@ -145,7 +145,7 @@ public static partial class WpfTests
         return "通过（浅色按钮字色回旧观感 #201F1E·实底也回深字（浅底 16.46、实底 5.92/5.68 均 ≥4.5），深色浅底 #606266 达 6.11、实底＝三批白字零回退（白字压拍板底色 2.78/2.90，与三批同值且底色层未动，数字如实报） / 历史页状态列中英切换正确且成功绿失败红与主页同键 / 打印中 DataGrid 保持可用且真的能滚（offset 实取变化），行内勾选·份数页码输入·参数「修改」·重试全灰，停止后全还原 / 全选四情形走可视树实取、全取消后行上 √ 立即消失；逐条数字见 V45一批字色滚动条定位.txt。V4.5-5 监视文件夹已移出，断言见 V4.7 行）";
     }
 
-    internal static int V45Render(string log)
+    internal static int ButtonColorScrollAndSelectAllRender(string log)
     {
         var sb = new StringBuilder();
         int bad = 0;
@@ -165,7 +165,7 @@ public static partial class WpfTests
                 for (var i = 0; i < 40; i++) NewRow(w, dir, $"五批可取证行{i + 1}.pdf");
                 w.UpdateLayoutForTest(1120, 700);
                 w.RequestStarFill(); PumpToLoaded();
-                var scope = V44Fix3Relayout(w, 1120, 700);
+                var scope = RelayoutWindowRoot(w, 1120, 700);
 
                 var top = new[] { "BtnAddFiles", "BtnAddFolder", "BtnRemove", "BtnClear" }
                     .Select(n => w.FindName(n) as FrameworkElement).Where(x => x != null).ToArray();
@@ -184,7 +184,7 @@ public static partial class WpfTests
                 // VerticalOffset is read directly from the inner ScrollViewer, so "scrolls" means
                 // the offset really moved, not just that the control is enabled. If there is no
                 // scroll viewer, both readings are -1 and appear in the log as unchanged.
-                var sv = V45InnerScroll(grid);
+                var sv = FindInnerScrollViewer(grid);
                 double before = sv == null ? -1 : sv.VerticalOffset;
                 sb.AppendLine($"打印态-滚动前：" + SnapFlat(grid, $"V45打印中可滚动-前-{tag}.png", 120));
                 if (sv != null) sv.ScrollToVerticalOffset(before + 200);   // 发滚动意图（模拟鼠标滚轮）
@@ -206,12 +206,12 @@ public static partial class WpfTests
                 var tag = theme == AppTheme.Dark ? "深色" : "浅色";
                 var wh = new MainWindow();
                 wh.ShowPanelForTest("history");
-                var scope = V45Root(wh, 1120, 700);
+                var scope = LayoutAndGetContent(wh, 1120, 700);
                 var page = FindByType(scope, typeof(HistoryPage)).Cast<HistoryPage>().FirstOrDefault();
                 page!.SeedRowsForTest(RangeTotal);
                 wh.UpdateLayoutForTest(1120, 700);
                 PumpToLoaded();
-                scope = V44Fix3Relayout(wh, 1120, 700);
+                scope = RelayoutWindowRoot(wh, 1120, 700);
                 var hipkit = new[] { "BtnRefresh", "BtnExport" }
                     .Select(n => page.FindName(n) as FrameworkElement).Where(x => x != null).ToArray();
                 sb.AppendLine($"历史页工具栏特写（{tag}）：" + SnapFlatGroup(scope, hipkit!, $"V45按钮字色-历史页工具栏-{tag}.png", 360));
@@ -227,7 +227,7 @@ public static partial class WpfTests
 
                 var w = new MainWindow();
                 w.ShowPanelForTest("history");
-                var page = FindByType(V45Root(w, 1120, 700), typeof(HistoryPage)).Cast<HistoryPage>().FirstOrDefault();
+                var page = FindByType(LayoutAndGetContent(w, 1120, 700), typeof(HistoryPage)).Cast<HistoryPage>().FirstOrDefault();
                 page!.SeedRowsForTest(RangeTotal);
                 w.UpdateLayoutForTest(1120, 700);
                 PumpToLoaded();
@@ -237,7 +237,7 @@ public static partial class WpfTests
                 /* 历史页整窗各出一张，目视「提示文字随语言切换」 */
                 var hw = new MainWindow();
                 hw.ShowPanelForTest("history");
-                FindByType(V45Root(hw, 1120, 700), typeof(HistoryPage)).Cast<HistoryPage>().FirstOrDefault()!.SeedRowsForTest(RangeTotal);
+                FindByType(LayoutAndGetContent(hw, 1120, 700), typeof(HistoryPage)).Cast<HistoryPage>().FirstOrDefault()!.SeedRowsForTest(RangeTotal);
                 hw.UpdateLayoutForTest(1120, 700);
                 PumpToLoaded();
                 // RenderWindow returns a status that is OR-ed into bad, so a single failing render
@@ -252,20 +252,20 @@ public static partial class WpfTests
             /* —— ④ 全选四情形：走可视树实取，不借内部命令 —— */
             var win = new MainWindow();
             for (var i = 0; i < 6; i++) NewRow(win, dir, $"全选特写{i + 1}.pdf");
-            var wscope = V45Root(win, 1120, 700);
+            var wscope = LayoutAndGetContent(win, 1120, 700);
             var grid2 = win.FindName("Grid") as DataGrid;
 
             /* 取证全流程「从表头点击」（走表头自己的 Click 事件，与真人点鼠标同一条路径，不借按钮 Command） */
             var head = FindHeaderCheck(wscope);
-            V45ClickHeader(head);
+            RaiseHeaderClick(head);
             win.UpdateLayoutForTest(1120, 700);
-            wscope = V44Fix3Relayout(win, 1120, 700);
-            int lingering = V45RowBoxes(grid2).Count(b => b.IsChecked != false);
+            wscope = RelayoutWindowRoot(win, 1120, 700);
+            int lingering = RowCheckBoxes(grid2).Count(b => b.IsChecked != false);
             sb.AppendLine($"全取消后可视树未清除勾选框={lingering}：" + SnapFlat(grid2, $"V45全选清除后-行上√消失.png", 240));
 
             // If the header cannot be found in the relaid scope, the search falls back to the
             // window content.
-            V45ClickHeader(FindHeaderCheck(wscope) ?? FindHeaderCheck(win.Content as FrameworkElement));
+            RaiseHeaderClick(FindHeaderCheck(wscope) ?? FindHeaderCheck(win.Content as FrameworkElement));
             win.UpdateLayoutForTest(1120, 700);
             sb.AppendLine($"再点全选后：" + SnapFlat(grid2, $"V45全选后-行上√在位.png", 240));
 
@@ -311,7 +311,7 @@ public static partial class WpfTests
         try { SettingsService.Load(); } catch { }
     }
 
-    private static List<string> V47NoMonitor(StringBuilder sb)
+    private static List<string> MonitorFeatureRemoved(StringBuilder sb)
     {
         var list = new List<string>();
         var asm = typeof(WpfTests).Assembly;

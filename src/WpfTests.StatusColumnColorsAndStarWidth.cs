@@ -24,7 +24,7 @@ namespace BatchPrintCN;
 public static partial class WpfTests
 {
     /// <summary>状态列单元格里显示行状态文案的 TextBlock；验色针对内容元素本身</summary>
-    private static TextBlock? V44Fix4StatusText(DataGridCell cell)
+    private static TextBlock? FindStatusTextBlock(DataGridCell cell)
     {
         if (cell == null) return null;
         var row = cell.DataContext as RowVm;
@@ -35,7 +35,7 @@ public static partial class WpfTests
     }
 
     /// <summary>行出口「重试」按钮实际宽度，0 = 控件缺失或未出现</summary>
-    private static double V44Fix4RetryWidth(DependencyObject root, DataGrid grid, RowVm row)
+    private static double RetryButtonWidth(DependencyObject root, DataGrid grid, RowVm row)
     {
         var cell = CellOf(root, row, grid, Res("s.ColStatus"));
         var b = cell == null ? null : FindByType(cell, typeof(Button)).Cast<Button>().FirstOrDefault();
@@ -44,7 +44,7 @@ public static partial class WpfTests
         return b != null ? b.ActualWidth : 0;
     }
 
-    private static Tuple<string, List<string>> V44Fix4Colors(AppTheme th, AppLanguage lang)
+    private static Tuple<string, List<string>> CheckStatusColors(AppTheme th, AppLanguage lang)
     {
         var sb = new StringBuilder();
         var probs = new List<string>();
@@ -68,35 +68,35 @@ public static partial class WpfTests
         w.UpdateLayoutForTest(DesignW, 820);
         // Magenta is a fallback that never occurs in these themes. If a brush key is missing from
         // the active dictionary, the lookup yields Magenta and the check below catches it.
-        var ok = V44Fix3Color((Brush)Application.Current.TryFindResource("StatusOkTextBrush"), Colors.Magenta);
-        var ng = V44Fix3Color((Brush)Application.Current.TryFindResource("StatusFailTextBrush"), Colors.Magenta);
-        var pr = V44Fix3Color((Brush)Application.Current.TryFindResource("TextPrimaryBrush"), Colors.Magenta);
-        sb.AppendLine("— 主题键（" + al + "）StatusOkTextBrush=" + V44Fix3Resolved("StatusOkTextBrush") + " StatusFailTextBrush="
-            + V44Fix3Resolved("StatusFailTextBrush") + " TextPrimaryBrush=" + V44Fix3Resolved("TextPrimaryBrush"));
+        var ok = SolidColorOr((Brush)Application.Current.TryFindResource("StatusOkTextBrush"), Colors.Magenta);
+        var ng = SolidColorOr((Brush)Application.Current.TryFindResource("StatusFailTextBrush"), Colors.Magenta);
+        var pr = SolidColorOr((Brush)Application.Current.TryFindResource("TextPrimaryBrush"), Colors.Magenta);
+        sb.AppendLine("— 主题键（" + al + "）StatusOkTextBrush=" + DescribeResourceBrush("StatusOkTextBrush") + " StatusFailTextBrush="
+            + DescribeResourceBrush("StatusFailTextBrush") + " TextPrimaryBrush=" + DescribeResourceBrush("TextPrimaryBrush"));
         // Only the two status keys are checked for presence. TextPrimaryBrush falling back to
         // Magenta would show up later as colour mismatches instead.
         Check(probs, al + " 两个状态色键在本主题字典都有定义（浅深两份都要有，GridRowBgBrush 教训）", ok != Colors.Magenta && ng != Colors.Magenta);
         // Missing row background keys fall back to black. The contrast figures below would then be
         // measured against black, not against a real background.
         var brushes = new[] { "GridRowBgBrush", "GridRowHoverBrush", "GridRowSelectedBrush" }
-            .Select(k => new { k, c = V44Fix3Color((Brush)Application.Current.TryFindResource(k), Colors.Black) }).ToList();
+            .Select(k => new { k, c = SolidColorOr((Brush)Application.Current.TryFindResource(k), Colors.Black) }).ToList();
         foreach (var x in new[] { new { R = a, N = "已完成", Want = ok, Label = "绿" }
             , new { R = b, N = "打印中", Want = pr, Label = "正常文字色" }
             , new { R = c, N = "失败", Want = ng, Label = "红" }
             , new { R = d, N = "已跳过", Want = pr, Label = "维持现状" } })
         {
-            var tb = V44Fix4StatusText(CellOf(lay, x.R, grid, Res("s.ColStatus")));
+            var tb = FindStatusTextBlock(CellOf(lay, x.R, grid, Res("s.ColStatus")));
             // A missing status TextBlock is read as black. That fails the colour check unless the
             // expected colour is also pure black.
-            var got = tb == null ? Colors.Black : V44Fix3Color(tb.Foreground, Colors.Black);
+            var got = tb == null ? Colors.Black : SolidColorOr(tb.Foreground, Colors.Black);
             // The worst case across the normal, hover and selected backgrounds is what counts. The
             // text must stay readable in all three row states.
-            double worst = brushes.Min(p => V44Fix3Contrast(x.Want, p.c));
-            sb.AppendLine("    " + x.N + "（" + x.Label + "）文案=\"" + x.R.Status + "\" 种类=" + x.R.StatusKind + " 前景=" + V44Fix3Brush(tb?.Foreground)
-                + " 样式=" + V44Fix3Style(tb) + " 对比度 " + string.Join(" ", brushes.Select(p => p.k + "=" + V44Fix3Contrast(x.Want, p.c).ToString("0.00")))
+            double worst = brushes.Min(p => ContrastRatio(x.Want, p.c));
+            sb.AppendLine("    " + x.N + "（" + x.Label + "）文案=\"" + x.R.Status + "\" 种类=" + x.R.StatusKind + " 前景=" + DescribeBrush(tb?.Foreground)
+                + " 样式=" + StyleSource(tb) + " 对比度 " + string.Join(" ", brushes.Select(p => p.k + "=" + ContrastRatio(x.Want, p.c).ToString("0.00")))
                 + "（最差 " + worst.ToString("0.00") + "）");
             // Only R, G and B are compared; alpha differences are ignored.
-            Check(probs, al + " " + x.N + "＝" + x.Label + "（期望 " + V44Fix3Hex(x.Want) + "，实得 " + V44Fix3Hex(got) + "）", got.R == x.Want.R && got.G == x.Want.G && got.B == x.Want.B);
+            Check(probs, al + " " + x.N + "＝" + x.Label + "（期望 " + HexRgb(x.Want) + "，实得 " + HexRgb(got) + "）", got.R == x.Want.R && got.G == x.Want.G && got.B == x.Want.B);
             Check(probs, al + " " + x.N + " 三档底色对比度最差 " + worst.ToString("0.00") + " ≥4.5", worst >= 4.5);
             // The TextBlock's own Style must be the CellTextStatus resource. A colour that merely
             // matches through inheritance from a parent does not pass.
@@ -107,33 +107,33 @@ public static partial class WpfTests
         // follows StatusKind, not the text.
         a.SetStatus(Res("s.StatusFailedRow"), false, RowStatusKind.Done);
         w.UpdateLayoutForTest(DesignW, 820);
-        var tb2 = V44Fix4StatusText(CellOf(lay, a, grid, Res("s.ColStatus")));
-        var got2 = tb2 == null ? Colors.Black : V44Fix3Color(tb2.Foreground, Colors.Black);
-        Check(probs, al + " 上色只认 StatusKind：文案写成「" + a.Status + "」的 Done 行仍是绿 " + V44Fix3Hex(got2), got2.R == ok.R && got2.G == ok.G && got2.B == ok.B);
+        var tb2 = FindStatusTextBlock(CellOf(lay, a, grid, Res("s.ColStatus")));
+        var got2 = tb2 == null ? Colors.Black : SolidColorOr(tb2.Foreground, Colors.Black);
+        Check(probs, al + " 上色只认 StatusKind：文案写成「" + a.Status + "」的 Done 行仍是绿 " + HexRgb(got2), got2.R == ok.R && got2.G == ok.G && got2.B == ok.B);
         // Same text, kind switched to Plain: the colour must drop back to the primary text colour.
         a.SetStatus(Res("s.StatusFailedRow"), false, RowStatusKind.Plain);
         w.UpdateLayoutForTest(DesignW, 820);
-        var tb3 = V44Fix4StatusText(CellOf(lay, a, grid, Res("s.ColStatus")));
-        var got3 = tb3 == null ? Colors.Black : V44Fix3Color(tb3.Foreground, Colors.Black);
-        Check(probs, al + " 同文案改判种类即掉色（Plain 拿回正常字色 " + V44Fix3Hex(got3) + "），证明不是字符串匹配", got3.R == pr.R && got3.G == pr.G && got3.B == pr.B);
+        var tb3 = FindStatusTextBlock(CellOf(lay, a, grid, Res("s.ColStatus")));
+        var got3 = tb3 == null ? Colors.Black : SolidColorOr(tb3.Foreground, Colors.Black);
+        Check(probs, al + " 同文案改判种类即掉色（Plain 拿回正常字色 " + HexRgb(got3) + "），证明不是字符串匹配", got3.R == pr.R && got3.G == pr.G && got3.B == pr.B);
         return Tuple.Create(sb.ToString(), probs);
     }
 
     // ---- 批次 4 自检入口（布局与色值测量）----
-    internal static string V44Fix4Ui()
+    internal static string StatusAndCopiesColumnsUi()
     {
         var sb = new StringBuilder();
         var probs = new List<string>();
         try
         {
-            var lay = V44Fix4Layout();
+            var lay = CheckStatusAndCopiesColumnLayout();
             sb.AppendLine("======== 列宽与视口（浅色·中文，16 行） ========").Append(lay.Item1);
             probs.AddRange(lay.Item2);
             foreach (var th in new[] { AppTheme.Light, AppTheme.Dark })
                 foreach (var lang in new[] { AppLanguage.ZhCN, AppLanguage.EnUS })
                 {
                     sb.AppendLine("======== 状态色 " + (th == AppTheme.Dark ? "深色" : "浅色") + "·" + (lang == AppLanguage.EnUS ? "英文" : "中文") + " ========");
-                    var c = V44Fix4Colors(th, lang);
+                    var c = CheckStatusColors(th, lang);
                     sb.Append(c.Item1); probs.AddRange(c.Item2);
                 }
             // Restores the default light theme and Chinese language so later tests start from the
@@ -151,7 +151,7 @@ public static partial class WpfTests
     }
 
     /// <summary>挂工作队列（含一条长文件名）+ 四种状态行 + 2 条待打行，按设计宽排版并填星号列；返回主窗</summary>
-    private static MainWindow V44Fix4Seed(string dir, out RowVm done, out RowVm printing, out RowVm fail, out RowVm skip)
+    private static MainWindow NewWindowWithStatusRows(string dir, out RowVm done, out RowVm printing, out RowVm fail, out RowVm skip)
     {
         var w = new MainWindow();
         var grid = w.FindName("Grid") as DataGrid;
@@ -174,7 +174,7 @@ public static partial class WpfTests
 
     /// <summary>批次 4 像素：浅深 × 中英四组，每组拍默认宽（1120）与最小宽（960）主页截图，
     /// 外加状态列三态特写与份数格特写（3 倍）；结果写入 log</summary>
-    internal static int V44Fix4Render(string log)
+    internal static int StatusAndCopiesColumnsRender(string log)
     {
         var sb = new StringBuilder();
         int bad = 0;
@@ -191,7 +191,7 @@ public static partial class WpfTests
                     App.ApplyTheme(th);
                     App.ApplyLanguage(lang);
                     RowVm a, b, c, d;
-                    var w = V44Fix4Seed(dir, out a, out b, out c, out d);
+                    var w = NewWindowWithStatusRows(dir, out a, out b, out c, out d);
                     var grid = w.FindName("Grid") as DataGrid;
                     // Seeding lays out at the design width. The sequence of relayout at 1120,
                     // refill the star column, then relayout again makes the column widths match
@@ -202,7 +202,7 @@ public static partial class WpfTests
                     bad |= RenderWindow("四批主页默认宽" + al + la + "自检.txt", "四批主页-默认宽-" + al + la + ".png", w, 1120, 700,
                         new[] { "Grid", "BtnAddFiles", "BtnClear", "PrinterBox", "BtnPrintSetup", "BtnStart", "BtnStop" }, 150);
                     // 宽度定下后再拍特写：状态列四行与份数格各自成组
-                    var top = V44Fix3Relayout(w, 1120, 700);
+                    var top = RelayoutWindowRoot(w, 1120, 700);
                     var stateRows = new FrameworkElement[] { CellOf(top, a, grid, Res("s.ColStatus")), CellOf(top, b, grid, Res("s.ColStatus")), CellOf(top, c, grid, Res("s.ColStatus")), CellOf(top, d, grid, Res("s.ColStatus")) };
                     // Copies cells are matched by header text in the current language and ordered
                     // top to bottom by their on-screen Y position.
@@ -213,7 +213,7 @@ public static partial class WpfTests
                     sb.AppendLine("份数格铺满特写-" + al + la + "（3 倍）："
                         + SnapFlatGroup(top, copyCells, "份数格铺满特写-" + al + la + "-3倍.png", 360));
                     // 960 最小宽档
-                    var w2 = V44Fix4Seed(dir, out a, out b, out c, out d);
+                    var w2 = NewWindowWithStatusRows(dir, out a, out b, out c, out d);
                     var grid2 = w2.FindName("Grid") as DataGrid;
                     w2.UpdateLayoutForTest(960, 700);
                     MainWindow.FillStarColumn(grid2, w2.ColName);
@@ -247,7 +247,7 @@ public static partial class WpfTests
     }
 
     /// <summary>取表格里视口最宽的 ScrollViewer：extent＝列合计、viewport＝内层可视，返回 ScrollableWidth（0 即无横向滚动，找不到返回 -1）</summary>
-    private static double V44Fix5Scrollable(DataGrid grid, out double extent, out double viewport)
+    private static double HorizontalScrollableWidth(DataGrid grid, out double extent, out double viewport)
     {
         extent = 0; viewport = 0;
         // The grid holds nested ScrollViewers, so the one with the widest viewport is taken as the
@@ -260,7 +260,7 @@ public static partial class WpfTests
 
     /// <summary>星号列宽：两档视口（1120/960）× 中英表头，50 行长列表补一拍后 ScrollableWidth=0 且参数按钮一页可见；
     /// 另测 3 行短列表不回归</summary>
-    private static List<string> V44Fix5Star(StringBuilder sb)
+    private static List<string> CheckLongListNoHorizontalScroll(StringBuilder sb)
     {
         var probs = new List<string>();
         string dir = Path.Combine(Path.GetTempPath(), "BatchPrintCNV44Fix5S-" + Guid.NewGuid().ToString("N"));
@@ -283,11 +283,11 @@ public static partial class WpfTests
                 w.UpdateLayoutForTest(vw, 660);
                 // The value before the pump is only logged. Only the value after the extra layout
                 // pass is checked, because star widths can settle one pass late.
-                double extentBefore = V44Fix5Scrollable(grid, out double totalBefore, out double viewBefore);
+                double extentBefore = HorizontalScrollableWidth(grid, out double totalBefore, out double viewBefore);
                 PumpToLoaded();
                 w.UpdateLayoutForTest(vw, 660);
-                double extentAfter = V44Fix5Scrollable(grid, out double totalAfter, out double viewAfter);
-                var editBtn = V44Fix4EditButton(lay);
+                double extentAfter = HorizontalScrollableWidth(grid, out double totalAfter, out double viewAfter);
+                var editBtn = FindFirstEditButton(lay);
                 // The button's right edge is measured relative to the grid. -1 means the button is
                 // missing, and the check below then fails on null.
                 double edge = editBtn == null ? -1 : editBtn.TransformToAncestor(grid).Transform(new Point(0, 0)).X + editBtn.ActualWidth;
@@ -313,7 +313,7 @@ public static partial class WpfTests
         w2.UpdateLayoutForTest(1120, 660);
         PumpToLoaded();
         w2.UpdateLayoutForTest(1120, 660);
-        double extent2 = V44Fix5Scrollable(grid2, out double total2, out double view2);
+        double extent2 = HorizontalScrollableWidth(grid2, out double total2, out double view2);
         sb.AppendLine("短列表（3 行，无纵向滚动条）：列合计 " + total2.ToString("0.#") + " / 内层可视 " + view2.ToString("0.#")
             + " → ScrollableWidth=" + extent2.ToString("0.#") + "（星号列仍铺满，不留 filler 空条）");
         // The short list must neither scroll nor leave a gap. The column total must reach the

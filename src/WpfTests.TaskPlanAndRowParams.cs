@@ -22,7 +22,7 @@ public static partial class WpfTests
     /// outcomes and how resumed jobs re-read row settings. It returns a pass text, or "失败："
     /// followed by every failed check joined with " | ", so one run reports all problems.
     /// </summary>
-    private static string V44PlanGrouping()
+    private static string TaskPlanGroupingSmoke()
     {
         try
         {
@@ -176,7 +176,7 @@ public static partial class WpfTests
     /// widths, watermark, borders and headers, plus the dialog's save/cancel/reset behaviour, scale
     /// and booklet linkage and paper-source caching.
     /// </summary>
-    private static string V44RowCardUi()
+    private static string FileListRowParamsUi()
     {
         try
         {
@@ -442,7 +442,7 @@ public static partial class WpfTests
         {
             // The full exception text is returned, not just its message, together with the header
             // diagnostic log.
-            return "失败：" + ex + "\r\n--- 列头诊断 ---\r\n" + V44HeaderDiagLog();
+            return "失败：" + ex + "\r\n--- 列头诊断 ---\r\n" + HeaderDiagLog();
         }
     }
 

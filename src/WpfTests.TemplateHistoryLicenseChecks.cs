@@ -34,7 +34,7 @@ public static partial class WpfTests
     //    第 6 个新增被拦；满 5 时同名覆盖仍放行（覆盖＝编辑已有，条目数不变）；
     //    只读保库：库里已有超过 5 个时新增与覆盖都拦下；
     //  - 在真实下拉（PrintSettingsPanel.TemplateBox）里逐个选中 5 个既有模板，确认照常套用。
-    static List<string> V47Templates(StringBuilder sb)
+    static List<string> TemplateCountLimit(StringBuilder sb)
     {
         var errs = new List<string>();
         var made = new List<string>();
@@ -111,7 +111,7 @@ public static partial class WpfTests
 
     // V4.7 修整1 #2：历史默认 200 条；「无限制」选项与 HistoryLimit.Unlimited 枚举一起删掉，
     // 老设置里写的 unlimited 回落到 200 条（枚举解析失败 → 默认值）。
-    static List<string> V47History(StringBuilder sb)
+    static List<string> HistoryLimitOptions(StringBuilder sb)
     {
         var errs = new List<string>();
         var snap = SnapshotCfg();
@@ -161,7 +161,7 @@ public static partial class WpfTests
     // V4.7：许可证合规检查。
     // 随包文件齐全（LICENSE-PolyForm.md=新许可、Apache LICENSE 不随包、NOTICE 保留第三方声明），
     // 且程序集描述含「不上传」口径。
-    static List<string> V47License(StringBuilder sb)
+    static List<string> LicenseFilesShipped(StringBuilder sb)
     {
         var errs = new List<string>();
         var lic = System.IO.Path.Combine(AppContext.BaseDirectory, "LICENSE-PolyForm.md");
@@ -196,20 +196,20 @@ public static partial class WpfTests
     // ===== V4.7 修整1 #3：设置页按钮 → 所在行右缘 =====
 
     // (l,t,r,b) 相对 root 左上角；ActualWidth==0 的元素还没进版面/折叠了，测量无效。
-    static double[] V47Box(FrameworkElement e, FrameworkElement root)
+    static double[] EdgesRelativeTo(FrameworkElement e, FrameworkElement root)
     {
         // Relative to the settings page, so the button, row, card and text edges can be compared
         // in one coordinate space.
         var p = e.TransformToAncestor(root).Transform(new Point(0, 0));
         return new[] { p.X, p.Y, p.X + e.ActualWidth, p.Y + e.ActualHeight };
     }
-    static FrameworkElement? V47Ancestor(DependencyObject? d, Type t)
+    static FrameworkElement? AncestorOfType(DependencyObject? d, Type t)
     {
         while (d != null && !t.IsInstanceOfType(d)) d = VisualTreeHelper.GetParent(d);
         return d as FrameworkElement;
     }
 
-    static List<string> V47SettingsButtons(StringBuilder sb)
+    static List<string> SettingsButtonAtRowEdge(StringBuilder sb)
     {
         var errs = new List<string>();
         var win = new MainWindow();
@@ -224,7 +224,7 @@ public static partial class WpfTests
         // 先把折叠区整块展开，再量实际进版面的位置
         foreach (var exp in FindByType(sp, typeof(CardExpander)).Cast<CardExpander>()) exp.IsExpanded = true;
         win.UpdateLayoutForTest(1120, 700);
-        V44Fix5ExpandSites(sp);
+        RevealHiddenExpanderContent(sp);
         win.UpdateLayoutForTest(1120, 700);
         PumpToLoaded();
         sp.UpdateLayout();
@@ -238,20 +238,20 @@ public static partial class WpfTests
             // 父行 = 按钮的直接可视父元素
             var rowParent = VisualTreeHelper.GetParent(b) as FrameworkElement;
             // 卡片容器 = 按钮的祖先里“本身就像卡片”的那个（CardControl / CardExpander）
-            var card = V47Ancestor(V47Ancestor(b, typeof(FrameworkElement)), typeof(CardControl)) ?? V47Ancestor(b, typeof(CardExpander));
+            var card = AncestorOfType(AncestorOfType(b, typeof(FrameworkElement)), typeof(CardControl)) ?? AncestorOfType(b, typeof(CardExpander));
 
-            var box = V47Box(b, sp);
-            var rb = rowParent == null ? box : V47Box(rowParent, sp);
+            var box = EdgesRelativeTo(b, sp);
+            var rb = rowParent == null ? box : EdgesRelativeTo(rowParent, sp);
             // The all-zero box only keeps the log line readable. The card check also tests card !=
             // null.
-            var cb = card == null ? new[] { 0d, 0d, 0d, 0d } : V47Box(card, sp);
+            var cb = card == null ? new[] { 0d, 0d, 0d, 0d } : EdgesRelativeTo(card, sp);
 
             // 同一行里按钮之外的文字（说明文字/输入框/标签）——按钮必须在它们右侧
             var rowTexts = rowParent == null ? new List<System.Windows.Controls.TextBlock>()
                          : FindByType(rowParent, typeof(System.Windows.Controls.TextBlock)).Cast<System.Windows.Controls.TextBlock>()
-                               .Where(t => t.ActualWidth > 0 && V47Ancestor(t, typeof(System.Windows.Controls.Button)) != b).ToList();
+                               .Where(t => t.ActualWidth > 0 && AncestorOfType(t, typeof(System.Windows.Controls.Button)) != b).ToList();
             // 0 when the row has no other text, so the overlap check then passes trivially.
-            double lastTextR = rowTexts.Count == 0 ? 0 : rowTexts.Max(t => V47Box(t, sp)[2]);
+            double lastTextR = rowTexts.Count == 0 ? 0 : rowTexts.Max(t => EdgesRelativeTo(t, sp)[2]);
 
             sb.AppendLine("— 行 " + n + "：按钮 [" + box[0].ToString("0.#") + " → " + box[2].ToString("0.#") + "] 行容器右缘 " + rb[2].ToString("0.#") + " 卡片右缘 " + cb[2].ToString("0.#")
                 + "（按钮距卡片右 " + (cb[2] - box[2]).ToString("0.#") + "）；同行 " + rowTexts.Count + " 段文字，最右到 " + lastTextR.ToString("0.#"));

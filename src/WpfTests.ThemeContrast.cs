@@ -11,7 +11,7 @@ namespace BatchPrintCN
 {
     public static partial class WpfTests
     {
-        static string V44Fix3Style(FrameworkElement el)
+        static string StyleSource(FrameworkElement el)
         {
             var s = el?.Style;
             if (s == null)
@@ -25,7 +25,7 @@ namespace BatchPrintCN
             return s.TargetType.Name + (s.BasedOn != null ? "←BasedOn:" + s.BasedOn.TargetType.Name : "");
         }
         /// <summary>WCAG 相对亮度。</summary>
-        static double V44Fix3Lum(Color c)
+        static double RelativeLuminance(Color c)
         {
             // This is the sRGB linearisation with the 0.03928 threshold, followed by Rec. 709
             // weights. For example, pure white gives 1.0 and black gives 0.0.
@@ -34,9 +34,9 @@ namespace BatchPrintCN
                 L[i] = L[i] <= 0.03928 ? L[i] / 12.92 : Math.Pow((L[i] + 0.055) / 1.055, 2.4);
             return 0.2126 * L[0] + 0.7152 * L[1] + 0.0722 * L[2];
         }
-        static double V44Fix3Contrast(Color a, Color b)
+        static double ContrastRatio(Color a, Color b)
         {
-            double la = V44Fix3Lum(a), lb = V44Fix3Lum(b);
+            double la = RelativeLuminance(a), lb = RelativeLuminance(b);
             // The values are swapped so the ratio is always at least 1, whatever the argument
             // order. For example, white against #767676 gives about 4.54.
             if (la < lb) { var t = la; la = lb; lb = t; }
@@ -46,13 +46,13 @@ namespace BatchPrintCN
         /// Only a SolidColorBrush has a single colour. A gradient, an image brush or null yields
         /// the fallback.
         /// </summary>
-        static Color V44Fix3Color(Brush b, Color fallback)
+        static Color SolidColorOr(Brush b, Color fallback)
         {
             var s = b as SolidColorBrush;
             return s != null ? s.Color : fallback;
         }
         /// <summary>F-3：当前主题下主窗主页/历史页的行底色、单元格色、按钮色与对比度探针（只读，不改 XAML）。</summary>
-        static Tuple<string, List<string>> V44Fix3Colors(AppTheme th, bool assert)
+        static Tuple<string, List<string>> ProbeThemeColors(AppTheme th, bool assert)
         {
             var sb = new System.Text.StringBuilder();
             var bad = new List<string>();
@@ -76,24 +76,24 @@ namespace BatchPrintCN
             foreach (var md in Application.Current.Resources.MergedDictionaries)
                 sb.AppendLine("    合并字典：" + (md.Source != null ? md.Source.OriginalString : "(内联/无Source)"));
             foreach (var k in new[] { "ApplicationBackgroundBrush", "ControlFillColorDefaultBrush", "TextFillColorPrimaryBrush", "TextFillColorSecondaryBrush", "CardBackgroundFillColorDefaultBrush", "TextPrimaryBrush", "GridLineBrush" })
-                sb.AppendLine("    键 " + k + " = " + V44Fix3Resolved(k));
+                sb.AppendLine("    键 " + k + " = " + DescribeResourceBrush(k));
             var row = FindByType(pageMain, typeof(DataGridRow)).Cast<DataGridRow>().FirstOrDefault();
             sb.AppendLine("— 表格（" + thName + "）行数(已呈现)=" + FindByType(pageMain, typeof(DataGridRow)).Cast<DataGridRow>().Count(r => r.ActualHeight > 0));
             if (row != null)
             {
-                sb.AppendLine("    DataGrid.Background=" + V44Fix3Brush(grid.Background) + " RowBackground=" + V44Fix3Brush(grid.RowBackground) + " AlternatingRowBackground=" + V44Fix3Brush(grid.AlternatingRowBackground));
-                sb.AppendLine("    Row.Background=" + V44Fix3Brush(row.Background) + " " + V44Fix3Style(row) + "  Cell.Background=" + V44Fix3Brush(FindByType(row, typeof(DataGridCell)).Cast<DataGridCell>().FirstOrDefault()?.Background));
+                sb.AppendLine("    DataGrid.Background=" + DescribeBrush(grid.Background) + " RowBackground=" + DescribeBrush(grid.RowBackground) + " AlternatingRowBackground=" + DescribeBrush(grid.AlternatingRowBackground));
+                sb.AppendLine("    Row.Background=" + DescribeBrush(row.Background) + " " + StyleSource(row) + "  Cell.Background=" + DescribeBrush(FindByType(row, typeof(DataGridCell)).Cast<DataGridCell>().FirstOrDefault()?.Background));
                 var nameCell = CellOf(pageMain, r0, grid, Res("s.ColName"));
                 var nameTb = nameCell == null ? null : FindByType(nameCell, typeof(TextBlock)).Cast<TextBlock>().FirstOrDefault();
-                sb.AppendLine("    名列 Cell.Background=" + V44Fix3Brush(nameCell?.Background) + " Cell.Foreground=" + V44Fix3Brush(nameCell?.Foreground) + " 文字=" + (nameTb != null ? "\"" + nameTb.Text + "\"" : "(无)") + " TextBlock.Foreground=" + V44Fix3Brush(nameTb?.Foreground) + " " + (nameTb == null ? "(无样式)" : V44Fix3Style(nameTb)));
+                sb.AppendLine("    名列 Cell.Background=" + DescribeBrush(nameCell?.Background) + " Cell.Foreground=" + DescribeBrush(nameCell?.Foreground) + " 文字=" + (nameTb != null ? "\"" + nameTb.Text + "\"" : "(无)") + " TextBlock.Foreground=" + DescribeBrush(nameTb?.Foreground) + " " + (nameTb == null ? "(无样式)" : StyleSource(nameTb)));
                 sb.AppendLine("    行子树里的亮底对象（>200 亮度且 alpha>64；行内「修改」按钮按拍板就是白底控件，不计入）：");
                 var hits = new System.Text.StringBuilder();
-                int brightTotal = V44Fix3Walk(row, hits, "      ");
+                int brightTotal = ListBrightBackgrounds(row, hits, "      ");
                 sb.Append(hits.Length > 0 ? hits.ToString() : "      （无）" + Environment.NewLine);
                 var buf = RenderPixelsAt(grid, 120, out var pw, out var ph);
                 // The fallback is black. A missing or non-solid WindowBgBrush therefore flattens
                 // transparent pixels as dark.
-                var rowBg = V44Fix3Color(Application.Current.TryFindResource("WindowBgBrush") as Brush, Colors.Black);
+                var rowBg = SolidColorOr(Application.Current.TryFindResource("WindowBgBrush") as Brush, Colors.Black);
                 // If the row is not a visual descendant of the grid, TransformToAncestor throws.
                 // The band then starts at y = 0 rather than aborting the whole probe.
                 double rY = 0; try { rY = row.TransformToAncestor(grid).Transform(new Point(0, 0)).Y; } catch { }
@@ -103,37 +103,37 @@ namespace BatchPrintCN
                 // 54..87.
                 int y0 = (int)(rY * 1.25) + 4;
                 int y1 = (int)((rY + 30) * 1.25);
-                sb.AppendLine("    行带展平取样：文字区 x=40..300 " + V44Fix3Facts(buf, pw, ph, rowBg, 40, y0, 300, y1));
-                sb.AppendLine("    行带展平取样：整行 x=40..1200 " + V44Fix3Facts(buf, pw, ph, rowBg, 40, y0, Math.Min(pw - 2, 1200), y1));
-                sb.AppendLine("    表格下方空区 y=" + (int)((rY + 130) * 1.25) + " " + V44Fix3Facts(buf, pw, ph, rowBg, 40, (int)((rY + 130) * 1.25), 1200, (int)((rY + 150) * 1.25)));
-                var rowTop = V44Fix3Top(buf, pw, ph, rowBg, 40, y0, Math.Min(pw - 2, 1200), y1);
-                sb.AppendLine("    行带众数色（按 WindowBgBrush 展平后）=" + V44Fix3Hex(rowTop));
+                sb.AppendLine("    行带展平取样：文字区 x=40..300 " + DescribeRegionPixels(buf, pw, ph, rowBg, 40, y0, 300, y1));
+                sb.AppendLine("    行带展平取样：整行 x=40..1200 " + DescribeRegionPixels(buf, pw, ph, rowBg, 40, y0, Math.Min(pw - 2, 1200), y1));
+                sb.AppendLine("    表格下方空区 y=" + (int)((rY + 130) * 1.25) + " " + DescribeRegionPixels(buf, pw, ph, rowBg, 40, (int)((rY + 130) * 1.25), 1200, (int)((rY + 150) * 1.25)));
+                var rowTop = MostCommonFlatColor(buf, pw, ph, rowBg, 40, y0, Math.Min(pw - 2, 1200), y1);
+                sb.AppendLine("    行带众数色（按 WindowBgBrush 展平后）=" + HexRgb(rowTop));
                 if (assert)
                 {
                     var expRow = th == AppTheme.Dark ? Color.FromRgb(0x27, 0x27, 0x27) : Color.FromRgb(0xFF, 0xFF, 0xFF);
-                    var rb = V44Fix3Color(row.Background, Colors.Black);
+                    var rb = SolidColorOr(row.Background, Colors.Black);
                     // The row brush must be fully opaque and match the expected RGB exactly. A
                     // non-solid brush becomes black and fails in both themes.
-                    Check(bad, thName + " 数据行底色＝GridRowBgBrush 主题键（期望 " + V44Fix3Hex(expRow) + "，实测 " + V44Fix3Brush(row.Background) + "，样式来源 " + V44Fix3Style(row) + "）", rb.A == 255 && rb.R == expRow.R && rb.G == expRow.G && rb.B == expRow.B);
+                    Check(bad, thName + " 数据行底色＝GridRowBgBrush 主题键（期望 " + HexRgb(expRow) + "，实测 " + DescribeBrush(row.Background) + "，样式来源 " + StyleSource(row) + "）", rb.A == 255 && rb.R == expRow.R && rb.G == expRow.G && rb.B == expRow.B);
                     // Bright opaque objects in the row subtree fail only in dark theme. In light
                     // theme the count is only reported.
                     Check(bad, thName + " 行子树不透明白底对象数=" + brightTotal + "（深色下须为 0）", th != AppTheme.Dark || brightTotal == 0);
                     if (nameTb != null)
                     {
-                        var cr = V44Fix3Contrast(V44Fix3Color(nameTb.Foreground, Colors.Gray), rb);
-                        Check(bad, thName + " 文件名列文字 vs 行底 对比度≥4.5（实测 " + cr.ToString("0.00") + "：字 " + V44Fix3Brush(nameTb.Foreground) + " 底 " + V44Fix3Brush(row.Background) + "）", cr >= 4.5);
+                        var cr = ContrastRatio(SolidColorOr(nameTb.Foreground, Colors.Gray), rb);
+                        Check(bad, thName + " 文件名列文字 vs 行底 对比度≥4.5（实测 " + cr.ToString("0.00") + "：字 " + DescribeBrush(nameTb.Foreground) + " 底 " + DescribeBrush(row.Background) + "）", cr >= 4.5);
                     }
                     // In dark theme, the most common flattened band colour must have luma below
                     // 80. In light theme, each channel must be at least 250, so near-white
                     // anti-aliasing still passes.
                     if (th == AppTheme.Dark)
-                        Check(bad, thName + " 渲染像素：深色行带众数色=" + V44Fix3Hex(rowTop) + "（亮度须<80，白底带即失败）", 0.299 * rowTop.R + 0.587 * rowTop.G + 0.114 * rowTop.B < 80);
+                        Check(bad, thName + " 渲染像素：深色行带众数色=" + HexRgb(rowTop) + "（亮度须<80，白底带即失败）", 0.299 * rowTop.R + 0.587 * rowTop.G + 0.114 * rowTop.B < 80);
                     else
-                        Check(bad, thName + " 渲染像素：浅色行带众数色=" + V44Fix3Hex(rowTop) + "（修前修后同为 #FFFFFF）", rowTop.R >= 250 && rowTop.G >= 250 && rowTop.B >= 250);
+                        Check(bad, thName + " 渲染像素：浅色行带众数色=" + HexRgb(rowTop) + "（修前修后同为 #FFFFFF）", rowTop.R >= 250 && rowTop.G >= 250 && rowTop.B >= 250);
                 }
             }
             foreach (var bn in new[] { "BtnAddFiles", "BtnAddFolder", "BtnRemove", "BtnClear", "BtnRefresh", "BtnPrintSetup", "BtnStart", "BtnStop" })
-                V44Fix3Btn(w.FindName(bn) as Button, bn, thName, assert, sb, bad);
+                CheckButtonContrast(w.FindName(bn) as Button, bn, thName, assert, sb, bad);
             // Switching to the history panel changes what is shown, so layout must be forced again
             // before searching the tree. The history grid is looked up on the page itself, because
             // the main window's "Grid" name refers to the main list.
@@ -143,7 +143,7 @@ namespace BatchPrintCN
             if (histPage != null)
             {
                 foreach (var bn in new[] { "BtnRefresh", "BtnExport" })
-                    V44Fix3Btn(histPage.FindName(bn) as Button, "历史页 " + bn, thName, assert, sb, bad);
+                    CheckButtonContrast(histPage.FindName(bn) as Button, "历史页 " + bn, thName, assert, sb, bad);
                 var hg = histPage.FindName("Grid") as DataGrid;
                 if (assert && hg != null)
                 {
@@ -156,7 +156,7 @@ namespace BatchPrintCN
             try { Directory.Delete(dir, true); } catch { }
             return Tuple.Create(sb.ToString(), bad);
         }
-        static void V44Fix3Btn(Button b, string bn, string tag, bool assert, System.Text.StringBuilder sb, List<string> bad)
+        static void CheckButtonContrast(Button b, string bn, string tag, bool assert, System.Text.StringBuilder sb, List<string> bad)
         {
             if (b == null) { sb.AppendLine("    按钮 " + bn + " 未找到"); if (assert) bad.Add(tag + " 按钮 " + bn + " 未找到"); return; }
             var tbs = FindByType(b, typeof(TextBlock)).Cast<TextBlock>().Where(t => !string.IsNullOrEmpty(t.Text)).ToList();
@@ -165,16 +165,16 @@ namespace BatchPrintCN
             // (U+E000..U+F8FF, where icon glyphs sit), and otherwise any non-empty TextBlock. This
             // keeps the icon glyph from being measured instead of the label.
             var content = tbs.FirstOrDefault(t => b.Content is string s && t.Text == s) ?? tbs.FirstOrDefault(t => !t.Text.Any(c => c >= 0xE000 && c <= 0xF8FF)) ?? tbs.FirstOrDefault();
-            var bgBrush = V44Fix3Color(b.Background, Colors.White);
-            var fgBrush = V44Fix3Color(b.Foreground, Colors.Black);
-            var textBrush = V44Fix3Color(content?.Foreground ?? b.Foreground, Colors.Black);
-            double cr = V44Fix3Contrast(bgBrush, textBrush);
-            sb.AppendLine("    按钮 " + bn + "「" + content?.Text + "」启用=" + b.IsEnabled + " 底=" + V44Fix3Brush(b.Background) + " 样式前景=" + V44Fix3Brush(b.Foreground) + " 内容文字前景=" + V44Fix3Brush(content?.Foreground) + " 文字样式=" + (content == null ? "(无TextBlock)" : V44Fix3Style(content)) + " 对比度=" + cr.ToString("0.00"));
+            var bgBrush = SolidColorOr(b.Background, Colors.White);
+            var fgBrush = SolidColorOr(b.Foreground, Colors.Black);
+            var textBrush = SolidColorOr(content?.Foreground ?? b.Foreground, Colors.Black);
+            double cr = ContrastRatio(bgBrush, textBrush);
+            sb.AppendLine("    按钮 " + bn + "「" + content?.Text + "」启用=" + b.IsEnabled + " 底=" + DescribeBrush(b.Background) + " 样式前景=" + DescribeBrush(b.Foreground) + " 内容文字前景=" + DescribeBrush(content?.Foreground) + " 文字样式=" + (content == null ? "(无TextBlock)" : StyleSource(content)) + " 对比度=" + cr.ToString("0.00"));
             if (content != null)
             {
                 // 深色账：内容元素是谁、前景值来自样式还是本地绑定。
                 var be = System.Windows.Data.BindingOperations.GetBindingExpression(content, TextBlock.ForegroundProperty);
-                sb.AppendLine("      内容元素：" + content.GetType().Name + " 父链=" + V44Fix3Chain(content, b) + " 前景本地绑定=" + (be == null ? "无（走隐式样式，不受控）" : be.ParentBinding.Path.Path + "/" + be.Status));
+                sb.AppendLine("      内容元素：" + content.GetType().Name + " 父链=" + ParentTypeChain(content, b) + " 前景本地绑定=" + (be == null ? "无（走隐式样式，不受控）" : be.ParentBinding.Path.Path + "/" + be.Status));
             }
             // A disabled button is reported but never asserted. Its dimmed colours would fail
             // contrast by design.
@@ -182,25 +182,25 @@ namespace BatchPrintCN
             // 亮底（alpha>200 且亮度>200）：内容字色须等于样式前景，深字时对比度须≥4.5；否则为实底。
             if (bgBrush.A > 200 && 0.299 * bgBrush.R + 0.587 * bgBrush.G + 0.114 * bgBrush.B > 200)
             {
-                Check(bad, tag + " 浅底按钮 " + bn + " 内容字色＝样式拍板值（样式 " + V44Fix3Brush(b.Foreground) + " 字面 " + V44Fix3Brush(content?.Foreground) + "）",
+                Check(bad, tag + " 浅底按钮 " + bn + " 内容字色＝样式拍板值（样式 " + DescribeBrush(b.Foreground) + " 字面 " + DescribeBrush(content?.Foreground) + "）",
                     textBrush.R == fgBrush.R && textBrush.G == fgBrush.G && textBrush.B == fgBrush.B);
                 // The contrast check applies only when the text is dark, with luma under 140.
                 // Light text on a light fill is covered only by the equality check above.
                 if (0.299 * textBrush.R + 0.587 * textBrush.G + 0.114 * textBrush.B < 140)
-                    Check(bad, tag + " 浅底深字按钮 " + bn + " 对比度≥4.5（实测 " + cr.ToString("0.00") + "，底 " + V44Fix3Brush(b.Background) + " 字 " + V44Fix3Brush(content?.Foreground) + "）", cr >= 4.5);
+                    Check(bad, tag + " 浅底深字按钮 " + bn + " 对比度≥4.5（实测 " + cr.ToString("0.00") + "，底 " + DescribeBrush(b.Background) + " 字 " + DescribeBrush(content?.Foreground) + "）", cr >= 4.5);
             }
             else
             {
                 // 实底按钮：内容字色须与 BtnSolidTextBrush 主题键及样式前景逐字节一致。
-                var expSolid = V44Fix3Color(Application.Current.TryFindResource("BtnSolidTextBrush") as Brush, Colors.White);
+                var expSolid = SolidColorOr(Application.Current.TryFindResource("BtnSolidTextBrush") as Brush, Colors.White);
                 // The solid-fill case requires three colours to agree: the text colour, the
                 // BtnSolidTextBrush theme key and the style foreground. Alpha is ignored in all of
                 // them. A missing key falls back to white.
-                Check(bad, tag + " 实底按钮 " + bn + " 内容字色＝BtnSolidTextBrush（主题键 " + V44Fix3Hex(expSolid) + " 实测 " + V44Fix3Hex(textBrush) + " 压 " + V44Fix3Hex(bgBrush) + "）", textBrush.R == expSolid.R && textBrush.G == expSolid.G && textBrush.B == expSolid.B && textBrush.R == fgBrush.R && textBrush.G == fgBrush.G && textBrush.B == fgBrush.B);
+                Check(bad, tag + " 实底按钮 " + bn + " 内容字色＝BtnSolidTextBrush（主题键 " + HexRgb(expSolid) + " 实测 " + HexRgb(textBrush) + " 压 " + HexRgb(bgBrush) + "）", textBrush.R == expSolid.R && textBrush.G == expSolid.G && textBrush.B == expSolid.B && textBrush.R == fgBrush.R && textBrush.G == fgBrush.G && textBrush.B == fgBrush.B);
             }
         }
         /// <summary>按钮内容元素到按钮之间的元素类型链（深色账：字落在样式里还是托管区/白底器件内）。</summary>
-        static string V44Fix3Chain(DependencyObject el, DependencyObject stop)
+        static string ParentTypeChain(DependencyObject el, DependencyObject stop)
         {
             var s = new System.Text.StringBuilder();
             var t = VisualTreeHelper.GetParent(el);
@@ -211,9 +211,9 @@ namespace BatchPrintCN
             s.Append(t == stop ? "BTN" : "(断链)");
             return s.ToString();
         }
-        static string V44Fix3Hex(Color c) { return "#" + c.R.ToString("X2") + c.G.ToString("X2") + c.B.ToString("X2"); }
+        static string HexRgb(Color c) { return "#" + c.R.ToString("X2") + c.G.ToString("X2") + c.B.ToString("X2"); }
         /// <summary>buf（Pbgra32）在 [x0,x1]×[y0,y1] 内与底色 bg 复合后的众数色。</summary>
-        static Color V44Fix3Top(byte[] buf, int pw, int ph, Color bg, int x0, int y0, int x1, int y1)
+        static Color MostCommonFlatColor(byte[] buf, int pw, int ph, Color bg, int x0, int y0, int x1, int y1)
         {
             var cnt = new Dictionary<uint, int>();
             for (int y = Math.Max(0, y0); y <= Math.Min(ph - 1, y1); y++)
@@ -237,7 +237,7 @@ namespace BatchPrintCN
             return Color.FromRgb((byte)(best >> 16), (byte)(best >> 8), (byte)best);
         }
 
-        internal static string V44Fix3Ui()
+        internal static string ThemeColorsUi()
         {
             var sb = new System.Text.StringBuilder();
             var bad = new List<string>();
@@ -253,7 +253,7 @@ namespace BatchPrintCN
                     // match the Chinese names.
                     App.ApplyLanguage(AppLanguage.ZhCN);
                     sb.AppendLine("======== " + (th == AppTheme.Dark ? "深色" : "浅色") + " ========");
-                    var r = V44Fix3Colors(th, assert: true);
+                    var r = ProbeThemeColors(th, assert: true);
                     sb.Append(r.Item1);
                     bad.AddRange(r.Item2);
                 }
@@ -277,7 +277,7 @@ namespace BatchPrintCN
                 // is written.
                 if (el == null || el.ActualWidth < 4 || el.ActualHeight < 4) return "(元素未渲染:" + pngName + ")";
                 var buf = RenderPixelsAt(el, dpi, out var pw, out var ph);
-                var bg = V44Fix3Color(Application.Current.TryFindResource("WindowBgBrush") as Brush, Colors.Black);
+                var bg = SolidColorOr(Application.Current.TryFindResource("WindowBgBrush") as Brush, Colors.Black);
                 // Every flattened pixel is written with alpha 255. The saved PNG is therefore
                 // opaque, and pixels that were fully transparent take the background colour.
                 var flat = new byte[pw * ph * 4];
@@ -303,7 +303,7 @@ namespace BatchPrintCN
 
 
         /// <summary>把元素按宿主的逻辑宽度再量-排一次窗（窗口不可见时 UpdateLayout 不会回头重排，二次呈现必须显式做）。</summary>
-        static FrameworkElement V44Fix3Relayout(Window w, double width, double height)
+        static FrameworkElement RelayoutWindowRoot(Window w, double width, double height)
         {
             var el = w.FindName("Grid") as FrameworkElement;
             if (el == null) return null;
@@ -357,7 +357,7 @@ namespace BatchPrintCN
                 var buf = new byte[cw * ch * 4];
                 // Only the crop rectangle is copied. The stride is the crop width times 4 bytes.
                 rtb.CopyPixels(new Int32Rect(x0, y0, cw, ch), buf, cw * 4, 0);
-                var bg = V44Fix3Color(Application.Current.TryFindResource("WindowBgBrush") as Brush, Colors.Black);
+                var bg = SolidColorOr(Application.Current.TryFindResource("WindowBgBrush") as Brush, Colors.Black);
                 var flat = new byte[cw * ch * 4];
                 for (int i = 0; i < cw * ch; i++)
                 {

@@ -42,7 +42,7 @@ public static partial class WpfTests
     /// only when every render succeeded and the report has no failure markers; otherwise it returns
     /// a non-zero code.
     /// </summary>
-    internal static int V44Fix3Render(string log)
+    internal static int ThemeColorsRender(string log)
     {
         var sb = new StringBuilder();
         int bad = 0;
@@ -70,7 +70,7 @@ public static partial class WpfTests
                 bad |= RenderWindow("三批" + ths + "主列表自检.txt", "主列表带数据行-" + ths + ".png", w, DesignW, 820,
                     new[] { "Grid", "BtnAddFiles", "BtnAddFolder", "BtnRemove", "BtnClear", "BtnRefresh", "BtnPrintSetup", "BtnStart", "BtnStop" }, 150, null);
                 // ② 做图材料
-                var wFlat = V44Fix3Relayout(w, DesignW, 820);
+                var wFlat = RelayoutWindowRoot(w, DesignW, 820);
                 sb.AppendLine("按钮区特写-" + ths + "（3 倍）：" + SnapFlatGroup(wFlat, new[] { "BtnRefresh", "BtnPrintSetup", "BtnStart", "BtnStop" }.Select(n => ((Window)w).FindName(n) as FrameworkElement).ToArray(), "按钮区特写-" + ths + "-3倍.png", 360));
                 sb.AppendLine("工具栏按钮特写-" + ths + "（3 倍）：" + SnapFlatGroup(wFlat, new[] { "BtnAddFiles", "BtnAddFolder", "BtnRemove", "BtnClear" }.Select(n => ((Window)w).FindName(n) as FrameworkElement).ToArray(), "工具栏按钮特写-" + ths + "-3倍.png", 360));
                 var grid = ((Window)w).FindName("Grid") as DataGrid;
@@ -101,7 +101,7 @@ public static partial class WpfTests
     ///  ⑦ 份数输入框铺满（不写死底色）× 双语列头一行，页码范围水印回归。
     /// 返回 (报告行, 检查项)。
     /// </summary>
-    static Tuple<string, List<string>> V44Fix4Layout()
+    static Tuple<string, List<string>> CheckStatusAndCopiesColumnLayout()
     {
         var sb = new StringBuilder();
         var f = new List<string>();
@@ -150,21 +150,21 @@ public static partial class WpfTests
             double colsSum = grid.Columns.Cast<DataGridColumn>().Sum(c => c.ActualWidth);
             double vp = sv == null ? 0 : sv.ViewportWidth;
             double ws = sv == null ? -1 : sv.ScrollableWidth;
-            var btn = V44Fix4EditButton(card);
+            var btn = FindFirstEditButton(card);
             // 按钮右缘按内层 ScrollViewer 的坐标系量，与其可视宽可比
             double btnRight = (btn != null && sv != null) ? btn.TransformToAncestor(sv).Transform(new Point(0, 0)).X + btn.ActualWidth : -1;
             // A width above 4 rules out a collapsed button. The 0.5 allowance absorbs rounding of
             // fractional layout values.
             bool btnFit = btn != null && btn.ActualWidth > 4 && btnRight <= vp + 0.5 && btnRight > 0;
             var cellWide = CellOf(card, lstL[1], grid, Res("s.ColStatus"));
-            var tbWide = V44Fix4StatusText(cellWide);
+            var tbWide = FindStatusTextBlock(cellWide);
             sb.AppendLine("视口 " + cw + "x660（16 行，纵向滚动条在位）：列合计 " + colsSum.ToString("0.#") +
                 " / 表格宽 " + ((FrameworkElement)grid).ActualWidth.ToString("0.#") +
                 " / 内层可视 " + vp.ToString("0.#") + "（ScrollableWidth=" + ws.ToString("0.#") + "）→ 横向滚动 " +
                 (ws > 0.5 ? "出" : "不出") + "；状态列实测=" + colStatus.ActualWidth.ToString("0.#") +
                 " 份数列实测=" + colCopies.ActualWidth.ToString("0.#") + "；参数「修改」按钮右缘=" + btnRight.ToString("0.#") +
                 " → 完整可见=" + (btnFit ? "是" : "否") + "；状态文字实占=" + (tbWide == null ? "—" : tbWide.ActualWidth.ToString("0.#") + "/" + (cellWide != null ? cellWide.ActualWidth.ToString("0.#") : "?")) +
-                "；重试按钮宽=" + V44Fix4RetryWidth(card, grid, lstL[0]).ToString("0.#") + " 参数按钮宽=" + (btn == null ? 0 : btn.ActualWidth).ToString("0.#"));
+                "；重试按钮宽=" + RetryButtonWidth(card, grid, lstL[0]).ToString("0.#") + " 参数按钮宽=" + (btn == null ? 0 : btn.ActualWidth).ToString("0.#"));
             // Applies to any tested width above 1120, here the design width.
             if (cw > 1120.5) Check(f, "修整16a 宽窗（" + DesignW + "）无横向滚动且参数按钮完整可见（ScrollableWidth=" + ws.ToString("0.#") + "）", ws <= 0.5 && btnFit);
             // The half-pixel windows pick out the 1120 and 960 passes despite floating-point width
@@ -188,7 +188,7 @@ public static partial class WpfTests
         w.UpdateLayoutForTest(1120, 660);
         // ---- ⑤ 失败态：文字不折行＋省略号；重试按钮在状态单元格在位 ----
         var cellFail = CellOf(card, lstL[0], grid, Res("s.ColStatus"));
-        var tbFail = V44Fix4StatusText(cellFail);
+        var tbFail = FindStatusTextBlock(cellFail);
         var retry = cellFail == null ? null : FindByType(cellFail, typeof(Button)).Cast<Button>().FirstOrDefault();
         // The text is also required to fit inside its cell, so a clipped-but-overflowing layout
         // does not pass on the wrapping settings alone.
@@ -218,7 +218,7 @@ public static partial class WpfTests
             tbCopies.GetBindingExpression(TextBox.TextProperty).ParentBinding.Mode == BindingMode.TwoWay &&
             tbCopies.GetBindingExpression(TextBox.TextProperty).ParentBinding.UpdateSourceTrigger == UpdateSourceTrigger.PropertyChanged);
         Check(f, "修整17d 份数输入框不写死底色（透明底＝随行底，天然随主题）",
-            tbCopies != null && (tbCopies.Background == null || V44Fix3Color(tbCopies.Background, Colors.Black).A == 0));
+            tbCopies != null && (tbCopies.Background == null || SolidColorOr(tbCopies.Background, Colors.Black).A == 0));
         Check(f, "修整17a 份数输入框走极简模板（CellBoxFill，铺满后不再露库模板那圈圆角内框）",
             tbCopies != null && Equals(tbCopies.Style, Application.Current.TryFindResource("CellBoxFill")) && tbCopies.Template != null &&
             tbCopies.BorderThickness.Left == 0 && tbCopies.BorderThickness.Bottom == 0);
@@ -264,7 +264,7 @@ public static partial class WpfTests
     /// Returns the first button styled with the BtnEdit resource, or null when there is none. Only
     /// reference equality with that resource counts.
     /// </summary>
-    static Button V44Fix4EditButton(DependencyObject root)
+    static Button FindFirstEditButton(DependencyObject root)
     {
         return FindByType(root, typeof(Button)).Cast<Button>().FirstOrDefault(
             b => b.Style != null && Equals(b.Style, Application.Current.TryFindResource("BtnEdit")));

@@ -12,7 +12,7 @@ namespace BatchPrintCN;
 public static partial class WpfTests
 {
     /// <summary>F6 自检：双面奇偶页序 + 小册子 + 9/16 版页数（纯计算，无打印机）。</summary>
-    static string F6PlanSmoke()
+    static string PageSequencePlanSmoke()
     {
         try
         {
@@ -44,7 +44,7 @@ public static partial class WpfTests
 
     /// <summary>V4.3 回归（规格 §8.3/§8.4）：用虚拟打印机 Microsoft Print to PDF 把 奇数页 / 9、16 版 / 小册子
     /// 与 纸盒回退 几条路径真实打印一遍，校验输出 PDF 页数与期望一致（不依赖人工点「打印」）。</summary>
-    static string V43PrintSmoke()
+    static string LayoutOptionsVirtualPrintSmoke()
     {
         try
         {
@@ -225,7 +225,7 @@ public static partial class WpfTests
         Mark("检查更新弹窗渲染(48号·浅色)");
         // The dialog and update-notice results are ORed, so either failure makes the code
         // non-zero.
-        return code | V47UpdateNoticeRenders(false);
+        return code | UpdateNoticeRenders(false);
     }
     public static int RenderMain()
     {
@@ -276,27 +276,27 @@ public static partial class WpfTests
         Mark("主窗口深/浅两遍渲染");
 
         // V4.4 主窗口：行卡片 / Top 带 / Bottom Bar（规格 19.4 验收）
-        code |= PhaseCode("V4.4主列表", () => V44RowCardRender("主列表修整预览.png", "主列表修整自检.txt", AppLanguage.ZhCN));
-        code |= PhaseCode("V4.4主列表", () => V44RowCardRender("主列表修整预览-英文.png", "主列表修整英文自检.txt", AppLanguage.EnUS));
-        code |= PhaseCode("V4.4修整渲染", () => V44FixRender("V44修整渲染自检.txt"));
-        code |= PhaseCode("V4.4二批渲染", () => V44Fix2Render("V44修整渲染自检.txt"));
-        code |= PhaseCode("V4.4三批渲染", () => V44Fix3Render("V44三批渲染自检.txt"));
-        code |= PhaseCode("V4.4四批渲染", () => V44Fix4Render("V44四批渲染自检.txt"));
-        code |= PhaseCode("V4.4五批渲染", () => V44Fix5Render("V44五批渲染自检.txt"));
+        code |= PhaseCode("V4.4主列表", () => FileListRowParamsRender("主列表修整预览.png", "主列表修整自检.txt", AppLanguage.ZhCN));
+        code |= PhaseCode("V4.4主列表", () => FileListRowParamsRender("主列表修整预览-英文.png", "主列表修整英文自检.txt", AppLanguage.EnUS));
+        code |= PhaseCode("V4.4修整渲染", () => RowParamsAndRangeWatermarkRender("V44修整渲染自检.txt"));
+        code |= PhaseCode("V4.4二批渲染", () => MainListGridRender("V44修整渲染自检.txt"));
+        code |= PhaseCode("V4.4三批渲染", () => ThemeColorsRender("V44三批渲染自检.txt"));
+        code |= PhaseCode("V4.4四批渲染", () => StatusAndCopiesColumnsRender("V44四批渲染自检.txt"));
+        code |= PhaseCode("V4.4五批渲染", () => ScrollbarPrintLockProgressRender("V44五批渲染自检.txt"));
         // V4.5 第一批（47 号）：第二档子列表视觉自检（PNG + 结构断言）
-        code |= PhaseCode("V4.5渲染", () => V45Render("V45一批渲染自检.txt"));
+        code |= PhaseCode("V4.5渲染", () => ButtonColorScrollAndSelectAllRender("V45一批渲染自检.txt"));
         // V4.7 (49 号) - New_UI 风格
-        code |= PhaseCode("V4.7渲染", () => V47Render("V47渲染自检.txt"));
+        code |= PhaseCode("V4.7渲染", () => SidebarSettingsAboutRender("V47渲染自检.txt"));
         // V4.9 改进版 (51 号) - 6 项改进验收
-        code |= PhaseCode("V4.9渲染", () => V49Render("V49改进版渲染自检.txt"));
+        code |= PhaseCode("V4.9渲染", () => ClosePromptAndFeedbackRender("V49改进版渲染自检.txt"));
         // V4.9 范围/批量打印反馈（54 号）：批量头状态、标准页码范围校验、文件名长度（中英两态）
-        code |= PhaseCode("40号范围渲染", () => V49RangeRender("V49范围反馈渲染自检.txt"));
+        code |= PhaseCode("40号范围渲染", () => RangeFeedbackRender("V49范围反馈渲染自检.txt"));
         // V4.9b 第二批（55 号）：页码字段移 Tab 行 / 复制页数块 / 页数快显区 / 批量成功文案（中英两态）
-        code |= PhaseCode("41号第二批渲染", () => V49bRender("V49b第二批渲染自检.txt"));
+        code |= PhaseCode("41号第二批渲染", () => TrimmedSettingsAboutRender("V49b第二批渲染自检.txt"));
         // V4.9-2 三项（62 号）：优先页码栏 / 批量看任务(只读) / 日志横滚条（中英两态）
-        code |= PhaseCode("45号三项渲染", () => V492Render("V492三项渲染自检.txt"));
+        code |= PhaseCode("45号三项渲染", () => OverflowStatusAndPreviewRender("V492三项渲染自检.txt"));
         // V4.9-2c 预览交互（67 号）：滚轮缩放 / 本页翻页 / 覆盖层类型标签（中英两态）
-        code |= PhaseCode("46号预览交互渲染", () => V492cRender("V492c预览交互渲染自检.txt"));
+        code |= PhaseCode("46号预览交互渲染", () => PreviewZoomAndPagingRender("V492c预览交互渲染自检.txt"));
 
         // Some of the phases above render in English, so the language is reset to Chinese before
         // the secondary pages.
@@ -357,7 +357,7 @@ public static partial class WpfTests
 
         // 3) 检查更新弹窗 PR5（规范 5.11.1，48 号 Light 审核附加修订）
         Mark("检查更新弹窗渲染(48号·深色)");
-        code |= V47UpdateNoticeRenders(true);
+        code |= UpdateNoticeRenders(true);
         App.ApplyTheme(AppTheme.Light);
         Mark("其余页面渲染(设置/关于/诊断/历史/规划/英文)");
         return code;

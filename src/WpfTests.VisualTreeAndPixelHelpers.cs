@@ -206,7 +206,7 @@ public static partial class WpfTests
         finally { App.ApplyTheme(AppTheme.Light); }
     }
 
-    internal static string V44HeaderDiagLog() => _headerDiag;
+    internal static string HeaderDiagLog() => _headerDiag;
 
     private static int VisibleGripperCount(DependencyObject root)
     {
@@ -326,7 +326,7 @@ public static partial class WpfTests
     }
 
     /// <summary>v44 表格区快照：三行文件（其一带 Letter / 灰度 / 每张 2 页的覆盖参数、份数与页码），另一行取消勾选。</summary>
-    private static int V44RowCardRender(string png, string log, AppLanguage lang = AppLanguage.ZhCN)
+    private static int FileListRowParamsRender(string png, string log, AppLanguage lang = AppLanguage.ZhCN)
     {
         try
         {
@@ -360,7 +360,7 @@ public static partial class WpfTests
     }
 
     /// <summary>v44 修整快照：逐文件参数弹窗（浅色 / 深色 / 英文）与页码范围水印（中文 / 英文）。</summary>
-    internal static int V44FixRender(string log)
+    internal static int RowParamsAndRangeWatermarkRender(string log)
     {
         // Results are combined with bitwise OR, so any failing render marks the whole check as
         // failed.
