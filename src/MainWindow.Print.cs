@@ -289,7 +289,7 @@ namespace BatchPrintCN
             // 行内勾选、份数、范围、修改、重试与表头全选都绑在 PrintLock.Idle 上；表格本身不锁，照常滚动。
             PrintLock.Instance.Set(busy);
             AllowDrop = !busy;
-            _settings.SetPrintBusy(!busy);
+            _settings.SetPrinterControlsEnabled(!busy);
         }
 
         // ========= 进度 =========

@@ -82,7 +82,7 @@ namespace BatchPrintCN
                 // 不支持的类型直接跳过。
                 if (job != null) AddRow(job);
             }
-            UpdateStatus();
+            UpdateHeaderCheck();
             RequestStarFill();
             return _rows.Count;
         }
@@ -152,7 +152,7 @@ namespace BatchPrintCN
         {
             foreach (var r in _rows.Where(r => r.Checked).ToList()) _rows.Remove(r);
             _remaining?.RemoveAll(r => !_rows.Contains(r));
-            UpdateStatus();
+            UpdateHeaderCheck();
         }
 
         void OnClear(object sender, RoutedEventArgs e)
@@ -160,7 +160,7 @@ namespace BatchPrintCN
             _rows.Clear();
             _remaining = null;
             SetProgress(0, 0, 0);
-            UpdateStatus();
+            UpdateHeaderCheck();
         }
 
         // ========= 打印机 =========
@@ -224,19 +224,19 @@ namespace BatchPrintCN
             for (var d = src; d != null && d != Grid; d = VisualTreeHelper.GetParent(d))
             {
                 if (d is System.Windows.Controls.Primitives.TextBoxBase || d is ButtonBase) return;
-                if (d is DataGridRow dr && dr.Item is RowVm row) { OpenPreviewForTest(row).Show(); return; }
+                if (d is DataGridRow dr && dr.Item is RowVm row) { CreatePreviewWindow(row).Show(); return; }
                 if (d is not Visual) return;
             }
         }
 
-        internal PreviewWindow OpenPreviewForTest(RowVm row) => new PreviewWindow(row, ActiveOptions) { Owner = IsVisible ? this : null };
+        internal PreviewWindow CreatePreviewWindow(RowVm row) => new PreviewWindow(row, ActiveOptions) { Owner = IsVisible ? this : null };
 
         // ========= 表头全选 =========
 
         void OnHeaderCheckLoaded(object sender, RoutedEventArgs e)
         {
             _headerCheck = sender as System.Windows.Controls.CheckBox;
-            UpdateStatus();
+            UpdateHeaderCheck();
         }
 
         /// <summary>按行状态决定：全部勾上 → 全部取消；否则（无/部分）→ 全部勾上。不看表头自身的 IsChecked。</summary>
@@ -245,13 +245,13 @@ namespace BatchPrintCN
             _headerCheck = sender as System.Windows.Controls.CheckBox ?? _headerCheck;
             bool all = _rows.Count > 0 && _rows.All(r => r.Checked);
             foreach (var r in _rows) r.Checked = !all;
-            UpdateStatus();
+            UpdateHeaderCheck();
         }
 
-        void OnRowCheckClick(object sender, RoutedEventArgs e) => UpdateStatus();
+        void OnRowCheckClick(object sender, RoutedEventArgs e) => UpdateHeaderCheck();
 
         /// <summary>表头三态：全勾 true / 全不勾 false / 部分 null（空表 false）。</summary>
-        void UpdateStatus()
+        void UpdateHeaderCheck()
         {
             // 表头模板可能被重建，每次按名字现取，取不到再用点击时记下的那个。
             _headerCheck = FindNamed<System.Windows.Controls.CheckBox>(Grid, "HeaderCheck") ?? _headerCheck;
@@ -417,11 +417,11 @@ namespace BatchPrintCN
         }
 
         internal void ShowPanelForTest(string tag) => ShowPanel(tag);
-        internal RowVm AddRowForTest(PrintJob job) { var r = AddRow(job); UpdateStatus(); return r; }
+        internal RowVm AddRowForTest(PrintJob job) { var r = AddRow(job); UpdateHeaderCheck(); return r; }
         internal int AddFilesForTest(IEnumerable<string> paths) => AddFiles(paths);
         internal List<RowVm> RowsForTest => _rows.ToList();
         internal int RowTotalForTest => _rows.Count;
-        internal void UpdateStatusForTest() { UpdateStatus(); RefreshHeaders(); }
+        internal void UpdateStatusForTest() { UpdateHeaderCheck(); RefreshHeaders(); }
 
         internal System.Windows.Controls.TextBox RangeBoxForTest(RowVm row)
         {

@@ -26,7 +26,7 @@ public partial class SettingsPage : UserControl
         ReportEnableBox.IsChecked = SettingsService.PrintReport;
         _loading = false;
         // 关闭提示框勾「记住」也会改关闭行为：页每次显示时回显已存的值。
-        IsVisibleChanged += (s, e) => { if (IsVisible) RefreshCloseBoxForTest(); };
+        IsVisibleChanged += (s, e) => { if (IsVisible) RefreshCloseBox(); };
     }
 
     // 关闭行为 ↔ 下拉序：0=询问 1=最小化 2=退出
@@ -50,10 +50,10 @@ public partial class SettingsPage : UserControl
     /// Reads the stored value back into the box while _loading is false, so the change handler
     /// fires and saves the same value again, which SetCloseBehavior skips.
     /// </summary>
-    internal void RefreshCloseBoxForTest() => CloseBox.SelectedIndex = CloseIndexOf(SettingsService.CloseBehavior);
+    internal void RefreshCloseBox() => CloseBox.SelectedIndex = CloseIndexOf(SettingsService.CloseBehavior);
 
     // 打印期间锁定打印机下拉与属性按钮。
-    internal void SetPrintBusy(bool enabled)
+    internal void SetPrinterControlsEnabled(bool enabled)
     {
         if (PrinterBox2 is not null) PrinterBox2.IsEnabled = enabled;
         if (BtnOpenPrinterProps is not null) BtnOpenPrinterProps.IsEnabled = enabled;

@@ -2,7 +2,7 @@ using System;
 using System.IO;
 using System.Windows;
 using System.Windows.Controls;
-using WinFormsControls = System.Windows.Controls;
+using WpfControls = System.Windows.Controls;
 
 namespace BatchPrintCN;
 
@@ -108,12 +108,12 @@ public static class TrayIcon
     private static ContextMenu BuildMenu()
     {
         var menu = new ContextMenu { Placement = System.Windows.Controls.Primitives.PlacementMode.MousePoint };
-        var open = new WinFormsControls.MenuItem { Header = L("s.TrayOpen") };
+        var open = new WpfControls.MenuItem { Header = L("s.TrayOpen") };
         open.Click += (_, _) => Restore();
-        var exit = new WinFormsControls.MenuItem { Header = L("s.TrayExit") };
+        var exit = new WpfControls.MenuItem { Header = L("s.TrayExit") };
         exit.Click += (_, _) => ExitRequested?.Invoke();
         menu.Items.Add(open);
-        menu.Items.Add(new WinFormsControls.Separator());
+        menu.Items.Add(new WpfControls.Separator());
         menu.Items.Add(exit);
         return menu;
     }

@@ -28,7 +28,7 @@ public static partial class WpfTests
         MainWindow w = new MainWindow();
         w.ShowPanelForTest("print");
         RowVm row = w.AddRowForTest(new PrintJob { FilePath = pdf, Kind = DocKind.Pdf });
-        PreviewWindow pv = w.OpenPreviewForTest(row);
+        PreviewWindow pv = w.CreatePreviewWindow(row);
         pv.LoadForTest(pdf, PageOverflowScanner.Scan(pdf), null);
         PumpToLoaded();
         int pageCount = pv.Pages.Count;
@@ -230,7 +230,7 @@ public static partial class WpfTests
                 MainWindow w = new MainWindow();
                 w.ShowPanelForTest("print");
                 RowVm row = w.AddRowForTest(new PrintJob { FilePath = pdf, Kind = DocKind.Pdf });
-                PreviewWindow pv = w.OpenPreviewForTest(row);
+                PreviewWindow pv = w.CreatePreviewWindow(row);
                 pv.LoadForTest(pdf, scan, null);
                 pv.ZoomToForTest(200);
                 bool dark = theme == AppTheme.Dark;
@@ -255,7 +255,7 @@ public static partial class WpfTests
             MainWindow lastWin = new MainWindow();
             lastWin.ShowPanelForTest("print");
             RowVm lastRow = lastWin.AddRowForTest(new PrintJob { FilePath = pdf, Kind = DocKind.Pdf });
-            PreviewWindow last = lastWin.OpenPreviewForTest(lastRow);
+            PreviewWindow last = lastWin.CreatePreviewWindow(lastRow);
             last.LoadForTest(pdf, scan, null);
             // The sample has two pages: the first step reaches the last page, and the second must
             // be a no-op at the boundary.

@@ -182,7 +182,7 @@ public static partial class WpfTests
             + "<Override PartName=\"/word/document.xml\" ContentType=\"application/vnd.openxmlformats-officedocument.wordprocessingml.document.main+xml\"/></Types>");
         Put("_rels/.rels", "<Relationships xmlns=\"http://schemas.openxmlformats.org/package/2006/relationships\">"
             + "<Relationship Id=\"rId1\" Type=\"http://schemas.openxmlformats.org/officeDocument/2006/relationships/officeDocument\" Target=\"word/document.xml\"/></Relationships>");
-        Put("word/document.xml", "<w:document xmlns:w=\"" + W + "\"><w:body>" + body + "</w:body></w:document>");
+        Put("word/document.xml", "<w:document xmlns:w=\"" + WordMainNamespace + "\"><w:body>" + body + "</w:body></w:document>");
     }
 
     // =================== V4.7 拆分 + 版本内修整 + V4.8 + 48 号 ===================
@@ -466,7 +466,7 @@ public static partial class WpfTests
             string en = Res("s.ClosePromptBody");
             App.ApplyLanguage(AppLanguage.ZhCN);
             sb.AppendLine($"— 正文：中=\"{zh}\" 英=\"{en}\" 窗口正文=\"{body}\"");
-            Check(bad, "缺2 关闭提示窗正文＝「最小化到系统托盘继续运行，还是完全退出」（中英逐字）", zh == ZhBody && en == EnBody && body == ZhBody);
+            Check(bad, "缺2 关闭提示窗正文＝「最小化到系统托盘继续运行，还是完全退出」（中英逐字）", zh == ExpectedClosePromptBodyZh && en == ExpectedClosePromptBodyEn && body == ExpectedClosePromptBodyZh);
         }
         catch (Exception ex) { bad.Add("探针异常 " + ex.Message); sb.AppendLine(ex.ToString()); }
         finally { TrayIcon.Dispose(); }
@@ -499,7 +499,7 @@ public static partial class WpfTests
             BuildInkPdf(pdf, 2, 10, 209.5);
             var w = new MainWindow();
             w.ShowPanelForTest("print");
-            var pv = w.OpenPreviewForTest(w.AddRowForTest(new PrintJob { FilePath = pdf, Kind = DocKind.Pdf }));
+            var pv = w.CreatePreviewWindow(w.AddRowForTest(new PrintJob { FilePath = pdf, Kind = DocKind.Pdf }));
             pv.LoadForTest(pdf, PageOverflowScanner.Scan(pdf), null);
             var fe = pv.Content as FrameworkElement;
             void Relayout() { fe?.Measure(new Size(1080, 720)); fe?.Arrange(new Rect(0, 0, 1080, 720)); fe?.UpdateLayout(); PumpToLoaded(); }
@@ -630,7 +630,7 @@ public static partial class WpfTests
         // 范围 2-5 再叠奇数页：打印只出第 3、5 两页，预览也只能显示这两页
         row.RangeText = "2-5";
         w.ActiveOptions.PageParity = PageParityMode.OddOnly;
-        var pv = w.OpenPreviewForTest(row);
+        var pv = w.CreatePreviewWindow(row);
         pv.LoadForTest(pdf, scan, null);
         var fe = pv.Content as FrameworkElement;
         fe?.Measure(new Size(1080, 720));
@@ -849,7 +849,7 @@ public static partial class WpfTests
             App.ApplyTheme(AppTheme.Light);
             var pw = new MainWindow();
             pw.ShowPanelForTest("print");
-            var pv = pw.OpenPreviewForTest(pw.AddRowForTest(new PrintJob { FilePath = near, Kind = DocKind.Pdf }));
+            var pv = pw.CreatePreviewWindow(pw.AddRowForTest(new PrintJob { FilePath = near, Kind = DocKind.Pdf }));
             pv.LoadForTest(near, PageOverflowScanner.Scan(near), null);
             PumpToLoaded();
             bad |= RenderWindow("V492预览自检.txt", "V492预览超界标注-浅色.png", pv, 1080, 720, null, 0);

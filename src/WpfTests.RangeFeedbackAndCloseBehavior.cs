@@ -372,7 +372,7 @@ namespace BatchPrintCN
                 // The setting is forced to Ask and the box refreshed before reading, so the
                 // initial index reflects the setting and not whatever earlier rounds left behind.
                 SettingsService.SetCloseBehavior(CloseBehavior.Ask);
-                page!.RefreshCloseBoxForTest();
+                page!.RefreshCloseBox();
                 int sel0 = box.SelectedIndex;
                 // Index 2 is the third item, Exit. Changing the selection is expected to write
                 // settings.json straight away.
@@ -390,7 +390,7 @@ namespace BatchPrintCN
                 // The setting is changed outside the box and the box refreshed, to check that the
                 // combo box follows the setting back to index 0.
                 SettingsService.SetCloseBehavior(CloseBehavior.Ask);
-                page.RefreshCloseBoxForTest();
+                page.RefreshCloseBox();
                 Check(f, "V4.9-1 反向回显：设置值改回 ask 后下拉回到第 0 项（别的入口改了也算）", box.SelectedIndex == 0);
             }
             }

@@ -19,7 +19,7 @@ public static partial class WpfTests
     private static volatile string? _lastSegment;
 
     internal const int GateWatchdogSeconds = 900;
-    internal const int GateExitTimeout = 8;
+    internal const int GateTimeoutExitCode = 8;
     private static System.Threading.Timer? _watchdog;
     private static int _gateDone;
 
@@ -41,10 +41,10 @@ public static partial class WpfTests
             // verdict; the other returns, so only one result block is printed and only one exit
             // code is used.
             if (Interlocked.CompareExchange(ref _gateDone, 1, 0) != 0) return; // 已正常定论，本定时器作废
-            WriteConsole($"[selftest/{_gateMode}] result=TIMEOUT elapsed={Sec(_gateWatch.ElapsedMilliseconds)} exit={GateExitTimeout} limit={GateWatchdogSeconds}s");
+            WriteConsole($"[selftest/{_gateMode}] result=TIMEOUT elapsed={Sec(_gateWatch.ElapsedMilliseconds)} exit={GateTimeoutExitCode} limit={GateWatchdogSeconds}s");
             WriteConsole($"  最后完成段：{_lastSegment ?? "（一段都没登记完）"}");
             WriteConsole($"  {GateTimings()}");
-            Environment.Exit(GateExitTimeout);
+            Environment.Exit(GateTimeoutExitCode);
         }, null, GateWatchdogSeconds * 1000, Timeout.Infinite);
     }
 
@@ -149,10 +149,10 @@ public static partial class WpfTests
     private const double DesignW = 1260;
     private const double DesignH = 900;
 
-    private const string W = "http://schemas.openxmlformats.org/wordprocessingml/2006/main";
+    private const string WordMainNamespace = "http://schemas.openxmlformats.org/wordprocessingml/2006/main";
 
-    private const string ZhBody = "关闭窗口后，程序将最小化到系统托盘继续运行，还是完全退出？";
-    private const string EnBody = "After closing this window, minimize the program to the system tray and keep it running, or quit completely?";
+    private const string ExpectedClosePromptBodyZh = "关闭窗口后，程序将最小化到系统托盘继续运行，还是完全退出？";
+    private const string ExpectedClosePromptBodyEn = "After closing this window, minimize the program to the system tray and keep it running, or quit completely?";
 
     /// <summary>模板存取与套用冒烟：存一份非默认参数的模板，在打印设置弹窗中选中后逐项核对，再验证手动改动后回到未选，最后清理。</summary>
     private static string TemplateApplySmoke()
