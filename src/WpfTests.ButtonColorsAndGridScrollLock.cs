@@ -229,7 +229,7 @@ namespace BatchPrintCN
                 App.ApplyLanguage(th);
                 // Reseeding for each language rebuilds rows so status text is generated under the
                 // current language resources.
-                hp.SeedRowsForTest(RangeTotal);                 // 每项彼此独立，不叠残留
+                hp.SeedRowsForTest(12);                 // 每项彼此独立，不叠残留
                 grid.UpdateLayout(); PumpToLoaded(); grid.UpdateLayout();
                 var rows = FindDerived(grid, typeof(DataGridRow)).Cast<DataGridRow>().Where(r => r.ActualHeight > 0).ToList();
                 string thn = th == AppLanguage.EnUS ? "英文" : "中文";

@@ -49,6 +49,9 @@ public static partial class WpfTests
 
     // =================== 行样本 ===================
 
+    /// <summary>页码范围样张的总页数。</summary>
+    private const int RangeTotal = 12;
+
     /// <summary>RangeTotal（12）页的 PDF 行；未填范围时页数列应为「12 页」。</summary>
     private static RowVm NewRangeRow(MainWindow w, string dir, string name)
     {

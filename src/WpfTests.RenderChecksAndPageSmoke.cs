@@ -126,9 +126,9 @@ public static partial class WpfTests
                     // A pixel counts as non-white when any channel is below 245. This count is
                     // only logged and does not affect the verdict.
                     if (r < 245 || g < 245 || b < 245) nonWhite++;
-                    // A pixel is "coloured" when any two channels differ by more than RangeTotal;
+                    // A pixel is "coloured" when any two channels differ by more than 12;
                     // pure greys never count.
-                    if (Math.Abs(r - g) > RangeTotal || Math.Abs(g - b) > RangeTotal || Math.Abs(r - b) > RangeTotal) coloured++;
+                    if (Math.Abs(r - g) > 12 || Math.Abs(g - b) > 12 || Math.Abs(r - b) > 12) coloured++;
                     // All three channels below 130 are treated as dark text pixels.
                     if (r < 130 && g < 130 && b < 130) dark++;
                 }
@@ -279,7 +279,7 @@ public static partial class WpfTests
                     if (px[i + 3] < 10) continue;
                     basket.Add((r << 16) | (g << 8) | b);
                     if (r < 245 || g < 245 || b < 245) nonWhite++;
-                    if (Math.Abs(r - g) > RangeTotal || Math.Abs(g - b) > RangeTotal || Math.Abs(r - b) > RangeTotal) coloured++;
+                    if (Math.Abs(r - g) > 12 || Math.Abs(g - b) > 12 || Math.Abs(r - b) > 12) coloured++;
                     if (r < 130 && g < 130 && b < 130) dark++;
                 }
 

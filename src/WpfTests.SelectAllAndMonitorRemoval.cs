@@ -208,7 +208,7 @@ public static partial class WpfTests
                 wh.ShowPanelForTest("history");
                 var scope = LayoutAndGetContent(wh, 1120, 700);
                 var page = FindByType(scope, typeof(HistoryPage)).Cast<HistoryPage>().FirstOrDefault();
-                page!.SeedRowsForTest(RangeTotal);
+                page!.SeedRowsForTest(12);
                 wh.UpdateLayoutForTest(1120, 700);
                 PumpToLoaded();
                 scope = RelayoutWindowRoot(wh, 1120, 700);
@@ -228,7 +228,7 @@ public static partial class WpfTests
                 var w = new MainWindow();
                 w.ShowPanelForTest("history");
                 var page = FindByType(LayoutAndGetContent(w, 1120, 700), typeof(HistoryPage)).Cast<HistoryPage>().FirstOrDefault();
-                page!.SeedRowsForTest(RangeTotal);
+                page!.SeedRowsForTest(12);
                 w.UpdateLayoutForTest(1120, 700);
                 PumpToLoaded();
                 var grid = page.FindName("Grid") as DataGrid;
@@ -237,7 +237,7 @@ public static partial class WpfTests
                 /* 历史页整窗各出一张，目视「提示文字随语言切换」 */
                 var hw = new MainWindow();
                 hw.ShowPanelForTest("history");
-                FindByType(LayoutAndGetContent(hw, 1120, 700), typeof(HistoryPage)).Cast<HistoryPage>().FirstOrDefault()!.SeedRowsForTest(RangeTotal);
+                FindByType(LayoutAndGetContent(hw, 1120, 700), typeof(HistoryPage)).Cast<HistoryPage>().FirstOrDefault()!.SeedRowsForTest(12);
                 hw.UpdateLayoutForTest(1120, 700);
                 PumpToLoaded();
                 // RenderWindow returns a status that is OR-ed into bad, so a single failing render

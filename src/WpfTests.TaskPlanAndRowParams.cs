@@ -413,9 +413,9 @@ public static partial class WpfTests
             // later calls must all be served without new enumeration.
             PrintSettingsPanel.PaperSourceNames(printer);
             var enumCalls = PrintSettingsPanel.PaperSourceEnumCalls;
-            // RangeTotal (12) repeated lookups plus 4 new dialogs must leave the enumeration count
+            // 12 repeated lookups plus 4 new dialogs must leave the enumeration count
             // unchanged.
-            for (int i = 0; i < RangeTotal; i++)
+            for (int i = 0; i < 12; i++)
                 PrintSettingsPanel.PaperSourceNames(printer);
             for (int i = 0; i < 4; i++)
                 new RowParamsPanel(main, follow);

@@ -410,9 +410,9 @@ public static partial class WpfTests
                 if (a < 10) continue;
                 colSet.Add((r << 16) | (g << 8) | b);
                 if (r < 245 || g < 245 || b < 245) nonBg++;
-                // A pixel counts as coloured when any two channels differ by more than RangeTotal.
+                // A pixel counts as coloured when any two channels differ by more than 12.
                 // This count is only logged and does not affect the verdict.
-                if (Math.Abs(r - g) > RangeTotal || Math.Abs(g - b) > RangeTotal || Math.Abs(r - b) > RangeTotal) colTotal++;
+                if (Math.Abs(r - g) > 12 || Math.Abs(g - b) > 12 || Math.Abs(r - b) > 12) colTotal++;
                 if (r < 130 && g < 130 && b < 130) dark++;
             }
             var fi = new FileInfo(png);

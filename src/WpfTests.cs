@@ -88,7 +88,7 @@ public static partial class WpfTests
     }
 
     /// <summary>耗时摘要中列出的最长阶段数（按耗时降序）。</summary>
-    private const int RangeTotal = 12;
+    private const int TimingTopCount = 12;
 
     internal static string GateTimings()
     {
@@ -101,9 +101,9 @@ public static partial class WpfTests
                 var i = s.LastIndexOf('＝');
                 return i < 0 || !double.TryParse(s[(i + 1)..].TrimEnd('s'), out var v) ? -1.0 : v;
             })
-            .Take(RangeTotal).ToArray();
+            .Take(TimingTopCount).ToArray();
         // The total is the whole gate time, which can exceed the sum of the listed top segments
-        // because at most RangeTotal entries are shown.
+        // because at most TimingTopCount entries are shown.
         return $"阶段耗时 Top{top.Length}（本轮门禁合计 {Sec(_gateWatch.ElapsedMilliseconds)}，共 {_phaseMs.Count} 段）：" + string.Join("　", top);
     }
 
