@@ -13,14 +13,14 @@ using System.Windows.Media;
 namespace BatchPrintCN;
 
 /// <summary>
-/// V0.1-pre 自检 + V3.0 转换子进程冒烟 + V3.1 虚拟打印机全类型回归 + V4.1 双任务冒烟（仅 --selftest 时运行）。
-/// 铁律：文档/数据库/截图/自检报告/日志一律落「程序同目录内」（家的冰箱上）。
+/// 自检 + 转换子进程冒烟 + 虚拟打印机回归 + 各项界面/数据冒烟（仅 --selftest 时运行）。
+/// 铁律：文档/数据库/截图/自检报告/日志一律落「程序同目录内」。
 /// </summary>
 public static partial class WpfTests
 {
     public static int EngineSelfTest()
     {
-        BeginGate("selftest");  // M6-B：铺 GateWatchdog + 进程出口追 stdout，兼容裸写/带 -- 两种命令行；
+        BeginGate("selftest");  // 启动看门狗 + 进程出口把结论写到 stdout，兼容裸写/带 -- 两种命令行
         string report = Path.Combine(AppContext.BaseDirectory, "自检报告.txt");
         var lines = new System.Text.StringBuilder();
         bool allOk = true;
@@ -103,7 +103,7 @@ public static partial class WpfTests
             }
             Mark("页码解析/日志/转换子进程冒烟(V3.0)");
 
-            // V3.1：虚拟打印机全类型回归（optimal_page_size / 切割面 / 双排 PPD / 双面-长边）
+            // 虚拟打印机回归（Microsoft Print to PDF 打一页，核对页数与 A4 尺寸）
             string vp = Phase("虚拟打印机回归(V3.1)", () => VirtualPrintRegression());
             lines.AppendLine("虚拟打印机回归: " + vp);
             // Phase results are strings. VirtualPrintRegression fails only when its text starts
@@ -116,38 +116,38 @@ public static partial class WpfTests
             EngineDetector.Detect();   // 多一次本机只读探测，代价是无的
             lines.AppendLine($"F1 引擎探测: {EngineDetector.Describe()}（{string.Join("/", EngineDetector.DetectedIds())}）");
 
-            // V4.1：双任务冒烟
-            bool dj = new RowVm(new PrintJob { FilePath = pdf, Kind = DocKind.Pdf }).Checked;   // F13
+            // 新文件默认勾选
+            bool dj = new RowVm(new PrintJob { FilePath = pdf, Kind = DocKind.Pdf }).Checked;
             lines.AppendLine("F13 新文件默认勾选: " + (dj ? "通过" : "失败")); allOk &= dj;
 
-            // V4.1(42号)改动五：自检末尾加 SQLite 建库冒烟
+            // SQLite 建库冒烟
             bool v41 = false;
             // The Count >= 0 comparison is always true, so this part only proves that QueryHistory
             // returned without throwing. Any exception leaves v41 false.
             try { SqliteStore.EnsureDb(); v41 = File.Exists(Path.Combine(AppPaths.DataDir, "history.db")) && SqliteStore.QueryHistory(null, "all", 500).Count >= 0; } catch { }
             lines.AppendLine("F2 SQLite 建库: " + (v41 ? "通过" : "失败")); allOk &= v41;
-            // V4.1.1(42号二轮·改动①) 便携目录自检：日志/历史库/临时目录必在家里（冰箱日志纪律）
+            // 便携目录自检：日志/历史库/临时目录必在程序目录内
             bool v411 = AppPaths.Root == AppContext.BaseDirectory && Directory.Exists(AppPaths.LogsDir)
                         && Directory.Exists(AppPaths.DataDir) && Directory.Exists(AppPaths.TmpDir);
             lines.AppendLine("V4.1 便携目录: " + (v411 ? "通过" : "失败") + "（" + AppPaths.Describe() + "）"); allOk &= v411;
-            // ⑥ SQLite 读写冒烟必进 selftest——逐项扫行不算 DbNull 怒退当下线；字段对齐铁律（能 INSERT 不等于 SELECT 不炸）
+            // SQLite 读写冒烟：在临时目录的独立库里建表→插入→计数查询→删除
             string mv6 = Phase("SQLite读写冒烟(V4.1)", () => SqliteStore.SelfTest(Path.Combine(Path.GetTempPath(), "BatchPrintCNSt-" + Guid.NewGuid().ToString("N"))));
             lines.AppendLine("V4.1 SQLite 读写冒烟: " + mv6);
             allOk = allOk && mv6.StartsWith("通过");
-            // 历史页「独立页 + 正式 Grid + 侧栏项」交互路径的字段对齐冒烟（和②一个根因——离线测过线↔实机窗口失败）：
-            // 历史页构造 → 侧栏切换（OnPageIndexChanged 先跳 3）→ 状态下拉（Width=Auto、判据精确值）→ 刷新放行 → 清空 → 回 0 放行。
+            // 历史页交互冒烟：构造 → Refresh → 打印机/时间筛选切换 → Refresh → 搜索框输入再清空 → 档位切换 → Refresh，
+            // 全程不抛异常即通过。
             string mh = Phase("历史页交互冒烟(V4.1)", () => HistoryPageSmoke());
             lines.AppendLine("V4.1 历史页交互冒烟: " + mh);
             allOk = allOk && mh.StartsWith("通过");
 
-            // V4.2 简版（42号）改动六：自检移动过滤冒烟⑤
+            // folder 列 / folder 迁移 / 搜索过滤冒烟
             string mv42a = SqliteStore.FolderColumnCheck();
             lines.AppendLine("V4.2 folder 列检查: " + mv42a);
             allOk = allOk && mv42a.StartsWith("通过");
             string mv42b = Phase("folder迁移冒烟(V4.2)", () => SqliteStore.SelfTestFolderMigration(Path.Combine(Path.GetTempPath(), "BatchPrintCNV42-" + Guid.NewGuid().ToString("N"))));
             lines.AppendLine("V4.2 folder 迁移冒烟: " + mv42b);
             allOk = allOk && mv42b.StartsWith("通过");
-            // 搜索过滤冒烟：只落文件名命中子串的行（不含路径/时间——时间按用户本机时区必漏⑧）
+            // 搜索过滤冒烟：按文件名、按文件夹各命中一条，空关键字全部命中（不按时间——时间随本机时区而变）
             bool mv42c = TestSearchFilter();
             lines.AppendLine("V4.2 搜索过滤冒烟: " + (mv42c ? "通过（3 行命中 1 行）" : "失败")); allOk &= mv42c;
             // 档位精确归位（真机卡死根因一拍：1120 窗口挤不下四个页签也挤不下档位选项；档位归历史页）
@@ -158,42 +158,41 @@ public static partial class WpfTests
                 delim = sp1.FindName("HistoryLimitBox") == null && hp1.FindName("LimitBox") != null; } catch { }
             lines.AppendLine("V4.2 档位归位: " + (delim ? "通过（设置页无 HistoryLimitBox / 历史页有 LimitBox）" : "失败")); allOk &= delim;
 
-            // V4.2 修整二（42号）改动六：「模板从哪来／存什么／选哪个」——前端组切页自检：
-            // ① 控件归属精确值（设置页 = 单纯入口 / 主页 = 选择与命名与放行 / 管理无重复 / 按钮区如初）；
-            // ② 套用冒烟：真引用主窗口实例（模板来源＝运行期实例，自建空实例会永真死路——方案 §自检 练过的教训）；
-            //    套用消费 _plan 不写盘铁律 20 不触碰；_plan 暂存退出须归位（下方、讲解行之前）。
+            // 「模板从哪来／存什么／选哪个」自检：
+            // ① 控件归属：主页无模板下拉与存/删按钮，打印设置弹窗三件齐备；
+            // ② 套用冒烟：存一份模板，弹窗中选中后逐项核对，手动改动后回未选，最后清理。
             string dz  = Phase("模板控件归属(V4.2修整二)", () => TemplateControlsMoved());
             lines.AppendLine("V4.2 修整二·模板控件归属: " + dz);
             allOk = allOk && dz.StartsWith("通过");
             string dz2 = Phase("模板套用冒烟(V4.2修整二)", () => TemplateApplySmoke());
             lines.AppendLine("V4.2 修整二·模板套用冒烟: " + dz2);
             allOk = allOk && dz2.StartsWith("通过");
-            // V4.2 修整三（42号）改动十一-十五：规划窗冒烟——v1→v1.1→v2 连载自检打分项（③ 规划窗 + 页序出现）
+            // 规划窗冒烟（摘要行 / 模板行 / 修改按钮）
             string v3 = Phase("规划窗冒烟(V4.2修整三)", () => TaskPlanSmoke());
             lines.AppendLine("V4.2 修整三·规划窗冒烟: " + v3);
             allOk = allOk && v3.StartsWith("通过");
-            // V4.2 修整一（42号）改动七：历史页开窗口冒烟（规划②）——修整零新元素，只防回归
+            // 历史页工具栏冒烟（中英：控件等高 / 导出文字居中 / 档位项不折行），只防回归
             string mv7 = Phase("历史页工具栏(V4.2修整一)", () => HistoryToolbarSmoke());
             lines.AppendLine("V4.2 修整一·历史页工具栏: " + mv7);
             allOk = allOk && mv7.StartsWith("通过");
-            // V4.2.5（45号）改动九：U2 换骨冒烟（窗口 1120×900 常驻深色侧栏＋页序号流＋动效的壳）
+            // 外壳冒烟（NavigationView / SnackbarPresenter / ContentDialogHost + 两面板关键控件 + 缩放 NumberBox）
             string mv25 = Phase("U2换骨冒烟(V4.2.5)", () => ShellControlsSmoke());
             lines.AppendLine("V4.2.5 U2 换骨冒烟: " + mv25);
             allOk = allOk && mv25.StartsWith("通过");
-            // V4.3 F6（46+47号合并）改动二：页序序列ⓐ逻辑 ⓑ规划窗与主页一致 ⓒUI 两档序列——先证思维再证脸
+            // 页序计划（纯计算：奇偶页 / 小册子 / 9、16 版输出页数）
             string mv43a = Phase("F6页序计划(V4.3)", () => PageSequencePlanSmoke());
             lines.AppendLine("V4.3 F6 页序计划: " + mv43a);
             allOk = allOk && mv43a.StartsWith("通过");
-            // V4.3 F6（46+47号合并）改动三：虚拟打印机取证——页按序播（PSTEST 文本输出通道·无 GUI）
+            // 虚拟打印机取证——奇数页 / 9、16 版 / 小册子 / 纸盒回退真实打印，核对输出页数
             string mv43 = Phase("F6虚拟打印取证(V4.3)", () => LayoutOptionsVirtualPrintSmoke());
             lines.AppendLine("V4.3 F6 虚拟打印取证: " + mv43);
             allOk = allOk && mv43.StartsWith("通过");
-            // V4.3（46+47号合并）改动一：界面断言——F15（历史页有导出→打开→目录虚线）+ F16（侧栏制作人卡片）精确值
+            // 界面断言——主页无打印机设置按钮 / 设置页打印机分组 / 弹窗优先级灰字 / 历史页筛选漏斗、无引擎列、排序提示
             string mv43u = Phase("F15/F16界面断言(V4.3)", () => PrinterSettingsAndHistoryColumnsSmoke());
             lines.AppendLine("V4.3 F15/F16 界面断言: " + mv43u);
             allOk = allOk && mv43u.StartsWith("通过");
-            // V4.4（48号）F5 五项自检：①纯函数解析矩阵（TS 全行为反射，免 ComboBox 选中性能惩罚）②双文件双纸播出机取证（PSTEST 词元计数）
-            // ③规划分组 ④参数弹窗 OK⇒值（直接调 OnOptsOk，封死重入复发） ⑦两态 UI 置灰（6254bd0 的 grid.Cell.Style = backColor 抽干底色回归）
+            // 逐文件参数自检：解析矩阵（纯函数）/ 双文件不同纸张虚拟打印（核对输出页面尺寸）
+            // 规划按生效参数分组 / 逐文件参数弹窗与小册子置灰联动
             string v44 = Phase("F5①解析矩阵(V4.4)", () => PerFileOverrideResolveMatrix());
             lines.AppendLine("V4.4 F5 ① 生效参数解析矩阵: " + v44);
             allOk = allOk && v44.StartsWith("通过");
@@ -206,59 +205,59 @@ public static partial class WpfTests
             string v44d = Phase("F5④⑦参数弹窗(V4.4)", () => FileListRowParamsUi());
             lines.AppendLine("V4.4 F5 ④⑦ 逐文件参数弹窗与置灰联动: " + v44d);
             allOk = allOk && v44d.StartsWith("通过");
-            // ⑤ 二批（42号末尾 + remark 5 颗子弹）：修整9~15 批量回归——fe3abc5 不允许回退·不破 F5 ①～⑦ + 虚拟取证 + 规划窗 + 主页免疫 + 历史页读取
+            // 表格批量回归（全选/截断悬浮/删大小列/输入框铺满/缩放自适应/边框连贯/列头居中加粗），不得回退，也不破坏上面的参数、虚拟打印、规划窗与历史页自检
             string v44f = Phase("修整9~15(V4.4二批)", () => MainListGridUi());
             lines.AppendLine("V4.4 二批 修整9~15（全选一次点到位/截断悬浮全名/删大小列/输入框铺满/缩放自适应/边框连贯/列头居中加粗）: " + v44f);
             allOk = allOk && v44f.StartsWith("通过");
-            // V4.4 三批（48号）fb65fed 不允许回退：深色六缺陷（数据行跟主题×8 + 按钮对比度五向）
+            // 深色主题六缺陷回归，不得回退（数据行跟主题×8 + 按钮对比度五向）
             string v44g = Phase("深色缺陷A/B(V4.4三批)", () => ThemeColorsUi());
             lines.AppendLine("V4.4 三批 深色缺陷A/B（数据行底色随主题·浅色零变化/两页样式对象一致/浅底按钮固定字色+对比度/实底按钮白字）: " + v44g);
             allOk = allOk && v44g.StartsWith("通过");
-            // V4.4 四批（48号）修整16/17 回归：状态列收窄 + 1120 下参数按钮不滚 + 三态深色白字对比度 + 输入框铺满
+            // 回归：状态列收窄 + 1120 下参数按钮不滚 + 三态深色白字对比度 + 输入框铺满
             string v44h = Phase("修整16/17(V4.4四批)", () => StatusAndCopiesColumnsUi());
             lines.AppendLine("V4.4 四批 修整16/17（状态列收窄·1120 参数按钮不滚/三态颜色只看结构化种类·浅深中英对比度≥4.5/份数输入框水平+垂直铺满）: " + v44h);
             allOk = allOk && v44h.StartsWith("通过");
-            // V4.4 五批（49号）修整18~23 回归：长列表不滚 + 打印中禁止改清单 + 进度第X页·N并附剩余预估 + 历史页最小窗口 + 可点击气泡 + 目录行初始化
+            // 回归：长列表不滚 + 打印中禁止改清单 + 进度第X页·N并附剩余预估 + 历史页最小窗口 + 可点击气泡 + 目录行初始化
             string v44i = Phase("修整18~23(V4.4五批)", () => ScrollbarPrintLockProgressUi());
             lines.AppendLine("V4.4 五批 修整18~23（长列表补一拍不滚/打印中禁用清单全量+异常恢复/进度第X·N与剩余预估/历史页最小窗+气泡/目录行初始显示/日志去重）: " + v44i);
             allOk = allOk && v44i.StartsWith("通过");
-            // V4.5 四项（穿透修复 / 历史页状态列汉化 / 打印中解列表锁 / 全选清除首拍）
+            // 四项回归（按钮字色按主题分治 / 历史页状态列汉化 / 打印中锁交互不锁滚动 / 全选清除即时消失）
             string mv44 = Phase("V4.5四项", () => ButtonColorScrollAndSelectAllUi());
             lines.AppendLine("V4.5 四项（按钮字色按主题分治/历史页状态列汉化/打印中锁交互不锁滚动/全选清除行上√即时消失；F7 监视文件夹已移出）: " + mv44);
             allOk = allOk && mv44.StartsWith("通过");
             string mv47 = Phase("V4.7拆分+V4.8", () => LimitsLicenseAndUpdateCheckUi());
             lines.AppendLine("V4.7 拆分（监视已移除/模板限 5/历史限 200/PolyForm 随包/措辞中性化）+ 版本内修整（设置页按钮右对齐/关于页检查更新）+ V4.8（后端地址写死生产常量、不可被 settings.json 改）+ 48 号（检查更新基址切 Pages 域、旧 Workers 域仅进下载白名单；失败文案分三类中文化，异常原文只进日志不上屏）: " + mv47);
             allOk = allOk && mv47.StartsWith("通过");
-            // ⑥V5.0（执行册 §4.6・五项弃项之⑥）：V4.9 改进优化版回归——关闭行为三选 / 问题反馈出现 / 打印机属性 ArgumentList 加固
+            // 改进优化版回归——关闭行为三选 / 问题反馈出现 / 打印机属性 ArgumentList 加固
             string v49 = Phase("V4.9改进优化版", () => CloseFeedbackAndPrinterPropsUi());
             lines.AppendLine("V4.9 改进优化版（关闭按钮行为三选/问题反馈/打印机属性 ArgumentList 加固；不含任何 PDF 功能）: " + v49);
             allOk = allOk && v49.StartsWith("通过");
-            // ⑦V5.0（执行册 §4.6）：版本内修整（40 号）——打印范围反馈的 6 修实证
+            // 打印范围反馈六项修整的实证
             string v49r = Phase("V4.9范围反馈(40号)", () => RangeFeedbackUi());
             lines.AppendLine("V4.9 版本内修整·打印范围反馈（修1 全角归一化/修2 页数列三态联动/修3 聚焦气泡/修4 无效标红/修5 悬停提示/修6 状态列范围无效；行高锁死、打印行为零变化）: " + v49r);
             allOk = allOk && v49r.StartsWith("通过");
-            // ⑧V5.0（执行册 §4.6）：V4.9 第二批（41 号）——托盘 / 单实例 / 反馈改官网 / 设置页 / 关于页
+            // 托盘 / 单实例 / 反馈改官网 / 设置页 / 关于页
             string v49b = Phase("V4.9第二批(41号)", () => TraySingleInstanceAndPageTrimUi());
             lines.AppendLine("V4.9 版本内修整第二批（修A 最小化到系统托盘/修B 单实例守卫/修C 反馈入口改跳官网/修D 设置页精简四块/修E 关于页精简标题块；打印引擎与 40 号成果零改动）: " + v49b);
             allOk = allOk && v49b.StartsWith("通过");
-            // ⑨V5.0（执行册 §4.6）：V4.9 缺陷返修（44 号）——缺1 自检入口归一化 + 收尾释放托盘并交退出码 + 结论上 stdout；
-            // 缺2 关闭提示窗正文与托盘实际行为对齐；托盘等用户可见行为零改动
+            // 缺陷返修——自检入口归一化 + 收尾释放托盘并交退出码 + 结论上 stdout；
+            // 关闭提示窗正文与托盘实际行为对齐；托盘等用户可见行为零改动
             string v49c = Phase("V4.9缺陷返修(44号)", () => SelfTestGateAndClosePromptUi());
             lines.AppendLine("V4.9 缺陷返修（缺1 自检入口归一化+收尾释放托盘并交退出码+结论上 stdout+真子进程复现验收打法/缺2 关闭提示窗正文与托盘行为对齐；托盘等用户可见行为零改动）: " + v49c);
             allOk = allOk && v49c.StartsWith("通过");
-            // ⑩V5.0（执行册 §4.6）：V4.9.2 三项（45 号）——改1 转换后超界检测与状态列黄警告
-            // 改2 逐文件作业摘要日志 / 改3 双击行预览
+            // 三项——转换后超界检测与状态列黄警告
+            // 逐文件作业摘要日志 / 双击行预览
             string v492 = Phase("V4.9.2三项(45号)", () => OverflowLogAndPreviewUi());
             lines.AppendLine("V4.9.2 三项（改1 转换后超界检测与状态列黄警告/改2 逐文件作业摘要日志/改3 双击行打印预览；打印行为与 40、41、44 号成果零改动）: " + v492);
             allOk = allOk && v492.StartsWith("通过");
-            // ⑪V5.0：V4.9.2 预览交互增强 = 46 号（Ctrl+滚轮缩放＋重渲染＋信息条）＋ 47 号（翻页按钮＋PgUp/PgDn 统一入口）
+            // 预览交互增强：Ctrl+滚轮缩放＋重渲染＋信息条；翻页按钮＋PgUp/PgDn 统一入口
             string v492c = Phase("V4.9.2预览交互(46+47号)", () => PreviewZoomAndPagingUi());
             lines.AppendLine("V4.9.2 预览交互增强（增1 以指针为锚点的 Ctrl+滚轮缩放 25~400% 档位、按目标 DPI 重渲染、Ctrl+0/Ctrl+1 恢复口；47 号修订：非 Ctrl 滚轮不再翻页（滚动权交还 ScrollViewer＝页内连续滚动）、信息条补「−」「＋」缩放按钮、翻页改「上一页／第 x / N 页／下一页」按钮＋PgUp/PgDn 统一走 GoToPage（边界 no-op＋按钮置灰、缩放保留、缩略图同步）；45 号三项与打印行为零改动）: " + v492c);
             allOk = allOk && v492c.StartsWith("通过");
             lines.AppendLine("V4.2 修整·历史页交互冒烟: " + mh);
             allOk = allOk && mh.StartsWith("通过");
-            // V4.2.3 → 41 号（修A）WinForms 口径回归：主程序必须正式引用 System.Windows.Forms（WPF 应用默认不引；托盘 NotifyIcon 所需），发布目录逐文件扫到的 WinForms/VisualBasic 枚数须回到基线集合之内；
-            // V4.3（46+47号合并）改动七：「多了/少了」改按名字差集报具体名
+            // WinForms 口径回归：主程序必须正式引用 System.Windows.Forms（WPF 应用默认不引；托盘 NotifyIcon 所需），发布目录逐文件扫到的 WinForms/VisualBasic 枚数须回到基线集合之内；
+            // 「多了/少了」按名字差集报具体名
             bool winformsRef = typeof(WpfTests).Assembly.GetReferencedAssemblies().Select(a => a.Name)
                 .Contains("System.Windows.Forms");
             string[] winformsBaseline = { "Microsoft.VisualBasic.Core.dll", "Microsoft.VisualBasic.Forms.dll", "Microsoft.VisualBasic.dll",
@@ -280,7 +279,7 @@ public static partial class WpfTests
             // one name is swapped for another, so comparing counts alone would pass; both
             // differences must be empty for the final verdict.
             var winGone = winformsBaseline.Except(winFiles, StringComparer.OrdinalIgnoreCase).ToList();     // 少了（差集才守得住数量相等的替换）
-            bool througSplit = File.Exists(Path.Combine(AppContext.BaseDirectory, "BatchPrintCN.Core.dll")); // V4.2.3：引擎类库随包在位
+            bool througSplit = File.Exists(Path.Combine(AppContext.BaseDirectory, "BatchPrintCN.Core.dll")); // 引擎类库随包在位
             lines.AppendLine($"V4.2.3→41 号·修A WinForms 口径: {(winformsRef && winNew.Count == 0 ? "通过" : "失败")}" +
                 $"（主程序引用 System.Windows.Forms＝{winformsRef}，托盘 NotifyIcon 所需；发布目录 WinForms/VisualBasic 系程序集 {winFiles.Count} 枚，相对修A 之前基线多出 {winNew.Count} 枚{(winNew.Count == 0 ? "" : "：" + string.Join(",", winNew))}、少了 {winGone.Count} 枚{(winGone.Count == 0 ? "" : "：" + string.Join(",", winGone))}；基线名单={string.Join(",", winformsBaseline)}）");
             lines.AppendLine($"V4.2.3 引擎类库 BatchPrintCN.Core.dll: {(througSplit ? "通过" : "失败：未生成/未随包")}");
@@ -289,21 +288,21 @@ public static partial class WpfTests
             // overall result still fails.
             allOk = (allOk && winformsRef && winNew.Count == 0 && winGone.Count == 0) && througSplit;
             Mark("M6 守护(读引用+扫发布目录)");
-            // V4.2.3 改动八（a）：版本一致性——程序集版本（csproj Version）↔ NOTICE 版本行
+            // 版本一致性——程序集版本（csproj Version）↔ NOTICE 版本行
             string nv = NoticeVersion(), av = typeof(WpfTests).Assembly.GetName().Version.ToString(3);
             // A missing NOTICE file or a missing version line gives null. That counts as a
             // failure, not a pass.
             bool vok = !string.IsNullOrEmpty(nv) && nv == av;
             lines.AppendLine($"V4.2.3 版本一致（程序集 {av} / NOTICE {nv ?? "未找到"}）: {(vok ? "通过" : "失败")}"); allOk &= vok;
-            // V4.2.3 改动八（b）：资源键守护——zh-CN ↔ en-US 键集一致 + 六个界面无 `s.` 残留（主页·历史·设置·关于 + 打印设置弹窗·任务规划弹窗）。
+            // 资源键守护——zh-CN ↔ en-US 键集一致 + 六个界面无 `s.` 残留（主页·历史·设置·关于 + 打印设置弹窗·任务规划弹窗）。
             string kv = Phase("资源键守护(V4.2.3)", () => ResourceKeysCheck());
             lines.AppendLine("V4.2.3 资源键守护: " + kv); allOk = allOk && kv.StartsWith("通过");
             // The timeout exit code 8 is stated in the report as a literal. It is not read from
             // the watchdog itself.
             lines.AppendLine("门禁看门狗: 上限 " + GateWatchdogSeconds + " 秒、超时退出码 " + 8 +
                              "（挂起会带着「最后完成段」自行现形）；命令行直跑（裸写或带 -- 都认）跑完必自行退出。");
-            // V5.5b（铁律28·U4）：分段耗时回报——让任何日后肉眼可读判慢的闸门自带证据链，拆分即成现实。
-            // V5.6（M6-B 铁律补丁7）：报 TimingsFull 而非 MarkTimings（后者截 14 行，行数一涨截尾就把 R6 之类的自检后段裁掉）。
+            // 分段耗时回报——让判慢的闸门自带证据链。
+            // 报完整序列 GateTimingsFull 而非 Top 摘要 GateTimings（后者只列耗时最长的 12 段，会把自检后段裁掉）。
             lines.AppendLine("分段耗时: " + GateTimingsFull());
             try { Directory.Delete(tmp, true); } catch { }
             lines.AppendLine(allOk ? "自检结果: 通过" : "自检结果: 失败");
@@ -321,7 +320,7 @@ public static partial class WpfTests
         }
     }
 
-    // 版本一致性取证：读发布目录的 NOTICE 查「版本：」行（W2 伏笔收口）
+    // 版本一致性取证：读发布目录的 NOTICE 查「版本：」行
     static string? NoticeVersion()
     {
         try
@@ -364,7 +363,7 @@ public static partial class WpfTests
                 return "失败：中英键不对应 仅中文[" + string.Join(",", miss.Take(5)) + "] 仅英文[" + string.Join(",", extra.Take(5)) + "]";
             // Each page is constructed for real, so any constructor side effects happen during the
             // check. The two dialogs get placeholder arguments only so that their text renders.
-            var pages = new List<FrameworkElement> { new MainWindow(), new SettingsPage(), new HistoryPage(), new AboutPage(), new PrintSettingsPanel(new PrintOptions(), "Microsoft Print to PDF"), new TaskPlanPanel(new List<TaskPlanGroup>(), "1 个文件 → 1 个任务", "双面-长边 / A4", null) };   // V4.7: 监视页已移除
+            var pages = new List<FrameworkElement> { new MainWindow(), new SettingsPage(), new HistoryPage(), new AboutPage(), new PrintSettingsPanel(new PrintOptions(), "Microsoft Print to PDF"), new TaskPlanPanel(new List<TaskPlanGroup>(), "1 个文件 → 1 个任务", "双面-长边 / A4", null) };   // 监视页已移除
             var bad = new List<string>();
             foreach (var pg in pages)
             {

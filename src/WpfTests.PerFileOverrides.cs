@@ -192,7 +192,7 @@ public static partial class WpfTests
                 new PerFileOverride { Booklet = true }).Booklet);
             Check(bad, "奇偶页", EffectiveOptions.Resolve(global,
                 new PerFileOverride { PageParity = PageParityMode.EvenOnly }).PageParity == PageParityMode.EvenOnly);
-            // ---- B-3：纸盒双态。空串/null = 未覆盖；真名 = 覆盖 ----
+            // ---- 纸盒双态。空串/null = 未覆盖；真名 = 覆盖 ----
             var rEmptySrc = new PerFileOverride { PaperSourceOverride = "" };
             // An empty tray name must count as no override in all three places at once: HasAny,
             // Resolve returning the global instance, and an empty custom-field list.
@@ -243,7 +243,7 @@ public static partial class WpfTests
             // the fields inside CustomFields breaks this check.
             Check(bad, "自定义字段清单", fields.Count == 2 && fields[0] == "s.PsDuplex" && fields[1] == "s.PsPagesPerSheet");
 
-            // ---- 修整8 语言决议：无设置按系统语言码，有保存值优先 ----
+            // ---- 语言决议：无设置按系统语言码，有保存值优先 ----
             Check(bad, "修整8 无设置+zh-CN→中文", SettingsService.ResolveEffective(null, "zh") == AppLanguage.ZhCN);
             Check(bad, "修整8 无设置+en-US→英文", SettingsService.ResolveEffective(null, "en") == AppLanguage.EnUS);
             Check(bad, "修整8 无设置+de→英文", SettingsService.ResolveEffective(null, "de") == AppLanguage.EnUS);
@@ -257,7 +257,7 @@ public static partial class WpfTests
                 && SettingsService.ParseSavedLanguage("  ") == null
                 && SettingsService.ParseSavedLanguage("fr") == null);
 
-            // ---- A-1：逐文件生效设置横幅。离屏无打印机走失败分支，横幅与生效摘要不依赖成败 ----
+            // ---- 逐文件生效设置横幅。离屏无打印机走失败分支，横幅与生效摘要不依赖成败 ----
             // 一份带覆盖、一份跟随全局，各跑一次。
             // 借一个必然不存在的打印机名，不会真的进纸。
             const string Fake = "__BatchPrintCN-A1-测试用不存在打印机__";
@@ -291,7 +291,7 @@ public static partial class WpfTests
     }
 
     /// <summary>
-    /// A-1：逐文件纸张在打印路径真生效——**同一次运行**的两个文件，一个声明 Letter、一个跟随全局 A4。
+    /// 逐文件纸张在打印路径真生效——**同一次运行**的两个文件，一个声明 Letter、一个跟随全局 A4。
     /// 验收指标是「声明 Letter 的那份出 Letter，跟随全局的那份出 A4」，任一不符即失败。
     /// 使用 Microsoft Print to PDF 虚拟打印机，未安装则跳过。
     /// </summary>
@@ -327,7 +327,7 @@ public static partial class WpfTests
             Check(bad, "A 文件出 Letter", Near(mine, 612, 792));
             Check(bad, "B 文件出 A4", Near(glob, 595, 842));
 
-            // B-4：图片缩放两档真机复核，墨迹宽度差须 >100pt。
+            // 图片缩放两档真机复核，墨迹宽度差须 >100pt。
             var png = Path.Combine(inDir, "sample.png");
             BuildSamplePng(png, 200, 100);
             var imgBad = ImageScaleVirtualPrint(printer, inDir, Path.Combine(tmp, "img"), png);

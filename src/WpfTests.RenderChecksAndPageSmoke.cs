@@ -422,7 +422,7 @@ public static partial class WpfTests
         catch (Exception ex) { return "失败：" + ex.Message; }
     }
 
-    /// <summary>F15/F16 约定验证：主页不再有打印机设置按钮；设置页打印机分组齐备；弹窗有「优先于打印机默认值」灰字；
+    /// <summary>约定验证：主页不再有打印机设置按钮；设置页打印机分组齐备；弹窗有「优先于打印机默认值」灰字；
     /// 历史页引擎列确实不在表里、打印机列有筛选漏斗、列头排序提示在位。</summary>
     private static string PrinterSettingsAndHistoryColumnsSmoke()
     {
@@ -455,7 +455,7 @@ public static partial class WpfTests
         catch (Exception ex) { return "失败：" + ex.Message; }
     }
 
-    /// <summary>F17 历史页工具条（中英各跑一遍）：控件高度统一 / 导出文字单行居中 / 档位项不折行。</summary>
+    /// <summary>历史页工具条（中英各跑一遍）：控件高度统一 / 导出文字单行居中 / 档位项不折行。</summary>
     private static string HistoryToolbarSmoke()
     {
         // 先检查中文，再检查英文，再切回中文

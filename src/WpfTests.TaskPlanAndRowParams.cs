@@ -57,7 +57,7 @@ public static partial class WpfTests
                 && letter.Header.IndexOf(main.CustomMark(rows[2].Override), StringComparison.Ordinal) >= 0);
             Check(probs, "job 覆盖已合并", ReferenceEquals(rows[2].Job.Override, rows[2].Override) && rows[2].Job.Copies == 1);
 
-            // B-3 回归：空纸盒覆盖不算自定义，重规划仍合并为 1 任务
+            // 回归：空纸盒覆盖不算自定义，重规划仍合并为 1 任务
             rows[2].Override = new PerFileOverride { PaperSourceOverride = "" };
             rows[2].NotifyOverrideChanged();
             var backPlan = main.BuildTaskPlan(rows, "HP");
@@ -71,7 +71,7 @@ public static partial class WpfTests
             var merged = main.BuildTaskPlan(rows, "HP");
             Check(probs, "全跟随合并 1 任务", merged.Count == 1 && merged[0].Files.Count == 3);
 
-            // 修整4 ConfirmPlanAsync 的三条路径（桩住弹窗与改设置页，只验证流转值与顺序）。
+            // ConfirmPlanAsync 的三条路径（桩住弹窗与改设置页，只验证流转值与顺序）。
             // ① 规划框点“改设置”→ 改参数后回规划框按新参数重新规划（两次规划调用）
             // ② 规划框点“取消” → 回主页（不回弹改设置页）
             // ③ 规划框点“按此打印” → 直接返回主循环继续开打
@@ -125,7 +125,7 @@ public static partial class WpfTests
                 && MainWindow.NextPlanStep(TaskPlanOutcome.Cancelled) == MainWindow.PlanStep.CloseToHome
                 && MainWindow.NextPlanStep(TaskPlanOutcome.Confirmed) == MainWindow.PlanStep.Start);
 
-            // 修整6 进度基线/分母：续打路径不得归零。
+            // 进度基线/分母：续打路径不得归零。
             // 分母 = 本次勾选总数（全表 5 条），分子基线 = 总数 − 剩余数。
             var main2 = new MainWindow();
             var rows2 = new List<RowVm>();
@@ -141,13 +141,13 @@ public static partial class WpfTests
             main2.SetRemainingForTest(rows2.GetRange(2, 3));       // 前 2 条已出纸，剩 3 条
             // Copies is set after SetRemainingForTest, so a resumed job can only show 3 if
             // TakeRemainingJobs re-reads the row at resume time.
-            rows2[2].Copies = "3";                                 // B-1：续打重取要拿到此值
+            rows2[2].Copies = "3";                                 // 续打重取要拿到此值
             rows2[4].Override = new PerFileOverride { Paper = PaperKind.Letter, PaperDisplayName = "Letter" };
             // restore follows the remaining list order: restore[0] is rows2[2], restore[1] is
             // rows2[3], restore[2] is rows2[4].
             var restore = main2.TakeRemainingJobs();
             Check(probs, "修整6 分母仍是本次勾选总数", main2.ProgressTotalForTest == 5 && main2.ProgressBaseForTest == 2);
-            // B-1：续打按剩余重取——份数当前值 + 行覆盖生效
+            // 续打按剩余重取——份数当前值 + 行覆盖生效
             Check(probs, "B-1 续打条数", restore.Count == 3);
             Check(probs, "B-1 续打重取列表份数", restore[0].Copies == 3);
             Check(probs, "B-1 续打重取弹窗覆盖", restore[2].Override != null && restore[2].Override.Paper == PaperKind.Letter);
@@ -208,7 +208,7 @@ public static partial class WpfTests
             Check(probs, "可视树里不再有参数卡片",
                 FindByType(root, typeof(UserControl)).Count(t => t.GetType().Name == "RowParamsCard") == 0);
 
-            // 修整1 每行一个修改按钮
+            // 每行一个修改按钮
             var editCustom = FindEditButton(root, custom);
             var editFollow = FindEditButton(root, follow);
             Check(probs, "修改按钮在位（每行一个）", editCustom != null && editFollow != null);
@@ -225,7 +225,7 @@ public static partial class WpfTests
                 Check(probs, "按钮 Tag 指向该行", ReferenceEquals(editCustom.Tag, custom));
             }
 
-            // 修整2 列宽与份数单元格
+            // 列宽与份数单元格
             var copiesCol = grid.Columns.FirstOrDefault(c => object.Equals(c.Header, Res("s.ColCopies")));
             var typeCol = grid.Columns.FirstOrDefault(c => object.Equals(c.Header, Res("s.ColType")));
             var pagesCol = grid.Columns.FirstOrDefault(c => object.Equals(c.Header, Res("s.ColPages")));
@@ -241,7 +241,7 @@ public static partial class WpfTests
                 copiesBox != null && copiesBox.ActualWidth <= 80 && CountNumberBox(root) == 0);
             Check(probs, "修整2 份数显示值=列表值 2", copiesBox != null && copiesBox.Text == "2");
 
-            // 修整7 列头与水印
+            // 列头与水印
             var rangeCol = grid.Columns.FirstOrDefault(c =>
                 object.Equals(c.Header, "页码范围") || object.Equals(c.Header, Res("s.ColRange")));
             Check(probs, "修整7 列头只到「页码范围」",
@@ -256,7 +256,7 @@ public static partial class WpfTests
             var copiesEntry = FindTextBoxInCell(root, custom, grid);
             Check(probs, "B-2 份数/页码唯一入口=列表列", copiesEntry != null && copiesEntry.Text == "2");
 
-            // 修整3 边框
+            // 边框
             Check(probs, "修整3 主列表细黑线在位（0.5 外框 + 纯黑线色）",
                 grid.BorderThickness.Left == 0.5 && GridLineBrushColor() == (Color)ColorConverter.ConvertFromString("#FF000000"));
             // The dark-line count is only written to the diagnostic file and is never checked.
@@ -272,7 +272,7 @@ public static partial class WpfTests
             Check(probs, "修整3 深色主题边框用近黑深灰",
                 DarkGridLineBrushColor() == (Color)ColorConverter.ConvertFromString("#333333"));
 
-            // 修整5 列头
+            // 列头
             var headerDiff = HeaderDiffBeforeAfter(main, grid, root);
             Check(probs, "修整5 标题列打印开始前后像素一致", headerDiff == 0);
             Check(probs, "修整5 列头不再有列宽把手", VisibleGripperCount(root) == 0 && !grid.CanUserResizeColumns);
@@ -305,7 +305,7 @@ public static partial class WpfTests
             Check(probs, "B-3 纸盒下拉无「自动」中间档",
                 ItemText(sourceBox, 1) == null || ItemText(sourceBox, 1) != Res("s.PsPaperSourceAuto"));
 
-            // 修整1d 取消/保存/重置
+            // 取消/保存/重置
             paperBox.SelectedIndex = 5;
             cancelBtn.RaiseEvent(new RoutedEventArgs(ButtonBase.ClickEvent));
             Check(probs, "修整1d 取消不写回", follow.Override == null && !follow.IsCustom);
@@ -323,7 +323,7 @@ public static partial class WpfTests
                 EffectiveOptions.Resolve(main.ActiveOptions, follow.Override).Paper == PaperKind.Letter);
             Check(probs, "修整1d 全局未被污染", main.ActiveOptions.Paper == PaperKind.A4);
 
-            // B-6 百分比联动
+            // 百分比联动
             var scalePanel = new RowParamsPanel(main, follow);
             scaleBox = scalePanel.BoxForTest("RdScaleBox") as ComboBox;
             var scalePctBox = scalePanel.BoxForTest("RdScalePctBox") as Wpf.Ui.Controls.NumberBox;
@@ -360,7 +360,7 @@ public static partial class WpfTests
             main.ActiveOptions.Scale = ScaleMode.Fit;
             main.ActiveOptions.ScalePercent = 100;
 
-            // B-3 纸盒两态（有可选纸盒时才验）
+            // 纸盒两态（有可选纸盒时才验）
             if (sourceBox.Items.Count > 1)
             {
                 var trayRow = NewRow(main, dir, "丙-纸盒.pdf");
@@ -386,7 +386,7 @@ public static partial class WpfTests
             resetPanel.DoSave();
             Check(probs, "修整1d 重置+保存后回到跟随全局", follow.Override == null && !follow.IsCustom);
 
-            // ⑦ 小册子三态置灰
+            // 小册子三态置灰
             var bookletPanel = new RowParamsPanel(main, follow);
             bookletBox = bookletPanel.BoxForTest("RdBookletBox") as ComboBox;
             var pagesBox = bookletPanel.BoxForTest("RdPagesBox") as ComboBox;
@@ -407,7 +407,7 @@ public static partial class WpfTests
             bookletPanel.RefreshForTest();
             Check(probs, "⑦ 全局关小册子后恢复可用", pagesBox.IsEnabled && parityBox.IsEnabled);
 
-            // B-5 纸盒缓存
+            // 纸盒缓存
             var printer = main.ActivePrinterName;
             // The first call may enumerate trays; the call counter is read only afterwards, so the
             // later calls must all be served without new enumeration.
@@ -421,7 +421,7 @@ public static partial class WpfTests
                 new RowParamsPanel(main, follow);
             Check(probs, "B-5 同打印机不再重复枚举纸盒", PrintSettingsPanel.PaperSourceEnumCalls == enumCalls);
 
-            // 修整1g 列顺序
+            // 列顺序
             var colHeaders = grid.Columns.Cast<DataGridColumn>().Select(c => Convert.ToString(c.Header)).ToList();
             Check(probs, "修整1g 参数列仍在列尾",
                 colHeaders.Count >= 7 && colHeaders[colHeaders.Count - 1] == Res("s.ColParams"));

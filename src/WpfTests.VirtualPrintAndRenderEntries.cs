@@ -11,7 +11,7 @@ namespace BatchPrintCN;
 /// <summary>WPF 层自检。</summary>
 public static partial class WpfTests
 {
-    /// <summary>F6 自检：双面奇偶页序 + 小册子 + 9/16 版页数（纯计算，无打印机）。</summary>
+    /// <summary>页序自检：奇偶页序 + 小册子 + 9/16 版页数（纯计算，无打印机）。</summary>
     static string PageSequencePlanSmoke()
     {
         try
@@ -42,7 +42,7 @@ public static partial class WpfTests
         catch (Exception ex) { return "失败：" + ex.Message; }
     }
 
-    /// <summary>V4.3 回归（规格 §8.3/§8.4）：用虚拟打印机 Microsoft Print to PDF 把 奇数页 / 9、16 版 / 小册子
+    /// <summary>回归：用虚拟打印机 Microsoft Print to PDF 把 奇数页 / 9、16 版 / 小册子
     /// 与 纸盒回退 几条路径真实打印一遍，校验输出 PDF 页数与期望一致（不依赖人工点「打印」）。</summary>
     static string LayoutOptionsVirtualPrintSmoke()
     {
@@ -60,7 +60,7 @@ public static partial class WpfTests
             var pdf8 = Path.Combine(root, "in8.pdf"); BuildSamplePdf(pdf8, 8);
             var pdf9 = Path.Combine(root, "in9.pdf"); BuildSamplePdf(pdf9, 9);
 
-            // 子用例1：仅奇数页（n=无版式）→ 真实打印 → 输出应为 3 页（验证 F6_页码过滤真打印侧）
+            // 子用例1：仅奇数页（n=无版式）→ 真实打印 → 输出应为 3 页（验证页码过滤的真实打印侧）
             int oddPages = PrintSample(printer, root, "odd", new PrintOptions { PageParity = PageParityMode.OddOnly }, pdf5);
             // 子用例2：9 版（每张9页）→ 输出应为 1 页
             int p9 = PrintSample(printer, root, "n9", new PrintOptions { PagesPerSheet = 9 }, pdf9);
@@ -138,7 +138,7 @@ public static partial class WpfTests
             string detail = "输出 " + check.PageCount + " 页 / 期望 " + srcPages + " 页";
             // The sample has one page, so exactly one output page is expected.
             if (check.PageCount != srcPages) return "失败：" + detail;
-            // 页面尺寸校验（规格 V_页面尺寸 / 防 V3.0.3 虚拟打印机页面源异常）
+            // 页面尺寸校验（防虚拟打印机页面源异常）
             if (check.PageCount > 0)
             {
                 var ps = check.GetPageSizePt(0);
@@ -275,7 +275,7 @@ public static partial class WpfTests
             150, null);
         Mark("主窗口深/浅两遍渲染");
 
-        // V4.4 主窗口：行卡片 / Top 带 / Bottom Bar（规格 19.4 验收）
+        // 主窗口：行卡片 / Top 带 / Bottom Bar
         code |= PhaseCode("V4.4主列表", () => FileListRowParamsRender("主列表修整预览.png", "主列表修整自检.txt", AppLanguage.ZhCN));
         code |= PhaseCode("V4.4主列表", () => FileListRowParamsRender("主列表修整预览-英文.png", "主列表修整英文自检.txt", AppLanguage.EnUS));
         code |= PhaseCode("V4.4修整渲染", () => RowParamsAndRangeWatermarkRender("V44修整渲染自检.txt"));
@@ -283,19 +283,19 @@ public static partial class WpfTests
         code |= PhaseCode("V4.4三批渲染", () => ThemeColorsRender("V44三批渲染自检.txt"));
         code |= PhaseCode("V4.4四批渲染", () => StatusAndCopiesColumnsRender("V44四批渲染自检.txt"));
         code |= PhaseCode("V4.4五批渲染", () => ScrollbarPrintLockProgressRender("V44五批渲染自检.txt"));
-        // V4.5 第一批（47 号）：第二档子列表视觉自检（PNG + 结构断言）
+        // 按钮字色 / 打印中可滚动 / 历史页状态列 / 全选视觉自检（PNG + 结构断言）
         code |= PhaseCode("V4.5渲染", () => ButtonColorScrollAndSelectAllRender("V45一批渲染自检.txt"));
-        // V4.7 (49 号) - New_UI 风格
+        // New_UI 风格走查：侧栏四项 / 设置页 / 关于页（浅/深）
         code |= PhaseCode("V4.7渲染", () => SidebarSettingsAboutRender("V47渲染自检.txt"));
-        // V4.9 改进版 (51 号) - 6 项改进验收
+        // 改进版验收：关闭提示窗 / 设置页关闭行为三选 / 关于页反馈入口（浅/深）
         code |= PhaseCode("V4.9渲染", () => ClosePromptAndFeedbackRender("V49改进版渲染自检.txt"));
-        // V4.9 范围/批量打印反馈（54 号）：批量头状态、标准页码范围校验、文件名长度（中英两态）
+        // 打印范围反馈：打印页六行（浅/深）/ 英文页数列 / 气泡 / 无效标红 / 状态列黄警告
         code |= PhaseCode("40号范围渲染", () => RangeFeedbackRender("V49范围反馈渲染自检.txt"));
-        // V4.9b 第二批（55 号）：页码字段移 Tab 行 / 复制页数块 / 页数快显区 / 批量成功文案（中英两态）
+        // 设置页精简四块 / 关于页精简标题块与反馈提示行 / 托盘菜单文案（中英两态）
         code |= PhaseCode("41号第二批渲染", () => TrimmedSettingsAboutRender("V49b第二批渲染自检.txt"));
-        // V4.9-2 三项（62 号）：优先页码栏 / 批量看任务(只读) / 日志横滚条（中英两态）
+        // 状态列「内容超界」黄警告（浅/深）/ 预览窗超界标注与信息条
         code |= PhaseCode("45号三项渲染", () => OverflowStatusAndPreviewRender("V492三项渲染自检.txt"));
-        // V4.9-2c 预览交互（67 号）：滚轮缩放 / 本页翻页 / 覆盖层类型标签（中英两态）
+        // 预览交互：200% 缩放态（浅/深）/ 末页边界态
         code |= PhaseCode("46号预览交互渲染", () => PreviewZoomAndPagingRender("V492c预览交互渲染自检.txt"));
 
         // Some of the phases above render in English, so the language is reset to Chinese before
@@ -310,11 +310,11 @@ public static partial class WpfTests
         var setLight = new SettingsPage();
         code |= RenderControl("设置页浅色自检.txt", "设置页浅色预览.png", setLight, DesignH, 600);
 
-        // 关于页（新增截图，规范 5.2）
+        // 关于页（新增截图）
         var about = new AboutPage();
         code |= RenderControl("关于页自检.txt", "关于页预览.png", about, DesignH, 600);
 
-        // 诊断弹窗（11_UI_HISTORY_SETTINGS_SPEC §3.3）
+        // 诊断弹窗
         App.ApplyTheme(AppTheme.Light);
         var diag = new DiagnosticWindow("自检诊断测试\n版本: 3.0.0.0\n日志目录: " + FileLogger.LogDirectory + "\n最近日志: (自检无实际异常)");
         code |= RenderWindow("诊断弹窗自检.txt", "诊断弹窗预览.png", diag, 720, 560,
@@ -325,13 +325,13 @@ public static partial class WpfTests
         code |= RenderElement("设置弹窗深色自检.txt", "设置弹窗预览-深色.png", dialogDark, 1020, 690,
             new[] { "TemplateBox", "BtnSaveTemplate", "BtnDeleteTemplate", "BtnOk", "BtnCancel", "Preview" });
 
-        // 历史页浅/深（规范 11 §4）：两张预览图都要交
+        // 历史页浅/深：两张预览图都要交
         App.ApplyTheme(AppTheme.Light);
         code |= RenderControl("历史页浅色自检.txt", "历史页预览-浅色.png", new HistoryPage(), 1400, 620);
         App.ApplyTheme(AppTheme.Dark);
         code |= RenderControl("历史页深色自检.txt", "历史页预览-深色.png", new HistoryPage(), 1400, 620);
 
-        // 任务规划窗（规格 §4.6）：浅/深两态
+        // 任务规划窗：浅/深两态
         var plans = new List<TaskPlanGroup> { new() { Key = "k1", Header = "打印机 · 份数 1 · 双面-长边 / A4", Files = { "自检文档A.pdf", "自检文档B.docx" } } };
         App.ApplyTheme(AppTheme.Light);
         var planL = new TaskPlanPanel(plans, "2 个文件 → 1 个任务，请确认：", "双面-长边 / 自动 / 彩色 / A4 / 缩放到合适页面", "双面A4");
@@ -342,7 +342,7 @@ public static partial class WpfTests
         code |= RenderElement("任务规划窗深色自检.txt", "任务规划窗预览-深色.png", planD, 760, 560,
             new[] { "SettingsLine", "TemplateLine", "SummaryText", "BtnModify", "BtnCancel", "BtnOk" });
 
-        // 4) 中英自检（规范 11 §4.4、规范 15.10）
+        // 4) 中英自检
         App.ApplyLanguage(AppLanguage.EnUS);
         code |= RenderElement("设置弹窗英文自检.txt", "设置弹窗预览-英文.png", new PrintSettingsPanel(new PrintOptions(), "Microsoft Print to PDF"), 1020, 690,
             new[] { "TemplateBox", "BtnSaveTemplate", "BtnDeleteTemplate", "BtnOk", "BtnCancel", "Preview" });
@@ -355,7 +355,7 @@ public static partial class WpfTests
         App.ApplyLanguage(AppLanguage.ZhCN);
         App.ApplyTheme(AppTheme.Light);
 
-        // 3) 检查更新弹窗 PR5（规范 5.11.1，48 号 Light 审核附加修订）
+        // 3) 检查更新弹窗
         Mark("检查更新弹窗渲染(48号·深色)");
         code |= UpdateNoticeRenders(true);
         App.ApplyTheme(AppTheme.Light);

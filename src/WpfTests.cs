@@ -12,10 +12,10 @@ namespace BatchPrintCN;
 
 public static partial class WpfTests
 {
-    // ===== 自检门禁 15 分钟计时（38.15.10 M2）=====
+    // ===== 自检门禁 15 分钟计时 =====
     // 每段完成即登记（名称＋耗时秒），看门狗超时输出「最后完成段」——哪一段挂了一眼定位
     private static long _lastMark;
-    // volatile（38.15.11）：工作线程写、看门狗定时器线程读，须 C# 语义级 happens-before。
+    // volatile：工作线程写、看门狗定时器线程读，须 C# 语义级 happens-before。
     private static volatile string? _lastSegment;
 
     internal const int GateWatchdogSeconds = 900;
