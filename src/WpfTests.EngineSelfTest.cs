@@ -117,145 +117,145 @@ public static partial class WpfTests
             lines.AppendLine($"F1 引擎探测: {EngineDetector.Describe()}（{string.Join("/", EngineDetector.DetectedIds())}）");
 
             // 新文件默认勾选
-            bool dj = new RowVm(new PrintJob { FilePath = pdf, Kind = DocKind.Pdf }).Checked;
-            lines.AppendLine("F13 新文件默认勾选: " + (dj ? "通过" : "失败")); allOk &= dj;
+            bool newFileChecked = new RowVm(new PrintJob { FilePath = pdf, Kind = DocKind.Pdf }).Checked;
+            lines.AppendLine("F13 新文件默认勾选: " + (newFileChecked ? "通过" : "失败")); allOk &= newFileChecked;
 
             // SQLite 建库冒烟
-            bool v41 = false;
+            bool sqliteDbOk = false;
             // The Count >= 0 comparison is always true, so this part only proves that QueryHistory
-            // returned without throwing. Any exception leaves v41 false.
-            try { SqliteStore.EnsureDb(); v41 = File.Exists(Path.Combine(AppPaths.DataDir, "history.db")) && SqliteStore.QueryHistory(null, "all", 500).Count >= 0; } catch { }
-            lines.AppendLine("F2 SQLite 建库: " + (v41 ? "通过" : "失败")); allOk &= v41;
+            // returned without throwing. Any exception leaves sqliteDbOk false.
+            try { SqliteStore.EnsureDb(); sqliteDbOk = File.Exists(Path.Combine(AppPaths.DataDir, "history.db")) && SqliteStore.QueryHistory(null, "all", 500).Count >= 0; } catch { }
+            lines.AppendLine("F2 SQLite 建库: " + (sqliteDbOk ? "通过" : "失败")); allOk &= sqliteDbOk;
             // 便携目录自检：日志/历史库/临时目录必在程序目录内
-            bool v411 = AppPaths.Root == AppContext.BaseDirectory && Directory.Exists(AppPaths.LogsDir)
+            bool portableDirsOk = AppPaths.Root == AppContext.BaseDirectory && Directory.Exists(AppPaths.LogsDir)
                         && Directory.Exists(AppPaths.DataDir) && Directory.Exists(AppPaths.TmpDir);
-            lines.AppendLine("V4.1 便携目录: " + (v411 ? "通过" : "失败") + "（" + AppPaths.Describe() + "）"); allOk &= v411;
+            lines.AppendLine("V4.1 便携目录: " + (portableDirsOk ? "通过" : "失败") + "（" + AppPaths.Describe() + "）"); allOk &= portableDirsOk;
             // SQLite 读写冒烟：在临时目录的独立库里建表→插入→计数查询→删除
-            string mv6 = Phase("SQLite读写冒烟(V4.1)", () => SqliteStore.SelfTest(Path.Combine(Path.GetTempPath(), "BatchPrintCNSt-" + Guid.NewGuid().ToString("N"))));
-            lines.AppendLine("V4.1 SQLite 读写冒烟: " + mv6);
-            allOk = allOk && mv6.StartsWith("通过");
+            string sqliteReadWrite = Phase("SQLite读写冒烟(V4.1)", () => SqliteStore.SelfTest(Path.Combine(Path.GetTempPath(), "BatchPrintCNSt-" + Guid.NewGuid().ToString("N"))));
+            lines.AppendLine("V4.1 SQLite 读写冒烟: " + sqliteReadWrite);
+            allOk = allOk && sqliteReadWrite.StartsWith("通过");
             // 历史页交互冒烟：构造 → Refresh → 打印机/时间筛选切换 → Refresh → 搜索框输入再清空 → 档位切换 → Refresh，
             // 全程不抛异常即通过。
-            string mh = Phase("历史页交互冒烟(V4.1)", () => HistoryPageSmoke());
-            lines.AppendLine("V4.1 历史页交互冒烟: " + mh);
-            allOk = allOk && mh.StartsWith("通过");
+            string historyInteraction = Phase("历史页交互冒烟(V4.1)", () => HistoryPageSmoke());
+            lines.AppendLine("V4.1 历史页交互冒烟: " + historyInteraction);
+            allOk = allOk && historyInteraction.StartsWith("通过");
 
             // folder 列 / folder 迁移 / 搜索过滤冒烟
-            string mv42a = SqliteStore.FolderColumnCheck();
-            lines.AppendLine("V4.2 folder 列检查: " + mv42a);
-            allOk = allOk && mv42a.StartsWith("通过");
-            string mv42b = Phase("folder迁移冒烟(V4.2)", () => SqliteStore.SelfTestFolderMigration(Path.Combine(Path.GetTempPath(), "BatchPrintCNV42-" + Guid.NewGuid().ToString("N"))));
-            lines.AppendLine("V4.2 folder 迁移冒烟: " + mv42b);
-            allOk = allOk && mv42b.StartsWith("通过");
+            string folderColumn = SqliteStore.FolderColumnCheck();
+            lines.AppendLine("V4.2 folder 列检查: " + folderColumn);
+            allOk = allOk && folderColumn.StartsWith("通过");
+            string folderMigration = Phase("folder迁移冒烟(V4.2)", () => SqliteStore.SelfTestFolderMigration(Path.Combine(Path.GetTempPath(), "BatchPrintCNV42-" + Guid.NewGuid().ToString("N"))));
+            lines.AppendLine("V4.2 folder 迁移冒烟: " + folderMigration);
+            allOk = allOk && folderMigration.StartsWith("通过");
             // 搜索过滤冒烟：按文件名、按文件夹各命中一条，空关键字全部命中（不按时间——时间随本机时区而变）
-            bool mv42c = TestSearchFilter();
-            lines.AppendLine("V4.2 搜索过滤冒烟: " + (mv42c ? "通过（3 行命中 1 行）" : "失败")); allOk &= mv42c;
+            bool searchFilterOk = TestSearchFilter();
+            lines.AppendLine("V4.2 搜索过滤冒烟: " + (searchFilterOk ? "通过（3 行命中 1 行）" : "失败")); allOk &= searchFilterOk;
             // 档位精确归位（真机卡死根因一拍：1120 窗口挤不下四个页签也挤不下档位选项；档位归历史页）
-            bool delim = false;
+            bool limitBoxMoved = false;
             // Both pages are built directly without being shown. Any exception during construction
-            // leaves delim false, so this counts as a failure rather than crashing the self-check.
+            // leaves limitBoxMoved false, so this counts as a failure rather than crashing the self-check.
             try { var sp1 = new SettingsPage(); var hp1 = new HistoryPage();
-                delim = sp1.FindName("HistoryLimitBox") == null && hp1.FindName("LimitBox") != null; } catch { }
-            lines.AppendLine("V4.2 档位归位: " + (delim ? "通过（设置页无 HistoryLimitBox / 历史页有 LimitBox）" : "失败")); allOk &= delim;
+                limitBoxMoved = sp1.FindName("HistoryLimitBox") == null && hp1.FindName("LimitBox") != null; } catch { }
+            lines.AppendLine("V4.2 档位归位: " + (limitBoxMoved ? "通过（设置页无 HistoryLimitBox / 历史页有 LimitBox）" : "失败")); allOk &= limitBoxMoved;
 
             // 「模板从哪来／存什么／选哪个」自检：
             // ① 控件归属：主页无模板下拉与存/删按钮，打印设置弹窗三件齐备；
             // ② 套用冒烟：存一份模板，弹窗中选中后逐项核对，手动改动后回未选，最后清理。
-            string dz  = Phase("模板控件归属(V4.2修整二)", () => TemplateControlsMoved());
-            lines.AppendLine("V4.2 修整二·模板控件归属: " + dz);
-            allOk = allOk && dz.StartsWith("通过");
-            string dz2 = Phase("模板套用冒烟(V4.2修整二)", () => TemplateApplySmoke());
-            lines.AppendLine("V4.2 修整二·模板套用冒烟: " + dz2);
-            allOk = allOk && dz2.StartsWith("通过");
+            string templateControls = Phase("模板控件归属(V4.2修整二)", () => TemplateControlsMoved());
+            lines.AppendLine("V4.2 修整二·模板控件归属: " + templateControls);
+            allOk = allOk && templateControls.StartsWith("通过");
+            string templateApply = Phase("模板套用冒烟(V4.2修整二)", () => TemplateApplySmoke());
+            lines.AppendLine("V4.2 修整二·模板套用冒烟: " + templateApply);
+            allOk = allOk && templateApply.StartsWith("通过");
             // 规划窗冒烟（摘要行 / 模板行 / 修改按钮）
-            string v3 = Phase("规划窗冒烟(V4.2修整三)", () => TaskPlanSmoke());
-            lines.AppendLine("V4.2 修整三·规划窗冒烟: " + v3);
-            allOk = allOk && v3.StartsWith("通过");
+            string taskPlan = Phase("规划窗冒烟(V4.2修整三)", () => TaskPlanSmoke());
+            lines.AppendLine("V4.2 修整三·规划窗冒烟: " + taskPlan);
+            allOk = allOk && taskPlan.StartsWith("通过");
             // 历史页工具栏冒烟（中英：控件等高 / 导出文字居中 / 档位项不折行），只防回归
-            string mv7 = Phase("历史页工具栏(V4.2修整一)", () => HistoryToolbarSmoke());
-            lines.AppendLine("V4.2 修整一·历史页工具栏: " + mv7);
-            allOk = allOk && mv7.StartsWith("通过");
+            string historyToolbar = Phase("历史页工具栏(V4.2修整一)", () => HistoryToolbarSmoke());
+            lines.AppendLine("V4.2 修整一·历史页工具栏: " + historyToolbar);
+            allOk = allOk && historyToolbar.StartsWith("通过");
             // 外壳冒烟（NavigationView / SnackbarPresenter / ContentDialogHost + 两面板关键控件 + 缩放 NumberBox）
-            string mv25 = Phase("U2换骨冒烟(V4.2.5)", () => ShellControlsSmoke());
-            lines.AppendLine("V4.2.5 U2 换骨冒烟: " + mv25);
-            allOk = allOk && mv25.StartsWith("通过");
+            string shellControls = Phase("U2换骨冒烟(V4.2.5)", () => ShellControlsSmoke());
+            lines.AppendLine("V4.2.5 U2 换骨冒烟: " + shellControls);
+            allOk = allOk && shellControls.StartsWith("通过");
             // 页序计划（纯计算：奇偶页 / 小册子 / 9、16 版输出页数）
-            string mv43a = Phase("F6页序计划(V4.3)", () => PageSequencePlanSmoke());
-            lines.AppendLine("V4.3 F6 页序计划: " + mv43a);
-            allOk = allOk && mv43a.StartsWith("通过");
+            string pageSequencePlan = Phase("F6页序计划(V4.3)", () => PageSequencePlanSmoke());
+            lines.AppendLine("V4.3 F6 页序计划: " + pageSequencePlan);
+            allOk = allOk && pageSequencePlan.StartsWith("通过");
             // 虚拟打印机取证——奇数页 / 9、16 版 / 小册子 / 纸盒回退真实打印，核对输出页数
-            string mv43 = Phase("F6虚拟打印取证(V4.3)", () => LayoutOptionsVirtualPrintSmoke());
-            lines.AppendLine("V4.3 F6 虚拟打印取证: " + mv43);
-            allOk = allOk && mv43.StartsWith("通过");
+            string layoutVirtualPrint = Phase("F6虚拟打印取证(V4.3)", () => LayoutOptionsVirtualPrintSmoke());
+            lines.AppendLine("V4.3 F6 虚拟打印取证: " + layoutVirtualPrint);
+            allOk = allOk && layoutVirtualPrint.StartsWith("通过");
             // 界面断言——主页无打印机设置按钮 / 设置页打印机分组 / 弹窗优先级灰字 / 历史页筛选漏斗、无引擎列、排序提示
-            string mv43u = Phase("F15/F16界面断言(V4.3)", () => PrinterSettingsAndHistoryColumnsSmoke());
-            lines.AppendLine("V4.3 F15/F16 界面断言: " + mv43u);
-            allOk = allOk && mv43u.StartsWith("通过");
+            string printerAndHistoryUi = Phase("F15/F16界面断言(V4.3)", () => PrinterSettingsAndHistoryColumnsSmoke());
+            lines.AppendLine("V4.3 F15/F16 界面断言: " + printerAndHistoryUi);
+            allOk = allOk && printerAndHistoryUi.StartsWith("通过");
             // 逐文件参数自检：解析矩阵（纯函数）/ 双文件不同纸张虚拟打印（核对输出页面尺寸）
             // 规划按生效参数分组 / 逐文件参数弹窗与小册子置灰联动
-            string v44 = Phase("F5①解析矩阵(V4.4)", () => PerFileOverrideResolveMatrix());
-            lines.AppendLine("V4.4 F5 ① 生效参数解析矩阵: " + v44);
-            allOk = allOk && v44.StartsWith("通过");
-            string v44b = Phase("F5②双纸虚拟打印(V4.4)", () => PerFilePaperVirtualPrint());
-            lines.AppendLine("V4.4 F5 ② 双文件不同纸张虚拟打印: " + v44b);
-            allOk = allOk && v44b.StartsWith("通过");
-            string v44c = Phase("F5③规划分组(V4.4)", () => TaskPlanGroupingSmoke());
-            lines.AppendLine("V4.4 F5 ③ 任务规划按生效参数分组: " + v44c);
-            allOk = allOk && v44c.StartsWith("通过");
-            string v44d = Phase("F5④⑦参数弹窗(V4.4)", () => FileListRowParamsUi());
-            lines.AppendLine("V4.4 F5 ④⑦ 逐文件参数弹窗与置灰联动: " + v44d);
-            allOk = allOk && v44d.StartsWith("通过");
+            string resolveMatrix = Phase("F5①解析矩阵(V4.4)", () => PerFileOverrideResolveMatrix());
+            lines.AppendLine("V4.4 F5 ① 生效参数解析矩阵: " + resolveMatrix);
+            allOk = allOk && resolveMatrix.StartsWith("通过");
+            string twoFilePaper = Phase("F5②双纸虚拟打印(V4.4)", () => PerFilePaperVirtualPrint());
+            lines.AppendLine("V4.4 F5 ② 双文件不同纸张虚拟打印: " + twoFilePaper);
+            allOk = allOk && twoFilePaper.StartsWith("通过");
+            string planGrouping = Phase("F5③规划分组(V4.4)", () => TaskPlanGroupingSmoke());
+            lines.AppendLine("V4.4 F5 ③ 任务规划按生效参数分组: " + planGrouping);
+            allOk = allOk && planGrouping.StartsWith("通过");
+            string rowParamsUi = Phase("F5④⑦参数弹窗(V4.4)", () => FileListRowParamsUi());
+            lines.AppendLine("V4.4 F5 ④⑦ 逐文件参数弹窗与置灰联动: " + rowParamsUi);
+            allOk = allOk && rowParamsUi.StartsWith("通过");
             // 表格批量回归（全选/截断悬浮/删大小列/输入框铺满/缩放自适应/边框连贯/列头居中加粗），不得回退，也不破坏上面的参数、虚拟打印、规划窗与历史页自检
-            string v44f = Phase("修整9~15(V4.4二批)", () => MainListGridUi());
-            lines.AppendLine("V4.4 二批 修整9~15（全选一次点到位/截断悬浮全名/删大小列/输入框铺满/缩放自适应/边框连贯/列头居中加粗）: " + v44f);
-            allOk = allOk && v44f.StartsWith("通过");
+            string gridLayoutUi = Phase("修整9~15(V4.4二批)", () => MainListGridUi());
+            lines.AppendLine("V4.4 二批 修整9~15（全选一次点到位/截断悬浮全名/删大小列/输入框铺满/缩放自适应/边框连贯/列头居中加粗）: " + gridLayoutUi);
+            allOk = allOk && gridLayoutUi.StartsWith("通过");
             // 深色主题六缺陷回归，不得回退（数据行跟主题×8 + 按钮对比度五向）
-            string v44g = Phase("深色缺陷A/B(V4.4三批)", () => ThemeColorsUi());
-            lines.AppendLine("V4.4 三批 深色缺陷A/B（数据行底色随主题·浅色零变化/两页样式对象一致/浅底按钮固定字色+对比度/实底按钮白字）: " + v44g);
-            allOk = allOk && v44g.StartsWith("通过");
+            string darkThemeUi = Phase("深色缺陷A/B(V4.4三批)", () => ThemeColorsUi());
+            lines.AppendLine("V4.4 三批 深色缺陷A/B（数据行底色随主题·浅色零变化/两页样式对象一致/浅底按钮固定字色+对比度/实底按钮白字）: " + darkThemeUi);
+            allOk = allOk && darkThemeUi.StartsWith("通过");
             // 回归：状态列收窄 + 1120 下参数按钮不滚 + 三态深色白字对比度 + 输入框铺满
-            string v44h = Phase("修整16/17(V4.4四批)", () => StatusAndCopiesColumnsUi());
-            lines.AppendLine("V4.4 四批 修整16/17（状态列收窄·1120 参数按钮不滚/三态颜色只看结构化种类·浅深中英对比度≥4.5/份数输入框水平+垂直铺满）: " + v44h);
-            allOk = allOk && v44h.StartsWith("通过");
+            string statusColumnUi = Phase("修整16/17(V4.4四批)", () => StatusAndCopiesColumnsUi());
+            lines.AppendLine("V4.4 四批 修整16/17（状态列收窄·1120 参数按钮不滚/三态颜色只看结构化种类·浅深中英对比度≥4.5/份数输入框水平+垂直铺满）: " + statusColumnUi);
+            allOk = allOk && statusColumnUi.StartsWith("通过");
             // 回归：长列表不滚 + 打印中禁止改清单 + 进度第X页·N并附剩余预估 + 历史页最小窗口 + 可点击气泡 + 目录行初始化
-            string v44i = Phase("修整18~23(V4.4五批)", () => ScrollbarPrintLockProgressUi());
-            lines.AppendLine("V4.4 五批 修整18~23（长列表补一拍不滚/打印中禁用清单全量+异常恢复/进度第X·N与剩余预估/历史页最小窗+气泡/目录行初始显示/日志去重）: " + v44i);
-            allOk = allOk && v44i.StartsWith("通过");
+            string longListUi = Phase("修整18~23(V4.4五批)", () => ScrollbarPrintLockProgressUi());
+            lines.AppendLine("V4.4 五批 修整18~23（长列表补一拍不滚/打印中禁用清单全量+异常恢复/进度第X·N与剩余预估/历史页最小窗+气泡/目录行初始显示/日志去重）: " + longListUi);
+            allOk = allOk && longListUi.StartsWith("通过");
             // 四项回归（按钮字色按主题分治 / 历史页状态列汉化 / 打印中锁交互不锁滚动 / 全选清除即时消失）
-            string mv44 = Phase("V4.5四项", () => ButtonColorScrollAndSelectAllUi());
-            lines.AppendLine("V4.5 四项（按钮字色按主题分治/历史页状态列汉化/打印中锁交互不锁滚动/全选清除行上√即时消失；F7 监视文件夹已移出）: " + mv44);
-            allOk = allOk && mv44.StartsWith("通过");
-            string mv47 = Phase("V4.7拆分+V4.8", () => LimitsLicenseAndUpdateCheckUi());
-            lines.AppendLine("V4.7 拆分（监视已移除/模板限 5/历史限 200/PolyForm 随包/措辞中性化）+ 版本内修整（设置页按钮右对齐/关于页检查更新）+ V4.8（后端地址写死生产常量、不可被 settings.json 改）+ 48 号（检查更新基址切 Pages 域、旧 Workers 域仅进下载白名单；失败文案分三类中文化，异常原文只进日志不上屏）: " + mv47);
-            allOk = allOk && mv47.StartsWith("通过");
+            string colorsAndScrollLockUi = Phase("V4.5四项", () => ButtonColorScrollAndSelectAllUi());
+            lines.AppendLine("V4.5 四项（按钮字色按主题分治/历史页状态列汉化/打印中锁交互不锁滚动/全选清除行上√即时消失；F7 监视文件夹已移出）: " + colorsAndScrollLockUi);
+            allOk = allOk && colorsAndScrollLockUi.StartsWith("通过");
+            string limitsAndUpdateCheckUi = Phase("V4.7拆分+V4.8", () => LimitsLicenseAndUpdateCheckUi());
+            lines.AppendLine("V4.7 拆分（监视已移除/模板限 5/历史限 200/PolyForm 随包/措辞中性化）+ 版本内修整（设置页按钮右对齐/关于页检查更新）+ V4.8（后端地址写死生产常量、不可被 settings.json 改）+ 48 号（检查更新基址切 Pages 域、旧 Workers 域仅进下载白名单；失败文案分三类中文化，异常原文只进日志不上屏）: " + limitsAndUpdateCheckUi);
+            allOk = allOk && limitsAndUpdateCheckUi.StartsWith("通过");
             // 改进优化版回归——关闭行为三选 / 问题反馈出现 / 打印机属性 ArgumentList 加固
-            string v49 = Phase("V4.9改进优化版", () => CloseFeedbackAndPrinterPropsUi());
-            lines.AppendLine("V4.9 改进优化版（关闭按钮行为三选/问题反馈/打印机属性 ArgumentList 加固；不含任何 PDF 功能）: " + v49);
-            allOk = allOk && v49.StartsWith("通过");
+            string closeBehaviorUi = Phase("V4.9改进优化版", () => CloseFeedbackAndPrinterPropsUi());
+            lines.AppendLine("V4.9 改进优化版（关闭按钮行为三选/问题反馈/打印机属性 ArgumentList 加固；不含任何 PDF 功能）: " + closeBehaviorUi);
+            allOk = allOk && closeBehaviorUi.StartsWith("通过");
             // 打印范围反馈六项修整的实证
-            string v49r = Phase("V4.9范围反馈(40号)", () => RangeFeedbackUi());
-            lines.AppendLine("V4.9 版本内修整·打印范围反馈（修1 全角归一化/修2 页数列三态联动/修3 聚焦气泡/修4 无效标红/修5 悬停提示/修6 状态列范围无效；行高锁死、打印行为零变化）: " + v49r);
-            allOk = allOk && v49r.StartsWith("通过");
+            string rangeFeedbackUi = Phase("V4.9范围反馈(40号)", () => RangeFeedbackUi());
+            lines.AppendLine("V4.9 版本内修整·打印范围反馈（修1 全角归一化/修2 页数列三态联动/修3 聚焦气泡/修4 无效标红/修5 悬停提示/修6 状态列范围无效；行高锁死、打印行为零变化）: " + rangeFeedbackUi);
+            allOk = allOk && rangeFeedbackUi.StartsWith("通过");
             // 托盘 / 单实例 / 反馈改官网 / 设置页 / 关于页
-            string v49b = Phase("V4.9第二批(41号)", () => TraySingleInstanceAndPageTrimUi());
-            lines.AppendLine("V4.9 版本内修整第二批（修A 最小化到系统托盘/修B 单实例守卫/修C 反馈入口改跳官网/修D 设置页精简四块/修E 关于页精简标题块；打印引擎与 40 号成果零改动）: " + v49b);
-            allOk = allOk && v49b.StartsWith("通过");
+            string trayAndSingleInstanceUi = Phase("V4.9第二批(41号)", () => TraySingleInstanceAndPageTrimUi());
+            lines.AppendLine("V4.9 版本内修整第二批（修A 最小化到系统托盘/修B 单实例守卫/修C 反馈入口改跳官网/修D 设置页精简四块/修E 关于页精简标题块；打印引擎与 40 号成果零改动）: " + trayAndSingleInstanceUi);
+            allOk = allOk && trayAndSingleInstanceUi.StartsWith("通过");
             // 缺陷返修——自检入口归一化 + 收尾释放托盘并交退出码 + 结论上 stdout；
             // 关闭提示窗正文与托盘实际行为对齐；托盘等用户可见行为零改动
-            string v49c = Phase("V4.9缺陷返修(44号)", () => SelfTestGateAndClosePromptUi());
-            lines.AppendLine("V4.9 缺陷返修（缺1 自检入口归一化+收尾释放托盘并交退出码+结论上 stdout+真子进程复现验收打法/缺2 关闭提示窗正文与托盘行为对齐；托盘等用户可见行为零改动）: " + v49c);
-            allOk = allOk && v49c.StartsWith("通过");
+            string gateExitAndClosePromptUi = Phase("V4.9缺陷返修(44号)", () => SelfTestGateAndClosePromptUi());
+            lines.AppendLine("V4.9 缺陷返修（缺1 自检入口归一化+收尾释放托盘并交退出码+结论上 stdout+真子进程复现验收打法/缺2 关闭提示窗正文与托盘行为对齐；托盘等用户可见行为零改动）: " + gateExitAndClosePromptUi);
+            allOk = allOk && gateExitAndClosePromptUi.StartsWith("通过");
             // 三项——转换后超界检测与状态列黄警告
             // 逐文件作业摘要日志 / 双击行预览
-            string v492 = Phase("V4.9.2三项(45号)", () => OverflowLogAndPreviewUi());
-            lines.AppendLine("V4.9.2 三项（改1 转换后超界检测与状态列黄警告/改2 逐文件作业摘要日志/改3 双击行打印预览；打印行为与 40、41、44 号成果零改动）: " + v492);
-            allOk = allOk && v492.StartsWith("通过");
+            string overflowAndPreviewUi = Phase("V4.9.2三项(45号)", () => OverflowLogAndPreviewUi());
+            lines.AppendLine("V4.9.2 三项（改1 转换后超界检测与状态列黄警告/改2 逐文件作业摘要日志/改3 双击行打印预览；打印行为与 40、41、44 号成果零改动）: " + overflowAndPreviewUi);
+            allOk = allOk && overflowAndPreviewUi.StartsWith("通过");
             // 预览交互增强：Ctrl+滚轮缩放＋重渲染＋信息条；翻页按钮＋PgUp/PgDn 统一入口
-            string v492c = Phase("V4.9.2预览交互(46+47号)", () => PreviewZoomAndPagingUi());
-            lines.AppendLine("V4.9.2 预览交互增强（增1 以指针为锚点的 Ctrl+滚轮缩放 25~400% 档位、按目标 DPI 重渲染、Ctrl+0/Ctrl+1 恢复口；47 号修订：非 Ctrl 滚轮不再翻页（滚动权交还 ScrollViewer＝页内连续滚动）、信息条补「−」「＋」缩放按钮、翻页改「上一页／第 x / N 页／下一页」按钮＋PgUp/PgDn 统一走 GoToPage（边界 no-op＋按钮置灰、缩放保留、缩略图同步）；45 号三项与打印行为零改动）: " + v492c);
-            allOk = allOk && v492c.StartsWith("通过");
-            lines.AppendLine("V4.2 修整·历史页交互冒烟: " + mh);
-            allOk = allOk && mh.StartsWith("通过");
+            string previewZoomPagingUi = Phase("V4.9.2预览交互(46+47号)", () => PreviewZoomAndPagingUi());
+            lines.AppendLine("V4.9.2 预览交互增强（增1 以指针为锚点的 Ctrl+滚轮缩放 25~400% 档位、按目标 DPI 重渲染、Ctrl+0/Ctrl+1 恢复口；47 号修订：非 Ctrl 滚轮不再翻页（滚动权交还 ScrollViewer＝页内连续滚动）、信息条补「−」「＋」缩放按钮、翻页改「上一页／第 x / N 页／下一页」按钮＋PgUp/PgDn 统一走 GoToPage（边界 no-op＋按钮置灰、缩放保留、缩略图同步）；45 号三项与打印行为零改动）: " + previewZoomPagingUi);
+            allOk = allOk && previewZoomPagingUi.StartsWith("通过");
+            lines.AppendLine("V4.2 修整·历史页交互冒烟: " + historyInteraction);
+            allOk = allOk && historyInteraction.StartsWith("通过");
             // WinForms 口径回归：主程序必须正式引用 System.Windows.Forms（WPF 应用默认不引；托盘 NotifyIcon 所需），发布目录逐文件扫到的 WinForms/VisualBasic 枚数须回到基线集合之内；
             // 「多了/少了」按名字差集报具体名
             bool winformsRef = typeof(WpfTests).Assembly.GetReferencedAssemblies().Select(a => a.Name)
@@ -279,14 +279,14 @@ public static partial class WpfTests
             // one name is swapped for another, so comparing counts alone would pass; both
             // differences must be empty for the final verdict.
             var winGone = winformsBaseline.Except(winFiles, StringComparer.OrdinalIgnoreCase).ToList();     // 少了（差集才守得住数量相等的替换）
-            bool througSplit = File.Exists(Path.Combine(AppContext.BaseDirectory, "BatchPrintCN.Core.dll")); // 引擎类库随包在位
+            bool coreDllShipped = File.Exists(Path.Combine(AppContext.BaseDirectory, "BatchPrintCN.Core.dll")); // 引擎类库随包在位
             lines.AppendLine($"V4.2.3→41 号·修A WinForms 口径: {(winformsRef && winNew.Count == 0 ? "通过" : "失败")}" +
                 $"（主程序引用 System.Windows.Forms＝{winformsRef}，托盘 NotifyIcon 所需；发布目录 WinForms/VisualBasic 系程序集 {winFiles.Count} 枚，相对修A 之前基线多出 {winNew.Count} 枚{(winNew.Count == 0 ? "" : "：" + string.Join(",", winNew))}、少了 {winGone.Count} 枚{(winGone.Count == 0 ? "" : "：" + string.Join(",", winGone))}；基线名单={string.Join(",", winformsBaseline)}）");
-            lines.AppendLine($"V4.2.3 引擎类库 BatchPrintCN.Core.dll: {(througSplit ? "通过" : "失败：未生成/未随包")}");
+            lines.AppendLine($"V4.2.3 引擎类库 BatchPrintCN.Core.dll: {(coreDllShipped ? "通过" : "失败：未生成/未随包")}");
             // This is the only check that also requires winGone to be empty. The report line above
             // prints "通过" from winformsRef and winNew alone, so that line can read pass while the
             // overall result still fails.
-            allOk = (allOk && winformsRef && winNew.Count == 0 && winGone.Count == 0) && througSplit;
+            allOk = (allOk && winformsRef && winNew.Count == 0 && winGone.Count == 0) && coreDllShipped;
             Mark("M6 守护(读引用+扫发布目录)");
             // 版本一致性——程序集版本（csproj Version）↔ NOTICE 版本行
             string nv = NoticeVersion(), av = typeof(WpfTests).Assembly.GetName().Version.ToString(3);
