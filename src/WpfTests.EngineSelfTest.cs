@@ -79,7 +79,7 @@ public static partial class WpfTests
             allOk &= log_ok;
 
             // 转换子进程 Worker 存在性（无参→退出码2 即通过；不硬杀）
-            string wexe = Path.Combine(AppContext.BaseDirectory, "BatchPrintCNWorker.exe");
+            string wexe = Converters.ConversionWorker.ExePath;
             bool w_ok = File.Exists(wexe);
             lines.AppendLine("转换子进程 BatchPrintCNWorker.exe 存在: " + w_ok);
             allOk &= w_ok;
@@ -98,8 +98,8 @@ public static partial class WpfTests
                 catch { }
                 // With no arguments, the worker is expected to reject the call with exit code 2.
                 // Any other code, including 0, fails the check.
-                lines.AppendLine($"Worker 无参冒烟退出码（期望 2=参数不足）: {exit}" + (exit == 2 ? " 通过" : " 失败"));
-                allOk = allOk && exit == 2;
+                lines.AppendLine($"Worker 无参冒烟退出码（期望 2=参数不足）: {exit}" + (exit == Converters.ConversionWorker.ExitBadArgs ? " 通过" : " 失败"));
+                allOk = allOk && exit == Converters.ConversionWorker.ExitBadArgs;
             }
             Mark("页码解析/日志/转换子进程冒烟(V3.0)");
 
@@ -297,9 +297,7 @@ public static partial class WpfTests
             // 资源键守护——zh-CN ↔ en-US 键集一致 + 六个界面无 `s.` 残留（主页·历史·设置·关于 + 打印设置弹窗·任务规划弹窗）。
             string kv = Phase("资源键守护(V4.2.3)", () => ResourceKeysCheck());
             lines.AppendLine("V4.2.3 资源键守护: " + kv); allOk = allOk && kv.StartsWith("通过");
-            // The timeout exit code 8 is stated in the report as a literal. It is not read from
-            // the watchdog itself.
-            lines.AppendLine("门禁看门狗: 上限 " + GateWatchdogSeconds + " 秒、超时退出码 " + 8 +
+            lines.AppendLine("门禁看门狗: 上限 " + GateWatchdogSeconds + " 秒、超时退出码 " + GateTimeoutExitCode +
                              "（挂起会带着「最后完成段」自行现形）；命令行直跑（裸写或带 -- 都认）跑完必自行退出。");
             // 分段耗时回报——让判慢的闸门自带证据链。
             // 报完整序列 GateTimingsFull 而非 Top 摘要 GateTimings（后者只列耗时最长的 12 段，会把自检后段裁掉）。

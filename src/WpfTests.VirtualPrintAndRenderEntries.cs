@@ -305,14 +305,14 @@ public static partial class WpfTests
         // 2) 次级页面（设置/关于/诊断/历史/规划/设置弹窗）
         App.ApplyTheme(AppTheme.Dark);
         var setDark = new SettingsPage();
-        code |= RenderControl("设置页自检.txt", "设置页预览.png", setDark, DesignH, 600);
+        code |= RenderControl("设置页自检.txt", "设置页预览.png", setDark, 900, 600);
         App.ApplyTheme(AppTheme.Light);
         var setLight = new SettingsPage();
-        code |= RenderControl("设置页浅色自检.txt", "设置页浅色预览.png", setLight, DesignH, 600);
+        code |= RenderControl("设置页浅色自检.txt", "设置页浅色预览.png", setLight, 900, 600);
 
         // 关于页（新增截图）
         var about = new AboutPage();
-        code |= RenderControl("关于页自检.txt", "关于页预览.png", about, DesignH, 600);
+        code |= RenderControl("关于页自检.txt", "关于页预览.png", about, 900, 600);
 
         // 诊断弹窗
         App.ApplyTheme(AppTheme.Light);
