@@ -267,10 +267,10 @@ public static partial class WpfTests
             // If the directory scan throws, winFiles stays empty. Every baseline name then lands
             // in winGone, so a failed scan shows up as a failure rather than passing silently.
             try { winFiles = Directory.GetFiles(AppContext.BaseDirectory, "*.dll").Select(Path.GetFileName)
-                .Where(n => n!.StartsWith("System.Windows.Forms", StringComparison.OrdinalIgnoreCase)
+                .Where(n => n.StartsWith("System.Windows.Forms", StringComparison.OrdinalIgnoreCase)
                     || n.StartsWith("Microsoft.VisualBasic", StringComparison.OrdinalIgnoreCase)
                     || n.Equals("WindowsFormsIntegration.dll", StringComparison.OrdinalIgnoreCase))
-                .OrderBy(n => n, StringComparer.OrdinalIgnoreCase)!.Cast<string>().ToList(); } catch { }
+                .OrderBy(n => n, StringComparer.OrdinalIgnoreCase).ToList(); } catch { }
             // winNew holds published WinForms or VisualBasic assemblies that are not on the
             // baseline. Names are compared case-insensitively because file names on Windows are
             // not case-sensitive.

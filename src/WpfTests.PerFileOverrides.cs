@@ -330,8 +330,7 @@ public static partial class WpfTests
             // 图片缩放两档真机复核，墨迹宽度差须 >100pt。
             var png = Path.Combine(inDir, "sample.png");
             BuildSamplePng(png, 200, 100);
-            var imgBad = ImageScaleVirtualPrint(printer, inDir, Path.Combine(tmp, "img"), png);
-            bad.AddRange(imgBad);
+            bad.AddRange(ImageScaleVirtualPrint(printer, inDir, Path.Combine(tmp, "img"), png));
             if (bad.Count > 0)
                 return "失败：" + string.Join(" | ", bad)
                     + "（实测 A=" + mine.Width.ToString("0.#") + "x" + mine.Height.ToString("0.#")

@@ -27,9 +27,8 @@ public static partial class WpfTests
         try
         {
             // 宿主用主题底色铺底，再把待渲染的面板直接挂上去。
-            var host = new Border { Background = (Brush)Application.Current.TryFindResource("WindowBgBrush") };
-            host.Child = content;
-            var root = host;
+            var root = new Border { Background = (Brush)Application.Current.TryFindResource("WindowBgBrush") };
+            root.Child = content;
             // 渲染以实排尺寸为准：一次排版可能不足以让复杂逻辑树排干净，先两次定形，再判可见性。
             root.Measure(new Size(width, height));
             root.Arrange(new Rect(0, 0, width, height));
@@ -429,8 +428,7 @@ public static partial class WpfTests
         try
         {
             var main = new MainWindow();
-            var desktopBtn = main.FindName("BtnPrinterSetup");  // F15：主页的打印机按钮已删除
-            var goneBtn = desktopBtn == null;
+            var goneBtn = main.FindName("BtnPrinterSetup") == null;  // 主页的打印机按钮已删除
             var page = new SettingsPage();  // 设置页打印机分组必须在位
             var settingsOk = page.FindName("PrinterBox2") != null && page.FindName("BtnOpenPrinterProps") != null;
             // 弹窗 PriorityNote 灰字必须在位

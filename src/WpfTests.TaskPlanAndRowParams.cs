@@ -348,8 +348,7 @@ public static partial class WpfTests
             Check(probs, "B-6 回跟随后无孤立 ScalePercent", !backToFollow.ScalePercent.HasValue);
 
             var untouched = new RowParamsPanel(main, new RowVm(new PrintJob { FilePath = follow.Job.FilePath, Kind = DocKind.Pdf }));
-            var untouchedDraft = untouched.Draft();
-            Check(probs, "B-6 未改行草稿 HasAny=false", !untouchedDraft.HasAny);
+            Check(probs, "B-6 未改行草稿 HasAny=false", !untouched.Draft().HasAny);
             main.ActiveOptions.Scale = ScaleMode.Custom;
             main.ActiveOptions.ScalePercent = 80;
             // A row without an override must resolve to the global options instance itself, even
@@ -422,7 +421,7 @@ public static partial class WpfTests
             Check(probs, "B-5 同打印机不再重复枚举纸盒", PrintSettingsPanel.PaperSourceEnumCalls == enumCalls);
 
             // 列顺序
-            var colHeaders = grid.Columns.Cast<DataGridColumn>().Select(c => Convert.ToString(c.Header)).ToList();
+            var colHeaders = grid.Columns.Select(c => Convert.ToString(c.Header)).ToList();
             Check(probs, "修整1g 参数列仍在列尾",
                 colHeaders.Count >= 7 && colHeaders[colHeaders.Count - 1] == Res("s.ColParams"));
             Check(probs, "修整1g 列顺序未动",
@@ -432,8 +431,7 @@ public static partial class WpfTests
             // the shared row stays checked.
             follow.Checked = false;
             main.UpdateLayoutForTest();
-            var editAfterUncheck = FindEditButton(root, follow);
-            Check(probs, "F13 勾选与参数入口互不干扰", editAfterUncheck != null && !follow.Checked);
+            Check(probs, "F13 勾选与参数入口互不干扰", FindEditButton(root, follow) != null && !follow.Checked);
             follow.Checked = true;
 
             return probs.Count == 0 ? "通过（弹窗保存/取消/重置 + B-2 两项不进弹窗 + B-3 纸盒两态 + B-5 纸盒缓存 + B-6 百分比联动 + ⑦ 小册子三态置灰 + 修整1 修改按钮主色浅底 + 修整2 份数列 TextBox 限宽 + 修整3 边框像素 + 修整5 列头前后一致 + 修整7 列头与水印）" : "失败：" + string.Join(" | ", probs);

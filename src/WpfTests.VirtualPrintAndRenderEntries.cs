@@ -50,8 +50,7 @@ public static partial class WpfTests
         {
             // The printer is found by substring match, ignoring case, so a renamed or localized
             // entry that still contains the name is accepted.
-            var printer = System.Drawing.Printing.PrinterSettings.InstalledPrinters.Cast<string>()
-                .ToArray().FirstOrDefault(p => p.IndexOf("Microsoft Print to PDF", StringComparison.OrdinalIgnoreCase) >= 0);
+            var printer = VirtualPrinter();
             if (printer == null) return "跳过（未安装 Microsoft Print to PDF）";
             // A GUID folder keeps runs from colliding on each other's files.
             var root = Path.Combine(Path.GetTempPath(), "BatchPrintCNV43-" + Guid.NewGuid().ToString("N"));
@@ -87,9 +86,8 @@ public static partial class WpfTests
         // Each case gets its own folder because the same input is printed twice (pdf5 and pdf9). A
         // shared folder would let outputs with the same name overwrite each other.
         opt.PrintoutDirectory = outDir;
-        var bp = new BatchPrinter(printer, opt, _ => { });
         var job = new PrintJob { FilePath = pdfPath, Kind = DocKind.Pdf, Copies = 1 };
-        var r = bp.Run([job]);
+        var r = new BatchPrinter(printer, opt, _ => { }).Run([job]);
         // With one job, any Ok value other than 1 means the print failed. -1 and -2 cannot be real
         // page counts, so they show up plainly in the result text.
         if (r.Ok != 1) return -1;
@@ -104,8 +102,7 @@ public static partial class WpfTests
     {
         try
         {
-            var printer = System.Drawing.Printing.PrinterSettings.InstalledPrinters.Cast<string>()
-                .FirstOrDefault(p => p.IndexOf("Microsoft Print to PDF", StringComparison.OrdinalIgnoreCase) >= 0);
+            var printer = VirtualPrinter();
             if (printer == null) return "跳过（未安装 Microsoft Print to PDF）";
             var root = Path.Combine(Path.GetTempPath(), "BatchPrintCNVpr-" + Guid.NewGuid().ToString("N"));
             Directory.CreateDirectory(root);
