@@ -12,7 +12,7 @@ namespace BatchPrintCN
 {
     public static partial class WpfTests
     {
-        // V4.5 — 主页与历史页按钮（主页：添加文件/添加文件夹/仅移除选中/清空队列/刷新/打印设置/开始/停止；历史页：刷新/导出CSV）
+        // 主页与历史页按钮（主页：添加文件/添加文件夹/仅移除选中/清空队列/刷新/打印设置/开始/停止；历史页：刷新/导出CSV）
         // 浅色、深色两主题各一轮：解析出的按钮实际底色与字色成对入表（底/样式前景/内容字色/对比度），
         // 并核对主题键 BtnLightAreaTextBrush/BtnSolidTextBrush/BtnAccentTextBrush 的取值。
         private static TextBlock FindButtonLabel(System.Windows.Controls.Button b)
@@ -69,7 +69,7 @@ namespace BatchPrintCN
                     ct.R == 245 && ct.G == 108 && ct.B == 108);
                 return;
             }
-            // V4.5-1 配色：
+            // 配色：
             //   浅底 → BtnLightAreaTextBrush
             //   实底 → BtnSolidTextBrush
             string wantName = light ? "BtnLightAreaTextBrush" : "BtnSolidTextBrush";
@@ -215,7 +215,7 @@ namespace BatchPrintCN
             hcb.RaiseEvent(new RoutedEventArgs(System.Windows.Controls.Primitives.ButtonBase.ClickEvent));
         }
 
-        // V4.5-2 — 历史页状态列外文化跟随 + 状态色与主页同键
+        // 历史页状态列外文化跟随 + 状态色与主页同键
         // （状态文案取资源键 s.HistStatusOk/s.HistStatusFail，上色取 StatusOkTextBrush/StatusFailTextBrush）
         private static List<string> CheckHistoryStatusColumn(StringBuilder sb)
         {
@@ -273,7 +273,7 @@ namespace BatchPrintCN
             return messages;
         }
 
-        // V4.5-3 — DataGrid 滚动不被锁死
+        // DataGrid 滚动不被锁死
         // 打印态下 DataGrid 本体保持 IsEnabled=true（滚动条、虚拟化、选中都是它的事），
         // 只禁用行内勾选框/输入框/按钮与表头全选框；恢复后全部还原可用，添加入口照常放行。
         private static List<string> CheckGridScrollsWhileLocked(StringBuilder sb)

@@ -224,7 +224,7 @@ public static partial class WpfTests
         return buf;
     }
 
-    /// <summary>Fix2 出图断言运行器。返回 0=通过，1=失败。
+    /// <summary>出图断言运行器。返回 0=通过，1=失败。
     ///   · 主页按宽/中/最小三档窗口尺寸出图，历史页按宽/最小两档出图（宽档另量化历史页表格边框连贯率）；
     ///   · 文件名列特写与提示框断言；
     ///   · 浅/深两套换肤的表格边框特写；
@@ -257,7 +257,7 @@ public static partial class WpfTests
                 w.ShowPanelForTest("history");
                 w.UpdateLayoutForTest((double)sz.W, (double)sz.H);
                 var hp = FindByType((w.Content as FrameworkElement)!, typeof(HistoryPage)).Cast<HistoryPage>().FirstOrDefault();
-                var gridHp = (hp?.FindName("Grid") as DataGrid);   // 修整14 量化用：HistoryPage 内置 DataGrid
+                var gridHp = (hp?.FindName("Grid") as DataGrid);   // 量化用：HistoryPage 内置 DataGrid
                 fail |= RenderWindow("历史页缩放" + sz.W + "自检.txt", sz.N, w, sz.W, sz.H,
                     Array.Empty<string>(), 150);
                 // Only the wide size is quantified. The result goes into a separate file that is
@@ -268,7 +268,7 @@ public static partial class WpfTests
                         GridLineProbe(gridHp, 120, "历史页（二批口径，库内真实行数据，dpi=120）") + Environment.NewLine);
                 }
             }
-            fail |= NameCellTooltipRender(log);   // P5 文件名列特写（截断观感）+ 提示框属性/测宽断言
+            fail |= NameCellTooltipRender(log);   // 文件名列特写（截断观感）+ 提示框属性/测宽断言
 
             // 主页表格边框特写：浅色与深色两套换肤各一张
             App.ApplyTheme(AppTheme.Light);
@@ -311,7 +311,7 @@ public static partial class WpfTests
         return fail;
     }
 
-    /// <summary>P5 文件名列出图 + 文件名悬浮断言。
+    /// <summary>文件名列出图 + 文件名悬浮断言。
     /// 一张：文件名列特写 PNG（观测截断观感）。
     /// 断言：文件名 TextBlock 的 ToolTip == 完整文件名；首次延迟 1000ms / Placement=Right / 下压 14；不折行；
     ///      TextBlock 实测宽 ≤ 单元格宽。结果写入判定文件，返回 0=通过，1=失败。</summary>

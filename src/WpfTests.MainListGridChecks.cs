@@ -11,7 +11,7 @@ namespace BatchPrintCN;
 
 public static partial class WpfTests
 {
-    /// <summary>修整9 表头全选 + 修整10 行高/截断/悬浮 + 修整11 大小列删除 + 修整12 输入框铺满 + 修整13 缩放自适应 + 修整14 两页边框连贯 + 修整15 列头居中加粗。</summary>
+    /// <summary>表头全选 + 行高/截断/悬浮 + 大小列删除 + 输入框铺满 + 缩放自适应 + 两页边框连贯 + 列头居中加粗。</summary>
     private static string MainListGridUi()
     {
         // A name well over 40 characters is needed because the truncation check at the name cell
@@ -48,7 +48,7 @@ public static partial class WpfTests
             CheckBox? hdr = FindHeaderCheck(baseContent);
             if (hdr == null) return "失败：找不到表头全选勾选框 HeaderCheck（列头未生成？）";
 
-            // —— 修整9：空列表时点一下勾选框 → 不异常、表头仍为未选 ——
+            // —— 空列表时点一下勾选框 → 不异常、表头仍为未选 ——
             var empty = new MainWindow();
             empty.UpdateLayoutForTest();
             CheckBox? hdrEmpty = FindHeaderCheck(empty.Content as FrameworkElement);
@@ -59,7 +59,7 @@ public static partial class WpfTests
                 Check(fails, "修整9 空列表点一下不异常且表头仍为未选", hdrEmpty.IsChecked == false);
             }
 
-            // —— 修整9：全选=「每一行都选中」；部分选中时表头显不确定
+            // —— 全选=「每一行都选中」；部分选中时表头显不确定
             var r1 = NewRow(w, dir, "全选测试甲.pdf");
             var r2 = NewRow(w, dir, "全选测试乙.pdf");
             var r3 = NewRow(w, dir, "全选测试丙.pdf");
@@ -88,13 +88,13 @@ public static partial class WpfTests
             var longRow = NewRow(w, dir, Inv); longRow.RangeText = "1-3,5";
             w.UpdateLayoutForTest();
 
-            // 修整11 删除大小列
+            // 删除大小列
             var cols = System.Linq.Enumerable.Cast<DataGridColumn>(baseGrid.Columns).ToList();
             Check(fails, "修整11 列数 8（大小列已删）", cols.Count == 8);
             Check(fails, "修整11 不再有大小列", System.Linq.Enumerable.FirstOrDefault(cols, c => Equals(c.Header, "大小") || Equals(c.Header, "Size")) == null
                 && System.Windows.Application.Current.TryFindResource("s.ColSize") == null);
 
-            // —— 修整10：文件名单元格不折行、超长以省略号截断 ——
+            // —— 文件名单元格不折行、超长以省略号截断 ——
             var nameCell = CellOf(baseContent, longRow, baseGrid, Res("s.ColName"));
             var nameTb = nameCell == null ? null : System.Linq.Enumerable.FirstOrDefault(System.Linq.Enumerable.Cast<TextBlock>(FindByType(nameCell, typeof(TextBlock))));
             Check(fails, "修整10 文件名单元格文字不折行+省略号", nameTb != null && nameTb.TextWrapping == TextWrapping.NoWrap && nameTb.TextTrimming == TextTrimming.CharacterEllipsis);
@@ -147,7 +147,7 @@ public static partial class WpfTests
             var wm = FindWatermark(baseContent, longRow, baseGrid);
             Check(fails, "修整7 回归：有值时水印收起", wm != null && wm.Visibility == Visibility.Collapsed);
 
-            // —— 修整15：主列表列头整体加粗、文字居中 ——
+            // —— 主列表列头整体加粗、文字居中 ——
             var headers = System.Linq.Enumerable.Where(
                 System.Linq.Enumerable.Cast<System.Windows.Controls.Primitives.DataGridColumnHeader>(FindByType(baseContent, typeof(System.Windows.Controls.Primitives.DataGridColumnHeader))).ToList(),
                 h => h.Content is string s && s.Length > 0).ToList();
@@ -168,7 +168,7 @@ public static partial class WpfTests
                     // off-centre. Any, not All, is required here.
                     return Math.Abs(tl.X + tb.ActualWidth / 2 - h.ActualWidth / 2) <= 3 || tb.ActualWidth + 6 >= h.ActualWidth; }));
 
-            // —— 修整14：两页表格边框同一口径：整行底边 + 单元格右边框 + 像素对齐 + 0.5 外框 ——
+            // —— 两页表格边框同一口径：整行底边 + 单元格右边框 + 像素对齐 + 0.5 外框 ——
             Check(fails, "修整14 主列表改为整行底边+单元格右边框",
                 baseGrid.GridLinesVisibility == DataGridGridLinesVisibility.None && baseGrid.RowStyle != null && baseGrid.CellStyle != null
                     && baseGrid.BorderThickness.Left == 0.5 && baseGrid.UseLayoutRounding && GridLineBrushColor() == (Color)ColorConverter.ConvertFromString("#FF000000"));
@@ -179,7 +179,7 @@ public static partial class WpfTests
                     && otherDg.CellStyle != null && Equals(otherDg.CellStyle, baseGrid.CellStyle) && otherDg.BorderThickness.Left == 0.5 && otherDg.ColumnHeaderStyle != null && Equals(otherDg.ColumnHeaderStyle, baseGrid.ColumnHeaderStyle));
             Check(fails, "修整14 深色主题边框仍近黑深灰", DarkGridLineBrushColor() == (Color)ColorConverter.ConvertFromString("#333333"));
 
-            // 探针一（复现一批）：临时退回 DataGrid 自画网格线、行/格无边框、文件名列 1*，量化后全部还原。
+            // 探针一（复现改前状态）：临时退回 DataGrid 自画网格线、行/格无边框、文件名列 1*，量化后全部还原。
             var dataRow = App.Current.TryFindResource(typeof(DataGridRow)) as Style;
             var dataCell = App.Current.TryFindResource(typeof(DataGridCell)) as Style;
             // Derived styles based on the library's implicit row and cell styles only add zero
@@ -195,7 +195,7 @@ public static partial class WpfTests
             // restored inside this branch because it is only changed here.
             if (plainRow != null && plainCell != null)
             {
-                // 复现一批条件：文件名列退回 Width=1*
+                // 复现改前条件：文件名列退回 Width=1*
                 var nameColIm = System.Linq.Enumerable.FirstOrDefault(baseGrid.Columns, c => Equals(c.Header, Res("s.ColName")));
                 var nameColImOrig = nameColIm?.Width;
                 if (nameColIm != null) nameColIm.Width = new DataGridLength(1, DataGridLengthUnitType.Star);
@@ -212,7 +212,7 @@ public static partial class WpfTests
                 diag.AppendLine("一批口径对照：取不到库的 DataGridRow/DataGridCell 隐式样式，跳过");
             }
             // Row style, cell style and grid lines are restored on both branches. Later checks and
-            // the second-batch probe rely on the real styles being back.
+            // the later target-style probe rely on the real styles being back.
             baseGrid.RowStyle = rowBak;
             baseGrid.CellStyle = cellBak;
             baseGrid.GridLinesVisibility = lineBak;
@@ -255,7 +255,7 @@ public static partial class WpfTests
                 h => System.Linq.Enumerable.Cast<TextBlock>(FindByType(h, typeof(TextBlock)))));
             diag.AppendLine("列头文字高度探针（一行≈17.6，>22 即折行）：" + string.Join(" | ", System.Linq.Enumerable.Take(headTbs.Select(t => $"{t.Text}=h{t.ActualHeight:0.#}"), 16)));
 
-            // —— 修整14 第二批目标口径出图量化核对 ——
+            // —— 目标口径出图量化核对 ——
             diag.AppendLine(GridLineProbe(baseGrid, 96, "二批口径（整行底边+单元格右边框+像素对齐）"));
             var okLine = GridLineProbe(baseGrid, 120, "二批口径（整行底边+单元格右边框+像素对齐）");
             diag.AppendLine(okLine);
@@ -264,7 +264,7 @@ public static partial class WpfTests
             Check(fails, "修整14 二批口径横线连贯（覆盖≥0.97 / 跳变≤3 / 起伏≤45）", okLine.Contains("判定：连贯"));
             Check(fails, "修整14 竖线连贯（列分隔线在行带内连续，覆盖≥0.9）", okLine.Contains("竖线判定：连贯"));
 
-            // （修整13）缩放自适应：三档视口，检查横向滚动条与底栏/工具栏控件是否在位
+            // 缩放自适应：三档视口，检查横向滚动条与底栏/工具栏控件是否在位
             var on = "";
             // These are three viewport widths, ending at 960. The 960.5 comparison below avoids
             // exact floating equality.

@@ -11,9 +11,9 @@ namespace BatchPrintCN
 {
     public static partial class WpfTests
     {
-        #region 修整19：打印中禁用清单（收口 BusyChanged 第 1 级）
+        #region 打印中禁用清单（收口 SetControlsBusy）
 
-        // ---------- ①② 点名清单 + 整表行内交互 + 添加收口 + 设置页两处入口 + AllowDrop ----------
+        // ---------- 点名清单 + 整表行内交互 + 添加收口 + 设置页两处入口 + AllowDrop ----------
         static List<string> CheckPrintBusyLock(StringBuilder sb)
         {
             var problems = new List<string>();
@@ -66,7 +66,7 @@ namespace BatchPrintCN
             // of the listed controls.
             Check(problems, "修整19 打印中拖拽入口关掉（AllowDrop=false）", main.AllowDrop == false);
 
-            // --- 新任务收口：按钮/拖拽/Ctrl+V 三条路共用 AddFiles 这一道（S 十一 A7 同款“恰好一处挡住”）---
+            // --- 新任务收口：按钮/拖拽/Ctrl+V 三条路共用 AddFiles 这一道（“恰好一处挡住”）---
             var f2 = Path.Combine(f, "打印中新来的.pdf");
             BuildSamplePdf(f2, 2);
             // The row count is taken before the busy attempt, so a rejected add must leave it
@@ -75,7 +75,7 @@ namespace BatchPrintCN
             Check(problems, "修整19 添加收口在打印中拒绝新文件（按钮/拖拽/Ctrl+V 三条路共用这一道）",
                   main.AddFilesForTest([f2]) == before);
 
-            // --- 设置页 F15 两处入口（本任务要求 BatchPrintCN 版也缩）---
+            // --- 设置页两处入口：打印机下拉与打开打印机属性 ---
             var set = main.PageSettings;
             var s2 = set?.FindName("PrinterBox2") as FrameworkElement;
             var bop = set?.FindName("BtnOpenPrinterProps") as FrameworkElement;
@@ -100,7 +100,7 @@ namespace BatchPrintCN
             Check(problems, "修整19 恢复后添加收口照常放行（不是把入口焊死）",
                   main.AddFilesForTest([f2]) == before + 1);
 
-            // --- 停止/异常语义（第 6 步）：FinishPrint 是同一个出口；阅读可见反馈是否够由人判 ---
+            // --- 停止/异常语义：FinishPrint 是同一个出口；阅读可见反馈是否够由人判 ---
             main.SetControlsBusyForTest(true);
             var rowsR = main.RowsForTest;
             // Passing one remaining job makes this look like a run that was stopped part-way, not
@@ -124,7 +124,7 @@ namespace BatchPrintCN
         }
         #endregion
 
-        #region 修整20：计数裁为“第 X / N 个” + “≈约 Y 秒”的口径可判定性（文案位置由第 8 步精修）
+        #region 计数裁为“第 X / N 个” + “≈约 Y 秒”的口径可判定性
 
         static List<string> CheckProgressCountAndEstimate(StringBuilder sb)
         {
@@ -172,7 +172,7 @@ namespace BatchPrintCN
             Check(problems, $"修整20b 样本 ≥2 且一致 → 显示预估（{cOk}）",
                   cOk.Contains(eta) && cOk.Contains("预计剩余"));
 
-            // 回滚修复 A：差得开（方差过大）就不报——折中版 90→顶掉基线旧值会虚报 63 秒
+            // 差得开（方差过大）就不报——折中版 90→顶掉基线旧值会虚报 63 秒
             main.ResetFileSamplesForTest();
             main.AddFileSampleForTest(1);
             // Samples of 1 and 90 disagree too widely, so no estimate may appear even though there
@@ -182,7 +182,7 @@ namespace BatchPrintCN
             sb.AppendLine($"样本[1,90]（方差过大）→ \"{cWild}\"");
             Check(problems, "修整20b 方差过大不显示预估（宁缺勿错）", !cWild.Contains(eta));
 
-            // --- 失败数：有失败时追加「失败 Z」且用状态红（不能继承模型色——V44Fix5 教训）---
+            // --- 失败数：有失败时追加「失败 Z」且用状态红（不能继承模型色）---
             main.ResetFileSamplesForTest();
             main.AddFileSampleForTest(5); main.AddFileSampleForTest(5);
             // A Failed stage is reported on the first row, so the failure count becomes 1.
@@ -211,7 +211,7 @@ namespace BatchPrintCN
         }
         #endregion
 
-        #region 修整21：历史页范围勾选已在位 + 最小窗口（960×660）收口
+        #region 历史页范围勾选已在位 + 最小窗口（960×660）收口
 
         static List<string> CheckHistoryColumnsAtMinWidth(StringBuilder sb)
         {
@@ -220,7 +220,7 @@ namespace BatchPrintCN
             App.ApplyLanguage(AppLanguage.ZhCN);
             var main = new MainWindow();
             main.ShowPanelForTest("history");
-            main.UpdateLayoutForTest(960, 660);   // 最小窗原像 960×660（第 1.1 节）
+            main.UpdateLayoutForTest(960, 660);   // 最小窗原像 960×660
             var host = main.Content as FrameworkElement;
             var h = FindByType(host!, typeof(HistoryPage)).Cast<HistoryPage>().FirstOrDefault();
             var grid = h?.FindName("Grid") as DataGrid;

@@ -136,7 +136,7 @@ public static partial class WpfTests
         return bad;
     }
     /// <summary>
-    /// Runs every batch-five probe in order and returns a pass sentence, or the joined failure
+    /// Runs every probe of this suite in order and returns a pass sentence, or the joined failure
     /// names. An exception is caught and reported as a failure, and it is not rethrown.
     /// </summary>
     internal static string ScrollbarPrintLockProgressUi()
@@ -255,7 +255,7 @@ public static partial class WpfTests
         }));
     }
 
-    /// <summary>五批渲染段：长列表 1120·960、打印中、停止后恢复、历史页最小窗、设置页与关于页。
+    /// <summary>渲染段：长列表 1120·960、打印中、停止后恢复、历史页最小窗、设置页与关于页。
     /// 每个产物重造一个新窗口；失败一律 FailWith。</summary>
     internal static int ScrollbarPrintLockProgressRender(string log)
     {
@@ -450,7 +450,7 @@ public static partial class WpfTests
         }
         catch (Exception ex)
         {
-            // Any exception during the batch is reported through FailWith under the same log name.
+            // Any exception during the run is reported through FailWith under the same log name.
             return FailWith(log, ex);
         }
     }

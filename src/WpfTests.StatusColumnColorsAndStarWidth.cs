@@ -19,7 +19,7 @@ using BatchPrintCN;
 namespace BatchPrintCN;
 
 /// <summary>
-/// 测试侧附加（批次 4）：状态列三态颜色与对比度（浅深 × 中英）、状态列与份数格特写截图、星号列宽与横向滚动检查。
+/// 测试侧附加：状态列三态颜色与对比度（浅深 × 中英）、状态列与份数格特写截图、星号列宽与横向滚动检查。
 /// </summary>
 public static partial class WpfTests
 {
@@ -119,7 +119,7 @@ public static partial class WpfTests
         return Tuple.Create(sb.ToString(), probs);
     }
 
-    // ---- 批次 4 自检入口（布局与色值测量）----
+    // ---- 自检入口（布局与色值测量）----
     internal static string StatusAndCopiesColumnsUi()
     {
         var sb = new StringBuilder();
@@ -172,7 +172,7 @@ public static partial class WpfTests
         return w;
     }
 
-    /// <summary>批次 4 像素：浅深 × 中英四组，每组拍默认宽（1120）与最小宽（960）主页截图，
+    /// <summary>出图：浅深 × 中英四组，每组拍默认宽（1120）与最小宽（960）主页截图，
     /// 外加状态列三态特写与份数格特写（3 倍）；结果写入 log</summary>
     internal static int StatusAndCopiesColumnsRender(string log)
     {

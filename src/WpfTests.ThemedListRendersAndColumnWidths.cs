@@ -30,7 +30,7 @@ using UserControl = System.Windows.Controls.UserControl;
 namespace BatchPrintCN;
 
 /// <summary>
-/// V4.4 三批深色缺陷复核：
+/// 深色缺陷复核：
 ///  ① 主列表带数据行 × 双主题各出一张图；
 ///  ② 做图材料：按钮区与工具栏按钮特写 × 双主题 + 边框连贯特写 × 双主题（出图按 WindowBgBrush 展平）
 ///  OK  判定：出图单元零截图失败，且报告里没有"元素未渲染"。
@@ -93,7 +93,7 @@ public static partial class WpfTests
     }
 
     /// <summary>
-    /// V4.4 四批量宽 ＋ 份数输入框满尺寸：
+    /// 列宽核验 ＋ 份数输入框满尺寸：
     ///  ① 状态/份数两列声明宽度核验；② 类型/页数两列实测宽度核验；
     ///  ③ 最小窗宽 960 仍不出横向滚动；
     ///  ④ 默认窗宽 1120 不出横向滚动；
@@ -235,7 +235,7 @@ public static partial class WpfTests
         Check(f, "修整17d 份数格子树内不画任何不透明底色（铺满后底色只跟行底；实测亮底对象 " + solid + " 个）", solid == 0);
         Check(f, "修整17 类型/页数列按方案②同步收窄（64 / 60，原 76 / 64；页数 72＝V4.9 修2 列宽实测后微调，见 V44Tests 修整2 那条报备）",
             colType != null && colPages != null && Math.Abs(colType.ActualWidth - 64) < 0.6 && Math.Abs(colPages.ActualWidth - 72) < 0.6);
-        // ✦ 外文化列头目视（修整16②）：双语都一行
+        // ✦ 外文化列头目视：双语都一行
         foreach (var lang in new[] { AppLanguage.ZhCN, AppLanguage.EnUS })
         {
             App.ApplyLanguage(lang);
@@ -253,7 +253,7 @@ public static partial class WpfTests
         // layout.
         App.ApplyLanguage(AppLanguage.ZhCN);
         w.UpdateLayoutForTest(1120, 660);
-        // 修整7/12 回归：页码范围输入框与水印仍在位
+        // 回归：页码范围输入框与水印仍在位
         w.UpdateLayoutForTest(1120, 660);
         var rb = FindByType(card, typeof(TextBox)).Cast<TextBox>().FirstOrDefault(t => Equals(((FrameworkElement)t).Name, "RangeBox"));
         Check(f, "修整7/12 回归：页码范围列输入框与水印仍在位（水印随值显隐）", rb != null && FindWatermark(card, lstL[0], grid) != null);

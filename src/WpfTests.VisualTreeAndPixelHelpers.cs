@@ -325,7 +325,7 @@ public static partial class WpfTests
         for (int i = 0; i < n; i++) DumpTree(VisualTreeHelper.GetChild(node, i), sb, indent + "  ");
     }
 
-    /// <summary>v44 表格区快照：三行文件（其一带 Letter / 灰度 / 每张 2 页的覆盖参数、份数与页码），另一行取消勾选。</summary>
+    /// <summary>表格区快照：三行文件（其一带 Letter / 灰度 / 每张 2 页的覆盖参数、份数与页码），另一行取消勾选。</summary>
     private static int FileListRowParamsRender(string png, string log, AppLanguage lang = AppLanguage.ZhCN)
     {
         try
@@ -359,7 +359,7 @@ public static partial class WpfTests
         catch (Exception e) { return FailWith(log, e); }
     }
 
-    /// <summary>v44 修整快照：逐文件参数弹窗（浅色 / 深色 / 英文）与页码范围水印（中文 / 英文）。</summary>
+    /// <summary>快照：逐文件参数弹窗（浅色 / 深色 / 英文）与页码范围水印（中文 / 英文）。</summary>
     internal static int RowParamsAndRangeWatermarkRender(string log)
     {
         // Results are combined with bitwise OR, so any failing render marks the whole check as
