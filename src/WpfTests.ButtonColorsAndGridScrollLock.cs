@@ -127,14 +127,14 @@ namespace BatchPrintCN
                     ReportButtonColors(hp == null ? null : hp.FindName(bn) as System.Windows.Controls.Button, "历史页 " + bn, th, true, sb, bad);
 
                 // 悬停态字色（主页"添加文件夹"；取样式 IsMouseOver 触发器的 Foreground Setter，逐主题读到自己的样式）
-                var row = w.FindName("BtnAddFolder") as System.Windows.Controls.Button;
+                var addFolderButton = w.FindName("BtnAddFolder") as System.Windows.Controls.Button;
                 string accent = "(未取到)";
-                if (row != null && row.Style != null)
+                if (addFolderButton != null && addFolderButton.Style != null)
                 {
                     // Only the first IsMouseOver trigger is read. A missing Foreground setter, or
                     // one that does not resolve to a SolidColorBrush, leaves the "(未取到)" marker,
                     // which fails the check below.
-                    foreach (var tg in row.Style.Triggers)
+                    foreach (var tg in addFolderButton.Style.Triggers)
                         if (tg is Trigger trg && trg.Property.Name == "IsMouseOver")
                         {
                             var fw = trg.Setters.OfType<Setter>().FirstOrDefault(s2 => s2.Property.Name == "Foreground");
@@ -224,16 +224,16 @@ namespace BatchPrintCN
             var hp = FindByType(LayoutAndGetContent(w), typeof(HistoryPage)).Cast<HistoryPage>().FirstOrDefault();
             if (hp == null) { messages.Add("历史页未找到"); return messages; }
             var grid = hp.FindName("Grid") as DataGrid;
-            foreach (var th in new[] { AppLanguage.ZhCN, AppLanguage.EnUS })
+            foreach (var lang in new[] { AppLanguage.ZhCN, AppLanguage.EnUS })
             {
-                App.ApplyLanguage(th);
+                App.ApplyLanguage(lang);
                 // Reseeding for each language rebuilds rows so status text is generated under the
                 // current language resources.
                 hp.SeedRowsForTest(12);                 // 每项彼此独立，不叠残留
                 grid.UpdateLayout(); PumpToLoaded(); grid.UpdateLayout();
                 var rows = FindDerived(grid, typeof(DataGridRow)).Cast<DataGridRow>().Where(r => r.ActualHeight > 0).ToList();
-                string thn = th == AppLanguage.EnUS ? "英文" : "中文";
-                sb.AppendLine("— 历史页状态列（" + thn + "）已呈现行 " + rows.Count + "；资源键 ok=\"" + Res("s.HistStatusOk") + "\" fail=\"" + Res("s.HistStatusFail") + "\"");
+                string langName = lang == AppLanguage.EnUS ? "英文" : "中文";
+                sb.AppendLine("— 历史页状态列（" + langName + "）已呈现行 " + rows.Count + "；资源键 ok=\"" + Res("s.HistStatusOk") + "\" fail=\"" + Res("s.HistStatusFail") + "\"");
                 var texts = new List<string>();
                 Color? okFg = null, failFg = null;
                 int idx = 0;
@@ -254,16 +254,16 @@ namespace BatchPrintCN
                     if (idx % 5 != 0) okFg = fg; else failFg = fg;
                     idx++;
                 }
-                string wantOk = th == AppLanguage.EnUS ? "Success" : "成功";
-                string wantFail = th == AppLanguage.EnUS ? "Failed" : "失败";
-                Check(messages, thn + " 状态列文案取自资源键（应为 \"" + wantOk + "\"/\"" + wantFail + "\"，实取样例 ["
+                string wantOk = lang == AppLanguage.EnUS ? "Success" : "成功";
+                string wantFail = lang == AppLanguage.EnUS ? "Failed" : "失败";
+                Check(messages, langName + " 状态列文案取自资源键（应为 \"" + wantOk + "\"/\"" + wantFail + "\"，实取样例 ["
                     + string.Join(",", texts.Distinct().Take(4)) + "]）",
                     texts.Count > 0 && texts.All(t => t == wantOk || t == wantFail));
-                if (th == AppLanguage.EnUS)
+                if (lang == AppLanguage.EnUS)
                     Check(messages, "英文界面状态列不再出现中文「成功/失败」",
                         texts.All(t => !t.Contains("成功") && !t.Contains("失败")));
                 Color wOk = ResourceBrushColor("StatusOkTextBrush"), wFail = ResourceBrushColor("StatusFailTextBrush");
-                Check(messages, thn + " 状态列上色与主页修整16 同键（成功 " + (okFg.HasValue ? HexRgb(okFg.Value) : "(无量)")
+                Check(messages, langName + " 状态列上色与主页修整16 同键（成功 " + (okFg.HasValue ? HexRgb(okFg.Value) : "(无量)")
                     + " 期望 " + HexRgb(wOk) + "／失败 " + (failFg.HasValue ? HexRgb(failFg.Value) : "(无量)") + " 期望 " + HexRgb(wFail) + "）",
                     okFg.HasValue && failFg.HasValue && okFg.Value == wOk && failFg.Value == wFail);
             }

@@ -87,19 +87,19 @@ public static partial class WpfTests
         samp.Sort();
         // The 95th percentile of a coarse 7x3 grid sample estimates the background brightness.
         // With 20 or fewer samples it falls back to 250.
-        int floorV = samp.Count > 20 ? samp[(int)(samp.Count * 0.95)] : 250;
+        int bgLum = samp.Count > 20 ? samp[(int)(samp.Count * 0.95)] : 250;
         // If even the bright end of the samples is near black, nothing was painted. Any threshold
         // derived from that would be meaningless.
-        if (floorV < 40) return $"{tag} dpi={(int)dpi}：该表格整体未着色（无行数据/脱离窗口渲染），跳过量化";
+        if (bgLum < 40) return $"{tag} dpi={(int)dpi}：该表格整体未着色（无行数据/脱离窗口渲染），跳过量化";
         // A pixel counts as "line" only if it is at least 18 levels darker than the background.
         // For example, a background of 245 gives a threshold of 227.
-        int threshold = floorV - 18;
+        int threshold = bgLum - 18;
         // The 2px side margins and 1px top/bottom margins keep the outer frame's anti-aliased edge
         // out of the scan range.
         int i0 = 2, i1 = Math.Max(3, pw - 2), j0 = 1, j1 = Math.Max(2, ph - 1);
         int datRows = FindByType(grid, typeof(DataGridRow)).Cast<DataGridRow>().Count(r => r.ActualHeight > 0);
-        var line = new System.Text.StringBuilder();
-        int lines = 0, wobbles = 0, widthN = 0, prevY = -9; double cov = 0, wMin = 0, wWorst = 1;
+        var report = new System.Text.StringBuilder();
+        int lines = 0, wobbles = 0, widthN = 0, prevY = -9; double cov = 0, spreadSum = 0, wWorst = 1;
         for (int j = j0; j < j1; j++)
         {
             int cnt = 0;
@@ -134,15 +134,15 @@ public static partial class WpfTests
             // The spread between the 95th and 5th percentile of the per-column darkest values is
             // the line's unevenness. A uniform line scores near 0, and one that fades in and out
             // scores high.
-            ws.Sort(); wMin += ws[(int)(ws.Count * 0.95)] - ws[(int)(ws.Count * 0.05)];
+            ws.Sort(); spreadSum += ws[(int)(ws.Count * 0.95)] - ws[(int)(ws.Count * 0.05)];
         }
-        double meanL = widthN > 0 ? cov / widthN : 0, wAvg = widthN > 0 ? wMin / widthN : 0;
+        double meanL = widthN > 0 ? cov / widthN : 0, wAvg = widthN > 0 ? spreadSum / widthN : 0;
         // At least 3 lines with data rows (header top, header bottom, a row separator) or 2
         // without. There is also a coverage floor of 97%, at most 3 jumps across all lines, and an
         // average unevenness of at most 45 levels.
         bool lineOk = lines >= (datRows > 0 ? 3 : 2) && meanL >= 0.97 && wobbles <= 3 && wAvg <= 45;
         string lineTag = dpi >= 110 ? "真机口径" : "对照档（96 重采样，跳变数不可比）";
-        line.AppendLine($"{tag} dpi={(int)dpi}（{lineTag}）底色亮度={floorV} 暗阈={threshold}{(datRows > 0 ? "" : " 无数据行，只量列头线与外框")}｜横线 {lines} 条；平均覆盖率 {meanL:P1}（最差 {wWorst:P1}）；最暗行跳变合计 {wobbles} 次；平均起伏 {wAvg:0} → {(lineOk ? "判定：连贯" : "判定：不连贯")}");
+        report.AppendLine($"{tag} dpi={(int)dpi}（{lineTag}）底色亮度={bgLum} 暗阈={threshold}{(datRows > 0 ? "" : " 无数据行，只量列头线与外框")}｜横线 {lines} 条；平均覆盖率 {meanL:P1}（最差 {wWorst:P1}）；最暗行跳变合计 {wobbles} 次；平均起伏 {wAvg:0} → {(lineOk ? "判定：连贯" : "判定：不连贯")}");
 
         int bandTop = j0, bandBot = j1 - 1;
         double dpiRatio = dpi / 96.0;
@@ -198,16 +198,16 @@ public static partial class WpfTests
         // overlap the outer frame or the i0/i1 margins and may not be measured. The minimum is 1.
         int colGaps = Math.Max(1, grid.Columns.Count - 2);
         if (datRows == 0)
-            line.AppendLine($"    竖线：无数据行可量（历史页的行数据是异步加载的，无窗口自检里停在\"加载中…\"）→ 竖线观感列入真机复验；两页共用同一份 GridCellLine/GridRowLine 样式对象已由断言卡住");
+            report.AppendLine($"    竖线：无数据行可量（历史页的行数据是异步加载的，无窗口自检里停在\"加载中…\"）→ 竖线观感列入真机复验；两页共用同一份 GridCellLine/GridRowLine 样式对象已由断言卡住");
         else
         {
             // Boundaries count only if at least 80% covered, and the worst of those must reach
             // 90%.
             bool vOk = boundVLines >= colGaps && boundWorst >= 0.9;
-            line.AppendLine($"    竖线（列边界口径）{boundVLines}/{cellRights.Count} 条连续（列数 {grid.Columns.Count}，数据行带 y={bandTop}..{bandBot}，边界上最差覆盖 {(boundVLines > 0 ? boundWorst.ToString("P1") : "—")}）→ {(vOk ? "竖线判定：连贯" : $"竖线判定：不连贯（应≥{colGaps} 条）")}");
-            line.AppendLine($"    （同幅对照：整幅扫描另计 {vLines} 条暗列、最差覆盖 {(vLines > 0 ? vWorstCov.ToString("P1") : "—")}，多出来的是参数列「修改」按钮自带的 Element Plus 竖边，不是列分隔线）");
+            report.AppendLine($"    竖线（列边界口径）{boundVLines}/{cellRights.Count} 条连续（列数 {grid.Columns.Count}，数据行带 y={bandTop}..{bandBot}，边界上最差覆盖 {(boundVLines > 0 ? boundWorst.ToString("P1") : "—")}）→ {(vOk ? "竖线判定：连贯" : $"竖线判定：不连贯（应≥{colGaps} 条）")}");
+            report.AppendLine($"    （同幅对照：整幅扫描另计 {vLines} 条暗列、最差覆盖 {(vLines > 0 ? vWorstCov.ToString("P1") : "—")}，多出来的是参数列「修改」按钮自带的 Element Plus 竖边，不是列分隔线）");
         }
-        return line.ToString();
+        return report.ToString();
     }
 
     private static byte[] RenderPixelsAt(FrameworkElement el, double dpi, out int pw, out int ph)
@@ -331,19 +331,19 @@ public static partial class WpfTests
             NewRow(w, tmp, "合同.pdf");
             // The long name forces truncation in the file-name column, so ellipsis and width can
             // be checked.
-            RowVm rx = NewRow(w, tmp, "关于2026年度全校信息化设备采购与运维服务招标技术要求说明书-终稿第三版-含附件清单.pdf");
+            RowVm longRow = NewRow(w, tmp, "关于2026年度全校信息化设备采购与运维服务招标技术要求说明书-终稿第三版-含附件清单.pdf");
             w.UpdateLayoutForTest();
 
-            var gridA = (w.FindName("Grid") as DataGrid)!;
-            var fnCell = CellOf((w.Content as FrameworkElement)!, rx, gridA, Res("s.ColName"));
+            var grid = (w.FindName("Grid") as DataGrid)!;
+            var fnCell = CellOf((w.Content as FrameworkElement)!, longRow, grid, Res("s.ColName"));
             var fnTb = fnCell is null ? null : FindByType(fnCell, typeof(TextBlock)).Cast<TextBlock>().FirstOrDefault();
             string? fnTip = fnTb?.ToolTip as string;
             sb.AppendLine($"文件名单元格宽={fnCell?.ActualWidth.ToString("0.#") ?? "—"} 文字实测宽={fnTb?.ActualWidth.ToString("0.#") ?? "—"} 折行={fnTb is not null && fnTb.TextWrapping != TextWrapping.NoWrap} 省略号={fnTb is not null && fnTb.TextTrimming == TextTrimming.CharacterEllipsis}");
-            sb.AppendLine($"提示框：内容=完整文件名 {(!string.IsNullOrEmpty(fnTip) && fnTip == rx.Name)}；首次延迟(ms)={(fnTb is null ? "—" : ToolTipService.GetInitialShowDelay(fnTb).ToString())}；位置={(fnTb is null ? "—" : ToolTipService.GetPlacement(fnTb) + " + 下压" + ToolTipService.GetVerticalOffset(fnTb))}");
+            sb.AppendLine($"提示框：内容=完整文件名 {(!string.IsNullOrEmpty(fnTip) && fnTip == longRow.Name)}；首次延迟(ms)={(fnTb is null ? "—" : ToolTipService.GetInitialShowDelay(fnTb).ToString())}；位置={(fnTb is null ? "—" : ToolTipService.GetPlacement(fnTb) + " + 下压" + ToolTipService.GetVerticalOffset(fnTb))}");
             string fnImg = Snap(fnCell!, "文件名截断特写.png");
             sb.AppendLine($"出图：{fnImg}（截断观感）+ 主页缩放-*.png（整表）；提示框本体抓不到——ToolTip 不允许有父级、真机弹出时是独立 Popup 窗口，无窗口自检渲染不到，观感列入需求方真机复验清单");
             bool fnOk = fnTb is not null
-                && fnTip == rx.Name
+                && fnTip == longRow.Name
                 && ToolTipService.GetInitialShowDelay(fnTb) == 1000 && ToolTipService.GetPlacement(fnTb) == System.Windows.Controls.Primitives.PlacementMode.Right
                 && ToolTipService.GetVerticalOffset(fnTb) == 14
                 && fnTb.TextWrapping == TextWrapping.NoWrap

@@ -17,7 +17,7 @@ public static partial class WpfTests
         // A name well over 40 characters is needed because the truncation check at the name cell
         // also requires Text.Length > 40. This proves the ellipsis is cutting real overflow, not
         // short text.
-        const string Inv =
+        const string LongFileName =
             "关于2026年度全校信息化设备采购与运维服务招标技术要求说明书-终稿第三版-含附件清单.pdf";
 
         // Any exception becomes a failure string with the header diagnostic log attached, so the
@@ -85,7 +85,7 @@ public static partial class WpfTests
             w.UpdateStatusForTest();
             Check(fails, "修整9 取消到 0 行表头显未选", hdr.IsChecked == false);
 
-            var longRow = NewRow(w, dir, Inv); longRow.RangeText = "1-3,5";
+            var longRow = NewRow(w, dir, LongFileName); longRow.RangeText = "1-3,5";
             w.UpdateLayoutForTest();
 
             // 删除大小列

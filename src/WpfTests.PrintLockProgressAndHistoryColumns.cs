@@ -77,10 +77,10 @@ namespace BatchPrintCN
 
             // --- 设置页两处入口：打印机下拉与打开打印机属性 ---
             var set = main.PageSettings;
-            var s2 = set?.FindName("PrinterBox2") as FrameworkElement;
-            var bop = set?.FindName("BtnOpenPrinterProps") as FrameworkElement;
+            var settingsPrinterBox = set?.FindName("PrinterBox2") as FrameworkElement;
+            var openPrinterPropsButton = set?.FindName("BtnOpenPrinterProps") as FrameworkElement;
             Check(problems, "修整19 设置页 F15 两处入口同步禁用（打印机下拉/打开打印机属性）",
-                  s2 is { IsEnabled: false } && bop is { IsEnabled: false });
+                  settingsPrinterBox is { IsEnabled: false } && openPrinterPropsButton is { IsEnabled: false });
 
             // --- 恢复态：Busy=false 后逐项回去 + 停止回灰 + 入口打开 ---
             main.SetControlsBusyForTest(false);
@@ -96,7 +96,7 @@ namespace BatchPrintCN
                   ByName("BtnStop") is { IsEnabled: false });
             Check(problems, "修整19 恢复后拖拽入口打开", main.AllowDrop);
             Check(problems, "修整19 恢复后设置页两处入口可用",
-                  s2 is { IsEnabled: true } && bop is { IsEnabled: true });
+                  settingsPrinterBox is { IsEnabled: true } && openPrinterPropsButton is { IsEnabled: true });
             Check(problems, "修整19 恢复后添加收口照常放行（不是把入口焊死）",
                   main.AddFilesForTest([f2]) == before + 1);
 

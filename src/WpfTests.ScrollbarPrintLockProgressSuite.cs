@@ -219,11 +219,11 @@ public static partial class WpfTests
         }
         // ScrollableWidth of 0 means no horizontal scrollbar can be dragged. The note shows total
         // column width against the inner viewport, so a failure shows by how much it overflows.
-        double scrollW = HorizontalScrollableWidth(dg, out double infinityW, out double innerViewport);
+        double scrollW = HorizontalScrollableWidth(dg, out double columnsTotal, out double innerViewport);
         // Only rows with real height count, which shows how many rows virtualization actually
         // generated.
         int rows = FindDerived(dg, typeof(DataGridRow)).Cast<DataGridRow>().Count(r => r.ActualHeight > 0);
-        return "实生成行 " + rows + " 列合计 " + infinityW.ToString("0.#") + " / 内层可视 "
+        return "实生成行 " + rows + " 列合计 " + columnsTotal.ToString("0.#") + " / 内层可视 "
             + innerViewport.ToString("0.#") + " → ScrollableWidth=" + scrollW.ToString("0.#");
     }
 
@@ -273,20 +273,20 @@ public static partial class WpfTests
             double[] longWidths = { 1120, 960 };
             for (int wi = 0; wi < longWidths.Length; wi++)
             {
-                double W = longWidths[wi];
+                double width = longWidths[wi];
                 App.ApplyTheme(AppTheme.Light);
                 App.ApplyLanguage(AppLanguage.ZhCN);
                 MainWindow longWin = NewWindowWithLongList(dir, 50);
-                longWin.UpdateLayoutForTest(W, 660);
+                longWin.UpdateLayoutForTest(width, 660);
                 longWin.RequestStarFill();
                 PumpToLoaded();
-                longWin.UpdateLayoutForTest(W, 660);
+                longWin.UpdateLayoutForTest(width, 660);
                 string note = DescribeHorizontalScroll(longWin.FindName("Grid") as System.Windows.Controls.DataGrid);
                 // RenderWindow is called only after the second layout pass, so the screenshot
                 // matches the measured note.
-                any |= RenderWindow("五批长列表" + (int)W + "自检.txt", "五批长列表-" + (int)W + "-浅色中文.png",
-                    longWin, W, 660, new[] { "Grid", "BtnAddFiles", "BtnClear", "PrinterBox", "BtnPrintSetup", "BtnStart", "BtnStop" }, 150, null);
-                lines.AppendLine("长列表 50 行 × 视口 " + (int)W + "（浅色中文）：" + note + "；两档各出一张（一张窗口只能渲染一次）");
+                any |= RenderWindow("五批长列表" + (int)width + "自检.txt", "五批长列表-" + (int)width + "-浅色中文.png",
+                    longWin, width, 660, new[] { "Grid", "BtnAddFiles", "BtnClear", "PrinterBox", "BtnPrintSetup", "BtnStart", "BtnStop" }, 150, null);
+                lines.AppendLine("长列表 50 行 × 视口 " + (int)width + "（浅色中文）：" + note + "；两档各出一张（一张窗口只能渲染一次）");
             }
 
             AppTheme[] ts = { AppTheme.Light, AppTheme.Dark };
@@ -317,14 +317,14 @@ public static partial class WpfTests
                 // controls.
                 busy.SetControlsBusyForTest(true);
                 busy.UpdateLayoutForTest(1120, 660);
-                string busyGreenNote = DescribeHorizontalScroll(busy.FindName("Grid") as System.Windows.Controls.DataGrid);
+                string busyNote = DescribeHorizontalScroll(busy.FindName("Grid") as System.Windows.Controls.DataGrid);
                 any |= RenderWindow("五批打印中" + tn + "自检.txt", "五批打印中-1120-" + tn + "中文.png",
                     busy, 1120, 660, new[] { "Grid", "BtnAddFiles", "BtnAddFolder", "BtnClear", "BtnRemove", "PrinterBox", "BtnPrintSetup", "BtnStart" }, 150, null);
                 ProgressBar? pb = FindDerived(RelayoutWindowRoot(busy, 1120, 660), typeof(ProgressBar)).Cast<ProgressBar>().FirstOrDefault();
                 FrameworkElement? pbRow = pb == null ? null : pb.Parent as FrameworkElement;
                 lines.AppendLine("打印中-" + tn + " 进度文本=\"" + busy.ProgressTextForTest +
                     "\" 特写：" + (pbRow == null ? "(取不到进度行)" : SnapFlat(pbRow, "五批进度计数特写-" + tn + "中文.png", 360)));
-                lines.AppendLine("    打印中-" + tn + " " + busyGreenNote);
+                lines.AppendLine("    打印中-" + tn + " " + busyNote);
             }
 
             App.ApplyTheme(AppTheme.Light);

@@ -190,8 +190,8 @@ public static partial class WpfTests
                     string la = lang == AppLanguage.EnUS ? "英文" : "中文";
                     App.ApplyTheme(th);
                     App.ApplyLanguage(lang);
-                    RowVm a, b, c, d;
-                    var w = NewWindowWithStatusRows(dir, out a, out b, out c, out d);
+                    RowVm done, printing, failed, skipped;
+                    var w = NewWindowWithStatusRows(dir, out done, out printing, out failed, out skipped);
                     var grid = w.FindName("Grid") as DataGrid;
                     // Seeding lays out at the design width. The sequence of relayout at 1120,
                     // refill the star column, then relayout again makes the column widths match
@@ -203,7 +203,7 @@ public static partial class WpfTests
                         new[] { "Grid", "BtnAddFiles", "BtnClear", "PrinterBox", "BtnPrintSetup", "BtnStart", "BtnStop" }, 150);
                     // 宽度定下后再拍特写：状态列四行与份数格各自成组
                     var top = RelayoutWindowRoot(w, 1120, 700);
-                    var stateRows = new FrameworkElement[] { CellOf(top, a, grid, Res("s.ColStatus")), CellOf(top, b, grid, Res("s.ColStatus")), CellOf(top, c, grid, Res("s.ColStatus")), CellOf(top, d, grid, Res("s.ColStatus")) };
+                    var stateRows = new FrameworkElement[] { CellOf(top, done, grid, Res("s.ColStatus")), CellOf(top, printing, grid, Res("s.ColStatus")), CellOf(top, failed, grid, Res("s.ColStatus")), CellOf(top, skipped, grid, Res("s.ColStatus")) };
                     // Copies cells are matched by header text in the current language and ordered
                     // top to bottom by their on-screen Y position.
                     var copyCells = FindByType(top, typeof(DataGridCell)).Cast<DataGridCell>()
@@ -213,7 +213,7 @@ public static partial class WpfTests
                     sb.AppendLine("份数格铺满特写-" + al + la + "（3 倍）："
                         + SnapFlatGroup(top, copyCells, "份数格铺满特写-" + al + la + "-3倍.png", 360));
                     // 960 最小宽档
-                    var w2 = NewWindowWithStatusRows(dir, out a, out b, out c, out d);
+                    var w2 = NewWindowWithStatusRows(dir, out done, out printing, out failed, out skipped);
                     var grid2 = w2.FindName("Grid") as DataGrid;
                     w2.UpdateLayoutForTest(960, 700);
                     MainWindow.FillStarColumn(grid2, w2.ColName);
@@ -283,22 +283,22 @@ public static partial class WpfTests
                 w.UpdateLayoutForTest(vw, 660);
                 // The value before the pump is only logged. Only the value after the extra layout
                 // pass is checked, because star widths can settle one pass late.
-                double extentBefore = HorizontalScrollableWidth(grid, out double totalBefore, out double viewBefore);
+                double scrollableBefore = HorizontalScrollableWidth(grid, out double totalBefore, out double viewBefore);
                 PumpToLoaded();
                 w.UpdateLayoutForTest(vw, 660);
-                double extentAfter = HorizontalScrollableWidth(grid, out double totalAfter, out double viewAfter);
+                double scrollableAfter = HorizontalScrollableWidth(grid, out double totalAfter, out double viewAfter);
                 var editBtn = FindFirstEditButton(lay);
                 // The button's right edge is measured relative to the grid. -1 means the button is
                 // missing, and the check below then fails on null.
                 double edge = editBtn == null ? -1 : editBtn.TransformToAncestor(grid).Transform(new Point(0, 0)).X + editBtn.ActualWidth;
                 string lbl = lang == AppLanguage.EnUS ? "英文" : "中文";
                 sb.AppendLine("视口 " + vw + "x660 × " + lbl + "表头（50 行）：补拍前 列合计 " + totalBefore.ToString("0.#") + " / 内层可视 " + viewBefore.ToString("0.#")
-                    + " → ScrollableWidth=" + extentBefore.ToString("0.#")
-                    + "；补拍后 " + totalAfter.ToString("0.#") + " / " + viewAfter.ToString("0.#") + " → ScrollableWidth=" + extentAfter.ToString("0.#")
+                    + " → ScrollableWidth=" + scrollableBefore.ToString("0.#")
+                    + "；补拍后 " + totalAfter.ToString("0.#") + " / " + viewAfter.ToString("0.#") + " → ScrollableWidth=" + scrollableAfter.ToString("0.#")
                     + "；文件名列=" + w.ColName.ActualWidth.ToString("0.#") + " 参数按钮右缘=" + edge.ToString("0.#")
                     + "（≤可视=" + (edge <= viewAfter + 0.5) + "）");
                 // A 0.5 DIP tolerance absorbs rounding in the layout.
-                Check(probs, "修整18 " + vw + " × " + lbl + " 50 行补一拍后 ScrollableWidth=" + extentAfter.ToString("0.#") + " 须为 0", extentAfter <= 0.5);
+                Check(probs, "修整18 " + vw + " × " + lbl + " 50 行补一拍后 ScrollableWidth=" + scrollableAfter.ToString("0.#") + " 须为 0", scrollableAfter <= 0.5);
                 Check(probs, "修整18 " + vw + " × " + lbl + " 参数「修改」按钮一页可见（右缘 " + edge.ToString("0.#") + " ≤ 内层可视 " + viewAfter.ToString("0.#") + "）", editBtn != null && edge <= viewAfter + 0.5);
             }
             // Switches back to Chinese before the next width is tested, so every width starts from
@@ -313,12 +313,12 @@ public static partial class WpfTests
         w2.UpdateLayoutForTest(1120, 660);
         PumpToLoaded();
         w2.UpdateLayoutForTest(1120, 660);
-        double extent2 = HorizontalScrollableWidth(grid2, out double total2, out double view2);
+        double scrollable2 = HorizontalScrollableWidth(grid2, out double total2, out double view2);
         sb.AppendLine("短列表（3 行，无纵向滚动条）：列合计 " + total2.ToString("0.#") + " / 内层可视 " + view2.ToString("0.#")
-            + " → ScrollableWidth=" + extent2.ToString("0.#") + "（星号列仍铺满，不留 filler 空条）");
+            + " → ScrollableWidth=" + scrollable2.ToString("0.#") + "（星号列仍铺满，不留 filler 空条）");
         // The short list must neither scroll nor leave a gap. The column total must reach the
         // viewport to within 1 DIP, for example 1100 of 1100.5.
-        Check(probs, "修整18 短列表不回归（不滚且不留空档 " + total2.ToString("0.#") + "≈" + view2.ToString("0.#") + "）", extent2 <= 0.5 && total2 >= view2 - 1.0);
+        Check(probs, "修整18 短列表不回归（不滚且不留空档 " + total2.ToString("0.#") + "≈" + view2.ToString("0.#") + "）", scrollable2 <= 0.5 && total2 >= view2 - 1.0);
         return probs;
     }
 }

@@ -158,7 +158,7 @@ public static partial class WpfTests
         return px;
     }
 
-    private static bool Dark(byte[] px, int pw, int idx, Color target, double tol)
+    private static bool PixelMatches(byte[] px, int pw, int idx, Color target, double tol)
     {
         int i = idx * 4;
         // Pbgra32 pixels are stored blue, green, red, alpha, so red sits at offset 2 and blue at
@@ -182,7 +182,7 @@ public static partial class WpfTests
             // than 60% of the full width matches. For a 1000px element that is columns 150 to 849,
             // and at least 601 hits are needed out of those 700.
             for (int x = (int)(pw * 0.15); x < (int)(pw * 0.85); x++)
-                if (Dark(px, pw, y * pw + x, target, 90)) hits++;
+                if (PixelMatches(px, pw, y * pw + x, target, 90)) hits++;
             if (hits > pw * 0.6) lines++;
         }
         return lines;
