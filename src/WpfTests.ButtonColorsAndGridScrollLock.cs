@@ -78,9 +78,9 @@ namespace BatchPrintCN
                 + "（期望 " + HexRgb(want) + " 实测 " + HexRgb(ct) + "）",
                 ct.R == want.R && ct.G == want.G && ct.B == want.B);
 
-            // The cast to int relies on the Light theme having value 0, so the 4.5 contrast floor
-            // applies to every light fill and to every fill in the Light theme.
-            if (light || (int)th == 0)
+            // The 4.5 contrast floor applies to every light fill and to every fill in the Light
+            // theme.
+            if (light || th == AppTheme.Light)
             {
                 Check(bad, t + " " + bn + " 对比度≥4.5（实测 " + ratio.ToString("0.00")
                     + "，字 " + HexRgb(ct) + " 底 " + HexRgb(bg) + "）", ratio >= 4.5);
@@ -90,7 +90,7 @@ namespace BatchPrintCN
                 // 深色实底：只钉死白字零回退，对比度值只入表不当判据
                 Check(bad, t + " " + bn + " 深色实底＝三批白字零回退（对比度 " + ratio.ToString("0.00")
                     + " 与三批同值：白字压拍板底色，底色层本批未动）",
-                    ct.R >= 250 && ct.G >= 250 && !(ct.B < 250));
+                    ct.R >= 250 && ct.G >= 250 && ct.B >= 250);
             }
         }
 

@@ -255,14 +255,14 @@ public static partial class WpfTests
             {
                 var w = new MainWindow();
                 w.ShowPanelForTest("history");
-                w.UpdateLayoutForTest((double)sz.W, (double)sz.H);
+                w.UpdateLayoutForTest(sz.W, sz.H);
                 var hp = FindByType((w.Content as FrameworkElement)!, typeof(HistoryPage)).Cast<HistoryPage>().FirstOrDefault();
-                var gridHp = (hp?.FindName("Grid") as DataGrid);   // 量化用：HistoryPage 内置 DataGrid
+                var gridHp = hp?.FindName("Grid") as DataGrid;   // 量化用：HistoryPage 内置 DataGrid
                 fail |= RenderWindow("历史页缩放" + sz.W + "自检.txt", sz.N, w, sz.W, sz.H,
                     Array.Empty<string>(), 150);
                 // Only the wide size is quantified. The result goes into a separate file that is
                 // appended to and does not change fail.
-                if (sz.W >= 1260 && gridHp is not null)
+                if (sz.W >= DesignW && gridHp is not null)
                 {   // 宽档按 dpi=120 量化，结果写独立证据文件，不影响上面的 RenderWindow 判定
                     File.AppendAllText(Path.Combine(AppContext.BaseDirectory, "修整14边框连贯-历史页实测.txt"),
                         GridLineProbe(gridHp, 120, "历史页（二批口径，库内真实行数据，dpi=120）") + Environment.NewLine);

@@ -71,9 +71,9 @@ public static partial class WpfTests
                     new[] { "Grid", "BtnAddFiles", "BtnAddFolder", "BtnRemove", "BtnClear", "BtnRefresh", "BtnPrintSetup", "BtnStart", "BtnStop" }, 150, null);
                 // ② 做图材料
                 var wFlat = RelayoutWindowRoot(w, DesignW, 820);
-                sb.AppendLine("按钮区特写-" + ths + "（3 倍）：" + SnapFlatGroup(wFlat, new[] { "BtnRefresh", "BtnPrintSetup", "BtnStart", "BtnStop" }.Select(n => ((Window)w).FindName(n) as FrameworkElement).ToArray(), "按钮区特写-" + ths + "-3倍.png", 360));
-                sb.AppendLine("工具栏按钮特写-" + ths + "（3 倍）：" + SnapFlatGroup(wFlat, new[] { "BtnAddFiles", "BtnAddFolder", "BtnRemove", "BtnClear" }.Select(n => ((Window)w).FindName(n) as FrameworkElement).ToArray(), "工具栏按钮特写-" + ths + "-3倍.png", 360));
-                var grid = ((Window)w).FindName("Grid") as DataGrid;
+                sb.AppendLine("按钮区特写-" + ths + "（3 倍）：" + SnapFlatGroup(wFlat, new[] { "BtnRefresh", "BtnPrintSetup", "BtnStart", "BtnStop" }.Select(n => w.FindName(n) as FrameworkElement).ToArray(), "按钮区特写-" + ths + "-3倍.png", 360));
+                sb.AppendLine("工具栏按钮特写-" + ths + "（3 倍）：" + SnapFlatGroup(wFlat, new[] { "BtnAddFiles", "BtnAddFolder", "BtnRemove", "BtnClear" }.Select(n => w.FindName(n) as FrameworkElement).ToArray(), "工具栏按钮特写-" + ths + "-3倍.png", 360));
+                var grid = w.FindName("Grid") as DataGrid;
                 // 边框连贯特写
                 sb.AppendLine("边框连贯特写-" + ths + "：" + SnapFlat(grid, "边框连贯特写-" + ths + ".png", 120));
             }
@@ -112,8 +112,8 @@ public static partial class WpfTests
         // The headers and resource strings used below are looked up in Chinese, so the language
         // set above must stay in effect until the columns have been found.
         var w = new MainWindow();
-        var grid = ((Window)w).FindName("Grid") as DataGrid;
-        var card = ((ContentControl)w).Content as FrameworkElement;
+        var grid = w.FindName("Grid") as DataGrid;
+        var card = w.Content as FrameworkElement;
         var lstL = new List<RowVm>();
         // Sixteen rows are enough to bring up the vertical scrollbar, which takes width away from
         // the columns. This makes the width checks measure the tighter case.
@@ -159,7 +159,7 @@ public static partial class WpfTests
             var cellWide = CellOf(card, lstL[1], grid, Res("s.ColStatus"));
             var tbWide = FindStatusTextBlock(cellWide);
             sb.AppendLine("视口 " + cw + "x660（16 行，纵向滚动条在位）：列合计 " + colsSum.ToString("0.#") +
-                " / 表格宽 " + ((FrameworkElement)grid).ActualWidth.ToString("0.#") +
+                " / 表格宽 " + grid.ActualWidth.ToString("0.#") +
                 " / 内层可视 " + vp.ToString("0.#") + "（ScrollableWidth=" + ws.ToString("0.#") + "）→ 横向滚动 " +
                 (ws > 0.5 ? "出" : "不出") + "；状态列实测=" + colStatus.ActualWidth.ToString("0.#") +
                 " 份数列实测=" + colCopies.ActualWidth.ToString("0.#") + "；参数「修改」按钮右缘=" + btnRight.ToString("0.#") +
@@ -180,7 +180,7 @@ public static partial class WpfTests
                 Check(f, "修整16a① 最小窗宽 960 也不出横向滚动（列合计 " + colsSum.ToString("0.#") + " ≤ 内层可视 " + vp.ToString("0.#") + "，ScrollableWidth=" + ws.ToString("0.#") + "）", ws <= 0.5);
                 Check(f, "修整16a① 最小窗宽 960 参数「修改」按钮一页可见（右缘 " + btnRight.ToString("0.#") + " ≤ 可视 " + vp.ToString("0.#") + "）", btnFit);
                 // 109.5 is the 110 minimum for the file-name column, less rounding.
-                Check(f, "修整16a① 最小窗宽 960 文件名实得宽（保底 110 生效、仍可截断看全名）", ((DataGridColumn)w.ColName).ActualWidth >= 109.5);
+                Check(f, "修整16a① 最小窗宽 960 文件名实得宽（保底 110 生效、仍可截断看全名）", w.ColName.ActualWidth >= 109.5);
             }
         }
         // Puts the window back at the default 1120 width before the single-width checks that
@@ -255,7 +255,7 @@ public static partial class WpfTests
         w.UpdateLayoutForTest(1120, 660);
         // 回归：页码范围输入框与水印仍在位
         w.UpdateLayoutForTest(1120, 660);
-        var rb = FindByType(card, typeof(TextBox)).Cast<TextBox>().FirstOrDefault(t => Equals(((FrameworkElement)t).Name, "RangeBox"));
+        var rb = FindByType(card, typeof(TextBox)).Cast<TextBox>().FirstOrDefault(t => Equals(t.Name, "RangeBox"));
         Check(f, "修整7/12 回归：页码范围列输入框与水印仍在位（水印随值显隐）", rb != null && FindWatermark(card, lstL[0], grid) != null);
         return Tuple.Create(sb.ToString(), f);
     }
