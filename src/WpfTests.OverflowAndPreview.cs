@@ -10,9 +10,9 @@ using System.Windows.Input;
 namespace BatchPrintCN;
 
 /// <summary>
-/// 第 45 号 V4.9.2 自检：
-///   改1 页边界体检——PDF 墨迹扫描（B 口径）+ docx 表格栅格对版心（A 口径）+ 状态列「内容超界」文案与行高；
-///   改3 打印预览——翻页、边界 no-op、缩放保留、滚轮与键盘交互，以及预览渲染出图。
+/// 超界体检与打印预览自检：
+///   页边界体检——PDF 墨迹扫描（B 口径）+ docx 表格栅格对版心（A 口径）+ 状态列「内容超界」文案与行高；
+///   打印预览——翻页、边界 no-op、缩放保留、滚轮与键盘交互，以及预览渲染出图。
 /// </summary>
 public static partial class WpfTests
 {
@@ -297,7 +297,7 @@ public static partial class WpfTests
         return rc;
     }
 
-    /// <summary>45 号总入口：改1 两个口径 + 状态列、改2 日志字段、改3 预览，逐段跑完写定位文本，返回通过／失败汇总。</summary>
+    /// <summary>超界体检总入口：两个口径 + 状态列、日志字段、预览，逐段跑完写定位文本，返回通过／失败汇总。</summary>
     internal static string OverflowLogAndPreviewUi()
     {
         StringBuilder sb = new StringBuilder();
@@ -363,7 +363,7 @@ public static partial class WpfTests
     }
 
     /// <summary>
-    /// 45 号·改1 PDF 层体检（B 口径）。四份合成样张：
+    /// PDF 层体检（B 口径）。四份合成样张：
     ///   正常样张——四边留白都超过不可打印带 → 不误报；
     ///   贴边样张——右缘进入不可打印带 → 报进带深度；
     ///   画到框外的样张——PDF 层面也只能报贴边；
@@ -436,7 +436,7 @@ public static partial class WpfTests
     // ---------------- 源文档 A 口径（docx 版心 vs 表格栅格） ----------------
 
     /// <summary>
-    /// 45 号 A 口径。三份合成 docx 样张：
+    /// 源文档 A 口径。三份合成 docx 样张：
     ///   超宽表格 docx——表格列计划之和宽于内容版心 → 命中；
     ///   正常宽度 docx——刚好放得下 → 不命中；
     ///   多分节 docx——首节与末节页边距不同 → 必须按表格所在节算版心。
@@ -505,7 +505,7 @@ public static partial class WpfTests
     // ---------------- 状态列文案 + 行高铁律复量 ----------------
 
     /// <summary>
-    /// 45 号改1 状态列「内容超界」复核：单页超界、多页超界、仅源文档体检三种情形的中英文案；
+    /// 状态列「内容超界」复核：单页超界、多页超界、仅源文档体检三种情形的中英文案；
     /// 没问题与没体检的行不出文案；六行（其中一行贴边）写入状态后行高仍只剩一档（36~37.6）——警告不撑高。
     /// </summary>
     private static List<string> OverflowStatusColumn(StringBuilder sb, string dir)
@@ -558,7 +558,7 @@ public static partial class WpfTests
             en1.Contains("page edge") && en2.Contains("pages") && en3.Contains("wider")
             && !en1.StartsWith("s.Status") && !en2.StartsWith("s.Status") && !en3.StartsWith("s.Status"));
 
-        // 行高复量：六行写入状态后仍是一档行高（40 号 36~37.6）。
+        // 行高复量：六行写入状态后仍是一档行高（36~37.6）。
         var w = new MainWindow();
         // Layout is forced at a fixed 1120×700 both before and after the rows are added, so row
         // heights are measured under the same window size.

@@ -14,7 +14,7 @@ using System.Windows.Media;
 namespace BatchPrintCN;
 
 /// <summary>
-/// V4.7～V4.9.2 各段总入口与出图、门禁计时状态，以及各段共用的样张构造与取证小工具。
+/// 各段总入口与出图、门禁计时状态，以及各段共用的样张构造与取证小工具。
 /// 铁律同前：样张落 %TEMP% 下 GUID 目录，定位文本与截图落程序同目录；全程离线、不真打印、不启动 Office。
 /// </summary>
 public static partial class WpfTests
@@ -188,7 +188,7 @@ public static partial class WpfTests
         Put("word/document.xml", "<w:document xmlns:w=\"" + WordMainNamespace + "\"><w:body>" + body + "</w:body></w:document>");
     }
 
-    // =================== V4.7 拆分 + 版本内修整 + V4.8 + 48 号 ===================
+    // =================== 版本拆分 + 检查更新 ===================
 
     internal static string LimitsLicenseAndUpdateCheckUi()
     {
@@ -229,7 +229,7 @@ public static partial class WpfTests
                 zhDesc != null && enDesc != null && zhDesc != enDesc && zhDesc.Contains(zhNow) && enDesc.Contains(enNow)
                 && zhDesc.Contains(AppVersion.Full) && enDesc.Contains(AppVersion.Full) && !zhDesc.StartsWith("s.") && !enDesc.StartsWith("s."));
 
-            // V4.8：后端地址是编译期常量，settings.json 写什么都改不动
+            // 后端地址是编译期常量，settings.json 写什么都改不动
             var snap = SnapshotCfg();
             string url0 = UpdateChecker.ManifestUrl(), url1;
             try
@@ -243,13 +243,13 @@ public static partial class WpfTests
             Check(bad, "V4.8 检查更新地址写死为生产常量，settings.json 里的同名字段不生效",
                 literal && url0 == url1 && url0 == UpdateChecker.ApiBase.TrimEnd('/') + UpdateChecker.ManifestPath);
 
-            // 48 号：清单走新域；旧域只留在下载白名单
+            // 清单走新域；旧域只留在下载白名单
             sb.AppendLine($"— 48 号：清单={url0}；旧域下载链接放行={UpdateChecker.IsAllowedUrl(UpdateChecker.LegacyApiBase + "/d/x.zip")}；外域放行={UpdateChecker.IsAllowedUrl("https://evil.example/x.zip")}");
             Check(bad, "48 号 检查更新基址＝新域、旧域只进下载白名单（外域一律拒）",
                 url0.StartsWith(UpdateChecker.ApiBase) && !url0.StartsWith(UpdateChecker.LegacyApiBase)
                 && UpdateChecker.IsAllowedUrl(UpdateChecker.LegacyApiBase + "/d/x.zip") && !UpdateChecker.IsAllowedUrl("https://evil.example/x.zip"));
 
-            // 48 号：失败文案分三类（超时/网络/清单无法识别），异常原文只进日志、不上屏
+            // 失败文案分三类（超时/网络/清单无法识别），异常原文只进日志、不上屏
             var raw = "RAW-自检-" + Guid.NewGuid().ToString("N").Substring(0, 8);
             UpdateChecker.Result rTime, rNet, rUnrec;
             try
@@ -284,7 +284,7 @@ public static partial class WpfTests
             : "失败：" + string.Join("；", bad);
     }
 
-    // =================== V4.9 改进优化版：关闭行为三选 / 问题反馈 / 打印机属性 ArgumentList ===================
+    // =================== 关闭行为三选 / 问题反馈 / 打印机属性 ArgumentList ===================
 
     internal static string CloseFeedbackAndPrinterPropsUi()
     {
@@ -325,7 +325,7 @@ public static partial class WpfTests
             : "失败：" + string.Join("；", bad);
     }
 
-    // =================== V4.9 第二批（41 号）：托盘 / 单实例 / 反馈改官网 / 设置页 / 关于页 ===================
+    // =================== 托盘 / 单实例 / 反馈改官网 / 设置页 / 关于页 ===================
 
     internal static string TraySingleInstanceAndPageTrimUi()
     {
@@ -417,7 +417,7 @@ public static partial class WpfTests
         return -1;
     }
 
-    // =================== V4.9 缺陷返修（44 号） ===================
+    // =================== 自检入口归一化 / 关闭提示窗正文 ===================
 
     internal static string SelfTestGateAndClosePromptUi()
     {
@@ -479,7 +479,7 @@ public static partial class WpfTests
             : "失败：" + string.Join("；", bad);
     }
 
-    // =================== V4.9.2 预览交互（46 号缩放 + 47 号翻页） ===================
+    // =================== 预览交互（缩放 + 翻页） ===================
 
     internal static string PreviewZoomAndPagingUi()
     {
@@ -558,7 +558,7 @@ public static partial class WpfTests
             : "失败：" + string.Join("；", fails);
     }
 
-    // =================== 40 号 修1 / 修6 前提 ===================
+    // =================== 页码范围全角解析 / 打印计划前提 ===================
 
     private static List<string> FullWidthRangeParsing(StringBuilder sb)
     {
@@ -592,7 +592,7 @@ public static partial class WpfTests
         return f;
     }
 
-    // =================== 45 号 改2：逐文件作业摘要行与转换行 ===================
+    // =================== 逐文件作业摘要行与转换行 ===================
 
     private static List<string> JobLogLines(StringBuilder sb, string dir)
     {
@@ -619,7 +619,7 @@ public static partial class WpfTests
         return fails;
     }
 
-    // =================== 45 号 改3：打印预览 ===================
+    // =================== 打印预览 ===================
 
     private static List<string> PrintPreviewChecks(StringBuilder sb, string dir)
     {
@@ -691,7 +691,7 @@ public static partial class WpfTests
         return fails;
     }
 
-    // =================== 出图：V4.7 / V4.9 / 41 号 / 45 号 / 检查更新弹窗 ===================
+    // =================== 出图：设置页与关于页 / 关闭提示窗 / 超界与预览 / 检查更新弹窗 ===================
 
     /// <summary>把一块内容挂到主题底色宿主上按给定宽排版（供 SnapFlat 出特写）。</summary>
     private static FrameworkElement HostFlat(FrameworkElement content, double width)
@@ -713,7 +713,7 @@ public static partial class WpfTests
         return pass ? bad : bad | 1;
     }
 
-    /// <summary>V4.7（49 号）：四项导航的侧栏、设置页（打印机属性按钮贴卡片右缘）、关于页（检查更新），浅/深各一遍。</summary>
+    /// <summary>四项导航的侧栏、设置页（打印机属性按钮贴卡片右缘）、关于页（检查更新），浅/深各一遍。</summary>
     internal static int SidebarSettingsAboutRender(string log)
     {
         var sb = new StringBuilder();
@@ -745,7 +745,7 @@ public static partial class WpfTests
         return RenderVerdict(log, sb, bad, "V4.7 New_UI 风格走查——侧栏只剩四项且各带图标、设置页打印机属性按钮随行铺到卡片右缘、关于页开门即检查更新；浅/深各一套。");
     }
 
-    /// <summary>V4.9 改进版：关闭提示窗（空闲/任务中）、设置页「关闭窗口时」三选、关于页反馈入口，浅/深各一遍。</summary>
+    /// <summary>关闭提示窗（空闲/任务中）、设置页「关闭窗口时」三选、关于页反馈入口，浅/深各一遍。</summary>
     internal static int ClosePromptAndFeedbackRender(string log)
     {
         var sb = new StringBuilder();
@@ -783,7 +783,7 @@ public static partial class WpfTests
         return RenderVerdict(log, sb, bad, "V4.9 改进版验收——关闭提示窗两态（空闲/任务中追加中断警示，默认按钮＝最小化到托盘）、设置页关闭行为三选、关于页问题反馈入口；浅/深各一套。不含任何 PDF 功能。");
     }
 
-    /// <summary>41 号第二批：设置页精简四块、关于页精简标题块＋反馈提示行（中英两态），托盘菜单文案入日志。</summary>
+    /// <summary>设置页精简四块、关于页精简标题块＋反馈提示行（中英两态），托盘菜单文案入日志。</summary>
     internal static int TrimmedSettingsAboutRender(string log)
     {
         var sb = new StringBuilder();
@@ -816,7 +816,7 @@ public static partial class WpfTests
         return RenderVerdict(log, sb, bad, "41 号第二批走查——设置页只剩打印机/外观/关闭行为/报告四块、关于页开门即检查更新且反馈后出提示行（中英两态）；托盘右键菜单是弹出层，文案入本日志核对。");
     }
 
-    /// <summary>45 号三项：状态列「内容超界」黄警告（浅/深）、预览窗（超界红斜纹＋版心框、信息条）。</summary>
+    /// <summary>状态列「内容超界」黄警告（浅/深）、预览窗（超界红斜纹＋版心框、信息条）。</summary>
     internal static int OverflowStatusAndPreviewRender(string log)
     {
         var sb = new StringBuilder();

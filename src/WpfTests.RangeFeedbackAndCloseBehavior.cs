@@ -11,12 +11,12 @@ using System.Windows.Documents;
 using System.Windows.Threading;
 
 // ============================================================================
-// V4.9 修整（40 号）——打印范围反馈优化 UI 自检与出图
-//   修1 ParseRange 全角归一化（PrintCore）；修6 前提核对；
-//   修2 页数列三态（绿「X/N 页」/ 黄「M/N 页」/ 红「范围未生效」）；
-//   修3 范围行解析结论气泡（Popup）；修4 无效行标红；
-//   修5 页数格与范围格悬停同一份结论；
-//   修6 无效页码行的状态列短警告。
+// 打印范围反馈 UI 自检与出图
+//   ParseRange 全角归一化（BatchPrinter）；打印计划前提核对；
+//   页数列三态（绿「X/N 页」/ 黄「M/N 页」/ 红「范围未生效」）；
+//   范围行解析结论气泡（Popup）；无效行标红；
+//   页数格与范围格悬停同一份结论；
+//   无效页码行的状态列短警告。
 // ============================================================================
 
 namespace BatchPrintCN
@@ -24,7 +24,7 @@ namespace BatchPrintCN
     public static partial class WpfTests
     {
 
-        // =================== 修 2：资源键齐备＋措辞护栏（中英双语各跑一遍） ===================
+        // =================== 资源键齐备＋措辞护栏（中英双语各跑一遍） ===================
 
         private static List<string> RangeFeedbackResourceKeys(StringBuilder sb)
         {
@@ -219,15 +219,15 @@ namespace BatchPrintCN
             try
             {
                 App.ApplyTheme(AppTheme.Light); App.ApplyLanguage(AppLanguage.ZhCN);
-                // ---- 修 1：ParseRange 全角归一化 ----
+                // ---- ParseRange 全角归一化 ----
                 sb.AppendLine("======== V4.9 修整·修1 页码范围解析全角归一化（PrintCore.ParseRange） ========");
                 // Each section appends its failures to f. An empty f at the end is the only pass
                 // condition.
                 f.AddRange(FullWidthRangeParsing(sb));
-                // ---- 修 6 前提：打印计划行为零改动核对 ----
+                // ---- 前提：打印计划行为零改动核对 ----
                 sb.AppendLine("======== V4.9 修整·修6 前提核对：打印计划（PrintPlan）行为零改动 ========");
                 f.AddRange(EmptyRangeFallsBackToAllPages(sb));
-                // ---- 修 2/3/4/5/6 呈现：真实列表行（浅/深/英文）----
+                // ---- 呈现：真实列表行（浅/深/英文）----
                 sb.AppendLine("======== V4.9 修整·修2/3/4/5/6 呈现层（真实列表行 + 可视树实取；浅/深/英文三遍） ========");
                 f.AddRange(RangeFeedbackRows(AppTheme.Light, AppLanguage.ZhCN, sb));
                 f.AddRange(RangeFeedbackRows(AppTheme.Dark, AppLanguage.ZhCN, sb));
@@ -342,7 +342,7 @@ namespace BatchPrintCN
                 && SettingsService.CloseBehavior == CloseBehavior.Minimize
                 && File.ReadAllText(AppPaths.SettingsPath).Contains("\"CloseBehavior\":\"minimize\""));
 
-            // ===== ③' minimize（修A 起 ＝最小化到托盘，不弹窗）=====
+            // ===== ③' minimize（＝最小化到托盘，不弹窗）=====
             _prompts = 0;
             SettingsService.SetCloseBehavior(CloseBehavior.Minimize);
             bool closed2 = CloseOnceAndReport(out var wsMin, out var hidMin, out var trayMin);

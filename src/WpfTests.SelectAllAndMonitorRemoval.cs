@@ -14,7 +14,7 @@ namespace BatchPrintCN;
 public static partial class WpfTests
 {
     /// <summary>
-    /// V4.5-4 全选四情形：从表头点击（走表头自己的 Click 事件，与真人点鼠标同一条路径）到可视树实取，
+    /// 全选四情形：从表头点击（走表头自己的 Click 事件，与真人点鼠标同一条路径）到可视树实取，
     /// 不借按钮 Command；点完立刻断言，不留「下一帧再看」的缝。
     /// </summary>
     private static List<string> HeaderSelectAllCases(StringBuilder sb)
@@ -154,7 +154,7 @@ public static partial class WpfTests
             var dir = Path.Combine(Path.GetTempPath(), "BatchPrintCNV45R-" + Guid.NewGuid().ToString("N"));
             Directory.CreateDirectory(dir);
 
-            /* —— ① 按钮字色（决1）：浅色回退旧观感深字、深色三批白字零回退；各图目视 —— */
+            /* —— ① 按钮字色：浅色回退旧观感深字、深色白字保持原值；各图目视 —— */
             foreach (var theme in new[] { AppTheme.Light, AppTheme.Dark })
             {
                 App.ApplyTheme(theme);

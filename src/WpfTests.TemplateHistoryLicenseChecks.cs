@@ -27,7 +27,7 @@ public static partial class WpfTests
         catch { return -1; }
     }
 
-    // V4.7 修整1：模板数上限 5。
+    // 模板数上限 5。
     // 把真实模板库灌满 5 个模板样例（名叫"V47限5模板N"，探针自己建、自己删，测完不污染用户模板库），
     // 然后走"真风格"：
     //  - 调 OnSaveTemplate 运行的那一句判定（PrintSettingsPanel.CanSaveTemplate）：
@@ -109,7 +109,7 @@ public static partial class WpfTests
         return errs;
     }
 
-    // V4.7 修整1 #2：历史默认 200 条；「无限制」选项与 HistoryLimit.Unlimited 枚举一起删掉，
+    // 历史默认 200 条；「无限制」选项与 HistoryLimit.Unlimited 枚举一起删掉，
     // 老设置里写的 unlimited 回落到 200 条（枚举解析失败 → 默认值）。
     static List<string> HistoryLimitOptions(StringBuilder sb)
     {
@@ -158,7 +158,7 @@ public static partial class WpfTests
         return errs;
     }
 
-    // V4.7：许可证合规检查。
+    // 许可证合规检查。
     // 随包文件齐全（LICENSE-PolyForm.md=新许可、Apache LICENSE 不随包、NOTICE 保留第三方声明），
     // 且程序集描述含「不上传」口径。
     static List<string> LicenseFilesShipped(StringBuilder sb)
@@ -193,7 +193,7 @@ public static partial class WpfTests
     }
 
 
-    // ===== V4.7 修整1 #3：设置页按钮 → 所在行右缘 =====
+    // ===== 设置页按钮 → 所在行右缘 =====
 
     // (l,t,r,b) 相对 root 左上角；ActualWidth==0 的元素还没进版面/折叠了，测量无效。
     static double[] EdgesRelativeTo(FrameworkElement e, FrameworkElement root)
