@@ -222,7 +222,7 @@ public static partial class WpfTests
         // assertion uses placement and close state rather than visibility, since a Popup without a
         // PresentationSource cannot show its layer.
         bb.IsOpen = true;
-        var openedFalse = bb.IsOpen;
+        var openAfterForcing = bb.IsOpen;
         // The blur handler runs on the bubble as it was left above, so closedByBlur is the state
         // that handler leaves.
         win.CloseRangeBubbleOnBlur(rangeBox);
@@ -236,7 +236,7 @@ public static partial class WpfTests
             + "，气泡文本=\"" + (openText ?? "").Replace("\n", "⏎") + "\" 与页数列同源="
             + (openText == vRangeOk.RangeHint) + "；失焦→IsOpen=" + bb.IsOpen + "（收＝"
             + closedByBlur + "）");
-        sb.AppendLine("    修3 环境对照：无头窗口里 IsOpen 置真后实取＝" + openedFalse
+        sb.AppendLine("    修3 环境对照：无头窗口里 IsOpen 置真后实取＝" + openAfterForcing
             + "（聚焦后＝" + openedByFocus + "；Popup 需要 PlacementTarget 有 PresentationSource "
             + "才能落浮层，本机自检窗口从未上屏 → 浮层可见性交渲染特写与真机复验）");
         Check(a, combo + " 修3 聚焦→朝同一 Popup 发开请求（锚点＋落点＋offset 2 实取）、失焦→收，气泡内容就是那一条同源结论",
@@ -377,7 +377,7 @@ public static partial class WpfTests
             Pages = RangeTotal });
         win.UpdateLayoutForTest(DesignW, 820);
         PumpToLoaded();
-        var Wsub = Tip("s.LogRangeIgnored", "1");
+        var ignoredLogLine = Tip("s.LogRangeIgnored", "1");
         var logTail = "";
         // lg is declared outside the loop so the number of attempts can be logged. The log file is
         // written asynchronously, so it is polled 24 times at 250 ms intervals, about 6 s in
@@ -386,12 +386,12 @@ public static partial class WpfTests
         for (; lg < 24; lg++) // 最多等 6s
         {
             logTail = FileLogger.RecentLines(40);
-            if (logTail.Contains(Wsub)) break;
+            if (logTail.Contains(ignoredLogLine)) break;
             Thread.Sleep(250);
         }
         sb.AppendLine("    修6 部分超出行：状态=\"" + vRangePart.Status + "\" 种类=" + vRangePart.StatusKind
-            + "（只 1 个页码越界，不算无效，不告警）；文件日志含\"" + Wsub + "\"＝"
-            + logTail.Contains(Wsub) + "（回读尝试 " + lg + " 次；日志目录=" + FileLogger.LogDirectory
+            + "（只 1 个页码越界，不算无效，不告警）；文件日志含\"" + ignoredLogLine + "\"＝"
+            + logTail.Contains(ignoredLogLine) + "（回读尝试 " + lg + " 次；日志目录=" + FileLogger.LogDirectory
             + "；回读内容头=\"" + logTail.Replace("\n", " ").Substring(0, Math.Min(60, logTail.Length))
             + "\" 尾=\"" + logTail.Replace("\n", " ").Substring(Math.Max(0, logTail.Length - 70)) + "\"）");
         Check(a, combo + " 修6 部分忽略（1-8,13 打 1-8）不告警：状态列仍是已完成，只在文件日志补一行\"" + Tip("s.LogRangeIgnored", "1") + "\"",

@@ -212,9 +212,9 @@ public static partial class WpfTests
                 wh.UpdateLayoutForTest(1120, 700);
                 PumpToLoaded();
                 scope = RelayoutWindowRoot(wh, 1120, 700);
-                var hipkit = new[] { "BtnRefresh", "BtnExport" }
+                var historyButtons = new[] { "BtnRefresh", "BtnExport" }
                     .Select(n => page.FindName(n) as FrameworkElement).Where(x => x != null).ToArray();
-                sb.AppendLine($"历史页工具栏特写（{tag}）：" + SnapFlatGroup(scope, hipkit!, $"V45按钮字色-历史页工具栏-{tag}.png", 360));
+                sb.AppendLine($"历史页工具栏特写（{tag}）：" + SnapFlatGroup(scope, historyButtons!, $"V45按钮字色-历史页工具栏-{tag}.png", 360));
             }
 
             foreach (var lang in new[] { AppLanguage.ZhCN, AppLanguage.EnUS })
@@ -287,19 +287,19 @@ public static partial class WpfTests
 
     private static string? SnapshotCfg()
     {
-        var dir = Path.Combine(AppContext.BaseDirectory, "settings.json");
+        var path = Path.Combine(AppContext.BaseDirectory, "settings.json");
         // Returns null both when the file is absent and when it cannot be read, and RestoreCfg
         // treats both as "delete on restore".
-        try { return File.Exists(dir) ? File.ReadAllText(dir) : null; } catch { return null; }
+        try { return File.Exists(path) ? File.ReadAllText(path) : null; } catch { return null; }
     }
 
     private static void RestoreCfg(string? old)
     {
-        var dir = Path.Combine(AppContext.BaseDirectory, "settings.json");
+        var path = Path.Combine(AppContext.BaseDirectory, "settings.json");
         // A null snapshot means there was no file to begin with, so the file is deleted rather
         // than written as empty. Settings are then reloaded so that later steps see the restored
         // values and not the legacy test file.
-        try { if (old != null) File.WriteAllText(dir, old); else if (File.Exists(dir)) File.Delete(dir); } catch { }
+        try { if (old != null) File.WriteAllText(path, old); else if (File.Exists(path)) File.Delete(path); } catch { }
         try { SettingsService.Load(); } catch { }
     }
 

@@ -57,19 +57,19 @@ public static partial class WpfTests
             // only compares the count with five would wrongly refuse it.
             bool overwriteFull = PrintSettingsPanel.CanSaveTemplate(have[0], have);   // 满额时点 × 覆盖——这才是关键
             // Four names and a fifth that is not among them: a new name below the cap must pass.
-            bool add6draft = PrintSettingsPanel.CanSaveTemplate(have[4], have.Take(4).ToList());
+            bool addBelowCap = PrintSettingsPanel.CanSaveTemplate(have[4], have.Take(4).ToList());
             // Six names, the list a downgraded install can hold. Both a new name and an overwrite
             // must be refused, so the extra templates stay read-only.
             var over = have.Concat(new[] { "Pro遗留模板" }).ToList();               // 库里超过 5 个（Pro 降级带来的旧模板）必须只读
             bool addOver = PrintSettingsPanel.CanSaveTemplate("再来一个", over);
             bool overwriteOver = PrintSettingsPanel.CanSaveTemplate(have[0], over);
             sb.AppendLine("— 判定：第 6 个新增=" + (add6 ? "放行(错)" : "拦下") + "；满 5 时同名覆盖="
-                + (overwriteFull ? "放行" : "拦下(错)") + "；4 个时新增=" + (add6draft ? "放行" : "拦下(错)")
+                + (overwriteFull ? "放行" : "拦下(错)") + "；4 个时新增=" + (addBelowCap ? "放行" : "拦下(错)")
                 + "；超过 5 个的旧库 新增=" + (addOver ? "放行(错)" : "拦下") + " 覆盖=" + (overwriteOver ? "放行(错)" : "拦下(只读)")
                 + "；上限常量=" + 5);
             Check(errs, "V4.7-2 添加第 6 个模板被拦（OnSaveTemplate 用的就是这一句判定）", !add6);
             Check(errs, "V4.7-2 满 5 个时同名覆盖仍放行（覆盖＝编辑已有，条目数不变，不该把用户挡在外面）", overwriteFull);
-            Check(errs, "V4.7-2 未满 5 个时新增放行", add6draft);
+            Check(errs, "V4.7-2 未满 5 个时新增放行", addBelowCap);
             Check(errs, "V4.7-2 库里超过 5 个（Pro 降级带来的旧模板）→ 新增与覆盖都拦下＝只读保留", !addOver && !overwriteOver);
             Check(errs, "V4.7-2 提示文案键 s.TemplateLimitHit 中英齐备且不含商业引导",
                   Res("s.TemplateLimitHit").Contains("5") && !Res("s.TemplateLimitHit").Contains("专业版") && !Res("s.TemplateLimitHit").Contains("Pro"));
@@ -165,21 +165,21 @@ public static partial class WpfTests
     {
         var errs = new List<string>();
         var lic = System.IO.Path.Combine(AppContext.BaseDirectory, "LICENSE-PolyForm.md");
-        bool pifaz = System.IO.File.Exists(lic);
+        bool licenseShipped = System.IO.File.Exists(lic);
         string head = "";
         // Only the first line is read. The check below wants the licence name in that header line.
-        try { if (pifaz) head = string.Join(" ", System.IO.File.ReadLines(lic).Take(1)); } catch { }
-        sb.AppendLine("— 许可证随包：LICENSE-PolyForm.md=" + (pifaz ? "在位 " + head : "缺失！") + "；Apache LICENSE 文本在发布目录=" + System.IO.File.Exists(System.IO.Path.Combine(AppContext.BaseDirectory, "LICENSE")));
-        Check(errs, "V4.7 合规：PolyForm Noncommercial 许可文本随包（首行=" + head + "）", pifaz && head.Contains("PolyForm"));
+        try { if (licenseShipped) head = string.Join(" ", System.IO.File.ReadLines(lic).Take(1)); } catch { }
+        sb.AppendLine("— 许可证随包：LICENSE-PolyForm.md=" + (licenseShipped ? "在位 " + head : "缺失！") + "；Apache LICENSE 文本在发布目录=" + System.IO.File.Exists(System.IO.Path.Combine(AppContext.BaseDirectory, "LICENSE")));
+        Check(errs, "V4.7 合规：PolyForm Noncommercial 许可文本随包（首行=" + head + "）", licenseShipped && head.Contains("PolyForm"));
         Check(errs, "V4.7 合规：Apache-2.0 LICENSE 不随本仓发布", !System.IO.File.Exists(System.IO.Path.Combine(AppContext.BaseDirectory, "LICENSE")));
 
         // A missing or unreadable NOTICE leaves this empty, so the declaration check below fails
         // instead of throwing.
         string notice = "";
         try { notice = System.IO.File.ReadAllText(System.IO.Path.Combine(AppContext.BaseDirectory, "NOTICE")); } catch { }
-        bool pre = notice.Contains("pdfium") || notice.Contains("WPF-UI") || notice.Contains("pdfium.dll");
-        sb.AppendLine("— NOTICE：长度=" + notice.Length + " 字符；含第三方组件声明=" + pre);
-        Check(errs, "V4.7 合规：NOTICE 保留第三方组件声明（pdfium / WPF-UI / Microsoft.Data.Sqlite 族）", pre);
+        bool hasThirdPartyNotice = notice.Contains("pdfium") || notice.Contains("WPF-UI") || notice.Contains("pdfium.dll");
+        sb.AppendLine("— NOTICE：长度=" + notice.Length + " 字符；含第三方组件声明=" + hasThirdPartyNotice);
+        Check(errs, "V4.7 合规：NOTICE 保留第三方组件声明（pdfium / WPF-UI / Microsoft.Data.Sqlite 族）", hasThirdPartyNotice);
 
         // 程序集描述（来自 csproj Description）
         var desc = typeof(WpfTests).Assembly.GetCustomAttributes(typeof(System.Reflection.AssemblyDescriptionAttribute), false)
