@@ -573,8 +573,7 @@ public static partial class WpfTests
             PrintJob j = new PrintJob { FilePath = fp, Kind = DocKind.Pdf };
             j.Diag = new PrintDiagnostics { Overflow = PageOverflowScanner.Scan(fp) };
             RowVm r = w.AddRowForTest(j);
-            string text;
-            bool has = MainWindow.OverflowStatusText(j, out text);
+            bool has = MainWindow.OverflowStatusText(j, out string text);
             // Warning rows get the overflow text with the Warn kind, and others get the done text
             // with Ok. Both kinds must land in the same row height.
             r.SetStatus(has ? text : Res("s.StatusDoneRow"), false, has ? RowStatusKind.Warn : RowStatusKind.Ok);

@@ -293,9 +293,9 @@ namespace BatchPrintCN
                 sb.AppendLine("— ① CloseBehavior 解析：" + string.Join(" ", parsed));
                 // 正例 + 空/缺键/未知值都必须落到 Ask
                 Check(f, "V4.9-1 解析：ask/minimize/exit 各归位（大小写不敏感），缺键与未知值一律 ask（老配置升级不改行为）",
-                    (int)SettingsService.ParseCloseBehavior("") == (int)CloseBehavior.Ask
+                    SettingsService.ParseCloseBehavior("") == CloseBehavior.Ask
                     && SettingsService.ParseCloseBehavior(null) == CloseBehavior.Ask
-                    && (int)SettingsService.ParseCloseBehavior("ask") == (int)CloseBehavior.Ask
+                    && SettingsService.ParseCloseBehavior("ask") == CloseBehavior.Ask
                     && SettingsService.ParseCloseBehavior("minimize") == CloseBehavior.Minimize
                     // 大写也归到最小化
                     && SettingsService.ParseCloseBehavior("MINIMIZE") == CloseBehavior.Minimize

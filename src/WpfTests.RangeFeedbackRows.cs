@@ -207,10 +207,10 @@ public static partial class WpfTests
         var bbChild = bb == null ? null : bb.Child as Border;
         var bbText = bbChild == null ? null : bbChild.Child as TextBlock;
         sb.AppendLine("    修3 气泡节点：Popup 取得=" + (bb != null) + " 锚定输入框="
-            + (bb != null && bb.PlacementTarget == (UIElement)rangeBox)
+            + (bb != null && bb.PlacementTarget == rangeBox)
             + " 不接收焦点=" + (bb != null && !bb.Focusable) + " 初始收起=" + (bb != null && !bb.IsOpen));
         Check(a, combo + " 修3 气泡挂在范围格模板里、锚定输入框、不接收焦点且默认收起（不占布局空间）",
-            bb != null && bb.PlacementTarget == (UIElement)rangeBox && !bb.Focusable && !bb.IsOpen);
+            bb != null && bb.PlacementTarget == rangeBox && !bb.Focusable && !bb.IsOpen);
         win.OpenRangeBubbleOnFocus(rangeBox);
         // The placement is read right after the focus handler runs; opening downward uses
         // VerticalOffset +2, and the flipped case below uses -2.
@@ -241,7 +241,7 @@ public static partial class WpfTests
             + "才能落浮层，本机自检窗口从未上屏 → 浮层可见性交渲染特写与真机复验）");
         Check(a, combo + " 修3 聚焦→朝同一 Popup 发开请求（锚点＋落点＋offset 2 实取）、失焦→收，气泡内容就是那一条同源结论",
             openPlacement && closedByBlur && openText == vRangeOk.RangeHint
-            && bb.PlacementTarget == (UIElement)rangeBox);
+            && bb.PlacementTarget == rangeBox);
         sb.AppendLine("    修3 朝上分支：Placement=" + bb.Placement + " VerticalOffset="
             + bb.VerticalOffset + " 映射＝" + flippedPlacement);
         Check(a, combo + " 修3 判据命中时气泡朝上翻转（Placement=Top + 负偏移，防出屏）",

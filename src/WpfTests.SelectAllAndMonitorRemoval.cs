@@ -175,12 +175,10 @@ public static partial class WpfTests
                     .Select(n => w.FindName(n) as FrameworkElement).Where(x => x != null).ToArray();
                 sb.AppendLine($"底栏特写（{tag}）：" + SnapFlatGroup(scope, bottom!, $"V45按钮字色-主页底栏-{tag}.png", 360));
 
-                var grid = w.FindName("Grid") as DataGrid;
-
                 /* 打印中：行内四个控件已灰 + DataGrid 可用且真的能滚 */
                 w.SetControlsBusyForTest(true);
                 w.UpdateLayoutForTest(1120, 700);
-                grid = w.FindName("Grid") as DataGrid;
+                var grid = w.FindName("Grid") as DataGrid;
                 // VerticalOffset is read directly from the inner ScrollViewer, so "scrolls" means
                 // the offset really moved, not just that the control is enabled. If there is no
                 // scroll viewer, both readings are -1 and appear in the log as unchanged.
