@@ -401,8 +401,8 @@ public static partial class WpfTests
             nearRes.Scanned && nearRes.OverflowPageCount == 1
             && nearRes.Pages[0].Kind == PageOverflowKind.NearEdge
             && nearRes.Pages[0].WorstEdge == OverflowEdge.Right
-            && nearRes.Pages[0].IntoRightMm > 4.0 && nearRes.Pages[0].IntoRightMm <= 5.0
-            && nearRes.Pages[0].GapRightMm >= 0 && nearRes.Pages[0].GapRightMm < 5.0);
+            && nearRes.Pages[0].IntoRightMm > 4.0 && nearRes.Pages[0].IntoRightMm <= PageOverflowScanner.BandMm
+            && nearRes.Pages[0].GapRightMm >= 0 && nearRes.Pages[0].GapRightMm < PageOverflowScanner.BandMm);
 
         Check(fails, "改1 如实：画到框外的样张在 PDF 层面也只能报贴边（pdfium 把内容裁在页面框内，"
             + "随包 DLL 的取对象边界接口一调就崩）——所以 A 口径（源文档体检）才是附7 这类案子的主信号",
