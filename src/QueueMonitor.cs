@@ -3,7 +3,7 @@ using System.Printing;
 
 namespace BatchPrintCN;
 
-/// <summary>队列权威状态（P57）：只读 PrintQueue API，绝不改任何队列/打印机。</summary>
+/// <summary>队列权威状态：只读 PrintQueue API，绝不改任何队列/打印机。</summary>
 public sealed class QueueStatus
 {
     public QueueState State;
@@ -11,9 +11,9 @@ public sealed class QueueStatus
 }
 
 /// <summary>
-/// 轮询非终态行对应作业在系统队列的状态（spec §2/§7）。
+/// 轮询非终态行对应作业在系统队列的状态。
 /// 认作业：打印机名完全匹配 + 作业名==DocumentName（回退包含）+ 最近提交那条。
-/// 异常/认不到一律返回 null —— 调用方保持 P54 计时兜底，不打断正常打印。
+/// 异常/认不到一律返回 null —— 调用方保持计时兜底，不打断正常打印。
 /// </summary>
 public static class QueueMonitor
 {

@@ -355,7 +355,7 @@ CREATE INDEX IF NOT EXISTS idx_history_printer ON print_history(printer);";
             }
         }
 
-        // ---------- v2.0.5 自检：Microsoft.Data.Sqlite 写入/查询是否正常 ----------
+        // ---------- 自检：Microsoft.Data.Sqlite 写入/查询是否正常 ----------
         public static string SelfTest(string tempDir)
         {
             try
@@ -398,7 +398,7 @@ CREATE INDEX IF NOT EXISTS idx_history_printer ON print_history(printer);";
             catch (Exception ex) { return "失败：" + ex.Message; }
         }
 
-        // ---------- v4.2：迁移逻辑自检（用临时库，不动 history.db）----------
+        // ---------- 迁移逻辑自检（用临时库，不动 history.db）----------
         // 模拟旧库（无 folder 列）→ EnsureSchema 补列 → 旧行 folder == "" → 写带 folder 的新行读回非空。
         public static string SelfTestFolderMigration(string tempDir)
         {

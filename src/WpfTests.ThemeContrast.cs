@@ -51,7 +51,7 @@ namespace BatchPrintCN
             var s = b as SolidColorBrush;
             return s != null ? s.Color : fallback;
         }
-        /// <summary>F-3：当前主题下主窗主页/历史页的行底色、单元格色、按钮色与对比度探针（只读，不改 XAML）。</summary>
+        /// <summary>当前主题下主窗主页/历史页的行底色、单元格色、按钮色与对比度探针（只读，不改 XAML）。</summary>
         static Tuple<string, List<string>> ProbeThemeColors(AppTheme th, bool assert)
         {
             var sb = new System.Text.StringBuilder();
@@ -172,7 +172,7 @@ namespace BatchPrintCN
             sb.AppendLine("    按钮 " + bn + "「" + content?.Text + "」启用=" + b.IsEnabled + " 底=" + DescribeBrush(b.Background) + " 样式前景=" + DescribeBrush(b.Foreground) + " 内容文字前景=" + DescribeBrush(content?.Foreground) + " 文字样式=" + (content == null ? "(无TextBlock)" : StyleSource(content)) + " 对比度=" + cr.ToString("0.00"));
             if (content != null)
             {
-                // 深色账：内容元素是谁、前景值来自样式还是本地绑定。
+                // 内容元素是谁、前景值来自样式还是本地绑定。
                 var be = System.Windows.Data.BindingOperations.GetBindingExpression(content, TextBlock.ForegroundProperty);
                 sb.AppendLine("      内容元素：" + content.GetType().Name + " 父链=" + ParentTypeChain(content, b) + " 前景本地绑定=" + (be == null ? "无（走隐式样式，不受控）" : be.ParentBinding.Path.Path + "/" + be.Status));
             }
@@ -199,7 +199,7 @@ namespace BatchPrintCN
                 Check(bad, tag + " 实底按钮 " + bn + " 内容字色＝BtnSolidTextBrush（主题键 " + HexRgb(expSolid) + " 实测 " + HexRgb(textBrush) + " 压 " + HexRgb(bgBrush) + "）", textBrush.R == expSolid.R && textBrush.G == expSolid.G && textBrush.B == expSolid.B && textBrush.R == fgBrush.R && textBrush.G == fgBrush.G && textBrush.B == fgBrush.B);
             }
         }
-        /// <summary>按钮内容元素到按钮之间的元素类型链（深色账：字落在样式里还是托管区/白底器件内）。</summary>
+        /// <summary>按钮内容元素到按钮之间的元素类型链（字落在样式里还是托管区/白底器件内）。</summary>
         static string ParentTypeChain(DependencyObject el, DependencyObject stop)
         {
             var s = new System.Text.StringBuilder();

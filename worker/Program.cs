@@ -5,7 +5,7 @@ using System.Runtime.InteropServices;
 namespace BatchPrintCN
 {
     /// <summary>
-    /// V3.0 转换子进程：把一个 Office/WPS 文件经 COM（晚绑定）转成 PDF。Office 卡死或崩溃只拖垮本进程，
+    /// 转换子进程：把一个 Office/WPS 文件经 COM（晚绑定）转成 PDF。Office 卡死或崩溃只拖垮本进程，
     /// 超时由父进程（ConversionWorker）处理。
     /// 命令行：BatchPrintCNWorker &lt;auto|com&gt; &lt;输入文件&gt; &lt;输出.pdf&gt;
     /// 退出码：0 成功；1 转换失败；2 参数不足/有误；3 本机无可用引擎。
