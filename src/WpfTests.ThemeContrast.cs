@@ -61,7 +61,7 @@ namespace BatchPrintCN
             var dir = Path.Combine(Path.GetTempPath(), "BatchPrintCNV44Fix3-" + Guid.NewGuid().ToString("N"));
             Directory.CreateDirectory(dir);
             var w = new MainWindow();
-            var r0 = NewRow(w, dir, "甲.pdf");
+            var firstRow = NewRow(w, dir, "甲.pdf");
             NewRow(w, dir, "乙.pdf");
             // The long file name is there to exercise trimming and wrapping in the name column.
             // The three rows give alternating rows something to show.
@@ -83,7 +83,7 @@ namespace BatchPrintCN
             {
                 sb.AppendLine("    DataGrid.Background=" + DescribeBrush(grid.Background) + " RowBackground=" + DescribeBrush(grid.RowBackground) + " AlternatingRowBackground=" + DescribeBrush(grid.AlternatingRowBackground));
                 sb.AppendLine("    Row.Background=" + DescribeBrush(row.Background) + " " + StyleSource(row) + "  Cell.Background=" + DescribeBrush(FindByType(row, typeof(DataGridCell)).Cast<DataGridCell>().FirstOrDefault()?.Background));
-                var nameCell = CellOf(pageMain, r0, grid, Res("s.ColName"));
+                var nameCell = CellOf(pageMain, firstRow, grid, Res("s.ColName"));
                 var nameTb = nameCell == null ? null : FindByType(nameCell, typeof(TextBlock)).Cast<TextBlock>().FirstOrDefault();
                 sb.AppendLine("    名列 Cell.Background=" + DescribeBrush(nameCell?.Background) + " Cell.Foreground=" + DescribeBrush(nameCell?.Foreground) + " 文字=" + (nameTb != null ? "\"" + nameTb.Text + "\"" : "(无)") + " TextBlock.Foreground=" + DescribeBrush(nameTb?.Foreground) + " " + (nameTb == null ? "(无样式)" : StyleSource(nameTb)));
                 sb.AppendLine("    行子树里的亮底对象（>200 亮度且 alpha>64；行内「修改」按钮按拍板就是白底控件，不计入）：");
@@ -106,30 +106,30 @@ namespace BatchPrintCN
                 sb.AppendLine("    行带展平取样：文字区 x=40..300 " + DescribeRegionPixels(buf, pw, ph, rowBg, 40, y0, 300, y1));
                 sb.AppendLine("    行带展平取样：整行 x=40..1200 " + DescribeRegionPixels(buf, pw, ph, rowBg, 40, y0, Math.Min(pw - 2, 1200), y1));
                 sb.AppendLine("    表格下方空区 y=" + (int)((rY + 130) * 1.25) + " " + DescribeRegionPixels(buf, pw, ph, rowBg, 40, (int)((rY + 130) * 1.25), 1200, (int)((rY + 150) * 1.25)));
-                var rowTop = MostCommonFlatColor(buf, pw, ph, rowBg, 40, y0, Math.Min(pw - 2, 1200), y1);
-                sb.AppendLine("    行带众数色（按 WindowBgBrush 展平后）=" + HexRgb(rowTop));
+                var rowBandColor = MostCommonFlatColor(buf, pw, ph, rowBg, 40, y0, Math.Min(pw - 2, 1200), y1);
+                sb.AppendLine("    行带众数色（按 WindowBgBrush 展平后）=" + HexRgb(rowBandColor));
                 if (assert)
                 {
                     var expRow = th == AppTheme.Dark ? Color.FromRgb(0x27, 0x27, 0x27) : Color.FromRgb(0xFF, 0xFF, 0xFF);
-                    var rb = SolidColorOr(row.Background, Colors.Black);
+                    var rowColor = SolidColorOr(row.Background, Colors.Black);
                     // The row brush must be fully opaque and match the expected RGB exactly. A
                     // non-solid brush becomes black and fails in both themes.
-                    Check(bad, thName + " 数据行底色＝GridRowBgBrush 主题键（期望 " + HexRgb(expRow) + "，实测 " + DescribeBrush(row.Background) + "，样式来源 " + StyleSource(row) + "）", rb.A == 255 && rb.R == expRow.R && rb.G == expRow.G && rb.B == expRow.B);
+                    Check(bad, thName + " 数据行底色＝GridRowBgBrush 主题键（期望 " + HexRgb(expRow) + "，实测 " + DescribeBrush(row.Background) + "，样式来源 " + StyleSource(row) + "）", rowColor.A == 255 && rowColor.R == expRow.R && rowColor.G == expRow.G && rowColor.B == expRow.B);
                     // Bright opaque objects in the row subtree fail only in dark theme. In light
                     // theme the count is only reported.
                     Check(bad, thName + " 行子树不透明白底对象数=" + brightTotal + "（深色下须为 0）", th != AppTheme.Dark || brightTotal == 0);
                     if (nameTb != null)
                     {
-                        var cr = ContrastRatio(SolidColorOr(nameTb.Foreground, Colors.Gray), rb);
+                        var cr = ContrastRatio(SolidColorOr(nameTb.Foreground, Colors.Gray), rowColor);
                         Check(bad, thName + " 文件名列文字 vs 行底 对比度≥4.5（实测 " + cr.ToString("0.00") + "：字 " + DescribeBrush(nameTb.Foreground) + " 底 " + DescribeBrush(row.Background) + "）", cr >= 4.5);
                     }
                     // In dark theme, the most common flattened band colour must have luma below
                     // 80. In light theme, each channel must be at least 250, so near-white
                     // anti-aliasing still passes.
                     if (th == AppTheme.Dark)
-                        Check(bad, thName + " 渲染像素：深色行带众数色=" + HexRgb(rowTop) + "（亮度须<80，白底带即失败）", 0.299 * rowTop.R + 0.587 * rowTop.G + 0.114 * rowTop.B < 80);
+                        Check(bad, thName + " 渲染像素：深色行带众数色=" + HexRgb(rowBandColor) + "（亮度须<80，白底带即失败）", 0.299 * rowBandColor.R + 0.587 * rowBandColor.G + 0.114 * rowBandColor.B < 80);
                     else
-                        Check(bad, thName + " 渲染像素：浅色行带众数色=" + HexRgb(rowTop) + "（修前修后同为 #FFFFFF）", rowTop.R >= 250 && rowTop.G >= 250 && rowTop.B >= 250);
+                        Check(bad, thName + " 渲染像素：浅色行带众数色=" + HexRgb(rowBandColor) + "（修前修后同为 #FFFFFF）", rowBandColor.R >= 250 && rowBandColor.G >= 250 && rowBandColor.B >= 250);
                 }
             }
             foreach (var bn in new[] { "BtnAddFiles", "BtnAddFolder", "BtnRemove", "BtnClear", "BtnRefresh", "BtnPrintSetup", "BtnStart", "BtnStop" })
@@ -144,13 +144,13 @@ namespace BatchPrintCN
             {
                 foreach (var bn in new[] { "BtnRefresh", "BtnExport" })
                     CheckButtonContrast(histPage.FindName(bn) as Button, "历史页 " + bn, thName, assert, sb, bad);
-                var hg = histPage.FindName("Grid") as DataGrid;
-                if (assert && hg != null)
+                var historyGrid = histPage.FindName("Grid") as DataGrid;
+                if (assert && historyGrid != null)
                 {
                     // These checks compare the two Style objects by reference. A separate copy
                     // with identical setters fails, and a null style on either page fails.
-                    Check(bad, thName + " 历史页与主页共用同一份行样式对象（Equals，修复A 同口径覆盖两页）", hg.RowStyle != null && hg.RowStyle == grid.RowStyle);
-                    Check(bad, thName + " 历史页与主页共用同一份单元格样式对象（Equals，修整14 线元不回退）", hg.CellStyle != null && hg.CellStyle == grid.CellStyle);
+                    Check(bad, thName + " 历史页与主页共用同一份行样式对象（Equals，修复A 同口径覆盖两页）", historyGrid.RowStyle != null && historyGrid.RowStyle == grid.RowStyle);
+                    Check(bad, thName + " 历史页与主页共用同一份单元格样式对象（Equals，修整14 线元不回退）", historyGrid.CellStyle != null && historyGrid.CellStyle == grid.CellStyle);
                 }
             }
             try { Directory.Delete(dir, true); } catch { }
@@ -165,10 +165,10 @@ namespace BatchPrintCN
             // (U+E000..U+F8FF, where icon glyphs sit), and otherwise any non-empty TextBlock. This
             // keeps the icon glyph from being measured instead of the label.
             var content = tbs.FirstOrDefault(t => b.Content is string s && t.Text == s) ?? tbs.FirstOrDefault(t => !t.Text.Any(c => c >= 0xE000 && c <= 0xF8FF)) ?? tbs.FirstOrDefault();
-            var bgBrush = SolidColorOr(b.Background, Colors.White);
-            var fgBrush = SolidColorOr(b.Foreground, Colors.Black);
-            var textBrush = SolidColorOr(content?.Foreground ?? b.Foreground, Colors.Black);
-            double cr = ContrastRatio(bgBrush, textBrush);
+            var bgColor = SolidColorOr(b.Background, Colors.White);
+            var fgColor = SolidColorOr(b.Foreground, Colors.Black);
+            var textColor = SolidColorOr(content?.Foreground ?? b.Foreground, Colors.Black);
+            double cr = ContrastRatio(bgColor, textColor);
             sb.AppendLine("    按钮 " + bn + "「" + content?.Text + "」启用=" + b.IsEnabled + " 底=" + DescribeBrush(b.Background) + " 样式前景=" + DescribeBrush(b.Foreground) + " 内容文字前景=" + DescribeBrush(content?.Foreground) + " 文字样式=" + (content == null ? "(无TextBlock)" : StyleSource(content)) + " 对比度=" + cr.ToString("0.00"));
             if (content != null)
             {
@@ -180,13 +180,13 @@ namespace BatchPrintCN
             // contrast by design.
             if (!assert || !b.IsEnabled) return;
             // 亮底（alpha>200 且亮度>200）：内容字色须等于样式前景，深字时对比度须≥4.5；否则为实底。
-            if (bgBrush.A > 200 && 0.299 * bgBrush.R + 0.587 * bgBrush.G + 0.114 * bgBrush.B > 200)
+            if (bgColor.A > 200 && 0.299 * bgColor.R + 0.587 * bgColor.G + 0.114 * bgColor.B > 200)
             {
                 Check(bad, tag + " 浅底按钮 " + bn + " 内容字色＝样式拍板值（样式 " + DescribeBrush(b.Foreground) + " 字面 " + DescribeBrush(content?.Foreground) + "）",
-                    textBrush.R == fgBrush.R && textBrush.G == fgBrush.G && textBrush.B == fgBrush.B);
+                    textColor.R == fgColor.R && textColor.G == fgColor.G && textColor.B == fgColor.B);
                 // The contrast check applies only when the text is dark, with luma under 140.
                 // Light text on a light fill is covered only by the equality check above.
-                if (0.299 * textBrush.R + 0.587 * textBrush.G + 0.114 * textBrush.B < 140)
+                if (0.299 * textColor.R + 0.587 * textColor.G + 0.114 * textColor.B < 140)
                     Check(bad, tag + " 浅底深字按钮 " + bn + " 对比度≥4.5（实测 " + cr.ToString("0.00") + "，底 " + DescribeBrush(b.Background) + " 字 " + DescribeBrush(content?.Foreground) + "）", cr >= 4.5);
             }
             else
@@ -196,7 +196,7 @@ namespace BatchPrintCN
                 // The solid-fill case requires three colours to agree: the text colour, the
                 // BtnSolidTextBrush theme key and the style foreground. Alpha is ignored in all of
                 // them. A missing key falls back to white.
-                Check(bad, tag + " 实底按钮 " + bn + " 内容字色＝BtnSolidTextBrush（主题键 " + HexRgb(expSolid) + " 实测 " + HexRgb(textBrush) + " 压 " + HexRgb(bgBrush) + "）", textBrush.R == expSolid.R && textBrush.G == expSolid.G && textBrush.B == expSolid.B && textBrush.R == fgBrush.R && textBrush.G == fgBrush.G && textBrush.B == fgBrush.B);
+                Check(bad, tag + " 实底按钮 " + bn + " 内容字色＝BtnSolidTextBrush（主题键 " + HexRgb(expSolid) + " 实测 " + HexRgb(textColor) + " 压 " + HexRgb(bgColor) + "）", textColor.R == expSolid.R && textColor.G == expSolid.G && textColor.B == expSolid.B && textColor.R == fgColor.R && textColor.G == fgColor.G && textColor.B == fgColor.B);
             }
         }
         /// <summary>按钮内容元素到按钮之间的元素类型链（字落在样式里还是托管区/白底器件内）。</summary>
