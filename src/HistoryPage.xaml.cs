@@ -189,7 +189,7 @@ namespace BatchPrintCN
             var range = (FilterRange.SelectedItem as ComboBoxItem)?.Tag as string ?? "all";
             var printer = (FilterPrinter.SelectedItem as ComboBoxItem)?.Tag as string ?? "";
             var limit = SettingsService.HistoryLimit;
-            int rows = LimitRows(limit);
+            int rowLimit = LimitRows(limit);
             // 「最近十天」档：范围选「全部」时收口到十天，选得更窄的范围照用。
             if (limit == HistoryLimit.TenDays && range == "all") range = "tendays";
             LoadingText.Visibility = Visibility.Visible;
@@ -198,7 +198,7 @@ namespace BatchPrintCN
             try
             {
                 var r = await Task.Run(() => Tuple.Create(
-                    rows == 0 ? new List<SqliteStore.HistoryRow>() : SqliteStore.QueryHistory(printer, range, rows),
+                    rowLimit == 0 ? new List<SqliteStore.HistoryRow>() : SqliteStore.QueryHistory(printer, range, rowLimit),
                     SqliteStore.QueryPrinters()));
                 list = r.Item1; printers = r.Item2;
             }

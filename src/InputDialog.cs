@@ -15,10 +15,10 @@ namespace BatchPrintCN
             // Each brush falls back to a fixed colour when the theme resource is absent.
             var fg = (Brush)app?.TryFindResource("TextPrimaryBrush") ?? Brushes.Black;
             var card = (Brush)app?.TryFindResource("CardBgBrush") ?? Brushes.White;
-            var win = (Brush)app?.TryFindResource("WindowBgBrush") ?? Brushes.White;
+            var windowBg = (Brush)app?.TryFindResource("WindowBgBrush") ?? Brushes.White;
             Title = title; Width = 420; SizeToContent = SizeToContent.Height;
             WindowStartupLocation = WindowStartupLocation.CenterOwner;
-            ResizeMode = ResizeMode.NoResize; ShowInTaskbar = false; Background = win;
+            ResizeMode = ResizeMode.NoResize; ShowInTaskbar = false; Background = windowBg;
             var border = new Border { Background = card, CornerRadius = new CornerRadius(10), Margin = new Thickness(16), Padding = new Thickness(16, 10, 16, 12) };
             var panel = new StackPanel();
             panel.Children.Add(new TextBlock { Text = prompt, TextWrapping = TextWrapping.Wrap, Foreground = fg, Margin = new Thickness(0, 0, 0, 10) });

@@ -37,7 +37,7 @@ public class PaperPreviewWpf : FrameworkElement
     protected override void OnRender(DrawingContext dc)
     {
         base.OnRender(dc);
-        double dpi = VisualTreeHelper.GetDpi(this).PixelsPerDip;
+        double pixelsPerDip = VisualTreeHelper.GetDpi(this).PixelsPerDip;
         Brush background;
         // FindResource throws when the key is missing, so the fixed grey is used in that case.
         try { background = (Brush)FindResource("PreviewAreaBrush"); } catch { background = new SolidColorBrush(Color.FromRgb(240, 242, 245)); }
@@ -64,25 +64,25 @@ public class PaperPreviewWpf : FrameworkElement
             double backY = top + (_duplex == DuplexMode.Short ? -12 : 0);
             Rect back = new(backX, backY, w, h);
             dc.DrawRectangle(new SolidColorBrush(Color.FromArgb(60, 150, 155, 160)), new Pen(Brushes.Gray, 1) { DashStyle = new DashStyle(new double[] { 4, 3 }, 0) }, back);
-            DrawText(dc, "背面", 9, new Point(back.X + 5, back.Y + 2), Brushes.Gray, dpi);
+            DrawText(dc, "背面", 9, new Point(back.X + 5, back.Y + 2), Brushes.Gray, pixelsPerDip);
         }
         Rect rect = new(left, top, w, h);
         // The shadow goes before the white sheet so only its offset edge shows.
         dc.DrawRectangle(new SolidColorBrush(Color.FromArgb(40, 0, 0, 0)), null, new Rect(left + 5, top + 7, w, h));
         dc.DrawRectangle(Brushes.White, new Pen(new SolidColorBrush(Color.FromRgb(120, 130, 140)), 1), rect);
-        DrawContent(dc, rect, dpi);
-        DrawBadge(dc, rect, dpi);
+        DrawContent(dc, rect, pixelsPerDip);
+        DrawBadge(dc, rect, pixelsPerDip);
         string mode;
         Brush modeColor;
         if (duplex && _duplex == DuplexMode.Long) { mode = "长边翻页  ◀ ▶"; modeColor = new SolidColorBrush(Color.FromRgb(0, 100, 180)); }
         else if (duplex) { mode = "短边翻页  ▲ ▼"; modeColor = new SolidColorBrush(Color.FromRgb(180, 80, 0)); }
         else { mode = "单面"; modeColor = Brushes.DimGray; }
-        DrawText(dc, mode, 11, new Point(left + 10, top + h + 8), modeColor, dpi, FontWeights.Bold);
+        DrawText(dc, mode, 11, new Point(left + 10, top + h + 8), modeColor, pixelsPerDip, FontWeights.Bold);
         string bottomInfo = _paperName + " · " + (landscape ? "横向" : "纵向") + " · " + ColorText() + " · " + _scaleText + (_pages > 1 ? " · 每页" + _pages + "版" : "");
-        DrawText(dc, bottomInfo, 10, new Point(left, top + h + 30), Brushes.Gray, dpi);
+        DrawText(dc, bottomInfo, 10, new Point(left, top + h + 30), Brushes.Gray, pixelsPerDip);
     }
 
-    private void DrawContent(DrawingContext dc, Rect r, double dpi)
+    private void DrawContent(DrawingContext dc, Rect r, double pixelsPerDip)
     {
         bool color = _color == ColorMode.Color;
         Brush accent = new SolidColorBrush(color ? Color.FromRgb(220, 60, 90) : Color.FromRgb(150, 150, 150));
@@ -124,21 +124,21 @@ public class PaperPreviewWpf : FrameworkElement
         }
     }
 
-    private void DrawBadge(DrawingContext dc, Rect r, double dpi)
+    private void DrawBadge(DrawingContext dc, Rect r, double pixelsPerDip)
     {
-        FormattedText text = MakeText(_paperName, 13, dpi, FontWeights.Bold);
+        FormattedText text = MakeText(_paperName, 13, pixelsPerDip, FontWeights.Bold);
         double w = text.Width + 16, h = text.Height + 8;
         double x = r.Right - w - 10, y = r.Top + 8;
         dc.DrawRoundedRectangle(new SolidColorBrush(Color.FromRgb(255, 238, 170)), new Pen(new SolidColorBrush(Color.FromRgb(210, 150, 40)), 1), new Rect(x, y, w, h), 3, 3);
         dc.DrawText(text, new Point(x + 8, y + 4));
     }
 
-    private FormattedText MakeText(string text, double size, double dpi, FontWeight weight) =>
-        new(text, CultureInfo.CurrentUICulture, FlowDirection.LeftToRight, new Typeface(new FontFamily("Microsoft YaHei UI"), FontStyles.Normal, weight, FontStretches.Normal), size, Brushes.Black, dpi);
+    private FormattedText MakeText(string text, double size, double pixelsPerDip, FontWeight weight) =>
+        new(text, CultureInfo.CurrentUICulture, FlowDirection.LeftToRight, new Typeface(new FontFamily("Microsoft YaHei UI"), FontStyles.Normal, weight, FontStretches.Normal), size, Brushes.Black, pixelsPerDip);
 
-    private void DrawText(DrawingContext dc, string text, double size, Point p, Brush brush, double dpi, FontWeight? weight = null)
+    private void DrawText(DrawingContext dc, string text, double size, Point p, Brush brush, double pixelsPerDip, FontWeight? weight = null)
     {
-        FormattedText t = MakeText(text, size, dpi, weight ?? FontWeights.Normal);
+        FormattedText t = MakeText(text, size, pixelsPerDip, weight ?? FontWeights.Normal);
         // MakeText always creates black text, so the colour is replaced here.
         t.SetForegroundBrush(brush);
         dc.DrawText(t, p);

@@ -14,12 +14,12 @@ namespace BatchPrintCN
             var fg = (System.Windows.Media.Brush)(app.TryFindResource("TextPrimaryBrush") ?? System.Windows.Media.Brushes.Black);
             var sub = (System.Windows.Media.Brush)(app.TryFindResource("TextSecondaryBrush") ?? System.Windows.Media.Brushes.Gray);
             var card = (System.Windows.Media.Brush)(app.TryFindResource("CardBgBrush") ?? System.Windows.Media.Brushes.White);
-            var win = (System.Windows.Media.Brush)(app.TryFindResource("WindowBgBrush") ?? System.Windows.Media.Brushes.White);
+            var windowBg = (System.Windows.Media.Brush)(app.TryFindResource("WindowBgBrush") ?? System.Windows.Media.Brushes.White);
             Title = GetStr("s.PdfPasswordTitle"); Width = 460; Height = 210;
             WindowStartupLocation = WindowStartupLocation.CenterOwner;
             ResizeMode = System.Windows.ResizeMode.NoResize;
-            ShowInTaskbar = false; Background = win;
-            var card_be = new System.Windows.Controls.Border { Background = card, CornerRadius = new CornerRadius(10), Margin = new Thickness(16), Padding = new Thickness(16, 10, 16, 12) };
+            ShowInTaskbar = false; Background = windowBg;
+            var cardBorder = new System.Windows.Controls.Border { Background = card, CornerRadius = new CornerRadius(10), Margin = new Thickness(16), Padding = new Thickness(16, 10, 16, 12) };
             var grid = new Grid();
             grid.RowDefinitions.Add(new RowDefinition { Height = GridLength.Auto });
             grid.RowDefinitions.Add(new RowDefinition { Height = GridLength.Auto });
@@ -41,7 +41,7 @@ namespace BatchPrintCN
             cancel.Click += delegate { DialogResult = false; };
             row.Children.Add(ok); row.Children.Add(cancel);
             Grid.SetRow(row, 2); grid.Children.Add(row);
-            card_be.Child = grid; Content = card_be;
+            cardBorder.Child = grid; Content = cardBorder;
             // Focus is set on Loaded because the box cannot take focus before the window is shown.
             Loaded += delegate { _box.Focus(); };
         }

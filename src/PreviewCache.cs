@@ -78,6 +78,6 @@ namespace BatchPrintCN
             }
         }
 
-        public static string Directory4Test { get { return Dir; } }
+        public static string DirectoryForTest { get { return Dir; } }
     }
 }

@@ -142,8 +142,8 @@ public partial class PrintSettingsPanel
 
         var pIdx = Array.IndexOf(PaperKinds, _opt.Paper);
         PaperBox.SelectedIndex = pIdx >= 0 ? pIdx : 0;
-        var cIdx = Array.IndexOf(PagesValues, _opt.PagesPerSheet);
-        PagesBox.SelectedIndex = cIdx >= 0 ? cIdx : 0;
+        var pagesIdx = Array.IndexOf(PagesValues, _opt.PagesPerSheet);
+        PagesBox.SelectedIndex = pagesIdx >= 0 ? pagesIdx : 0;
         // The cast assumes PageParityMode is ordered All, Odd, Even, matching the items added in
         // InitParityScaleAndSourceCombos and the mapping in FillInto.
         ParityBox.SelectedIndex = (int)_opt.PageParity;
@@ -412,8 +412,8 @@ public partial class PrintSettingsPanel
             // Unknown paper or pages values fall back to the first entry, the same as LoadState.
             int pIdx = Array.IndexOf(PaperKinds, src.Paper);
             PaperBox.SelectedIndex = pIdx >= 0 ? pIdx : 0;
-            int cIdx = Array.IndexOf(PagesValues, src.PagesPerSheet);
-            PagesBox.SelectedIndex = cIdx >= 0 ? cIdx : 0;
+            int pagesIdx = Array.IndexOf(PagesValues, src.PagesPerSheet);
+            PagesBox.SelectedIndex = pagesIdx >= 0 ? pagesIdx : 0;
             ParityBox.SelectedIndex = (int)src.PageParity;
             SelectPaperSource(src.PaperSourceName);
             ScaleModeBox.SelectedIndex = (int)src.EffectiveScale;

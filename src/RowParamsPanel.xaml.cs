@@ -131,9 +131,9 @@ public partial class RowParamsPanel : System.Windows.Controls.UserControl
         var g = Global;
         // Booklet is in effect when the row turns it on, or follows a global setting that has it
         // on; pages per sheet and parity are then disabled.
-        var bkRow = RdBookletBox.SelectedIndex == 1 || (RdBookletBox.SelectedIndex == 0 && g.Booklet);
-        RdPagesBox.IsEnabled = !bkRow;
-        RdParityBox.IsEnabled = !bkRow;
+        var bookletOn = RdBookletBox.SelectedIndex == 1 || (RdBookletBox.SelectedIndex == 0 && g.Booklet);
+        RdPagesBox.IsEnabled = !bookletOn;
+        RdParityBox.IsEnabled = !bookletOn;
         var custom = RdScaleBox.SelectedIndex == 5;
         RdScalePctBox.IsEnabled = custom;
         if (!custom)

@@ -152,10 +152,10 @@ public static class UpdateChecker
     private static bool InDomain(string host, string baseUrl)
     {
         if (!Uri.TryCreate(baseUrl, UriKind.Absolute, out var b)) return false;
-        var bh = b.Host.ToLowerInvariant();
+        var baseHost = b.Host.ToLowerInvariant();
         // Same rule for site hosts. With base "update-site.example", "cdn.update-site.example"
         // passes but "xupdate-site.example" fails.
-        return host == bh || host.EndsWith("." + bh, StringComparison.Ordinal);
+        return host == baseHost || host.EndsWith("." + baseHost, StringComparison.Ordinal);
     }
 
     /// <summary>
@@ -204,7 +204,7 @@ public static class UpdateChecker
     public static Entry? NewestUsable(string? json, Version? current)
     {
         Entry? best = null;
-        Version? bestV = null;
+        Version? bestVersion = null;
         foreach (var e in Parse(json))
         {
             if (!e.Active || !TryVersion(e.Version, out var v) || !IsAllowedUrl(e.Url)) continue;
@@ -212,7 +212,7 @@ public static class UpdateChecker
             // every usable entry competes.
             if (current != null && v <= current) continue; // 旧清单不回滚
             // Strict ">" keeps the first of equal versions.
-            if (bestV == null || v > bestV) { best = e; bestV = v; }
+            if (bestVersion == null || v > bestVersion) { best = e; bestVersion = v; }
         }
         return best;
     }
