@@ -102,7 +102,7 @@ public partial class BatchPrinter
                         Pages = pages,
                         SourceLayout = SourceLayoutProbe.Probe(job.FilePath, job.Kind),
                     };
-                    foreach (string w in JobLog.OverflowWarnings(job.Diag.Overflow)) Log(w);
+                    foreach (string warning in JobLog.OverflowWarnings(job.Diag.Overflow)) Log(warning);
                     string layout = JobLog.SourceLayoutWarning(job.Diag.SourceLayout);
                     if (layout != null) Log(layout);
                     Report(PrintStage.EngineWorking, job, pages);

@@ -45,9 +45,9 @@ public static class JobLog
             lines.Add("内容超界（越出页面）：" + PageList(beyond) + "有内容画到了页面之外，超出部分不会打印出来，请回源文档调整版面");
         if (near.Count > 0)
         {
-            PageOverflow w = near.OrderByDescending(p => p.MaxMm).First();
+            PageOverflow worst = near.OrderByDescending(p => p.MaxMm).First();
             lines.Add("内容贴边（进入页边 " + PageOverflowScanner.BandMm.ToString("0") + "mm 不可打印带）：" + PageList(near)
-                + "最深在第 " + w.PageNumber + " 页" + w.WorstEdgeText + " " + w.MaxMm.ToString("0.0") + "mm，打印机可能裁切这部分内容（"
+                + "最深在第 " + worst.PageNumber + " 页" + worst.WorstEdgeText + " " + worst.MaxMm.ToString("0.0") + "mm，打印机可能裁切这部分内容（"
                 + scan.PaperText + "）");
         }
         return lines;
