@@ -22,7 +22,7 @@ namespace BatchPrintCN
     {
         static readonly double[] ZoomSteps = { 25, 33, 50, 67, 75, 100, 125, 150, 200, 250, 300, 400 };
         const double MinZoom = 25, MaxZoom = 400;
-        const double BandMm = 5;          // 不可打印带宽（与扫描器同口径）
+        const double BandMm = PageOverflowScanner.BandMm;  // 不可打印带宽（与扫描器同口径）
         const double ThumbWidth = 110;
 
         readonly RowVm _row;
