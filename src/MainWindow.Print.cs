@@ -360,8 +360,7 @@ namespace BatchPrintCN
             ProgressText.Inlines.Clear();
             _failRun = null;
             if (_progressTotal <= 0) { _progressText = ""; return; }
-            int x = Math.Min(_progressTotal, _progressBase + _runDone + 1);
-            var parts = new List<string> { Fmt("s.ProgCount", x, _progressTotal) };
+            var parts = new List<string> { Fmt("s.ProgCount", Math.Min(_progressTotal, _progressBase + _runDone + 1), _progressTotal) };
             var eta = EtaText(_progressTotal - _progressBase - _runDone);
             if (eta != null) parts.Add(eta);
             ProgressText.Inlines.Add(new Run(string.Join(" · ", parts)));

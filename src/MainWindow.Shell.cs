@@ -257,7 +257,7 @@ namespace BatchPrintCN
             _headerCheck = FindNamed<System.Windows.Controls.CheckBox>(Grid, "HeaderCheck") ?? _headerCheck;
             if (_headerCheck == null) return;
             int n = _rows.Count(r => r.Checked);
-            _headerCheck.IsChecked = n == 0 ? false : n == _rows.Count ? true : (bool?)null;
+            _headerCheck.IsChecked = n == 0 ? false : n == _rows.Count ? true : null;
         }
 
         // ========= 语言切换 =========

@@ -128,10 +128,9 @@ public partial class RowParamsPanel : System.Windows.Controls.UserControl
 
     private void RefreshEnable()
     {
-        var g = Global;
         // Booklet is in effect when the row turns it on, or follows a global setting that has it
         // on; pages per sheet and parity are then disabled.
-        var bookletOn = RdBookletBox.SelectedIndex == 1 || (RdBookletBox.SelectedIndex == 0 && g.Booklet);
+        var bookletOn = RdBookletBox.SelectedIndex == 1 || (RdBookletBox.SelectedIndex == 0 && Global.Booklet);
         RdPagesBox.IsEnabled = !bookletOn;
         RdParityBox.IsEnabled = !bookletOn;
         var custom = RdScaleBox.SelectedIndex == 5;

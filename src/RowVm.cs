@@ -83,8 +83,7 @@ namespace BatchPrintCN
 
         string HintFor(RangeVerdict v)
         {
-            string sep = L("s.ListSep");
-            string list = RangeVerdict.PageList(v.Pages, sep, BubbleListMax);
+            string list = RangeVerdict.PageList(v.Pages, L("s.ListSep"), BubbleListMax);
             string text;
             switch (v.Mark)
             {

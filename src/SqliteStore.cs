@@ -321,7 +321,7 @@ CREATE INDEX IF NOT EXISTS idx_history_printer ON print_history(printer);";
                                 EmptyTemplateCount++;
                                 // Empty presets stay in the list with a null options value so the
                                 // page can show them; callers must handle a null second item.
-                                list.Add((tname, (PrintOptions)null));   // 登记「空壳」，页给「重新加载」引导
+                                list.Add((tname, null));   // 登记「空壳」，页给「重新加载」引导
                                 continue;
                             }
                             var opt = JsonSerializer.Deserialize<PrintOptions>(json, JsonOpt);
