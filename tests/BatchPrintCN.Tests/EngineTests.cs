@@ -27,12 +27,12 @@ public class EngineTests
     public void WorkerRejectsMissingArgumentsAndReportsNoEngine()
     {
         var (code, err) = RunWorker();
-        Assert.Equal(2, code);
+        Assert.Equal(Converters.ConversionWorker.ExitBadArgs, code);
         Assert.Contains("参数不足", err);
 
         string doc = Path.Combine(Path.GetTempPath(), "bpcn-" + Guid.NewGuid().ToString("N") + ".docx");
         File.WriteAllText(doc, "x");
-        try { Assert.Equal(3, RunWorker("auto", doc, doc + ".pdf").code); }
+        try { Assert.Equal(Converters.ConversionWorker.ExitNoEngine, RunWorker("auto", doc, doc + ".pdf").code); }
         finally { File.Delete(doc); }
     }
 
